@@ -216,6 +216,7 @@ public class AttributeDefinition : DBText
     public bool Verifiable { get; set; }
     public bool Preset { get; set; }
     public bool IsMTextAttributeDefinition { get; set; }
+    public MText? MTextAttributeDefinition { get; set; }
 }
 
 public class AttributeReference : DBText
@@ -224,6 +225,7 @@ public class AttributeReference : DBText
     public bool Invisible { get; set; }
     public bool IsConstant { get; set; }
     public bool IsMTextAttribute { get; set; }
+    public MText? MTextAttribute { get; set; }
     public void SetAttributeFromBlock(AttributeDefinition definition, Matrix3d transform)
     {
         Tag = definition.Tag; TextString = definition.TextString; Invisible = definition.Invisible; IsConstant = definition.Constant;

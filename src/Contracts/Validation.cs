@@ -1,0 +1,47 @@
+using System.Globalization;
+using System.Text.Json;
+using NanoCADBridge;
+
+namespace NanoCAD.Contracts;
+
+/// <summary>Reads request arguments and refuses, as INVALID_ARGUMENT, what does not parse or is out of range.</summary>
+internal static class Validation
+{
+    static DomainException Invalid(string message) => new("INVALID_ARGUMENT", message);
+
+    /// <summary>A handle in the one form the bridge emits: uppercase hexadecimal without leading zeros.</summary>
+    public static string NormalizeHandle(string handle)
+    {
+        if (string.IsNullOrWhiteSpace(handle) || handle.Trim().Length > 16 || !ulong.TryParse(handle.Trim(), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var value) || value == 0)
+            throw Invalid("A handle must be a non-zero hexadecimal number.");
+        return value.ToString("X", CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>Reads one JSON value with the wire options; what does not parse is INVALID_ARGUMENT.</summary>
+    public static T Read<T>(JsonElement arguments)
+    {
+        try
+        {
+            return (arguments.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null
+                ? JsonSerializer.Deserialize<T>("{}", Wire.Json)
+                : arguments.Deserialize<T>(Wire.Json)) ?? throw Invalid("Arguments must be an object.");
+        }
+        catch (JsonException error) { throw Invalid("Malformed arguments: " + error.Message); }
+        catch (NotSupportedException error) { throw Invalid("Malformed arguments: " + error.Message); }
+    }
+
+    public static Arguments Parse(string operation, JsonElement arguments)
+    {
+        var args = Read<Arguments>(arguments);
+        if (args.PageSize is < 1 or > 1000) throw Invalid("page_size must be between 1 and 1000.");
+        if (args.MaxDepth is < 0 or > 64) throw Invalid("max_depth must be between 0 and 64.");
+        if (args.MaxNodes is < 1 or > 10000) throw Invalid("max_nodes must be between 1 and 10000.");
+        if (args.Handles is not null) foreach (var handle in args.Handles) NormalizeHandle(handle);
+        if (operation is "inspect_objects" or "analyze_geometry" or "inspect_solid_topology" && args.Handles is not { Length: > 0 })
+            throw Invalid("handles must name at least one object.");
+        if (operation == "inspect_solid_topology" && args.Handles!.Length != 1) throw Invalid("inspect_solid_topology reads exactly one handle.");
+        if (operation == "get_structure" && args.Cursor is null && args.Section is null) throw Invalid("section is required.");
+        if (args.ReadSpace is not null and not ("model" or "paper")) throw Invalid("read_space must be model or paper.");
+        return args;
+    }
+}
