@@ -19,6 +19,9 @@ internal sealed class Arguments
     public string? ReadSpace { get; init; }
     public string[]? Types { get; init; }
     public string[]? Layers { get; init; }
+    public CadTargetedRead407.BlockQuery? QueryBlock { get; init; }
+    public CadTargetedRead407.TextQuery? QueryText { get; init; }
+    public CadTargetedRead407.BoundsQuery? QueryBounds { get; init; }
     public string? Cursor { get; init; }
     public int PageSize { get; init; } = 100;
     public string? Section { get; init; }
@@ -55,5 +58,5 @@ internal sealed class Arguments
     /// The operation and every argument that decides which items a page holds, so a cursor only
     /// resumes a snapshot taken with the same filters.
     /// </summary>
-    public string FilterKey(string operation) => JsonSerializer.Serialize(new { operation, ReadSpace, Types, Layers, Section }, Wire.Json);
+    public string FilterKey(string operation) => JsonSerializer.Serialize(new { operation, ReadSpace, Types, Layers, QueryBlock, QueryText, QueryBounds, Section }, Wire.Json);
 }

@@ -41,6 +41,9 @@ internal static class Validation
             throw Invalid("handles must name at least one object.");
         if (operation == "inspect_solid_topology" && args.Handles!.Length != 1) throw Invalid("inspect_solid_topology reads exactly one handle.");
         if (operation == "get_structure" && args.Cursor is null && args.Section is null) throw Invalid("section is required.");
+        if (args.QueryBlock is { Name: null or "" } || args.QueryText is { Contains: null or "" }) throw Invalid("query_block.name and query_text.contains must not be empty.");
+        if (args.QueryBounds is { } box && (box.Min is not { Length: 3 } || box.Max is not { Length: 3 } || box.Mode is not ("intersects" or "inside")))
+            throw Invalid("query_bounds needs min and max of three numbers and mode intersects or inside.");
         if (args.ReadSpace is not null and not ("model" or "paper")) throw Invalid("read_space must be model or paper.");
         return args;
     }

@@ -45,6 +45,7 @@ public static class Application
         ["SCREENSIZE"] = new Point2d(1280, 720),
         ["DBMOD"] = (short)0,
         ["CMDACTIVE"] = 0,
+        ["PICKFIRST"] = (short)1,
     };
     public static DocumentCollection DocumentManager { get; } = new();
     public static Window MainWindow { get; } = new();

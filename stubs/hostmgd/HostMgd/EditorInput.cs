@@ -40,6 +40,7 @@ public sealed class Editor
     public void SetCurrentView(ViewTableRecord view) { CurrentView = (ViewTableRecord)view.Clone(); }
     ViewTableRecord CurrentView { get; set; } = new() { Height = 297, Width = 528, CenterPoint = new Point2d(0, 0) };
     public ObjectId CurrentViewportObjectId => ObjectId.Null;
-    public void WriteMessage(string message) { }
+    /// <summary>Writes to the command line, which for the stand-in host is its console.</summary>
+    public void WriteMessage(string message) => Console.Out.Write(message);
     public void Regen() { }
 }

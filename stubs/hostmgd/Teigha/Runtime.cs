@@ -28,3 +28,21 @@ namespace Teigha.Runtime
         public virtual void Dispose() { IsDisposed = true; GC.SuppressFinalize(this); }
     }
 }
+
+namespace Teigha.Runtime
+{
+    /// <summary>A plug-in's entry point: the host calls Initialize after loading it and Terminate before unloading.</summary>
+    public interface IExtensionApplication
+    {
+        void Initialize();
+        void Terminate();
+    }
+
+    /// <summary>Names the plug-in assembly's IExtensionApplication type.</summary>
+    [AttributeUsage(AttributeTargets.Assembly)]
+    public sealed class ExtensionApplicationAttribute : Attribute
+    {
+        public ExtensionApplicationAttribute(Type type) { Type = type; }
+        public Type Type { get; }
+    }
+}

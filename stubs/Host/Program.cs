@@ -1,0 +1,57 @@
+// Stands in for nanoCAD's executable: nanoCAD is not on these machines.
+// Loads the stand-in API and the plug-in, opens the drawing named on the command line, calls the
+// plug-in's Initialize on this (the UI) thread and keeps that thread in a loop that raises the
+// application's Idle event. Typed commands on standard input stand for what a user does by hand.
+using System.Reflection;
+using HostMgd.ApplicationServices;
+using Teigha.DatabaseServices;
+using Teigha.Runtime;
+
+if (args.Length < 1) { Console.Error.WriteLine("usage: Host <drawing path>"); return 2; }
+foreach (var name in new[] { "hostmgd", "mapimgd", "MapiBaseTypes" }) Assembly.Load(name);
+Application.DocumentManager.Open(args[0]);
+
+var plugin = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "NanoCADBridge.dll"));
+var type = plugin.GetCustomAttribute<ExtensionApplicationAttribute>()?.Type ?? throw new InvalidOperationException("The plug-in names no extension application.");
+var application = (IExtensionApplication)Activator.CreateInstance(type)!;
+application.Initialize();
+
+var commands = new System.Collections.Concurrent.BlockingCollection<string>();
+new Thread(() => { while (Console.ReadLine() is { } line) commands.Add(line); commands.Add("quit"); }) { IsBackground = true }.Start();
+while (true)
+{
+    Application.RaiseIdle();
+    if (!commands.TryTake(out var line, 10)) continue;
+    var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+    if (words.Length == 0) continue;
+    if (words[0] == "quit") break;
+    try { Console.WriteLine(Run(words[0], words[1..])); }
+    catch (System.Exception error) { Console.WriteLine($"error: {error.Message}"); }
+}
+application.Terminate();
+foreach (var document in Application.DocumentManager.Cast<Document>().ToList()) Application.DocumentManager.Close(document);
+return 0;
+
+static string Run(string command, string[] words)
+{
+    var active = Application.DocumentManager.MdiActiveDocument;
+    switch (command)
+    {
+        case "select":
+            // Selects objects of the active drawing by handle, as a user's pick would; no handle clears it.
+            var ids = words.Select(h => active!.Database.TryGetObjectId(new Handle(Convert.ToInt64(h, 16)), out var id) ? id : throw new ArgumentException($"no object {h}")).ToArray();
+            active!.Editor.SetImpliedSelection(ids);
+            return $"selected {ids.Length}";
+        case "open":
+            return $"opened {Application.DocumentManager.Open(string.Join(' ', words)).Name}";
+        case "activate":
+            var path = Path.GetFullPath(string.Join(' ', words));
+            Application.DocumentManager.MdiActiveDocument = Application.DocumentManager.Cast<Document>().First(d => d.Name == path);
+            return $"active {path}";
+        case "layout":
+            LayoutManager.Current.CurrentLayout = string.Join(' ', words);
+            return $"layout {LayoutManager.Current.CurrentLayout}";
+        default:
+            return $"unknown command {command}; commands: select, open, activate, layout, quit";
+    }
+}
