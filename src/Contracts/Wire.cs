@@ -9,6 +9,7 @@ public static class Wire
     {
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
         DictionaryKeyPolicy = null,
+        Converters = { new WireTypes(typeof(NanoCADBridge.EntitySpec), typeof(NanoCADBridge.EditSpec), typeof(NanoCADBridge.StructureEdit)) },
     };
 
     /// <summary>The value as a detached JSON element, serialized with the wire options.</summary>

@@ -1,0 +1,52 @@
+using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace NanoCAD.Contracts;
+
+/// <summary>
+/// Reads a polymorphic contract list (entity specs, edits, structure edits) by its "type": each
+/// concrete subclass of the base in the bridge's assembly is read under its WireType names, or its
+/// name in snake_case without trailing digits and without a Spec or Edit suffix (LineSpec is
+/// "line", SetDrawOrder407 is "set_draw_order"). A string property Operation or Action left empty by
+/// the JSON takes the type name, so one class can stand for several operations.
+/// </summary>
+public sealed class WireTypes(params Type[] bases) : JsonConverterFactory
+{
+    public override bool CanConvert(Type type) => bases.Contains(type);
+
+    public override JsonConverter CreateConverter(Type type, JsonSerializerOptions options)
+        => (JsonConverter)Activator.CreateInstance(typeof(Reader<>).MakeGenericType(type))!;
+
+    public static string NameOf(Type type)
+    {
+        var name = type.Name.TrimEnd("0123456789".ToCharArray());
+        foreach (var suffix in new[] { "Spec", "Edit" }) if (name.EndsWith(suffix) && name.Length > suffix.Length) name = name[..^suffix.Length];
+        return JsonNamingPolicy.SnakeCaseLower.ConvertName(name);
+    }
+
+    sealed class Reader<T> : JsonConverter<T> where T : class
+    {
+        static readonly Dictionary<string, Type> Types = typeof(T).Assembly.GetTypes()
+            .Where(t => t.IsSubclassOf(typeof(T)) && !t.IsAbstract && !t.IsGenericTypeDefinition)
+            .SelectMany(t => (t.GetCustomAttribute<WireTypeAttribute>()?.Names ?? [NameOf(t)]).Select(name => (name, t)))
+            .ToDictionary(p => p.name, p => p.t);
+
+        public override T Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        {
+            using var document = JsonDocument.ParseValue(ref reader);
+            var element = document.RootElement;
+            if (element.ValueKind != JsonValueKind.Object || !element.TryGetProperty("type", out var typeElement) || typeElement.ValueKind != JsonValueKind.String)
+                throw new JsonException($"Each {NameOf(typeof(T))} needs a string \"type\".");
+            var name = typeElement.GetString()!;
+            if (!Types.TryGetValue(name, out var type)) throw new JsonException($"Unknown type \"{name}\".");
+            var value = (T)(element.Deserialize(type, options) ?? throw new JsonException($"Empty \"{name}\"."));
+            foreach (var property in new[] { "Operation", "Action" })
+                if (type.GetProperty(property) is { CanWrite: true, PropertyType: var p } info && p == typeof(string) && info.GetValue(value) is null or "")
+                    info.SetValue(value, name);
+            return value;
+        }
+
+        public override void Write(Utf8JsonWriter writer, T value, JsonSerializerOptions options) => JsonSerializer.Serialize(writer, value, value.GetType(), options);
+    }
+}
