@@ -51,7 +51,10 @@ static string Run(string command, string[] words)
         case "layout":
             LayoutManager.Current.CurrentLayout = string.Join(' ', words);
             return $"layout {LayoutManager.Current.CurrentLayout}";
+        case "attach_point_cloud":
+            // The user's attach command: a point cloud from a plain points file into Model space.
+            return $"attached {PointCloud.Attach(active!.Database, string.Join(' ', words)).Handle}";
         default:
-            return $"unknown command {command}; commands: select, open, activate, layout, quit";
+            return $"unknown command {command}; commands: select, open, activate, layout, attach_point_cloud, quit";
     }
 }
