@@ -49,6 +49,7 @@ public abstract class Entity : DBObject
     public virtual Extents3d? Bounds { get { try { return GeometricExtents; } catch (Runtime.Exception) { return null; } } }
     public virtual void TransformBy(Matrix3d transform) => throw new Runtime.Exception(ErrorStatus.NotApplicable, $"{GetType().Name} cannot be transformed.");
     public Entity GetTransformedCopy(Matrix3d transform) { var copy = (Entity)Clone(); copy.TransformBy(transform); return copy; }
+    public void Explode(DBObjectCollection entitySet) => Exploder.Explode(this, entitySet);
 }
 
 public abstract class Curve : Entity
