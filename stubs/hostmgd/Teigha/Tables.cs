@@ -368,6 +368,11 @@ public sealed class DrawOrderTable : DBObject
     public void MoveToBottom(ObjectIdCollection ids) => Reorder((list, moved) => { list.InsertRange(0, moved); return list; }, ids);
     public void MoveAbove(ObjectIdCollection ids, ObjectId target) => Reorder((list, moved) => { list.InsertRange(list.IndexOf(target) + 1, moved); return list; }, ids);
     public void MoveBelow(ObjectIdCollection ids, ObjectId target) => Reorder((list, moved) => { list.InsertRange(list.IndexOf(target), moved); return list; }, ids);
+    public bool FirstEntityIsDrawnBeforeSecond(ObjectId first, ObjectId second)
+    {
+        var order = GetFullDrawOrder(0);
+        return order.Contains(first) && order.Contains(second) ? order.IndexOf(first) < order.IndexOf(second) : throw new Runtime.Exception(ErrorStatus.InvalidInput, "Both entities must be in the drawing order.");
+    }
     public void SetRelativeDrawOrder(ObjectIdCollection ids) { UpgradeOpen(); var current = GetFullDrawOrder(0).ToList(); var slots = current.Select((id, i) => (id, i)).Where(p => ids.Contains(p.id)).Select(p => p.i).ToList(); for (int i = 0; i < slots.Count; i++) current[slots[i]] = ids[i]; _order = current; }
 }
 
