@@ -146,7 +146,25 @@ public class MText : Entity
 {
     public string Contents { get; set; } = "";
     /// <summary>The text without its format codes.</summary>
-    public string Text => System.Text.RegularExpressions.Regex.Replace(Contents.Replace("\\P", "\n"), @"\\[A-Za-z][^;\\{}]*;|[{}]", "");
+    public string Text
+    {
+        get
+        {
+            var text = new System.Text.StringBuilder();
+            for (int i = 0; i < Contents.Length; i++)
+            {
+                char c = Contents[i];
+                if (c is '{' or '}') continue;
+                if (c != '\\' || i + 1 == Contents.Length) { text.Append(c); continue; }
+                char code = Contents[++i];
+                if (code == 'P') text.Append('\n');
+                else if (code is '\\' or '{' or '}') text.Append(code);
+                else if ("LlOoKk".Contains(code)) { }
+                else while (i < Contents.Length && Contents[i] != ';') i++;
+            }
+            return text.ToString();
+        }
+    }
     public Point3d Location { get; set; }
     public double TextHeight { get; set; } = 2.5;
     public double Width { get; set; }
