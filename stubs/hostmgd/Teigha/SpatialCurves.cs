@@ -88,3 +88,21 @@ public class Helix : Curve
     }
     public override void TransformBy(Matrix3d m) { var top = (BaseCenter + AxisVector.GetNormal() * Height).TransformBy(m); var scale = Vector3d.XAxis.TransformBy(m).Length; _start = _start.TransformBy(m); SetAxisPoint(BaseCenter.TransformBy(m), top); TopRadius *= scale; }
 }
+
+/// <summary>A wipeout: a polygonal area, in the plane of its normal, that masks what lies behind it.</summary>
+public class Wipeout : Entity
+{
+    List<Point3d> _boundary = new();
+    public Vector3d Normal { get; private set; } = Vector3d.ZAxis;
+    public bool ShowFrame { get; set; } = true;
+    /// <summary>Sets the boundary from a closed vertex list (first vertex repeated last) in WCS, with the plane's normal.</summary>
+    public void SetFrom(Point2dCollection points, Vector3d normal)
+    {
+        if (points.Count < 4 || points[0] != points[^1]) throw new Runtime.Exception(ErrorStatus.InvalidInput, "A wipeout boundary is closed: its first vertex is repeated last.");
+        Normal = normal.GetNormal();
+        _boundary = points.Select(p => new Point3d(p.X, p.Y, 0).TransformBy(Matrix3d.PlaneToWorld(Normal))).ToList();
+    }
+    public Point3dCollection GetVertices() => new(_boundary.ToArray());
+    protected override IEnumerable<Point3d> ExtentPoints() => _boundary;
+    public override void TransformBy(Matrix3d m) { _boundary = _boundary.Select(p => p.TransformBy(m)).ToList(); Normal = Normal.TransformBy(m).GetNormal(); }
+}
