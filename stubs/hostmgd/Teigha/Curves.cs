@@ -175,6 +175,15 @@ public class MText : Entity
     public Vector3d Direction => new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0).TransformBy(Matrix3d.PlaneToWorld(Normal));
     public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
     public FlowDirection FlowDirection { get; set; } = FlowDirection.LeftToRight;
+    public ColumnType ColumnType { get; set; } = ColumnType.NoColumns;
+    public int ColumnCount { get; set; } = 1;
+    public double ColumnWidth { get; set; }
+    public double ColumnGutterWidth { get; set; }
+    public bool ColumnAutoHeight { get; set; } = true;
+    public bool ColumnFlowReversed { get; set; }
+    double[] _columnHeights = [];
+    public double GetColumnHeight(int index) => index < _columnHeights.Length ? _columnHeights[index] : ActualHeight;
+    public void SetColumnHeight(int index, double height) { if (index >= _columnHeights.Length) Array.Resize(ref _columnHeights, index + 1); _columnHeights[index] = height; }
     ObjectId _style;
     public ObjectId TextStyleId { get => _style.IsNull ? (ObjectId.IsNull ? HostApplicationServices.WorkingDatabase?.Textstyle : Database.Textstyle) ?? ObjectId.Null : _style; set => _style = value; }
     public string TextStyleName => (TextStyleId.Target as TextStyleTableRecord)?.Name ?? "Standard";
