@@ -189,7 +189,7 @@ public readonly struct CoordinateSystem3d
     public Vector3d Zaxis => Xaxis.CrossProduct(Yaxis).GetNormal();
 }
 
-public class Plane
+public class Plane : Surface
 {
     public Plane() : this(Point3d.Origin, Vector3d.ZAxis) { }
     public Plane(Point3d origin, Vector3d normal) { PointOnPlane = origin; Normal = normal.GetNormal(); }
@@ -221,7 +221,7 @@ public class Point2dCollection : List<Point2d>
     public Point2dCollection(Point2d[] values) : base(values) { }
 }
 
-public class ExternalBoundedSurface
+public class ExternalBoundedSurface : Surface
 {
     public bool IsPlane { get; init; }
 }
