@@ -89,23 +89,3 @@ public class Region : Entity
         return n.DotProduct(preferred) < 0 ? new Region(new[] { loop.Reverse() }, -n) : new Region(new[] { loop }, n);
     }
 }
-
-/// <summary>A helix about AxisVector through BasePoint, from BaseRadius to TopRadius over Height and Turns.</summary>
-public class Helix : Curve
-{
-    public Point3d BasePoint { get; set; }
-    public Vector3d AxisVector { get; set; } = Vector3d.ZAxis;
-    public double BaseRadius { get; set; } = 1;
-    public double TopRadius { get; set; } = 1;
-    public double Height { get; set; } = 1;
-    public double Turns { get; set; } = 1;
-    /// <summary>Counter-clockwise about the axis when true.</summary>
-    public bool Twist { get; set; } = true;
-    public override double EndParam => 2 * Math.PI * Turns;
-    public override Point3d PointAt(double param)
-    {
-        var z = AxisVector.GetNormal(); var x = z.GetPerpendicularVector(); var y = z.CrossProduct(x);
-        double t = Turns == 0 ? 0 : param / EndParam, r = BaseRadius + (TopRadius - BaseRadius) * t, a = Twist ? param : -param;
-        return BasePoint + z * (Height * t) + (x * Math.Cos(a) + y * Math.Sin(a)) * r;
-    }
-}
