@@ -146,7 +146,25 @@ public class MText : Entity
 {
     public string Contents { get; set; } = "";
     /// <summary>The text without its format codes.</summary>
-    public string Text => System.Text.RegularExpressions.Regex.Replace(Contents.Replace("\\P", "\n"), @"\\[A-Za-z][^;\\{}]*;|[{}]", "");
+    public string Text
+    {
+        get
+        {
+            var text = new System.Text.StringBuilder();
+            for (int i = 0; i < Contents.Length; i++)
+            {
+                char c = Contents[i];
+                if (c is '{' or '}') continue;
+                if (c != '\\' || i + 1 == Contents.Length) { text.Append(c); continue; }
+                char code = Contents[++i];
+                if (code == 'P') text.Append('\n');
+                else if (code is '\\' or '{' or '}') text.Append(code);
+                else if ("LlOoKk".Contains(code)) { }
+                else while (i < Contents.Length && Contents[i] != ';') i++;
+            }
+            return text.ToString();
+        }
+    }
     public Point3d Location { get; set; }
     public double TextHeight { get; set; } = 2.5;
     public double Width { get; set; }
@@ -157,6 +175,15 @@ public class MText : Entity
     public Vector3d Direction => new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0).TransformBy(Matrix3d.PlaneToWorld(Normal));
     public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
     public FlowDirection FlowDirection { get; set; } = FlowDirection.LeftToRight;
+    public ColumnType ColumnType { get; set; } = ColumnType.NoColumns;
+    public int ColumnCount { get; set; } = 1;
+    public double ColumnWidth { get; set; }
+    public double ColumnGutterWidth { get; set; }
+    public bool ColumnAutoHeight { get; set; } = true;
+    public bool ColumnFlowReversed { get; set; }
+    double[] _columnHeights = [];
+    public double GetColumnHeight(int index) => index < _columnHeights.Length ? _columnHeights[index] : ActualHeight;
+    public void SetColumnHeight(int index, double height) { if (index >= _columnHeights.Length) Array.Resize(ref _columnHeights, index + 1); _columnHeights[index] = height; }
     ObjectId _style;
     public ObjectId TextStyleId { get => _style.IsNull ? (ObjectId.IsNull ? HostApplicationServices.WorkingDatabase?.Textstyle : Database.Textstyle) ?? ObjectId.Null : _style; set => _style = value; }
     public string TextStyleName => (TextStyleId.Target as TextStyleTableRecord)?.Name ?? "Standard";
