@@ -163,6 +163,31 @@ public class Solid3d : Entity
         if (edges.Any(e => Need.Topology.Edges[e - 1] is var edge && edge.FaceA != face && edge.FaceB != face)) throw Invalid("Each chamfered edge must bound the base face.");
         Record("chamfer", edges.Prepend(face).ToArray(), new[] { baseDist, otherDist });
     }
+    /// <summary>Records the faces a curve lies on (sampled at 33 points); the mesh keeps its shape. A curve on no face is refused.</summary>
+    public void ImprintEntity(Entity imprintEntity)
+    {
+        if (imprintEntity is not Curve curve) throw Invalid("Only curves can be imprinted.");
+        var body = Need;
+        var points = Enumerable.Range(0, 33).Select(i => curve.PointAt(curve.StartParam + (curve.EndParam - curve.StartParam) * i / 32)).ToArray();
+        var faces = body.Facets.Where(f => points.Any(p => OnFacet(f.P, p, body.Eps))).Select(f => f.Tag).Distinct().ToArray();
+        if (faces.Length == 0) throw Invalid("The curve touches no face of the solid.");
+        Record("imprint", faces, []);
+    }
+    /// <summary>Within eps of the facet's plane and inside its polygon (even-odd rule in the plane).</summary>
+    static bool OnFacet(Point3d[] facet, Point3d p, double eps)
+    {
+        var n = SolidBody.Newell(facet).GetNormal();
+        if (Math.Abs((p - facet[0]).DotProduct(n)) > eps) return false;
+        Vector3d x = (facet[1] - facet[0]).GetNormal(), y = n.CrossProduct(x);
+        (double u, double v) At(Point3d q) => ((q - facet[0]).DotProduct(x), (q - facet[0]).DotProduct(y));
+        var (pu, pv) = At(p); bool inside = false;
+        for (int i = 0, j = facet.Length - 1; i < facet.Length; j = i++)
+        {
+            var (au, av) = At(facet[i]); var (bu, bv) = At(facet[j]);
+            if ((av > pv) != (bv > pv) && pu < (bu - au) * (pv - av) / (bv - av) + au) inside = !inside;
+        }
+        return inside || facet.Select((q, i) => (q, r: facet[(i + 1) % facet.Length])).Any(s => (s.r - s.q).CrossProduct(p - s.q).Length <= eps * Math.Max(1, (s.r - s.q).Length) && (p - s.q).DotProduct(s.r - p) >= -eps);
+    }
     void Record(string operation, int[] ids, IEnumerable<double> values) { UpgradeOpen(); _requests.Add(new(operation, ids.Select(i => (long)i).ToArray(), values.ToArray())); NumChanges++; }
     int Face(SubentityId id) => id.Type == SubentityType.Face && Need.Topology.Faces.ContainsKey((int)id.IndexPtr) ? (int)id.IndexPtr : throw Invalid("No such face.");
     int Edge(SubentityId id) => id.Type == SubentityType.Edge && id.IndexPtr.ToInt64() is var i && i >= 1 && i <= Need.Topology.Edges.Count ? (int)i : throw Invalid("No such edge.");
