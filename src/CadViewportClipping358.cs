@@ -20,4 +20,18 @@ internal static class CadViewportClipping358
             boundary_type = live ? tr.GetObject(boundary, OpenMode.ForRead).GetType().Name : null, boundary_points = points,
         };
     }
+
+    /// <summary>After commit: each clipped viewport follows its requested boundary, and an unclipped one follows none.</summary>
+    public static void VerifyCommitted(List<CadStructureWriter.Item> items, Database db, Action cancel)
+    {
+        using var tr = db.TransactionManager.StartTransaction();
+        foreach (var item in items)
+        {
+            cancel();
+            var boundary = ((ViewportEdit)item.Edit).Boundary;
+            if (tr.GetObject(item.Target, OpenMode.ForRead) is not Viewport viewport || viewport.NonRectClipOn != boundary is not null
+                || (boundary is null ? !viewport.NonRectClipEntityId.IsNull : viewport.NonRectClipEntityId.IsNull || Validation.NormalizeHandle(viewport.NonRectClipEntityId.Handle.ToString()) != Validation.NormalizeHandle(boundary)))
+                throw new DomainException("NATIVE_VIEWPORT_MISMATCH", "A committed viewport clipping differs from its request.", false, new { index = item.Index });
+        }
+    }
 }

@@ -49,10 +49,11 @@ public readonly struct ObjectId : IEquatable<ObjectId>, IComparable<ObjectId>
     public override string ToString() => IsNull ? "(0)" : $"({_handle})";
 }
 
-public class ObjectIdCollection : List<ObjectId>
+public class ObjectIdCollection : List<ObjectId>, IDisposable
 {
     public ObjectIdCollection() { }
     public ObjectIdCollection(ObjectId[] ids) : base(ids) { }
+    public void Dispose() { }
 }
 
 public class DBObjectCollection : List<DBObject>, IDisposable
