@@ -397,7 +397,7 @@ internal static partial class CadStructureWriter
                 }
                 case ViewFitEdit e:
                 {
-                    CameraView? view = null; ApplyFit(e, db, job.CheckCancellation, ref view);
+                    CameraView? view = null; ApplyFit(args, e, db, job.CheckCancellation, ref view);
                     views.Add(view ?? throw Fail("UNSUPPORTED_EDIT", "View fitting is not available in this build.", new { index = item.Index }));
                     changes.Add(new StructureChange(item.Index, e.Operation, new EntityRef(args.BridgeId, args.DocumentId, "0"), "view", null));
                     break;
@@ -422,5 +422,5 @@ internal static partial class CadStructureWriter
     // The view fitting lives in CadStructureWriterViewFit.cs, with CameraObjectFraming; until it is
     // in the build, fit_view is refused as unsupported.
     static partial void CheckFit(ViewFitEdit edit, Database db, Transaction tr, Action cancel, ref bool supported);
-    static partial void ApplyFit(ViewFitEdit edit, Database db, Action cancel, ref CameraView? view);
+    static partial void ApplyFit(StructureWriteArguments args, ViewFitEdit edit, Database db, Action cancel, ref CameraView? view);
 }
