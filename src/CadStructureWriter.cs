@@ -66,7 +66,7 @@ internal static partial class CadStructureWriter
                 case LayerEdit e: r.Layers.Add(new(i, e, Live(Layer(e, db, tr, i, Claim), i))); break;
                 case StructureLifecycleEdit e: r.Layouts.Add(new(i, e, Live(Layout(args, e, db, tr, i, cancel, Claim), i))); break;
                 case BlockEdit e: r.Blocks.Add(new(i, e, Live(Block(e, db, tr, i, Claim), i))); break;
-                case ViewportEdit { Operation: "create_viewport" } e: r.NewViewports.Add(new(i, e, NewViewport(e, db, tr, i))); break;
+                case ViewportEdit { Operation: "create_viewport" } e: r.NewViewports.Add(new(i, e, NewViewport(e, db, tr, i, claimed.Contains("layout|" + e.Layout)))); break;
                 case ViewportEdit e:
                     var viewport = Live(Viewport(e, db, tr, i), i);
                     (e.Operation switch { "set_viewport" => r.Viewports, "delete_viewport" => r.ViewportLifecycle, _ => r.ViewportClipping }).Add(new(i, e, viewport));
@@ -159,9 +159,10 @@ internal static partial class CadStructureWriter
     static bool Positive(double? value) => value is null || double.IsFinite(value.Value) && value > 0;
     static bool Finite(Point3? p) => p is null || double.IsFinite(p.X) && double.IsFinite(p.Y) && double.IsFinite(p.Z);
 
-    static ObjectId NewViewport(ViewportEdit e, Database db, Transaction tr, int i)
+    /// <summary>A new viewport's sheet exists, or an earlier operation of the batch creates it (created).</summary>
+    static ObjectId NewViewport(ViewportEdit e, Database db, Transaction tr, int i, bool created)
     {
-        Sheet(db, tr, e.Layout, i);
+        if (!created) Sheet(db, tr, e.Layout, i);
         if (e.Center is null || e.ViewCenter is null || e.Width is null || e.Height is null || e.ViewHeight is null
             || !Positive(e.Width) || !Positive(e.Height) || !Positive(e.ViewHeight) || !Finite(e.Center) || !Finite(e.ViewCenter))
             throw Fail("INVALID_ARGUMENT", "A new viewport needs a finite center and view center and positive width, height and view height.", new { index = i });
