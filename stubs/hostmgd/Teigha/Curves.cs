@@ -246,6 +246,13 @@ public class Hatch : Entity
         if (Associative && !ObjectId.IsNull) foreach (var id in ids) if (id.Target is { } source) { Database.TransactionManager.TopTransaction?.Track(source); source.AddPersistentReactor(ObjectId); }
     }
     public void AppendLoop(HatchLoop loop) => _loops.Add((HatchLoop)loop.Copy());
+    /// <summary>A loop of vertices in the hatch's plane, each with the bulge of the segment that follows it.</summary>
+    public void AppendLoop(HatchLoopTypes type, Point2dCollection vertices, DoubleCollection bulges)
+    {
+        var loop = new Polyline { Normal = Normal, Elevation = Elevation, Closed = true };
+        for (int i = 0; i < vertices.Count; i++) loop.AddVertexAt(i, vertices[i], i < bulges.Count ? bulges[i] : 0, 0, 0);
+        _loops.Add(new HatchLoop(type | HatchLoopTypes.Polyline, [loop], []));
+    }
     public HatchLoop GetLoopAt(int index) => _loops[index];
     public void RemoveLoopAt(int index) => _loops.RemoveAt(index);
     public void EvaluateHatch(bool underEstimateNumLines) => Evaluated = _loops.Count > 0 ? true : throw new Runtime.Exception(ErrorStatus.InvalidInput, "A hatch needs a boundary.");
