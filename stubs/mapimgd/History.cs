@@ -1,0 +1,214 @@
+// Stands in for nanoCAD's managed API (Multicad.Mc3D): nanoCAD is not on these machines.
+// A body (Mc3dSolid) keeps its part contents as an ordered list of history items; each item keeps
+// its parameters (numeric ones in document variables) and the ids it depends on. What a modelling
+// kernel would recompute from them (the body's shape) is not rebuilt here: see McTopology.
+using Multicad.Constants;
+using Multicad.DatabaseServices;
+using Multicad.Geometry;
+using Teigha.DatabaseServices;
+
+namespace Multicad.Constants
+{
+    public enum McItemStatus { Ok, NeedUpdate, Error, Erased }
+}
+
+namespace Multicad.Mc3D
+{
+    public enum PartFeatureOperation { OperAdd, OperCut, OperIntersect }
+    public enum StatusSeverity { Info, Warning, Error }
+    public sealed record StatusRecord(StatusSeverity Severity, string Description);
+    public sealed class StatusInfo { internal StatusInfo(List<StatusRecord> records) { Records = records; } public List<StatusRecord> Records { get; } }
+
+    /// <summary>A reference to a geometric input (an edge, face, axis, path curve) by id.</summary>
+    public class McGeomParam : ICloneable
+    {
+        public McObjectId ID { get; set; }
+        public bool IsNull => ID.IsNull;
+        public object Clone() => new McGeomParam { ID = ID };
+    }
+
+    public sealed class ArrayElementIndex
+    {
+        public ArrayElementIndex(int index1, int index2) { Index1 = index1; Index2 = index2; }
+        public int Index1 { get; }
+        public int Index2 { get; }
+    }
+
+    /// <summary>An item of a body's model history (or of the document's history when it has no host body).</summary>
+    public abstract class HistoryItem : McEntity
+    {
+        internal string _name = "";
+        internal McItemStatus _status;
+        internal bool _suppressed, _beyondEnd;
+        internal McObjectId _host;
+        public string Name { get => _name; set => _name = value; }
+        public McItemStatus Status => _status;
+        public bool IsSuppressed { get => _suppressed; set { _suppressed = value; _status = McItemStatus.NeedUpdate; } }
+        public bool IsBeyondEndOfPart => _beyondEnd;
+        public McObjectId HostSolidID => _host;
+        internal Mc3dSolid? Host => _host.GetObject() as Mc3dSolid;
+        public StatusInfo StatusInfo => new(_status == McItemStatus.Error ? [new(StatusSeverity.Error, "An input of the item is missing or erased.")] : []);
+        /// <summary>The item right before this one in its body's history.</summary>
+        public McObjectId OrderObjBefore => Host?._contents is { } list && list.IndexOf(ID) is > 0 and var i ? list[i - 1] : McObjectId.Null;
+        /// <summary>Moves the item right after the given one (or first for a null id) in its body's history.</summary>
+        public bool SetOrderObjBefore(McObjectId before, bool keepDependencies)
+        {
+            var list = Host?._contents;
+            if (list is null || !list.Contains(ID) || !before.IsNull && (!list.Contains(before) || before == ID)) return false;
+            list.Remove(ID); list.Insert(before.IsNull ? 0 : list.IndexOf(before) + 1, ID);
+            return true;
+        }
+        /// <summary>The ids the item is built from.</summary>
+        internal virtual IEnumerable<McObjectId> Inputs() => [];
+        public List<McObjectId> GetCriticalDependsOn() => Inputs().Where(x => !x.IsNull).Distinct().ToList();
+        /// <summary>Its predecessor in the history, then its inputs.</summary>
+        public List<McObjectId> GetDependsOn(bool recursive, bool forWrite)
+        {
+            var result = new List<McObjectId>();
+            var queue = new Queue<McObjectId>([ID]);
+            while (queue.Count > 0 && (queue.Dequeue().GetObject() is HistoryItem item))
+                foreach (var id in new[] { item.OrderObjBefore }.Concat(item.Inputs()))
+                    if (!id.IsNull && id != ID && !result.Contains(id)) { result.Add(id); if (recursive) queue.Enqueue(id); }
+            return result;
+        }
+        public List<McObjectId> GetDependent() => ID.Store!.Objects.OfType<HistoryItem>()
+            .Where(o => o._status != McItemStatus.Erased && o.GetDependsOn(false, false).Contains(ID)).Select(o => o.ID).ToList();
+        public List<McObjectId> GetAllDependent(bool forWrite)
+        {
+            var result = new List<McObjectId>();
+            for (var i = -1; i < result.Count; i++)
+                foreach (var d in (i < 0 ? this : (HistoryItem)result[i].GetObject()!).GetDependent())
+                    if (d != ID && !result.Contains(d)) result.Add(d);
+            return result;
+        }
+        /// <summary>An item whose inputs are gone is in error; a rebuild clears pending changes.</summary>
+        internal override void UpdateCore()
+        {
+            base.UpdateCore();
+            if (_status == McItemStatus.Erased) return;
+            _status = Inputs().All(x => x.IsNull || x.Sub != 0 || x.GetObject() is not HistoryItem { Status: McItemStatus.Erased }) ? McItemStatus.Ok : McItemStatus.Error;
+        }
+        internal override bool EraseCore()
+        {
+            if (_status == McItemStatus.Erased) return false;
+            if (!EntityId.IsNull) base.EraseCore();
+            _status = McItemStatus.Erased;
+            return true;
+        }
+        /// <summary>Reads a numeric parameter kept in a document variable (angles: degrees there, radians here).</summary>
+        internal double Get(McObjectId variable, bool angle = false) => (Document?.Value(variable) ?? double.NaN) * (angle ? Math.PI / 180 : 1);
+        internal void Set(McObjectId variable, double value, bool angle = false)
+        {
+            var v = Document?.Variables.GetValueOrDefault(variable) ?? throw new InvalidOperationException("The parameter has no variable.");
+            Document!.GetDocumentVariablesManager(default).SetVariableExpression(variable, McDocument.Num(angle ? value * 180 / Math.PI : value));
+            _status = McItemStatus.NeedUpdate;
+        }
+        internal McObjectId Variable(double value, bool angle = false) => Document!.AddVariable(ID, angle ? value * 180 / Math.PI : value, angle);
+    }
+
+    public abstract class FeatureEntity : HistoryItem
+    {
+        public PartFeatureOperation PartOperation { get; set; }
+    }
+
+    /// <summary>A solid body with its model history. Its database entity is a Solid3d.</summary>
+    public class Mc3dSolid : HistoryItem
+    {
+        internal List<McObjectId> _contents = new();
+        internal McObjectId _booleanHost;
+        internal override Entity CreateHostEntity() => new Solid3d();
+        public List<McObjectId> GetPartContents(bool withSubItems) => _contents.ToList();
+        public McObjectId LastPartItemID => _contents.Count == 0 ? McObjectId.Null : _contents[^1];
+        public McObjectId HostBooleanFeatureID => _booleanHost;
+        public SolidBody? GetSolidBody() => EntityId.IsNull || EntityId.IsErased ? null : new(McTopology.Of(ID));
+        internal override bool EraseCore()
+        {
+            if (!base.EraseCore()) return false;
+            foreach (var id in _contents) if (id.GetObject() is HistoryItem item) item._status = McItemStatus.Erased;
+            return true;
+        }
+        internal override void UpdateCore() { foreach (var id in _contents) (id.GetObject() as HistoryItem)?.UpdateCore(); base.UpdateCore(); McTopology.Rebuild(this); }
+        /// <summary>Rebuilds the part from its history; false when an unsuppressed item is in error.</summary>
+        public bool RebuildPart()
+        {
+            UpdateCore();
+            return _contents.Select(id => id.GetObject()).OfType<HistoryItem>().All(i => i._suppressed || i._status == McItemStatus.Ok);
+        }
+        /// <summary>Appends a new item at the end of the history, hosted by this body in its document.</summary>
+        internal T Append<T>(T item) where T : HistoryItem
+        {
+            item._host = ID; item.DocId = DocId; item.ParentCore = ID;
+            _contents.Add(item.ID);
+            return item;
+        }
+        bool Owns(McObjectId id) => id.Sub != 0 ? new McObjectId(id.Doc, id.Key) == ID : _contents.Contains(id);
+
+        public LoftFeature? AddLoftFeature(McObjectId profile, McObjectId[] sections)
+        {
+            var all = sections.Prepend(profile).ToList();
+            return all.All(s => s.GetObject() is SketchProfile && Owns(s)) ? Append(new LoftFeature { _sections = all }) : null;
+        }
+        public ExtrudeAlongPathFeature? AddExtrudeAlongPathFeature(McObjectId profile, List<McGeomParam> path)
+        {
+            if (profile.GetObject() is not SketchProfile || path.Count == 0 || path.Any(p => p.IsNull)) return null;
+            var f = Append(new ExtrudeAlongPathFeature { ProfileID = profile, _path = path.Select(p => (McGeomParam)p.Clone()).ToList() });
+            f._taper = f.Variable(0, true);
+            return f;
+        }
+        public HoleFeature? AddHoleFeature(HoleFeatureType type, IppDefinition placement) =>
+            Owns(placement.TargetPlaneId) ? Append(new HoleFeature { _type = type, _placement = (IppDefinition)placement.Clone() }) : null;
+        public ThreadFeature? AddThreadFeature(McObjectId face, bool right)
+        {
+            if (!Owns(face) || !face.IsFace) return null;
+            var t = Append(new ThreadFeature { ThreadFaceId = face, IsRight = right });
+            (t._pitch, t._length) = (t.Variable(1), t.Variable(0));
+            return t;
+        }
+        public CircularPatternFeature? AddCircularPatternFeature(McObjectId[] sources, McGeomParam axis, int count, double angle)
+        {
+            if (sources.Length == 0 || !sources.All(Owns) || axis.IsNull || count < 1) return null;
+            var p = Append(new CircularPatternFeature { _sources = sources.ToList(), _axis = (McGeomParam)axis.Clone() });
+            (p._count, p._angle) = (p.Variable(count), p.Variable(angle, true));
+            return p;
+        }
+        public MirrorFeature? AddMirrorFeature(McObjectId[] sources, McObjectId plane) =>
+            sources.Length != 0 && sources.All(Owns) && plane.GetObject() is WorkPlane ? Append(new MirrorFeature { _sources = sources.ToList(), _plane = plane }) : null;
+        public FilletFeature? AddFilletFeature(List<McObjectId> edges, double radius) => EdgeFeature(() => new FilletFeature(), edges, radius);
+        public ChamferFeature? AddChamferFeature(List<McObjectId> edges, double distance) => EdgeFeature(() => new ChamferFeature(), edges, distance);
+        T? EdgeFeature<T>(Func<T> make, List<McObjectId> edges, double size) where T : EdgeFeature
+        {
+            if (edges.Count == 0 || size <= 0 || !edges.All(e => e.IsEdge && Owns(e))) return null;
+            var feature = Append(make());
+            feature._edges = edges.ToList();
+            feature._size = feature.Variable(size);
+            return feature;
+        }
+    }
+
+    /// <summary>A plain Solid3d that has no MultiCAD model history.</summary>
+    public class Mc3dAlienSolid : Mc3dSolid { }
+
+    /// <summary>The faces and edges of a body by gs marker.</summary>
+    public sealed class SolidBody
+    {
+        readonly List<McTopology.Subent> _items;
+        internal SolidBody(List<McTopology.Subent> items) { _items = items; }
+        public long[] GetFaces() => _items.Where(s => s.Kind == 1).Select(s => s.Marker).ToArray();
+        public long[] GetEdges() => _items.Where(s => s.Kind == 2).Select(s => s.Marker).ToArray();
+    }
+
+    /// <summary>
+    /// Faces, edges and vertices of bodies by gs marker, with the geometry and the feature that made each.
+    /// HOOK: the table is filled from the Solid3d's boundary representation; until the stand-in's
+    /// Solid3d has one, Rebuild records none, so bodies report no faces or edges.
+    /// </summary>
+    internal static class McTopology
+    {
+        internal sealed record Subent(long Marker, byte Kind, FEVGeometryType Type, Func<FEVGeometry> Geometry, long[] Links, McObjectId Creator);
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Mc3dSolid, List<Subent>> Table = new();
+        internal static List<Subent> Of(McObjectId body) => body.GetObject() is Mc3dSolid s ? Table.GetValue(s, Compute) : [];
+        internal static Subent? Find(McObjectId body, long marker) => Of(body).FirstOrDefault(s => s.Marker == marker);
+        internal static void Rebuild(Mc3dSolid body) { Table.Remove(body); Table.Add(body, Compute(body)); }
+        static List<Subent> Compute(Mc3dSolid body) => [];
+    }
+}

@@ -1,0 +1,194 @@
+// Stands in for nanoCAD's managed API (Multicad.Mc3D, Multicad.DatabaseServices.Constraints): nanoCAD is not on these machines.
+// A planar sketch keeps its curves in sketch coordinates and its 2D constraints; a dimensional
+// constraint's value lives in a document variable, and solving applies radius, length and angle
+// dimensions to the curves they bind.
+using Multicad.Constants;
+using Multicad.DatabaseServices;
+using Multicad.DatabaseServices.Constraints;
+using Multicad.Geometry;
+
+namespace Multicad.Mc3D
+{
+    /// <summary>A sketch curve in sketch coordinates: a line A→B, an arc about A from S to E, or a polyline of such pieces.</summary>
+    internal sealed record SketchItem(EntityGeometryType Kind, Point3d A, Point3d B, double R = 0, double S = 0, double E = 0, SketchItem[]? Segments = null, bool Closed = false);
+
+    public class PlanarSketch : HistoryItem
+    {
+        internal Plane3d _plane = new(Point3d.Origin, Vector3d.ZAxis);
+        internal McObjectId _support;
+        internal Dictionary<McObjectId, SketchItem> _items = new();
+        internal ConstraintNet? _net;
+        internal ConstraintNet Net => _net ??= new ConstraintNet(ID);
+        public Plane3d Plane => new(_plane.Origin, _plane.DirU, _plane.DirV);
+        public McObjectId PlanarEntityID => _support;
+        public bool AutoeraseOfInclObjects { get; set; } = true;
+        public Point3d TransformPointSketchToWorld(Point3d point) => _plane.ToWorld(point.X, point.Y, point.Z);
+        internal override IEnumerable<McObjectId> Inputs() => [_support];
+
+        Curve3d World(SketchItem c) => c.Kind == EntityGeometryType.Line
+            ? new LineSeg3d(TransformPointSketchToWorld(c.A), TransformPointSketchToWorld(c.B))
+            : new CircArc3d(TransformPointSketchToWorld(c.A), _plane.Normal, _plane.DirU, c.R, c.S, c.E);
+        EntityGeometry Geometry(SketchItem c) => c.Kind == EntityGeometryType.Polyline
+            ? new(new PolylineGeometry(c.Segments!.Select(World).ToList(), c.Closed)) : new EntityGeometry(World(c));
+        public Dictionary<McObjectId, EntityGeometry> GetAllItemsGeometry() => _items.ToDictionary(p => p.Key, p => Geometry(p.Value));
+        public EntityGeometry? GetItemGeometry(McObjectId id, bool worldCoordinates) => _items.TryGetValue(id, out var c) ? Geometry(c) : null;
+        public bool ContainsObject(McObjectId id) => _items.ContainsKey(id);
+        /// <summary>The objects the sketch includes (its curves).</summary>
+        public List<McObjectId> GetContainingObjects(bool persistent, bool transient, bool recursive) => _items.Keys.ToList();
+
+        public bool IsInEditMode => !ID.IsNull && ID.Store!.EditSketch == ID;
+        public bool EnterEditMode() { var store = ID.Store!; if (!store.EditSketch.IsNull || _status == McItemStatus.Erased) return false; store.EditSketch = ID; return true; }
+        public bool ExitEditMode() { if (!IsInEditMode) return false; ID.Store!.EditSketch = McObjectId.Null; return true; }
+
+        /// <summary>Applies every dimension to the curves it binds; true when all dimensions then hold.</summary>
+        public bool ApplyConstraints(bool all)
+        {
+            var ok = true;
+            foreach (var (id, c) in Net.Items.ToList())
+            {
+                if (!c.IsDimensional) continue;
+                var value = Document?.Value(c.VarId) is double v ? (c.Type == ConstraintType.DimAngular ? v * Math.PI / 180 : v) : c.Param;
+                Apply(c, value);
+                var measured = Measure(c);
+                Net.Items[id] = c.With(value);
+                ok &= Math.Abs(measured - value) <= 1e-9 * Math.Max(1, Math.Abs(value));
+            }
+            _status = McItemStatus.NeedUpdate;
+            return ok;
+        }
+        SketchItem? Item(IConstraintObjectInfo? o) => o is null ? null : _items.GetValueOrDefault(o.ObjectId) is { } c && c.Segments is { } s && o.PolylineSegmentIndex >= 0 ? s.ElementAtOrDefault(o.PolylineSegmentIndex) : _items.GetValueOrDefault(o.ObjectId);
+        /// <summary>The end, start or center of the referenced curve nearest to its picked point (the start for no pick).</summary>
+        Point3d At(IConstraintObjectInfo o)
+        {
+            var c = Item(o)!;
+            var candidates = c.Kind == EntityGeometryType.Line ? new[] { c.A, c.B } : new[] { c.A + new Vector3d(Math.Cos(c.S), Math.Sin(c.S), 0) * c.R, c.A + new Vector3d(Math.Cos(c.E), Math.Sin(c.E), 0) * c.R, c.A };
+            if (!double.IsFinite(o.PointRefOnObject.X)) return candidates[0];
+            var (u, v) = _plane.ToPlane(o.PointRefOnObject);
+            return candidates.MinBy(p => p.DistanceTo(new(u, v, 0)));
+        }
+        /// <summary>The current value of a dimension on the curves (radians for angles), NaN when it binds no such curves.</summary>
+        internal double Measure(ConstraintInfo c)
+        {
+            var (a, b) = (Item(c.FirstObject), Item(c.SecondObject));
+            static double Dir(SketchItem l) => Math.Atan2(l.B.Y - l.A.Y, l.B.X - l.A.X);
+            return c.Type switch
+            {
+                ConstraintType.DimRadial when a?.Kind == EntityGeometryType.CircArc => a.R,
+                ConstraintType.DimDiametric when a?.Kind == EntityGeometryType.CircArc => 2 * a.R,
+                ConstraintType.DimAngular when a?.Kind == EntityGeometryType.Line && b?.Kind == EntityGeometryType.Line =>
+                    Math.Abs(Math.IEEERemainder(Dir(b) - Dir(a), 2 * Math.PI)),
+                ConstraintType.DimLinear when a is not null && (b is null || ReferenceEquals(a, b) && !double.IsFinite(c.FirstObject!.PointRefOnObject.X)) && a.Kind == EntityGeometryType.Line => a.A.DistanceTo(a.B),
+                ConstraintType.DimLinear when a is not null && b is not null => At(c.FirstObject!).DistanceTo(At(c.SecondObject!)),
+                ConstraintType.DimHorizontal when a is not null && b is not null => Math.Abs(At(c.SecondObject!).X - At(c.FirstObject!).X),
+                ConstraintType.DimVertical when a is not null && b is not null => Math.Abs(At(c.SecondObject!).Y - At(c.FirstObject!).Y),
+                _ => double.NaN
+            };
+        }
+        /// <summary>Radius and diameter resize the arc; a line length moves the line's end; an angle turns the second line about its start.</summary>
+        void Apply(ConstraintInfo c, double value)
+        {
+            var id = c.FirstObject?.ObjectId ?? McObjectId.Null;
+            if (!double.IsFinite(value) || !_items.TryGetValue(id, out var a) || a.Segments is not null) return;
+            var b = c.SecondObject is { } s ? _items.GetValueOrDefault(s.ObjectId) : null;
+            if (c.Type is ConstraintType.DimRadial or ConstraintType.DimDiametric && a.Kind == EntityGeometryType.CircArc)
+                _items[id] = a with { R = c.Type == ConstraintType.DimRadial ? value : value / 2 };
+            else if (c.Type == ConstraintType.DimLinear && a.Kind == EntityGeometryType.Line && (b is null || ReferenceEquals(a, b)) && a.A.DistanceTo(a.B) > 0)
+                _items[id] = a with { B = a.A + (a.B - a.A).GetNormal() * value };
+            else if (c.Type == ConstraintType.DimAngular && a.Kind == EntityGeometryType.Line && b?.Kind == EntityGeometryType.Line && !double.IsNaN(Measure(c)))
+            {
+                var turn = Math.Atan2(a.B.Y - a.A.Y, a.B.X - a.A.X) + Math.Sign(Math.IEEERemainder(Math.Atan2(b.B.Y - b.A.Y, b.B.X - b.A.X) - Math.Atan2(a.B.Y - a.A.Y, a.B.X - a.A.X), 2 * Math.PI) + 1e-300) * value;
+                _items[c.SecondObject!.ObjectId] = b with { B = b.A + new Vector3d(Math.Cos(turn), Math.Sin(turn), 0) * b.A.DistanceTo(b.B) };
+            }
+        }
+    }
+}
+
+namespace Multicad.DatabaseServices.Constraints
+{
+    public enum Constraint2dNetType { ACAD, DraftingStandard, N2DParametric, eSketch }
+    public enum ConstraintType
+    {
+        GeomFix, GeomCoincident, GeomConcentric, GeomCollinear, GeomParallel, GeomPerpendicular, GeomHorizontal, GeomVertical,
+        GeomTangent, GeomSmooth, GeomSymmetric, GeomEqual, DimLinear, DimHorizontal, DimVertical, DimAngular, DimRadial, DimDiametric
+    }
+
+    /// <summary>One object a constraint binds: the object (or polyline segment), an optional subentity and picked point.</summary>
+    public interface IConstraintObjectInfo
+    {
+        McObjectId ObjectId { get; }
+        int PolylineSegmentIndex { get; }
+        Point3d PointRefOnObject { get; }
+        McObjectId SubentId { get; }
+    }
+    internal sealed record ObjectRef(McObjectId ObjectId, int PolylineSegmentIndex, Point3d PointRefOnObject, McObjectId SubentId) : IConstraintObjectInfo;
+
+    public class ConstraintInfo : IDisposable, ICloneable
+    {
+        public ConstraintType Type { get; set; }
+        public bool IsDimensional => Type >= ConstraintType.DimLinear;
+        public bool IsGeometrical => !IsDimensional;
+        public IConstraintObjectInfo? FirstObject { get; set; }
+        public IConstraintObjectInfo? SecondObject { get; set; }
+        public IConstraintObjectInfo? ThirdObject { get; set; }
+        /// <summary>The dimension's value (radians for angles); NaN for geometric constraints.</summary>
+        public double Param { get; set; } = double.NaN;
+        public McObjectId VarId { get; internal set; }
+        public string? VarName { get; internal set; }
+        public string? VarExpression { get; internal set; }
+        public McObjectId DimId { get; internal set; }
+        internal ConstraintInfo With(double param) { var c = (ConstraintInfo)Clone(); c.Param = param; return c; }
+        public object Clone() => MemberwiseClone();
+        public void Dispose() { }
+    }
+
+    /// <summary>The constraints of one sketch, or of one plane of a document's drawing entities.</summary>
+    public sealed class Constraint2dManager : IDisposable
+    {
+        readonly McDocument _document;
+        readonly Mc3D.PlanarSketch? _sketch;
+        readonly string? _key;
+        internal Constraint2dManager(McDocument document, Mc3D.PlanarSketch? sketch, Constraint2dNetType type, string? key) { _document = document; _sketch = sketch; ConstraintsNetworkType = type; _key = key; }
+        ConstraintNet Net => _sketch?.Net ?? _document.Nets[_key!];
+        public Constraint2dNetType ConstraintsNetworkType { get; }
+        public McObjectId DocumentId => _document.ID;
+        public McObjectId PlanarSketchId => _sketch?.ID ?? McObjectId.Null;
+        public McObjectId ScopeId => Net.Scope;
+        public List<McObjectId>? GetAllConstraints() => Net.Items.Keys.ToList();
+        /// <summary>A copy of the constraint with its variable's current name, expression and value.</summary>
+        public ConstraintInfo? GetConstraintInfo(McObjectId id)
+        {
+            if (!Net.Items.TryGetValue(id, out var c)) return null;
+            c = (ConstraintInfo)c.Clone();
+            if (_document.Variables.GetValueOrDefault(c.VarId) is { } v)
+                (c.VarName, c.VarExpression, c.Param) = (v.Name, v.Expression, (v.Value ?? double.NaN) * (v.Angular ? Math.PI / 180 : 1));
+            return c;
+        }
+        public double GetConstraintParamValue(McObjectId id) => GetConstraintInfo(id) is { IsDimensional: true } c ? c.Param : double.NaN;
+        public McObjectId GetConstraintParamId(McObjectId id) => Net.Items.GetValueOrDefault(id)?.VarId ?? McObjectId.Null;
+        /// <summary>
+        /// Adds a constraint on existing curves (of the sketch, or drawing entities for a document network).
+        /// A dimension gets a document variable holding its value, measured from the curves when Param is NaN.
+        /// </summary>
+        public McObjectId AddConstraint(ConstraintInfo info, bool solve)
+        {
+            static ObjectRef? Ref(IConstraintObjectInfo? o) => o is null ? null : new(o.ObjectId, o.PolylineSegmentIndex, o.PointRefOnObject, o.SubentId);
+            var c = new ConstraintInfo { Type = info.Type, FirstObject = Ref(info.FirstObject), SecondObject = Ref(info.SecondObject), ThirdObject = Ref(info.ThirdObject), Param = info.Param };
+            bool Exists(IConstraintObjectInfo? o) => o is null || (_sketch?.ContainsObject(o.ObjectId) ?? (o.ObjectId.Doc == _document.ID.Doc && o.ObjectId.Store!.Entity(o.ObjectId.Key) is Teigha.DatabaseServices.Entity));
+            if (c.FirstObject is null || !Exists(c.FirstObject) || !Exists(c.SecondObject) || !Exists(c.ThirdObject)) return McObjectId.Null;
+            if (c.IsDimensional)
+            {
+                var value = double.IsFinite(c.Param) ? c.Param : _sketch?.Measure(c) ?? double.NaN;
+                if (!double.IsFinite(value)) return McObjectId.Null;
+                var angle = c.Type == ConstraintType.DimAngular;
+                c.Param = value;
+                c.VarId = _document.AddVariable(_sketch?.ID ?? _document.ID, angle ? value * 180 / Math.PI : value, angle, DocumentVariables.VariableType.Dim2DConstraint);
+            }
+            var id = _document.Store.NewId();
+            Net.Items[id] = c;
+            if (solve) ApplyAllConstraints();
+            return id;
+        }
+        public bool ApplyAllConstraints() => _sketch?.ApplyConstraints(true) ?? true;
+        public void Dispose() { }
+    }
+}
