@@ -201,7 +201,8 @@ public class BlockTableRecord : SymbolTableRecord, IEnumerable
         _entities.Add(id);
         return id;
     }
-    public IEnumerator GetEnumerator() => _entities.ToList().GetEnumerator();
+    public IEnumerator<ObjectId> GetEnumerator() => _entities.ToList().GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     public ObjectId LayoutId { get; set; }
     public bool IsLayout => !LayoutId.IsNull;
     public bool IsAnonymous => Name.StartsWith('*') && !IsLayout;
