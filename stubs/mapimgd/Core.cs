@@ -220,10 +220,13 @@ namespace Multicad.DatabaseServices
         {
             if (scope.GetObject() is PlanarSketch sketch) return new(this, sketch, Constraints.Constraint2dNetType.eSketch, null);
             if (scope != ID) return null;
-            var key = FormattableString.Invariant($"{type}|{plane.Origin}|{plane.Normal}");
+            var (n, o) = (plane.Normal, plane.Origin);
+            var key = FormattableString.Invariant($"{type}|{Math.Round(n.X, 9)},{Math.Round(n.Y, 9)},{Math.Round(n.Z, 9)}|{Math.Round(n.X * o.X + n.Y * o.Y + n.Z * o.Z, 9)}");
             if (!Nets.ContainsKey(key)) Nets[key] = new ConstraintNet(Store.NewId());
             return new(this, null, type, key);
         }
+        public Constraints.Constraint2dManager? Get2dConstraintsManager(Constraints.Constraint2dNetType type, McObjectId scope, Teigha.Geometry.Plane plane) =>
+            Get2dConstraintsManager(type, scope, new Geometry.Plane3d(new(plane.PointOnPlane.X, plane.PointOnPlane.Y, plane.PointOnPlane.Z), new Geometry.Vector3d(plane.Normal.X, plane.Normal.Y, plane.Normal.Z)));
         public DocumentVariables.DocumentVariablesManager GetDocumentVariablesManager(Constraints.Constraint2dNetType type) => new(this, type);
         public Mc3dHistory Get3dHistory() => new(this);
 
