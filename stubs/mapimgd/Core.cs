@@ -110,7 +110,7 @@ namespace Multicad
             _objects[k] = o; o.ID = new(Serial, k);
             return o.ID;
         }
-        internal DBObject? Entity(long key) => key > 0 && Db.TryGetObjectId(new Handle(key), out var id) ? id.GetObject(OpenMode.ForRead, this) : null;
+        internal DBObject? Entity(long key) => key > 0 && Db.TryGetObjectId(new Handle(key), out var id) ? id.Read() : null;
         /// <summary>The object under a key; a layout's block record becomes its sheet on first use.</summary>
         internal McObject? Find(long key)
         {
@@ -160,12 +160,11 @@ namespace Multicad
 
     internal static class DbObjectExtensions
     {
-        /// <summary>Reads an object whether or not a transaction is open.</summary>
-        internal static DBObject? GetObject(this ObjectId id, OpenMode mode, McStore store)
+        /// <summary>Reads an object, erased or not, whether or not a transaction is open.</summary>
+        internal static DBObject Read(this ObjectId id)
         {
-            if (id.Database.TransactionManager.TopTransaction is { } top) return top.GetObject(id, mode, true);
             using var tx = id.Database.TransactionManager.StartTransaction();
-            return tx.GetObject(id, mode, true);
+            return tx.GetObject(id, OpenMode.ForRead, true);
         }
     }
 }
@@ -210,7 +209,7 @@ namespace Multicad.DatabaseServices
         public static McDocument? ActiveDocument => McStore.Active?.Drawing;
         internal McStore Store => ID.Store!;
         public string Path => Application.DocumentManager.Cast<HostMgd.ApplicationServices.Document>().FirstOrDefault(d => d.Database == Store.Db)?.Name ?? "";
-        public bool IsModel => !Space.IsNull && Space.GetObject(OpenMode.ForRead, Store) is BlockTableRecord { Name: BlockTableRecord.ModelSpace };
+        public bool IsModel => !Space.IsNull && Space.Read() is BlockTableRecord { Name: BlockTableRecord.ModelSpace };
         public McView ActiveView => View;
         /// <summary>The block record objects added to this document go to: the sheet's own, or the current space for the drawing.</summary>
         internal ObjectId SpaceId => Space.IsNull ? Store.Db.CurrentSpaceId : Space;
@@ -317,6 +316,6 @@ namespace Teigha.DatabaseServices
     public class ImpCurve : Entity
     {
         protected override IEnumerable<Teigha.Geometry.Point3d> ExtentPoints() =>
-            Multicad.McStore.For(Database).FromHandle(Handle.Value).GetObject() is Multicad.McEntity o ? o.ExtentPoints() : [];
+            !ObjectId.IsNull && Multicad.McStore.For(Database).FromHandle(Handle.Value).GetObject() is Multicad.McEntity o ? o.ExtentPoints() : [];
     }
 }

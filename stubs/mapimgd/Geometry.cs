@@ -22,7 +22,6 @@ public readonly struct Vector3d
     public static Vector3d operator -(Vector3d a) => new(-a.X, -a.Y, -a.Z);
     public static Vector3d operator *(Vector3d a, double k) => new(a.X * k, a.Y * k, a.Z * k);
     public static Vector3d operator /(Vector3d a, double k) => new(a.X / k, a.Y / k, a.Z / k);
-    public override string ToString() => $"({X},{Y},{Z})";
 }
 
 public readonly struct Point3d
@@ -37,7 +36,6 @@ public readonly struct Point3d
     public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Point3d operator +(Point3d a, Vector3d v) => new(a.X + v.X, a.Y + v.Y, a.Z + v.Z);
     public static Point3d operator -(Point3d a, Vector3d v) => new(a.X - v.X, a.Y - v.Y, a.Z - v.Z);
-    public override string ToString() => $"({X},{Y},{Z})";
 }
 
 /// <summary>A plane with an origin and two in-plane directions; the normal is DirU × DirV.</summary>
