@@ -66,9 +66,10 @@ namespace Multicad.Mc3D
         {
             var result = new List<McObjectId>();
             var queue = new Queue<McObjectId>([ID]);
-            while (queue.Count > 0 && (queue.Dequeue().GetObject() is HistoryItem item))
-                foreach (var id in new[] { item.OrderObjBefore }.Concat(item.Inputs()))
-                    if (!id.IsNull && id != ID && !result.Contains(id)) { result.Add(id); if (recursive) queue.Enqueue(id); }
+            while (queue.Count > 0)
+                if (queue.Dequeue().GetObject() is HistoryItem item)
+                    foreach (var id in new[] { item.OrderObjBefore }.Concat(item.Inputs()))
+                        if (!id.IsNull && id != ID && !result.Contains(id)) { result.Add(id); if (recursive) queue.Enqueue(id); }
             return result;
         }
         public List<McObjectId> GetDependent() => ID.Store!.Objects.OfType<HistoryItem>()
