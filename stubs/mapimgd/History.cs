@@ -1,7 +1,7 @@
 // Stands in for nanoCAD's managed API (Multicad.Mc3D): nanoCAD is not on these machines.
 // A body (Mc3dSolid) keeps its part contents as an ordered list of history items; each item keeps
 // its parameters (numeric ones in document variables) and the ids it depends on. What a modelling
-// kernel would recompute from them (the body's shape) is not rebuilt here: see McTopology.
+// kernel would recompute from them (the body's shape) is not rebuilt: the body keeps its Solid3d.
 using Multicad.Constants;
 using Multicad.DatabaseServices;
 using Multicad.Geometry;
@@ -128,7 +128,7 @@ namespace Multicad.Mc3D
             foreach (var id in _contents) if (id.GetObject() is HistoryItem item) item._status = McItemStatus.Erased;
             return true;
         }
-        internal override void UpdateCore() { foreach (var id in _contents) (id.GetObject() as HistoryItem)?.UpdateCore(); base.UpdateCore(); McTopology.Rebuild(this); }
+        internal override void UpdateCore() { foreach (var id in _contents) (id.GetObject() as HistoryItem)?.UpdateCore(); base.UpdateCore(); }
         /// <summary>Rebuilds the part from its history; false when an unsuppressed item is in error.</summary>
         public bool RebuildPart()
         {
@@ -199,17 +199,59 @@ namespace Multicad.Mc3D
     }
 
     /// <summary>
-    /// Faces, edges and vertices of bodies by gs marker, with the geometry and the feature that made each.
-    /// HOOK: the table is filled from the Solid3d's boundary representation; until the stand-in's
-    /// Solid3d has one, Rebuild records none, so bodies report no faces or edges.
+    /// Faces and edges of a body's Solid3d by gs marker (face 4n+1, edge 4n+2 for B-rep face or edge n),
+    /// with their geometry: planes, cylinders found from a face's equal coaxial arcs, lines and arcs.
+    /// The body itself stands as the feature that made each one.
     /// </summary>
     internal static class McTopology
     {
-        internal sealed record Subent(long Marker, byte Kind, FEVGeometryType Type, Func<FEVGeometry> Geometry, long[] Links, McObjectId Creator);
-        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Mc3dSolid, List<Subent>> Table = new();
-        internal static List<Subent> Of(McObjectId body) => body.GetObject() is Mc3dSolid s ? Table.GetValue(s, Compute) : [];
+        internal sealed record Subent(long Marker, byte Kind, FEVGeometryType Type, object? Value, long[] Links, McObjectId Creator)
+        {
+            internal FEVGeometry Geometry() => new(Type, Value);
+        }
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Solid3d, Tuple<string, List<Subent>>> Cache = new();
         internal static Subent? Find(McObjectId body, long marker) => Of(body).FirstOrDefault(s => s.Marker == marker);
-        internal static void Rebuild(Mc3dSolid body) { Table.Remove(body); Table.Add(body, Compute(body)); }
-        static List<Subent> Compute(Mc3dSolid body) => [];
+        internal static List<Subent> Of(McObjectId body)
+        {
+            var entity = body.GetObject() is McEntity e ? e.EntityId : body.Store is { } store && store.Db.TryGetObjectId(new Handle(body.Key), out var id) ? id : ObjectId.Null;
+            if (entity.IsNull || entity.IsErased || entity.Read() is not Solid3d { IsNull: false } solid) return [];
+            var mass = solid.MassProperties;
+            var key = FormattableString.Invariant($"{solid.NumChanges}|{mass.Volume:R}|{mass.Centroid}");
+            if (Cache.TryGetValue(solid, out var hit) && hit.Item1 == key) return hit.Item2;
+            var list = Compute(solid, body);
+            Cache.AddOrUpdate(solid, Tuple.Create(key, list));
+            return list;
+        }
+        static Point3d P(Teigha.Geometry.Point3d p) => new(p.X, p.Y, p.Z);
+        static Vector3d V(Teigha.Geometry.Vector3d v) => new(v.X, v.Y, v.Z);
+        static List<Subent> Compute(Solid3d solid, McObjectId body)
+        {
+            using var brep = new Teigha.BoundaryRepresentation.Brep(solid);
+            static int Id(Teigha.BoundaryRepresentation.BrepEntity x) => (int)x.SubentityPath.SubentId.IndexPtr;
+            var faces = brep.Faces.ToDictionary(Id, f => (f.Surface, Edges: f.Loops.SelectMany(l => l.Edges).Select(Id).Distinct().ToArray()));
+            var list = new List<Subent>();
+            foreach (var edge in brep.Edges)
+            {
+                var (type, value) = solid.CopyEdge(edge.SubentityPath.SubentId) switch
+                {
+                    Line l => (FEVGeometryType.eFEVLine, (object)new LineSeg3d(P(l.StartPoint), P(l.EndPoint))),
+                    Circle c => (FEVGeometryType.eFEVArc, new CircArc3d(P(c.Center), V(c.Normal), V(c.Normal.GetPerpendicularVector()), c.Radius, 0, 2 * Math.PI)),
+                    Arc a => (FEVGeometryType.eFEVArc, new CircArc3d(P(a.Center), V(a.Normal), V(a.Normal.GetPerpendicularVector()), a.Radius, a.StartAngle, a.StartAngle + a.TotalAngle)),
+                    _ => (FEVGeometryType.eFEVOther, null)
+                };
+                list.Add(new(4L * Id(edge) + 2, 2, type, value, faces.Where(f => f.Value.Edges.Contains(Id(edge))).Select(f => 4L * f.Key + 1).ToArray(), body));
+            }
+            foreach (var (id, (surface, edges)) in faces)
+            {
+                var arcs = edges.Select(i => list.First(s => s.Marker == 4L * i + 2).Value).OfType<CircArc3d>().ToList();
+                object? value = surface is Teigha.Geometry.Plane p ? new Plane3d(P(p.PointOnPlane), V(p.Normal)) : null;
+                if (value is null && arcs.Count >= 2 && arcs.MaxBy(a => a.Center.DistanceTo(arcs[0].Center)) is var far && far!.Center.DistanceTo(arcs[0].Center) > 1e-9
+                    && (far.Center - arcs[0].Center).GetNormal() is var axis && arcs.All(a => Math.Abs(a.Radius - arcs[0].Radius) <= 1e-6 * a.Radius
+                        && a.Normal.CrossProduct(axis).Length <= 1e-6 && (a.Center - arcs[0].Center).CrossProduct(axis).Length <= 1e-6 * a.Radius))
+                    value = new Cylinder3d(arcs[0].Center, axis, arcs[0].Radius, far.Center.DistanceTo(arcs[0].Center));
+                list.Add(new(4L * id + 1, 1, value switch { Plane3d => FEVGeometryType.eFEVPlane, Cylinder3d => FEVGeometryType.eFEVCylinder, _ => FEVGeometryType.eFEVOther }, value, edges.Select(i => 4L * i + 2).ToArray(), body));
+            }
+            return list;
+        }
     }
 }
