@@ -147,6 +147,7 @@ internal static partial class CadModifier
                     { throw Fail("UNSUPPORTED_ENTITY_TYPE", "The entity cannot take this transform.", new { index = i, handle, type = entity.GetType().Name, native_error = error.ErrorStatus.ToString() }); }
                 }
             PreviewTable(args, i, resolved, tr, cancel);
+            PreviewTopology(args, i, resolved, tr, cancel);
             PreviewSolid(args, i, resolved, tr, cancel);
         }
     }
@@ -194,6 +195,7 @@ internal static partial class CadModifier
                         {
                             TableTopologyChange354? change = null; SolidSliceMapping? slice = null;
                             ApplyTable(args, i, entity, Ref(handle), tr, job.CheckCancellation, documentation, ref change);
+                            ApplyTopology(args, i, entity, Ref(handle), tr, job.CheckCancellation, documentation, ref change);
                             ApplySolid(args, i, resolved, entity, Ref(handle), tr, created, job.CheckCancellation, ref slice);
                             if (change is not null) tables.Add(change);
                             if (slice is not null) { slices.Add(slice); if (slice.other is { } other) made.Add(other.handle); }
@@ -216,16 +218,21 @@ internal static partial class CadModifier
     static bool? Part(EditSpec op, Entity? entity = null)
     {
         bool? ok = null;
-        TableCheck(op, entity, ref ok); SolidCheck(op, entity, ref ok);
+        TableCheck(op, entity, ref ok); TopologyCheck(op, entity, ref ok); SolidCheck(op, entity, ref ok);
         return ok;
     }
 
-    // The table and solid parts live in CadModifierTables.cs and CadModifierSolids.cs. Each check
+    // The table, table topology and solid parts live in CadModifierTables.cs,
+    // CadModifierTableTopology.cs and CadModifierSolids.cs. Each check
     // sets ok only for its own edits (the target's kind when entity is given, else the edit's
     // values); an edit no part takes is refused as unsupported.
     static partial void TableCheck(EditSpec op, Entity? entity, ref bool? ok);
     static partial void PreviewTable(ModifyArguments args, int index, Resolved resolved, Transaction tr, Action cancel);
     static partial void ApplyTable(ModifyArguments args, int index, Entity entity, EntityRef source,
+        Transaction tr, Action cancel, List<string>? documentation, ref TableTopologyChange354? change);
+    static partial void TopologyCheck(EditSpec op, Entity? entity, ref bool? ok);
+    static partial void PreviewTopology(ModifyArguments args, int index, Resolved resolved, Transaction tr, Action cancel);
+    static partial void ApplyTopology(ModifyArguments args, int index, Entity entity, EntityRef source,
         Transaction tr, Action cancel, List<string>? documentation, ref TableTopologyChange354? change);
     static partial void SolidCheck(EditSpec op, Entity? entity, ref bool? ok);
     static partial void ResolveSolids(ModifyArguments args, Resolved resolved, Database db, Transaction tr, Action cancel);
