@@ -190,7 +190,7 @@ namespace Multicad.DatabaseServices
 
     public sealed class McView
     {
-        public enum RenderMode { Wireframe2d, Wireframe3d, HiddenLine, FlatShaded, GouraudShaded }
+        public enum RenderMode { Wireframe2d, HiddenLine, Shaded }
         public RenderMode ViewRenderMode { get; set; }
     }
 

@@ -9,14 +9,14 @@ namespace Multicad.Mc3D
     public enum ExtrudeParamExtType { Blind, ThroughAll, ToFace, Thin }
     public enum FeatureDirection { Forward, Reverse, Symmetric }
     public enum LoftType { Sections, loftRegular = Sections, Guide, Path }
-    public enum LoftCondition { None, Normal }
+    public enum LoftCondition { None }
     public enum SweepProfileOrientation { spoNormToPath, spoStartPlane }
     public enum HoleFeatureType { hfSimple }
     public enum HoleSeatType { Flat, Counterbore, Countersink }
     public enum IppDefinitionType { Dif_FixedPos, Dif_TwoEdges }
-    public enum WPLDefinitionType { eDefGlobal, eDefParameterized, eDefByObjects }
+    public enum WPLDefinitionType { eDefGlobal, eDefParameterized }
     public enum GCSElementType { GtXY, GtYZ, GtZX }
-    public enum SmExtrusionType { Distance, TwoDistances }
+    public enum SmExtrusionType { Distance }
 
     public class SketchProfile : HistoryItem
     {

@@ -14,8 +14,8 @@ namespace Multicad.Constants
 
 namespace Multicad.Mc3D
 {
-    public enum PartFeatureOperation { OperAdd, OperCut, OperIntersect }
-    public enum StatusSeverity { Info, Warning, Error }
+    public enum PartFeatureOperation { OperAdd, OperCut }
+    public enum StatusSeverity { Error }
     public sealed record StatusRecord(StatusSeverity Severity, string Description);
     public sealed class StatusInfo { internal StatusInfo(List<StatusRecord> records) { Records = records; } public List<StatusRecord> Records { get; } }
 

@@ -99,7 +99,7 @@ namespace Multicad.Mc3D
 
     public class Section : McEntity
     {
-        public enum StateType { kPlane, kBoundary, kVolume }
+        public enum StateType { kPlane }
         internal Point3d[] _vertices = [];
         public string Name { get; set; } = "";
         public StateType State { get; set; }
