@@ -74,6 +74,66 @@ public class DiametricDimension : Dimension
     protected override Point3d[] Points { get => new[] { ChordPoint, FarChordPoint }; set => (ChordPoint, FarChordPoint) = (value[0], value[1]); }
 }
 
+/// <summary>The angle at Center from the first extension line point to the second, on the side of ArcPoint.</summary>
+public class Point3AngularDimension : Dimension
+{
+    public Point3AngularDimension(Point3d center, Point3d xLine1, Point3d xLine2, Point3d arcPoint, string text, ObjectId style)
+    { CenterPoint = center; XLine1Point = xLine1; XLine2Point = xLine2; ArcPoint = arcPoint; DimensionText = text; DimensionStyle = style; }
+    public Point3d CenterPoint { get; set; }
+    public Point3d XLine1Point { get; set; }
+    public Point3d XLine2Point { get; set; }
+    public Point3d ArcPoint { get; set; }
+    internal static double Sweep(Point3d center, Point3d a, Point3d b, Point3d arc, Vector3d normal)
+    {
+        var x = (a - center).GetNormal(); var y = normal.CrossProduct(x);
+        double Angle(Point3d p) { var v = p - center; var t = Math.Atan2(v.DotProduct(y), v.DotProduct(x)); return t < 0 ? t + 2 * Math.PI : t; }
+        double to = Angle(b), through = Angle(arc);
+        return through <= to ? to : 2 * Math.PI - to;
+    }
+    public override double Measurement => Sweep(CenterPoint, XLine1Point, XLine2Point, ArcPoint, Normal);
+    protected override Point3d[] Points { get => new[] { CenterPoint, XLine1Point, XLine2Point, ArcPoint }; set => (CenterPoint, XLine1Point, XLine2Point, ArcPoint) = (value[0], value[1], value[2], value[3]); }
+}
+
+/// <summary>The X (UsingXAxis) or Y distance of DefiningPoint from Origin.</summary>
+public class OrdinateDimension : Dimension
+{
+    public OrdinateDimension(bool useXAxis, Point3d definingPoint, Point3d leaderEndPoint, string text, ObjectId style)
+    { UsingXAxis = useXAxis; DefiningPoint = definingPoint; LeaderEndPoint = leaderEndPoint; DimensionText = text; DimensionStyle = style; }
+    public bool UsingXAxis { get; set; }
+    public Point3d Origin { get; set; }
+    public Point3d DefiningPoint { get; set; }
+    public Point3d LeaderEndPoint { get; set; }
+    public override double Measurement { get { var d = DefiningPoint - Origin; var x = Vector3d.XAxis.TransformBy(Matrix3d.PlaneToWorld(Normal)); return Math.Abs(UsingXAxis ? d.DotProduct(x) : d.DotProduct(Normal.CrossProduct(x))); } }
+    protected override Point3d[] Points { get => new[] { Origin, DefiningPoint, LeaderEndPoint }; set => (Origin, DefiningPoint, LeaderEndPoint) = (value[0], value[1], value[2]); }
+}
+
+/// <summary>The length of the arc about Center from XLine1Point to XLine2Point on the side of ArcPoint.</summary>
+public class ArcDimension : Dimension
+{
+    public ArcDimension(Point3d center, Point3d xLine1, Point3d xLine2, Point3d arcPoint, string text, ObjectId style)
+    { Center = center; XLine1Point = xLine1; XLine2Point = xLine2; ArcPoint = arcPoint; DimensionText = text; DimensionStyle = style; }
+    public Point3d Center { get; set; }
+    public Point3d XLine1Point { get; set; }
+    public Point3d XLine2Point { get; set; }
+    public Point3d ArcPoint { get; set; }
+    public override double Measurement => Center.DistanceTo(XLine1Point) * Point3AngularDimension.Sweep(Center, XLine1Point, XLine2Point, ArcPoint, Normal);
+    protected override Point3d[] Points { get => new[] { Center, XLine1Point, XLine2Point, ArcPoint }; set => (Center, XLine1Point, XLine2Point, ArcPoint) = (value[0], value[1], value[2], value[3]); }
+}
+
+/// <summary>A jogged radius: the radius from Center to ChordPoint, drawn from OverrideCenter with a jog at JogPoint.</summary>
+public class RadialDimensionLarge : Dimension
+{
+    public RadialDimensionLarge(Point3d center, Point3d chordPoint, Point3d overrideCenter, Point3d jogPoint, double jogAngle, string text, ObjectId style)
+    { Center = center; ChordPoint = chordPoint; OverrideCenter = overrideCenter; JogPoint = jogPoint; JogAngle = jogAngle; DimensionText = text; DimensionStyle = style; }
+    public Point3d Center { get; set; }
+    public Point3d ChordPoint { get; set; }
+    public Point3d OverrideCenter { get; set; }
+    public Point3d JogPoint { get; set; }
+    public double JogAngle { get; set; }
+    public override double Measurement => Center.DistanceTo(ChordPoint);
+    protected override Point3d[] Points { get => new[] { Center, ChordPoint, OverrideCenter, JogPoint }; set => (Center, ChordPoint, OverrideCenter, JogPoint) = (value[0], value[1], value[2], value[3]); }
+}
+
 /// <summary>A geometric tolerance frame: its text (codes and values, rows split by ^J), placed at Location along Direction.</summary>
 public class FeatureControlFrame : Entity
 {
