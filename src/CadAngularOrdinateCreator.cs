@@ -17,12 +17,19 @@ internal static class CadAngularOrdinateCreator
         _ => throw new DomainException("INVALID_ARGUMENT", "An angular dimension needs three distinct points; an ordinate's axis is x or y."),
     };
 
+    /// <summary>The counter-clockwise angle at center from a to b, or its complement when arc lies outside it.</summary>
+    internal static double Sweep(Point2 center, Point2 a, Point2 b, Point2 arc)
+    {
+        double Angle(Point2 p) { var t = Math.Atan2(p.Y - center.Y, p.X - center.X) - Math.Atan2(a.Y - center.Y, a.X - center.X); return t < 0 ? t + 2 * Math.PI : t; }
+        return Angle(arc) <= Angle(b) ? Angle(b) : 2 * Math.PI - Angle(b);
+    }
+
     /// <summary>The appended dimension keeps its style and measures, in its plane, the value the spec's points define.</summary>
     public static void Verify(Dimension dimension, EntitySpec spec, ObjectId style)
     {
         double expected = spec switch
         {
-            AngularDimensionSpec a => Point3AngularDimension.Sweep(P(a.Center), P(a.First), P(a.Second), P(a.ArcPoint), Vector3d.ZAxis),
+            AngularDimensionSpec a => Sweep(a.Center, a.First, a.Second, a.ArcPoint),
             OrdinateDimensionSpec o => Math.Abs(o.Axis == "x" ? o.Point.X : o.Point.Y),
             _ => double.NaN,
         };

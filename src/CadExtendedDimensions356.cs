@@ -23,7 +23,7 @@ internal static class CadExtendedDimensions356
         cancel();
         double expected = spec switch
         {
-            ArcLengthDimensionSpec356 a => P(a.Center).DistanceTo(P(a.Start)) * Point3AngularDimension.Sweep(P(a.Center), P(a.Start), P(a.End), P(a.ArcPoint), Vector3d.ZAxis),
+            ArcLengthDimensionSpec356 a => P(a.Center).DistanceTo(P(a.Start)) * CadAngularOrdinateCreator.Sweep(a.Center, a.Start, a.End, a.ArcPoint),
             JoggedRadiusDimensionSpec356 j => P(j.Center).DistanceTo(P(j.ChordPoint)),
             _ => double.NaN,
         };
