@@ -106,3 +106,19 @@ public class Wipeout : Entity
     protected override IEnumerable<Point3d> ExtentPoints() => _boundary;
     public override void TransformBy(Matrix3d m) { _boundary = _boundary.Select(p => p.TransformBy(m)).ToList(); Normal = Normal.TransformBy(m).GetNormal(); }
 }
+
+/// <summary>A surface swept by a profile curve along a straight direction.</summary>
+public class ExtrudedSurface : Entity
+{
+    Curve? _profile;
+    public Vector3d Direction { get; private set; }
+    public void CreateExtrudedSurface(Entity profile, Vector3d direction, SweepOptions sweepOptions)
+    {
+        if (profile is not Curve curve || direction.IsZeroLength()) throw new Runtime.Exception(ErrorStatus.InvalidInput, "An extruded surface needs a profile curve and a direction.");
+        _profile = (Curve)curve.Clone(); Direction = direction;
+    }
+    /// <summary>Profile length times the height across it: exact for a planar profile and a direction square to its plane.</summary>
+    public double GetArea() => _profile is null ? 0 : _profile.Length * Direction.Length;
+    protected override IEnumerable<Point3d> ExtentPoints() => _profile is null ? [] : Enumerable.Range(0, 65).Select(i => _profile.PointAt(_profile.StartParam + (_profile.EndParam - _profile.StartParam) * i / 64)).SelectMany(p => new[] { p, p + Direction });
+    public override void TransformBy(Matrix3d m) { _profile = (Curve?)_profile?.GetTransformedCopy(m); Direction = Direction.TransformBy(m); }
+}
