@@ -7,6 +7,7 @@
  */
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using NanoCAD.Contracts;
 using Teigha.DatabaseServices;
 using Teigha.Geometry;
@@ -15,17 +16,18 @@ namespace NanoCADBridge;
 
 internal static class CadDimensionAssociation385
 {
-    internal sealed record PointState(string Role, ObjectId Source, string Snap, Point3d Evaluated);
+    /// <summary>Native ids and points stay out of the serialized form (budgets, details); AssociationData carries them as handles.</summary>
+    internal sealed record PointState(string Role, [property: JsonIgnore] ObjectId Source, string Snap, [property: JsonIgnore] Point3d Evaluated);
 
     /// <summary>
     /// A dimension's state: its association object (null when it has none), active points and
     /// flags (one bit per bound point), definition, owned metadata apart from the association, the
     /// extension dictionary that holds it, and a token over all of these and the sources.
     /// </summary>
-    internal sealed record Snapshot(string Kind, ObjectId Association, int Flags, PointState[] Points, JsonElement Definition,
-        JsonElement Metadata, ObjectId[] Containers, object AssociationData, string Token);
+    internal sealed record Snapshot(string Kind, [property: JsonIgnore] ObjectId Association, int Flags, PointState[] Points, JsonElement Definition,
+        JsonElement Metadata, [property: JsonIgnore] ObjectId[] Containers, object AssociationData, string Token);
 
-    internal sealed record Posted(ObjectId Association, object BeforeUpdate, object AfterUpdate);
+    internal sealed record Posted([property: JsonIgnore] ObjectId Association, object BeforeUpdate, object AfterUpdate);
 
     static readonly string[] Snaps = ["start", "end", "mid", "center"];
 
