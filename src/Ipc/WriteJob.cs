@@ -1,3 +1,5 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using NanoCAD.Contracts;
 
 namespace NanoCAD.Ipc;
@@ -21,8 +23,20 @@ public sealed class WriteJob
     public string OperationId { get; }
     public object Arguments { get; }
     public Result? CommittedResult { get; private set; }
-    /// <summary>The result recorded earlier for this operation_id, if any.</summary>
-    public Result? Replayed => _ledger.TryGetValue(OperationId, out var result) ? result : null;
+    /// <summary>
+    /// The result recorded earlier for this operation_id, if any, answered to this request: its
+    /// receipt says replayed, and nothing is written again.
+    /// </summary>
+    public Result? Replayed
+    {
+        get
+        {
+            if (!_ledger.TryGetValue(OperationId, out var result)) return null;
+            var data = JsonSerializer.SerializeToNode(result.data, Wire.Json);
+            if (data is JsonObject receipt && receipt.ContainsKey("replayed")) receipt["replayed"] = true;
+            return result with { request_id = OriginalRequestId, data = data };
+        }
+    }
 
     /// <summary>Throws once the client has gone, until the commit has begun: a commit is never abandoned halfway.</summary>
     public void CheckCancellation() { if (!_committing) _cancellation.ThrowIfCancellationRequested(); }
