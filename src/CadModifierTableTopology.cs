@@ -12,6 +12,7 @@ internal static partial class CadModifier
     static partial void TopologyCheck(EditSpec op, Entity? entity, ref bool? ok)
     {
         if (op is not TableEditingSpec edit) return;
+        if (entity is Table table) CadTableLifecycleEditor.Bounds(table, edit);
         ok = entity is not null ? entity is Table
             : edit.Handles.Length == 1 && edit.Index >= 0 && edit.Count >= 1 && !string.IsNullOrEmpty(edit.TableToken)
               && (!edit.Operation.StartsWith("insert_", StringComparison.Ordinal) || edit.Size is > 0 && double.IsFinite(edit.Size.Value)

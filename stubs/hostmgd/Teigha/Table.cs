@@ -16,7 +16,7 @@ public class Table : Entity
     sealed class Cell : ICopyable
     {
         public string Text = ""; public string? Formula; public DataType DataType = DataType.String; public UnitType UnitType = UnitType.Unitless;
-        public CellStates State; public ObjectId TextStyle;
+        public CellStates State; public ObjectId TextStyle; public double Rotation, Scale = 1; public bool AutoScale;
         public object Copy() => MemberwiseClone();
     }
     sealed class Row : ICopyable
@@ -56,6 +56,9 @@ public class Table : Entity
     public bool IsContentEditable(int row, int column) => (At(row, column).State & (CellStates.ContentLocked | CellStates.ContentReadOnly)) == 0;
     public bool IsFormatEditable(int row, int column) => (At(row, column).State & (CellStates.FormatLocked | CellStates.FormatReadOnly)) == 0;
     public ObjectId GetTextStyleId(int row, int column, int content) => At(row, column).TextStyle is { IsNull: false } id ? id : (TableStyle.Target as TableStyle)?.TextStyle is { IsNull: false } styled ? styled : Database?.Textstyle ?? ObjectId.Null;
+    public double GetRotation(int row, int column, int content) => At(row, column).Rotation;
+    public double GetScale(int row, int column, int content) => At(row, column).Scale;
+    public bool IsAutoScale(int row, int column, int content) => At(row, column).AutoScale;
     public void SetTextStyleId(int row, int column, int content, ObjectId style) => At(row, column).TextStyle = style;
 
     /// <summary>The cell's value: a formula is evaluated, a numeric cell parsed, anything else is its text.</summary>
