@@ -47,7 +47,7 @@ internal static class EntityAdapter
         }),
         On<BlockReference>(b => new { block = b.Name, position = P(b.Position), scale = new[] { b.ScaleFactors.X, b.ScaleFactors.Y, b.ScaleFactors.Z }, rotation = b.Rotation, normal = V(b.Normal), attributes = b.AttributeCollection.Count }),
         On<AttributeDefinition>(a => new { tag = a.Tag, prompt = a.Prompt, text = Text(a), invisible = a.Invisible, constant = a.Constant }),
-        On<Table>(t => new { position = P(t.Position), direction = V(t.Direction), normal = V(t.Normal), table = CadTableEditingReader.Capture(t, () => { }) }),
+        On<Table>(t => CadTableEditingReader.Capture(t, () => { })),
     }.ToDictionary();
 
     static KeyValuePair<Type, Func<Entity, object>> On<T>(Func<T, object> read) where T : Entity => new(typeof(T), e => read((T)e));
