@@ -111,7 +111,11 @@ internal static class CadDimensionAssociation385
             dim_line = NativeOwnedMetadata.Value((dimension as AlignedDimension)?.DimLinePoint ?? (dimension as RotatedDimension)?.DimLinePoint),
             rotation = (dimension as RotatedDimension)?.Rotation, xlines = xlines.Select(p => NativeOwnedMetadata.Value(p)).ToArray(),
         });
-        var metadata = Wire.Element(NativeOwnedMetadata.Capture(dimension, tr, cancel, true, DimAssoc.DictionaryKey, true));
+        // The extension dictionary's entries other than the association (none when it has no dictionary), its fields and XData.
+        var entries = dimension.ExtensionDictionary.IsNull ? [] : ((DBDictionary)tr.GetObject(dimension.ExtensionDictionary, OpenMode.ForRead)).Cast<DBDictionaryEntry>()
+            .Where(entry => entry.Key != DimAssoc.DictionaryKey).Select(entry => new { key = entry.Key, handle = Id(entry.Value) }).ToArray();
+        using var xdata = dimension.XData;
+        var metadata = Wire.Element(new { entries, dimension.HasFields, xdata = xdata is null ? null : NativeOwnedMetadata.Buffer(xdata, cancel, _ => { }) });
         var data = new
         {
             handle = Id(id), flags = assoc?.AssocFlags ?? 0,

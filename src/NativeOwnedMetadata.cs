@@ -4,38 +4,39 @@ using Teigha.Geometry;
 
 namespace NanoCADBridge;
 
-/// <summary>The metadata a native object owns, as plain values: its XData and the entries of its extension dictionary.</summary>
-internal static class NativeOwnedMetadata
+/// <summary>What an entity owns besides its geometry, in wire form: its extension dictionary, fields, reactors and extended data.</summary>
+internal sealed class NativeOwnedMetadata
 {
-    /// <summary>XData entries as code and value, each charged to the caller's budget before it is kept.</summary>
-    internal static object[] Buffer(ResultBuffer xdata, Action cancel, Action<object> charge)
-        => xdata.AsArray().Select(item => { cancel(); object value = new { code = item.TypeCode, value = Value(item.Value) }; charge(value); return value; }).ToArray();
-
-    /// <summary>A value as the wire carries it: ids as handles, points and vectors as arrays.</summary>
-    internal static object? Value(object? value) => value switch
+    /// <summary>A value of extended data as JSON takes it: ids become handles, points arrays.</summary>
+    public static object? Value(object? value) => value switch
     {
-        ObjectId id => id.IsNull ? null : Validation.NormalizeHandle(id.Handle.ToString()),
+        ObjectId id => id.IsNull ? null : id.Handle.ToString(),
         Point3d p => new[] { p.X, p.Y, p.Z },
         Vector3d v => new[] { v.X, v.Y, v.Z },
-        Point2d p => new[] { p.X, p.Y },
-        null or string or bool or short or int or long or double => value,
-        _ => value.ToString(),
+        _ => value,
     };
 
+    /// <summary>The records of a buffer, each also handed to add (a budget).</summary>
+    public static object[] Buffer(ResultBuffer buffer, Action cancel, Action<object> add)
+        => buffer.AsArray().Select(item => { cancel(); object record = new { code = item.TypeCode, value = Value(item.Value) }; add(record); return record; }).ToArray();
+
     /// <summary>
-    /// The entries of the owner's extension dictionary (when asked) as key, type and handle, leaving
-    /// out the entry named except; no dictionary owns the same as an empty one. With xdata, the
-    /// owner's XData as well.
+    /// The owned data: the extension dictionary's entries (with includeDictionary), whether it has
+    /// fields, its reactors (with includeReactors) and extended data; each entry goes to add.
     /// </summary>
-    internal static object Capture(DBObject owner, Transaction tr, Action cancel, bool extensionDictionary, string? except = null, bool xdata = false)
+    public static object Capture(Entity entity, Transaction tx, Action cancel, bool includeDictionary, Action<object>? add = null, bool includeReactors = true)
     {
         cancel();
-        object[] entries = [];
-        if (extensionDictionary && !owner.ExtensionDictionary.IsNull)
-            entries = ((DBDictionary)tr.GetObject(owner.ExtensionDictionary, OpenMode.ForRead)).Cast<DBDictionaryEntry>()
-                .Where(entry => !string.Equals(entry.Key, except, StringComparison.OrdinalIgnoreCase))
-                .Select(entry => { cancel(); return (object)new { key = entry.Key, type = entry.Value.ObjectClass.Name, handle = Value(entry.Value) }; }).ToArray();
-        using var data = xdata ? owner.XData : null;
-        return new { entries, xdata = data is null ? null : Buffer(data, cancel, _ => { }) };
+        object[]? dictionary = null;
+        if (includeDictionary && !entity.ExtensionDictionary.IsNull)
+            dictionary = ((DBDictionary)tx.GetObject(entity.ExtensionDictionary, OpenMode.ForRead)).Cast<DBDictionaryEntry>()
+                .Select(e => { cancel(); object item = new { key = e.Key, type = tx.GetObject(e.Value, OpenMode.ForRead).GetType().Name, handle = e.Value.Handle.ToString() }; add?.Invoke(item); return item; }).ToArray();
+        using var reactors = entity.GetPersistentReactorIds();
+        return new
+        {
+            extension_dictionary = dictionary, has_fields = entity.HasFields,
+            reactors = includeReactors ? reactors.Select(id => id.Handle.ToString()).OrderBy(h => h, StringComparer.Ordinal).ToArray() : null,
+            xdata = entity.XData is { } xdata ? Buffer(xdata, cancel, add ?? (_ => { })) : null,
+        };
     }
 }
