@@ -143,6 +143,19 @@ namespace Multicad.Mc3D
             return item;
         }
         bool Owns(McObjectId id) => id.Sub != 0 ? new McObjectId(id.Doc, id.Key) == ID : _contents.Contains(id);
+        /// <summary>A sketch on the plane at the end of the history; its curves are added in sketch coordinates.</summary>
+        public PlanarSketch AddPlanarSketch(Plane3d plane) => Append(new PlanarSketch { _plane = new(plane.Origin, plane.DirU, plane.DirV) });
+        /// <summary>A profile of a sketch of this body that holds curves.</summary>
+        public SketchProfile? AddSketchProfile(McObjectId sketch) =>
+            sketch.GetObject() is PlanarSketch { _items.Count: > 0 } && Owns(sketch) ? Append(new SketchProfile { _sketch = sketch }) : null;
+        /// <summary>A blind extrusion of a profile of this body; its distances and taper angles live in document variables.</summary>
+        public ExtrudeFeature? AddExtrudeFeature(McObjectId profile, double distance, FeatureDirection direction)
+        {
+            if (profile.GetObject() is not SketchProfile || !Owns(profile) || !(distance > 0) || !double.IsFinite(distance)) return null;
+            var f = Append(new ExtrudeFeature { _profile = profile, Direction = direction });
+            (f._distance, f._taper, f._distance2, f._taper2) = (f.Variable(distance), f.Variable(0, true), f.Variable(0), f.Variable(0, true));
+            return f;
+        }
 
         public LoftFeature? AddLoftFeature(McObjectId profile, McObjectId[] sections)
         {

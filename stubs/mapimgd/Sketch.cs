@@ -35,6 +35,10 @@ namespace Multicad.Mc3D
         public bool ContainsObject(McObjectId id) => _items.ContainsKey(id);
         /// <summary>The objects the sketch includes (its curves).</summary>
         public List<McObjectId> GetContainingObjects(bool persistent, bool transient, bool recursive) => _items.Keys.ToList();
+        /// <summary>Adds a line, or an arc about center from startAngle to endAngle (radians from DirU about the normal), in sketch coordinates.</summary>
+        public McObjectId AddLine(Point3d start, Point3d end) => Add(new(EntityGeometryType.Line, start, end));
+        public McObjectId AddArc(Point3d center, double radius, double startAngle, double endAngle) => Add(new(EntityGeometryType.CircArc, center, center, radius, startAngle, endAngle));
+        McObjectId Add(SketchItem item) { var id = ID.Store!.NewId(); _items[id] = item; return id; }
 
         public bool IsInEditMode => !ID.IsNull && ID.Store!.EditSketch == ID;
         public bool EnterEditMode() { var store = ID.Store!; if (!store.EditSketch.IsNull || _status == McItemStatus.Erased) return false; store.EditSketch = ID; return true; }
