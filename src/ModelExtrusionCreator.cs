@@ -82,10 +82,11 @@ internal static class ModelExtrusionCreator
                     && Math.Abs(feature.Distance - spec.Distance) <= 1e-9 * spec.Distance && feature.Direction == ModelExtrusionFactory.Direction(spec),
                     "MODEL_UPDATE_FAILED", "Native body history does not hold the requested sketch, profile and extrusion.", new { index });
                 using var tr = db.TransactionManager.StartTransaction();
-                Need(db.TryGetObjectId(new Handle(body.ID.Handle), out var id) && tr.GetObject(id, OpenMode.ForWrite) is Solid3d,
-                    "MODEL_UPDATE_FAILED", "Native body has no Solid3d.", new { index });
-                var solid = (Solid3d)tr.GetObject(id, OpenMode.ForWrite);
-                ModelExtrusionFactory.Extrude(solid, spec, plans[index].Contour);
+                // The new Solid3d sits on the current layer until it is moved to the spec's, so a
+                // locked current layer must not stop it being opened.
+                var solid = db.TryGetObjectId(new Handle(body.ID.Handle), out var id) ? tr.GetObject(id, OpenMode.ForWrite, false, true) as Solid3d : null;
+                Need(solid is not null, "MODEL_UPDATE_FAILED", "Native body has no Solid3d.", new { index });
+                ModelExtrusionFactory.Extrude(solid!, spec, plans[index].Contour);
                 solid.LayerId = plans[index].Layer;
                 using (var outline = ModelExtrusionFactory.Outline(plans[index].Contour))
                 {
