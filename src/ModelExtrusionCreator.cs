@@ -6,7 +6,6 @@
  * plane and profile without writing. Execute builds every body under one undo point, verifies the
  * history and the solid's volume, and undoes the whole step on any failure before the commit.
  */
-using Multicad;
 using Multicad.DatabaseServices;
 using Multicad.Mc3D;
 using NanoCAD.Contracts;

@@ -6,7 +6,6 @@
  * and a profile of it to a body's history; Outline and Extrude build the same contour as a closed
  * polyline and extrude it for real into the body's Solid3d.
  */
-using Multicad;
 using Multicad.Mc3D;
 using NanoCAD.Contracts;
 using Teigha.DatabaseServices;
