@@ -53,6 +53,8 @@ internal sealed class Arguments
     public int GeometryStartIndex { get; init; }
     public int GeometryPageSize { get; init; } = 200;
     public string? DrawingViewSourceIdentityHandle { get; init; }
+    public string? ModelObjectId { get; init; }
+    public SketchPlaneSpec? Workplane { get; init; }
 
     /// <summary>
     /// The operation and every argument that decides which items a page holds, so a cursor only

@@ -37,9 +37,13 @@ internal static class Validation
         if (args.MaxDepth is < 0 or > 64) throw Invalid("max_depth must be between 0 and 64.");
         if (args.MaxNodes is < 1 or > 10000) throw Invalid("max_nodes must be between 1 and 10000.");
         if (args.Handles is not null) foreach (var handle in args.Handles) NormalizeHandle(handle);
-        if (operation is "inspect_objects" or "analyze_geometry" or "inspect_solid_topology" && args.Handles is not { Length: > 0 })
+        if (operation is "inspect_objects" or "analyze_geometry" or "inspect_solid_topology" or "get_model_variables" or "inspect_sketch_constraints" or "inspect_constraints" or "get_drawing_views" && args.Handles is not { Length: > 0 })
             throw Invalid("handles must name at least one object.");
         if (operation == "inspect_solid_topology" && args.Handles!.Length != 1) throw Invalid("inspect_solid_topology reads exactly one handle.");
+        if (operation == "inspect_sketch_constraints" && string.IsNullOrEmpty(args.ModelObjectId)) throw Invalid("model_object_id names the sketch to inspect.");
+        if (args.GeometryStartIndex < 0 || args.GeometryPageSize is < 1 or > 1000) throw Invalid("geometry_start_index must not be negative and geometry_page_size must be between 1 and 1000.");
+        foreach (var view in new[] { args.GeometryViewHandle, args.DrawingViewSourceIdentityHandle })
+            if (view is not null && NormalizeHandle(view) != view) throw Invalid("View handles are given as the bridge writes them: uppercase hexadecimal without leading zeros.");
         if (operation == "get_structure" && args.Cursor is null && args.Section is null) throw Invalid("section is required.");
         if (args.QueryBlock is { Name: null or "" } || args.QueryText is { Contains: null or "" }) throw Invalid("query_block.name and query_text.contains must not be empty.");
         if (args.QueryBounds is { } box && (box.Min is not { Length: 3 } || box.Max is not { Length: 3 } || box.Mode is not ("intersects" or "inside")))

@@ -143,7 +143,7 @@ namespace Multicad.Mc3D
     {
         internal HoleFeatureType _type;
         internal IppDefinition _placement = IppDefinition.Create(IppDefinitionType.Dif_FixedPos);
-        internal McObjectId _thread;
+        internal McObjectId _thread, _offset1, _offset2;
         public double Diameter { get; set; }
         public double Depth { get; set; }
         public bool IsFullDepth { get; set; }
@@ -155,13 +155,27 @@ namespace Multicad.Mc3D
         public double BottomAngle { get; set; }
         public McObjectId FaceId => _placement.TargetPlaneId;
         public McObjectId TerminalFaceId { get; set; }
-        public IppDefinition? GetPlacement() => (IppDefinition)_placement.Clone();
+        /// <summary>The placement; two-edge offsets are read from their document variables.</summary>
+        public IppDefinition? GetPlacement()
+        {
+            var c = (IppDefinition)_placement.Clone();
+            if (!_offset1.IsNull) (c.Param1, c.Param2) = (Get(_offset1), Get(_offset2));
+            return c;
+        }
         public bool SetPlacement(IppDefinition placement)
         {
             if (!placement.TargetPlaneId.IsFace || placement.DefType == IppDefinitionType.Dif_TwoEdges && placement._edges.Length != 2) return false;
-            _placement = (IppDefinition)placement.Clone(); _status = Constants.McItemStatus.NeedUpdate;
+            _placement = (IppDefinition)placement.Clone(); BindOffsets(); _status = Constants.McItemStatus.NeedUpdate;
             return true;
         }
+        /// <summary>Two-edge offsets live in variables the hole hosts, made on first use.</summary>
+        internal void BindOffsets()
+        {
+            if (_placement.DefType != IppDefinitionType.Dif_TwoEdges || Document is null) return;
+            if (_offset1.IsNull) (_offset1, _offset2) = (Variable(_placement.Param1), Variable(_placement.Param2));
+            else { if (!Near(Get(_offset1), _placement.Param1)) Set(_offset1, _placement.Param1); if (!Near(Get(_offset2), _placement.Param2)) Set(_offset2, _placement.Param2); }
+        }
+        static bool Near(double a, double b) => Math.Abs(a - b) <= 1e-12 * Math.Max(1, Math.Abs(a));
         public ThreadFeature? GetThread() => _thread.GetObject() as ThreadFeature;
         internal override IEnumerable<McObjectId> Inputs() => _placement._edges.Select(e => e.ID).Prepend(_placement.TargetPlaneId);
     }

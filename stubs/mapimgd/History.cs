@@ -156,8 +156,13 @@ namespace Multicad.Mc3D
             f._taper = f.Variable(0, true);
             return f;
         }
-        public HoleFeature? AddHoleFeature(HoleFeatureType type, IppDefinition placement) =>
-            Owns(placement.TargetPlaneId) ? Append(new HoleFeature { _type = type, _placement = (IppDefinition)placement.Clone() }) : null;
+        public HoleFeature? AddHoleFeature(HoleFeatureType type, IppDefinition placement)
+        {
+            if (!Owns(placement.TargetPlaneId)) return null;
+            var hole = Append(new HoleFeature { _type = type, _placement = (IppDefinition)placement.Clone() });
+            hole.BindOffsets();
+            return hole;
+        }
         public ThreadFeature? AddThreadFeature(McObjectId face, bool right)
         {
             if (!Owns(face) || !face.IsFace) return null;
