@@ -101,7 +101,17 @@ namespace Multicad.Mc3D
     {
         public enum StateType { kPlane, kBoundary, kVolume }
         internal Point3d[] _vertices = [];
+        internal List<McObjectId>? _sourceObjects;
         public string Name { get; set; } = "";
+        public Point3d[] Vertices => _vertices.ToArray();
+        /// <summary>The bodies the section processes; null when it processes every body.</summary>
+        public List<McObjectId>? GetSourceObjects() => _sourceObjects?.ToList();
+        public bool SetSourceObjects(List<McObjectId>? ids)
+        {
+            if (ids is not null && ids.Any(id => id.IsNull || id.Sub != 0)) return false;
+            _sourceObjects = ids?.Distinct().ToList();
+            return true;
+        }
         public StateType State { get; set; }
         public bool LiveSectionEnabled { get; set; }
         public Vector3d VerticalDirection { get; set; } = Vector3d.ZAxis;
