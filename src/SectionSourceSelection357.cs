@@ -1,4 +1,6 @@
+using System.Text.Json;
 using Multicad;
+using Multicad.DatabaseServices;
 using Multicad.Mc3D;
 using NanoCAD.Contracts;
 using Teigha.DatabaseServices;
@@ -23,6 +25,37 @@ internal static class SectionSourceSelection357
             if (!body.IsNull && typeof(Mc3dSolid).IsAssignableFrom(body.QueryObjectType())) result.Add(body);
         }
         return result;
+    }
+
+    /// <summary>What a fresh section was configured with: its sources, and the settings of the other sections before.</summary>
+    internal sealed record Plan(McObjectId Section, McObjectId[] Sources, JsonElement Before);
+
+    /// <summary>Makes a fresh section of this sheet process exactly the requested bodies.</summary>
+    internal static Plan Configure(Section section, McDocument sheet, McObjectId[] sources, JsonElement before, DocumentState state, Action cancel)
+    {
+        cancel();
+        SectionViewState.Need(section.DbEntity.DocumentID == sheet.ID && sources.Length > 0 && section.SetSourceObjects(sources.ToList()),
+            "The section rejected its source selection.", "MODEL_UPDATE_FAILED");
+        return new(section.ID, sources.ToArray(), before.Clone());
+    }
+
+    /// <summary>The section still processes exactly the planned bodies and its view shows exactly them.</summary>
+    internal static void Verify(Plan plan, Section section, DrawingView view, DocumentState state, Action cancel)
+    {
+        cancel();
+        var want = plan.Sources.ToHashSet();
+        SectionViewState.Need(section.ID == plan.Section && section.GetSourceObjects() is { } chosen && chosen.Count == want.Count && want.SetEquals(chosen)
+            && view.GetTop3dEntitiesInView() is { } shown && shown.Count == want.Count && want.SetEquals(shown),
+            "Section or view sources differ from the configured selection.", "MODEL_UPDATE_FAILED");
+    }
+
+    /// <summary>The settings of every other section are unchanged and the new section has exactly one entry.</summary>
+    internal static void Retained(JsonElement before, JsonElement after, string handle, Action cancel)
+    {
+        cancel();
+        var others = after.EnumerateArray().Where(e => e.GetProperty("handle").GetString() != handle).ToArray();
+        SectionViewState.Need(others.Length == after.GetArrayLength() - 1 && SectionViewState.Same(before, Wire.Element(others)),
+            "Existing section source settings changed.", "MODEL_UPDATE_FAILED");
     }
 
     internal static SectionSourceSelectionRead357 Read(Section section, DocumentState state, Transaction tx, Action cancel)
