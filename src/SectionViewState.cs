@@ -101,7 +101,7 @@ internal static class SectionViewState
         return new
         {
             mc_id = section.ID.ToString(), name = section.Name,
-            state = section.State switch { Section.StateType.kPlane => "Plane", Section.StateType.kBoundary => "Boundary", _ => "Volume" },
+            state = section.State == Section.StateType.kPlane ? "Plane" : section.State.ToString(),
             live_section_enabled = section.LiveSectionEnabled, vertices = section.Vertices.Select(Coordinates).ToArray(),
             viewing_direction = Coordinates(section.ViewingDirection), vertical_direction = Coordinates(section.VerticalDirection),
             source_selection = section.GetSourceObjects() is null ? "all_model_bodies" : "selected_bodies",
