@@ -38,7 +38,7 @@ internal static class ModelSketchConstraintObservation353 {
         cancel();
         // A null list is reported as incomplete, with no constraints array, a reason and Warning,
         // rather than as an empty complete list.
-        if (ids is null) return Wire.Element(new ModelSketchConstraintObservation353(document.ID.ToString(), sketch.ID.ToString(), network.ScopeId.ToString(), network.ConstraintsNetworkType.ToString(), "not_evaluated", false, null, "native_GetAllConstraints_returned_null", Warning));
+        if (ids is null) return Wire.Element(new Observation(document.ID.ToString(), sketch.ID.ToString(), network.ScopeId.ToString(), network.ConstraintsNetworkType.ToString(), "not_evaluated", false, null, "native_GetAllConstraints_returned_null", Warning));
         ModelInventoryBudget.Ids(ids, cancel); var constraints = new List<JsonElement>(); var inventory = new ModelInventoryBudget(cancel);
         // Sorting by ID string, ignoring case, gives two readings of an unchanged sketch the same
         // constraint order.
@@ -50,7 +50,7 @@ internal static class ModelSketchConstraintObservation353 {
             var value = Wire.Element(new { id = constraintId, type = constraintType, IsGeometrical = geometrical, IsDimensional = dimensional, first = firstReference, second = secondReference, third = auxiliaryReference, parameter = parameterValue, variable_id = ModelProfileDiscovery348.Id(info.VarId), variable_name = info.VarName, variable_expression = info.VarExpression, dimension_id = ModelProfileDiscovery348.Id(info.DimId) });
             inventory.Add(value); constraints.Add(value);
         }
-        return Wire.Element(new ModelSketchConstraintObservation353(document.ID.ToString(), sketch.ID.ToString(), network.ScopeId.ToString(), network.ConstraintsNetworkType.ToString(), "not_evaluated", true, constraints.ToArray(), null, null));
+        return Wire.Element(new Observation(document.ID.ToString(), sketch.ID.ToString(), network.ScopeId.ToString(), network.ConstraintsNetworkType.ToString(), "not_evaluated", true, constraints.ToArray(), null, null));
     }
     internal static bool Complete(JsonElement observation) => observation.GetProperty("constraints_complete").GetBoolean();
     internal static string[] Warnings(IEnumerable<JsonElement> observations) => observations.Any(value => !Complete(value)) ? new[] { Warning } : Array.Empty<string>();
@@ -73,4 +73,5 @@ internal static class ModelSketchConstraintObservation353 {
         return new { object_id = info.ObjectId.ToString(), subentity_id = ModelProfileDiscovery348.Id(info.SubentId), segment = info.PolylineSegmentIndex, point = coordinates.All(double.IsFinite) ? coordinates : null, point_scope = coordinates.All(double.IsFinite) ? "reported_native_reference" : "unspecified_or_nonfinite" };
     }
     internal sealed record HistoryOutcome(object Data, string[] Warnings);
+    internal sealed record Observation(string document_id, string sketch_id, string scope_id, string network_type, string solve_state, bool constraints_complete, JsonElement[]? constraints, string? unavailable_reason, string? warning);
 }

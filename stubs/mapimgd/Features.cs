@@ -51,6 +51,8 @@ namespace Multicad.Mc3D
         public McObjectId TaperAngleParamVarID => _taper;
         public McObjectId Distance2ParamVarID => _distance2;
         public McObjectId TaperAngle2ParamVarID => _taper2;
+        /// <summary>The face a to-face extent ends on.</summary>
+        public McObjectId TerminalFaceId { get; set; }
         internal override IEnumerable<McObjectId> Inputs() => [_profile];
     }
 
@@ -68,6 +70,8 @@ namespace Multicad.Mc3D
         public double Angle2 => Get(_angle2, true);
         public McObjectId RotationAngleParamVarID => _angle;
         public McObjectId RotationAngle2ParamVarID => _angle2;
+        /// <summary>The face a to-face extent ends on.</summary>
+        public McObjectId TerminalFaceId { get; set; }
         internal override IEnumerable<McObjectId> Inputs() => [_profile, _axis.ID];
     }
 
@@ -195,6 +199,8 @@ namespace Multicad.Mc3D
         public McObjectId GetSourceItemFeature(int index) => index >= 0 && index < _sources.Count ? _sources[index] : McObjectId.Null;
         public bool HasSubFeatureItems => _sources.Any(s => s.GetObject() is ArrayFeature);
         public List<ArrayElementIndex>? GetSuppressedElementsIndices() => _suppressedElements.ToList();
+        /// <summary>The object that gives the pattern's direction of the given index (0: first direction or axis, 1: second direction).</summary>
+        public virtual McGeomParam? GetDirection(int index) => null;
         internal override IEnumerable<McObjectId> Inputs() => _sources;
     }
 
@@ -206,12 +212,15 @@ namespace Multicad.Mc3D
         public double Angle { get => Get(_angle, true); set => Set(_angle, value, true); }
         public McObjectId CountParamVarID => _count;
         public McObjectId AngleParamVarID => _angle;
+        public override McGeomParam? GetDirection(int index) => index == 0 ? (McGeomParam)_axis.Clone() : null;
         internal override IEnumerable<McObjectId> Inputs() => base.Inputs().Append(_axis.ID);
     }
 
     public class RectangularPatternFeature : ArrayFeature
     {
         internal McObjectId _sizeX, _sizeY, _stepX, _stepY;
+        internal List<McGeomParam> _directions = new();
+        public override McGeomParam? GetDirection(int index) => index >= 0 && index < _directions.Count ? (McGeomParam)_directions[index].Clone() : null;
         public int SizeX => (int)Math.Round(Get(_sizeX));
         public int SizeY => (int)Math.Round(Get(_sizeY));
         public double DistancesX => Get(_stepX);

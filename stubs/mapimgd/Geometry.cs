@@ -99,9 +99,32 @@ public class Cylinder3d : IDisposable
     public void Dispose() { }
 }
 
-/// <summary>Spline and elliptic sketch pieces; the stand-in's sketches hold lines, arcs and polylines only.</summary>
-public sealed class NurbCurve3d : IDisposable { public void Dispose() { } }
-public sealed class EllipArc3d : IDisposable { public void Dispose() { } }
+/// <summary>A spline piece: degree, control points, knots, and weights (empty when not rational). The stand-in's sketches hold lines, arcs and polylines only.</summary>
+public sealed class NurbCurve3d : IDisposable
+{
+    internal NurbCurve3d(int degree, Point3d[] points, double[] knots, double[] weights) { Degree = degree; _points = points; _knots = knots; _weights = weights; }
+    readonly Point3d[] _points;
+    readonly double[] _knots, _weights;
+    public int Degree { get; }
+    public Point3d[] ControlPoints => (Point3d[])_points.Clone();
+    public double[] Knots => (double[])_knots.Clone();
+    public double[] Weights => (double[])_weights.Clone();
+    public void Dispose() { }
+}
+/// <summary>An elliptic arc from StartAng to EndAng (radians) measured from MajorAxis about Normal.</summary>
+public sealed class EllipArc3d : IDisposable
+{
+    internal EllipArc3d(Point3d center, Vector3d normal, Vector3d majorAxis, double majorRadius, double minorRadius, double startAng, double endAng)
+    { Center = center; Normal = normal.GetNormal(); MajorAxis = majorAxis.GetNormal(); MajorRadius = majorRadius; MinorRadius = minorRadius; StartAng = startAng; EndAng = endAng; }
+    public Point3d Center { get; }
+    public Vector3d Normal { get; }
+    public Vector3d MajorAxis { get; }
+    public double MajorRadius { get; }
+    public double MinorRadius { get; }
+    public double StartAng { get; }
+    public double EndAng { get; }
+    public void Dispose() { }
+}
 
 public enum EntityGeometryType { Line, CircArc, Polyline, Nurb, Ellipse }
 /// <summary>Names of projected view geometry kinds.</summary>

@@ -1,0 +1,14 @@
+using System.Text.Json;
+
+namespace NanoCADBridge;
+
+/// <summary>
+/// The closed regions a profile's sketch elements bound: each loop's element ids in order and its
+/// area in the sketch plane; open chains are listed apart, with the sketch's constraint observation
+/// and a token over the regions.
+/// </summary>
+internal sealed record ModelProfileRegionsRead350(string profile_id, string sketch_id, ModelProfileRegionsRead350.Region[] regions,
+    string[][] open_chains, bool regions_complete, JsonElement constraint_observation, string regions_token)
+{
+    internal sealed record Region(string[] element_ids, double area);
+}

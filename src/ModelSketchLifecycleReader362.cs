@@ -1,0 +1,31 @@
+using Multicad.Constants;
+using Multicad.Mc3D;
+using NanoCAD.Contracts;
+using Teigha.DatabaseServices;
+
+namespace NanoCADBridge;
+
+/// <summary>Finds the part sketches of the drawing's model bodies with their lifecycle.</summary>
+internal static class ModelSketchLifecycleReader362
+{
+    internal sealed record Discovery(object? Inventory, ModelSketchRead362[] Sketches);
+
+    /// <summary>Sketches of all Model Space bodies (paged, with include) and the requested ones.</summary>
+    internal static Discovery Read(DocumentState state, Transaction tx, Action cancel, bool include, string? cursor, string[]? ids, string[] handles, string instance)
+    {
+        var all = ModelProfileDiscovery348.Members<PlanarSketch>(state, tx, cancel);
+        var (page, inventory) = include ? ModelProfileDiscovery348.Page(all, cursor, state, "model_space_body_histories") : ([], null);
+        var sketches = ModelProfileDiscovery348.WithRequested(page, all, ids, x => x.Item.ID.ToString()).Select(x =>
+        {
+            cancel();
+            var sketch = x.Item;
+            var profiles = ModelInventoryBudget.History(x.Body, cancel).Where(id => id.GetObjectOfType<SketchProfile>()?.ParentSketchID == sketch.ID).ToArray();
+            var consumers = profiles.SelectMany(id => id.GetObjectOfType<SketchProfile>()!.GetDependent())
+                .Where(id => id.GetObjectOfType<FeatureEntity>() is { Status: not McItemStatus.Erased }).Distinct().Select(id => id.ToString()).ToArray();
+            return new ModelSketchRead362(sketch.ID.ToString(), new EntityRef(instance, state.Id, x.Handle), ModelProfileDiscovery348.Id(sketch.HostSolidID),
+                sketch.Name, sketch.Status.ToString(), sketch.IsSuppressed, sketch.IsInEditMode, ModelSketchSupport.Read(sketch),
+                sketch.GetContainingObjects(true, false, false).Select(id => id.ToString()).ToArray(), profiles.Select(id => id.ToString()).ToArray(), consumers);
+        }).ToArray();
+        return new(inventory, sketches);
+    }
+}
