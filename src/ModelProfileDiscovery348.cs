@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Multicad;
+using Multicad.Constants;
 using Multicad.DatabaseServices;
 using Multicad.Mc3D;
 using NanoCAD.Contracts;
@@ -120,6 +121,16 @@ internal static class ModelProfileDiscovery348
         }
         return result.ToArray();
     }
+
+    /// <summary>The live features of a history built from this profile: extrusions, revolutions and sweeps by their profile, lofts by any section.</summary>
+    internal static string[] Consumers(SketchProfile profile, IEnumerable<McObjectId> history) => history.Where(id => id.GetObject() switch
+    {
+        ExtrudeFeature e => e.ProfileID == profile.ID,
+        RevolveFeature r => r.ProfileID == profile.ID,
+        ExtrudeAlongPathFeature s => s.ProfileID == profile.ID,
+        LoftFeature l => Enumerable.Range(0, l.SectionsCount).Any(i => l.GetSection(i)?.ID == profile.ID),
+        _ => false
+    } && id.GetObjectOfType<HistoryItem>()!.Status != McItemStatus.Erased).Select(id => id.ToString()).ToArray();
 
     /// <summary>Uppercase hex SHA-256 of the value's wire JSON.</summary>
     internal static string Token(object value) => Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(value, Wire.Json)));

@@ -18,7 +18,7 @@ internal static class ModelProfileElementsWriter358
             var (profile, sketch) = Profile(body, id, cancel);
             var geometry = Wire.Element(SketchGeometryReader.Read(sketch, cancel, budget.Add));
             var read = new ModelProfileElementsRead358(profile.ID.ToString(), sketch.ID.ToString(),
-                profile.GetDependent().Where(x => x.GetObjectOfType<FeatureEntity>() is { Status: not McItemStatus.Erased }).Select(x => x.ToString()).ToArray(),
+                ModelProfileDiscovery348.Consumers(profile, ModelInventoryBudget.History(body, cancel)),
                 geometry, ModelSketchConstraintObservation353.Read(body, sketch, cancel), ModelProfileDiscovery348.Token(geometry));
             budget.Add(read.constraint_observation);
             return read;

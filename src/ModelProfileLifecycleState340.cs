@@ -20,7 +20,7 @@ internal static class ModelProfileLifecycleState340
         var sketch = profile.ParentSketchID.GetObjectOfType<PlanarSketch>();
         var history = ModelInventoryBudget.History(body, cancel);
         var elements = sketch?.GetContainingObjects(true, false, false) ?? [];
-        var consumers = profile.GetDependent().Where(id => id.GetObjectOfType<FeatureEntity>() is { Status: not McItemStatus.Erased }).Select(id => id.ToString()).ToArray();
+        var consumers = ModelProfileDiscovery348.Consumers(profile, history);
         var reason = profile.Status is not (McItemStatus.Ok or McItemStatus.NeedUpdate) ? "profile_status_" + profile.Status
             : profile.IsSuppressed ? "profile_suppressed"
             : profile.HostSolidID != body.ID || !history.Contains(profile.ID) ? "profile_not_hosted_by_body"

@@ -14,8 +14,9 @@ internal static class ModelProfileRebindReader349
     {
         static bool Healthy(HistoryItem? item) => item is { Status: McItemStatus.Ok or McItemStatus.NeedUpdate, IsSuppressed: false };
         var current = extrusion.ProfileID.GetObjectOfType<SketchProfile>();
-        var candidates = (extrusion.HostSolidID.GetObjectOfType<Mc3dSolid>()?.GetPartContents(false) ?? [])
-            .Where(id => id != extrusion.ProfileID && id.GetObjectOfType<SketchProfile>() is { } profile && Healthy(profile) && profile.Dependent3dFeatureID.IsNull)
+        var history = extrusion.HostSolidID.GetObjectOfType<Mc3dSolid>()?.GetPartContents(false) ?? [];
+        var candidates = history
+            .Where(id => id != extrusion.ProfileID && id.GetObjectOfType<SketchProfile>() is { } profile && Healthy(profile) && ModelProfileDiscovery348.Consumers(profile, history).Length == 0)
             .Select(id => id.ToString()).ToArray();
         return new
         {

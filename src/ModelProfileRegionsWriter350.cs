@@ -27,14 +27,24 @@ internal static class ModelProfileRegionsWriter350
     /// <summary>
     /// Closed loops of the sketch's curves in the sketch plane: a closed polyline or full circle is a
     /// loop by itself; other curves are chained end to start (either way round) until the chain closes.
-    /// Chains that do not close are open; a curve of a kind not sampled here makes the result incomplete.
+    /// Chains that do not close are open; a curve of a kind not handled here makes the result incomplete.
+    /// Areas are exact for lines and circular arcs (Green's theorem).
     /// </summary>
     internal static (Region[] Regions, string[][] Open, bool Complete) Regions(PlanarSketch sketch, Action cancel)
     {
         using var plane = sketch.Plane;
-        (double X, double Y) Flat(Point3d p) => ((p - plane.Origin).DotProduct(plane.DirU), (p - plane.Origin).DotProduct(plane.DirV));
+        (double X, double Y) Flat(Vector3d v) => (v.DotProduct(plane.DirU), v.DotProduct(plane.DirV));
+        // Twice the signed area a curve sweeps about the sketch origin, traversed from start to end.
+        double Twice(Curve3d curve)
+        {
+            var (p, q) = (Flat(curve.StartPoint - plane.Origin), Flat(curve.EndPoint - plane.Origin));
+            if (curve is not CircArc3d arc) return p.X * q.Y - q.X * p.Y;
+            var (c, a, b, r) = (Flat(arc.Center - plane.Origin), Flat(arc.RefVector), Flat(arc.Normal.CrossProduct(arc.RefVector)), arc.Radius);
+            double dc = Math.Cos(arc.EndAng) - Math.Cos(arc.StartAng), ds = Math.Sin(arc.EndAng) - Math.Sin(arc.StartAng);
+            return c.X * r * (a.Y * dc + b.Y * ds) - c.Y * r * (a.X * dc + b.X * ds) + r * r * (a.X * b.Y - a.Y * b.X) * (arc.EndAng - arc.StartAng);
+        }
         var complete = true;
-        var pieces = new List<(string Id, List<(double X, double Y)> Points)>();
+        var pieces = new List<(string Id, (double X, double Y) Start, (double X, double Y) End, double Twice)>();
         var regions = new List<Region>();
         foreach (var (key, value) in sketch.GetAllItemsGeometry().OrderBy(p => p.Key.ToString(), StringComparer.Ordinal))
         {
@@ -52,43 +62,29 @@ internal static class ModelProfileRegionsWriter350
                 _ => null
             };
             if (curves is not { Length: > 0 } || curves.Any(c => c is null)) { complete = false; continue; }
-            var points = curves.SelectMany((c, i) => Sample(c!).Skip(i == 0 ? 0 : 1)).Select(Flat).ToList();
-            if (value!.Polyline?.IsClosed() == true || Near(points[0], points[^1])) regions.Add(new([key.ToString()], Area(points)));
-            else pieces.Add((key.ToString(), points));
+            var piece = (key.ToString(), Flat(curves[0]!.StartPoint - plane.Origin), Flat(curves[^1]!.EndPoint - plane.Origin), curves.Sum(c => Twice(c!)));
+            if (value!.Polyline?.IsClosed() == true || Near(piece.Item2, piece.Item3)) regions.Add(new([piece.Item1], Math.Abs(piece.Item4) / 2));
+            else pieces.Add(piece);
         }
         var open = new List<string[]>();
         while (pieces.Count > 0)
         {
             cancel();
+            var (first, end, twice) = (pieces[0].Start, pieces[0].End, pieces[0].Twice);
             var chain = new List<string> { pieces[0].Id };
-            var points = new List<(double X, double Y)>(pieces[0].Points);
             pieces.RemoveAt(0);
-            while (!Near(points[0], points[^1]) && pieces.FindIndex(p => Near(p.Points[0], points[^1]) || Near(p.Points[^1], points[^1])) is var next and >= 0)
+            while (!Near(first, end) && pieces.FindIndex(p => Near(p.Start, end) || Near(p.End, end)) is var next and >= 0)
             {
                 var piece = pieces[next];
                 pieces.RemoveAt(next);
-                points.AddRange((Near(piece.Points[0], points[^1]) ? piece.Points : Enumerable.Reverse(piece.Points)).Skip(1));
+                var forward = Near(piece.Start, end);
+                (end, twice) = (forward ? piece.End : piece.Start, twice + (forward ? piece.Twice : -piece.Twice));
                 chain.Add(piece.Id);
             }
-            if (Near(points[0], points[^1])) regions.Add(new(chain.ToArray(), Area(points))); else open.Add(chain.ToArray());
+            if (Near(first, end)) regions.Add(new(chain.ToArray(), Math.Abs(twice) / 2)); else open.Add(chain.ToArray());
         }
         return (regions.ToArray(), open.ToArray(), complete && open.Count == 0);
     }
 
     static bool Near((double X, double Y) a, (double X, double Y) b) => Math.Abs(a.X - b.X) + Math.Abs(a.Y - b.Y) <= 1e-8 * (1 + Math.Abs(a.X) + Math.Abs(a.Y));
-
-    /// <summary>A line's two ends; an arc at steps of at most π/32.</summary>
-    static IEnumerable<Point3d> Sample(Curve3d curve)
-    {
-        if (curve is not CircArc3d arc) return [curve.StartPoint, curve.EndPoint];
-        var sweep = arc.EndAng - arc.StartAng;
-        var steps = Math.Max(2, (int)Math.Ceiling(Math.Abs(sweep) / (Math.PI / 32)));
-        var side = arc.Normal.CrossProduct(arc.RefVector);
-        return Enumerable.Range(0, steps + 1).Select(i => arc.StartAng + sweep * i / steps)
-            .Select(t => arc.Center + (arc.RefVector * Math.Cos(t) + side * Math.Sin(t)) * arc.Radius);
-    }
-
-    /// <summary>The enclosed area of a closed point loop (shoelace).</summary>
-    static double Area(List<(double X, double Y)> points) =>
-        Math.Abs(points.Zip(points.Skip(1).Append(points[0]), (a, b) => a.X * b.Y - b.X * a.Y).Sum()) / 2;
 }

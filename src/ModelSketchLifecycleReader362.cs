@@ -1,4 +1,3 @@
-using Multicad.Constants;
 using Multicad.Mc3D;
 using NanoCAD.Contracts;
 using Teigha.DatabaseServices;
@@ -19,9 +18,9 @@ internal static class ModelSketchLifecycleReader362
         {
             cancel();
             var sketch = x.Item;
-            var profiles = ModelInventoryBudget.History(x.Body, cancel).Where(id => id.GetObjectOfType<SketchProfile>()?.ParentSketchID == sketch.ID).ToArray();
-            var consumers = profiles.SelectMany(id => id.GetObjectOfType<SketchProfile>()!.GetDependent())
-                .Where(id => id.GetObjectOfType<FeatureEntity>() is { Status: not McItemStatus.Erased }).Distinct().Select(id => id.ToString()).ToArray();
+            var history = ModelInventoryBudget.History(x.Body, cancel);
+            var profiles = history.Where(id => id.GetObjectOfType<SketchProfile>()?.ParentSketchID == sketch.ID).ToArray();
+            var consumers = profiles.SelectMany(id => ModelProfileDiscovery348.Consumers(id.GetObjectOfType<SketchProfile>()!, history)).Distinct().ToArray();
             return new ModelSketchRead362(sketch.ID.ToString(), new EntityRef(instance, state.Id, x.Handle), ModelProfileDiscovery348.Id(sketch.HostSolidID),
                 sketch.Name, sketch.Status.ToString(), sketch.IsSuppressed, sketch.IsInEditMode, ModelSketchSupport.Read(sketch),
                 sketch.GetContainingObjects(true, false, false).Select(id => id.ToString()).ToArray(), profiles.Select(id => id.ToString()).ToArray(), consumers);
