@@ -70,6 +70,10 @@ internal static class ModelProfileDiscovery348
         return member.GetObjectOfType<T>() ?? throw new DomainException("UNSUPPORTED_ENTITY_TYPE", $"The history member is not a {typeof(T).Name}.", false, new { id });
     }
 
+    /// <summary>The ids of every object of type T in the document's drawing.</summary>
+    internal static McObjectId[] Ids<T>(McDocument document, Action cancel) where T : class
+        => document.GetObjectIds().Where(id => { cancel(); return id.GetObjectOfType<T>() is not null; }).ToArray();
+
     /// <summary>The history members of type T of every top-level Model Space body, in handle and history order.</summary>
     internal static List<Member<T>> Members<T>(DocumentState state, Transaction tx, Action cancel) where T : class
     {

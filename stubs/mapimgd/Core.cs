@@ -211,6 +211,8 @@ namespace Multicad.DatabaseServices
         public string Path => Application.DocumentManager.Cast<HostMgd.ApplicationServices.Document>().FirstOrDefault(d => d.Database == Store.Db)?.Name ?? "";
         public bool IsModel => !Space.IsNull && Space.Read() is BlockTableRecord { Name: BlockTableRecord.ModelSpace };
         public McView ActiveView => View;
+        /// <summary>The ids of every MultiCAD object of the drawing this document belongs to.</summary>
+        public McObjectId[] GetObjectIds() => Store.Objects.Where(o => o is not McDocument).Select(o => o.ID).ToArray();
         /// <summary>The block record objects added to this document go to: the sheet's own, or the current space for the drawing.</summary>
         internal ObjectId SpaceId => Space.IsNull ? Store.Db.CurrentSpaceId : Space;
 
