@@ -48,9 +48,40 @@ internal static class EntityAdapter
         On<BlockReference>(b => new { block = b.Name, position = P(b.Position), scale = new[] { b.ScaleFactors.X, b.ScaleFactors.Y, b.ScaleFactors.Z }, rotation = b.Rotation, normal = V(b.Normal), attributes = b.AttributeCollection.Count }),
         On<AttributeDefinition>(a => new { tag = a.Tag, prompt = a.Prompt, text = Text(a), invisible = a.Invisible, constant = a.Constant }),
         On<Table>(t => CadTableEditingReader.Capture(t, () => { })),
+        On<MLeader>(l => new
+        {
+            content = l.ContentType.ToString(), mleader_style = l.MLeaderStyle.IsNull ? null : l.MLeaderStyle.Handle.ToString(),
+            layout = l.MText is { } text ? CadMLeaderStyleConsumerLayout349.Capture(l, text, () => { }) : (object?)null,
+            block = l.BlockContentId.IsNull ? null : l.BlockContentId.Handle.ToString(), block_position = l.ContentType == ContentType.BlockContent ? P(l.BlockPosition) : null,
+        }),
+        On<AlignedDimension>(Dimension), On<RotatedDimension>(Dimension), On<RadialDimension>(Dimension), On<DiametricDimension>(Dimension),
+        On<Point3AngularDimension>(Dimension), On<OrdinateDimension>(Dimension), On<ArcDimension>(Dimension), On<RadialDimensionLarge>(Dimension),
+        On<FeatureControlFrame>(f => new { text = f.Text, location = P(f.Location), direction = V(f.Direction), normal = V(f.Normal) }),
+        On<Wipeout>(w => new { vertices = w.GetVertices().Select(P).ToArray(), normal = V(w.Normal), show_frame = w.ShowFrame }),
+        On<Polyline3d>(p => new { closed = p.Closed, vertices = Enumerable.Range(0, p.NumberOfVertices).Select(i => P(p.GetVertexAt(i))).ToArray() }),
+        On<Xline>(x => new { base_point = P(x.BasePoint), direction = V(x.UnitDir) }),
+        On<Ray>(x => new { base_point = P(x.BasePoint), direction = V(x.UnitDir) }),
+        On<Helix>(h => new { base_center = P(h.BaseCenter), axis = V(h.AxisVector), start = P(h.StartPoint), base_radius = h.BaseRadius, top_radius = h.TopRadius, height = h.Height, turns = h.Turns, counter_clockwise = h.Twist }),
+        On<Region>(r => new { area = r.Area, normal = V(r.Normal) }),
+        On<Solid3d>(s => SolidGeometryReader.Read(s, CancellationToken.None)),
+        On<ExtrudedSurface>(x => new { direction = V(x.Direction), area = x.GetArea() }),
     }.ToDictionary();
 
     static KeyValuePair<Type, Func<Entity, object>> On<T>(Func<T, object> read) where T : Entity => new(typeof(T), e => read((T)e));
+
+    /// <summary>A dimension's defining points, in the order its kind takes them, its measurement and the text shown.</summary>
+    static object Dimension(Dimension d) => new
+    {
+        points = (d switch
+        {
+            AlignedDimension a => [a.XLine1Point, a.XLine2Point, a.DimLinePoint], RotatedDimension r => [r.XLine1Point, r.XLine2Point, r.DimLinePoint],
+            RadialDimension r => [r.Center, r.ChordPoint], DiametricDimension r => [r.ChordPoint, r.FarChordPoint],
+            Point3AngularDimension a => [a.CenterPoint, a.XLine1Point, a.XLine2Point, a.ArcPoint], OrdinateDimension o => [o.DefiningPoint, o.LeaderEndPoint],
+            ArcDimension a => [a.Center, a.XLine1Point, a.XLine2Point, a.ArcPoint], RadialDimensionLarge j => [j.Center, j.ChordPoint, j.OverrideCenter, j.JogPoint],
+            _ => Array.Empty<Point3d>(),
+        }).Select(P).ToArray(),
+        rotation = d is RotatedDimension rotated ? rotated.Rotation : (double?)null,
+        measurement = d.Measurement, text_override = d.DimensionText, text_position = P(d.TextPosition), dimension_style = d.DimensionStyle.IsNull ? null : d.DimensionStyle.Handle.ToString(), normal = V(d.Normal) };
 
     static object Text(DBText t) => new { text = t.TextString, position = P(t.Position), alignment_point = P(t.AlignmentPoint), height = t.Height, rotation = t.Rotation, width_factor = t.WidthFactor, oblique = t.Oblique, horizontal_mode = t.HorizontalMode.ToString(), vertical_mode = t.VerticalMode.ToString(), normal = V(t.Normal), style = t.TextStyleName };
 
