@@ -1,0 +1,160 @@
+using System.Text.Json;
+using HostMgd.ApplicationServices;
+using Teigha.DatabaseServices;
+using Teigha.Geometry;
+using Xunit;
+
+namespace NanoCADBridge.Tests;
+
+/// <summary>The drawing reads of the started bridge and the refusals CadReader makes.</summary>
+public sealed class ReadTests : IDisposable
+{
+    readonly Bridge _bridge = new();
+    public void Dispose() => _bridge.Dispose();
+
+    string H(ObjectId id) => id.Handle.ToString();
+    string[] Handles(JsonElement page) => page.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("ref").GetProperty("handle").GetString()!).ToArray();
+
+    [Fact]
+    public void GetDocumentsMarksTheActiveDrawing()
+    {
+        using var other = new Drawing();
+        var documents = _bridge.Data("get_documents").GetProperty("documents").EnumerateArray().ToArray();
+        Assert.Equal(2, documents.Length);
+        Assert.Equal(other.Document.Name, documents.Single(d => d.GetProperty("is_active").GetBoolean()).GetProperty("path").GetString());
+    }
+
+    [Fact]
+    public void GetDocumentTellsIdentityUnitsSpaceRevisionAndView()
+    {
+        var document = _bridge.Data("get_document", new { include_view = true });
+        Assert.Equal(Path.GetFileName(_bridge.Drawing.Document.Name), document.GetProperty("name").GetString());
+        Assert.Equal("Millimeters", document.GetProperty("units").GetProperty("name").GetString());
+        Assert.Equal("model", document.GetProperty("active_space").GetString());
+        Assert.Equal(JsonValueKind.Object, document.GetProperty("view").ValueKind);
+        var revision = document.GetProperty("revision").GetString();
+        _bridge.Drawing.Line();
+        Assert.NotEqual(revision, _bridge.Document.GetProperty("revision").GetString());
+    }
+
+    [Fact]
+    public void QueryObjectsFiltersAndContinuesByCursor()
+    {
+        var line = _bridge.Drawing.Line(0);
+        var far = _bridge.Drawing.Append(new Circle(new Point3d(100, 100, 0), Vector3d.ZAxis, 5))[0];
+        var text = _bridge.Drawing.Append(new DBText { TextString = "Door 12", Position = new Point3d(50, 0, 0) })[0];
+
+        Assert.Equal([H(far)], Handles(_bridge.Data("query_objects", new { types = new[] { "Circle" } })));
+        Assert.Equal([H(text)], Handles(_bridge.Data("query_objects", new { query_text = new { contains = "door" } })));
+        var near = _bridge.Data("query_objects", new { query_bounds = new { min = new[] { -1.0, -1, -1 }, max = new[] { 20.0, 5, 1 } } });
+        Assert.Equal([H(line)], Handles(near));
+        Assert.Equal(0, near.GetProperty("match_semantics").GetProperty("bounds_unavailable_count").GetInt32());
+        Assert.Empty(Handles(_bridge.Data("query_objects", new { layers = new[] { "Walls" } })));
+
+        var first = _bridge.Data("query_objects", new { page_size = 2 });
+        Assert.False(first.GetProperty("complete").GetBoolean());
+        var rest = _bridge.Data("query_objects", new { page_size = 2, cursor = first.GetProperty("next_cursor").GetString() });
+        Assert.True(rest.GetProperty("complete").GetBoolean());
+        Assert.Equal(new[] { H(line), H(far), H(text) }, Handles(first).Concat(Handles(rest)));
+
+        // A cursor does not survive an edit of the drawing.
+        var again = _bridge.Data("query_objects", new { page_size = 1 });
+        _bridge.Drawing.Line(30);
+        Assert.Equal("STALE_DOCUMENT", _bridge.Error("query_objects", new { page_size = 1, cursor = again.GetProperty("next_cursor").GetString() }));
+    }
+
+    [Fact]
+    public void QueryObjectsReadsTheActivePaperSpaceOnlyWhenItIsActive()
+    {
+        _bridge.Drawing.Line();
+        Assert.Equal("OUT_OF_SCOPE", _bridge.Error("query_objects", new { read_space = "paper" }));
+        LayoutManager.Current.CurrentLayout = "Layout1";
+        Assert.Empty(Handles(_bridge.Data("query_objects", new { read_space = "paper" })));
+    }
+
+    [Fact]
+    public void GetSelectionReadsWhatTheHostSelected()
+    {
+        var line = _bridge.Drawing.Line();
+        var empty = _bridge.Data("get_selection");
+        Assert.Empty(Handles(empty));
+        Assert.True(empty.GetProperty("complete").GetBoolean());
+        _bridge.Drawing.Document.Editor.SetImpliedSelection([line]);
+        var selected = _bridge.Data("get_selection");
+        Assert.Equal([H(line)], Handles(selected));
+        Assert.NotEqual(empty.GetProperty("selection_revision").GetString(), selected.GetProperty("selection_revision").GetString());
+    }
+
+    [Fact]
+    public void InspectObjectsReadsDetailSectionsAndFailures()
+    {
+        var line = _bridge.Drawing.Line();
+        var erased = _bridge.Drawing.Line(50);
+        using (var tr = _bridge.Drawing.Database.TransactionManager.StartTransaction()) { tr.GetObject(erased, OpenMode.ForWrite).Erase(); tr.Commit(); }
+
+        var read = _bridge.Data("inspect_objects", new { handles = new[] { H(line), "FFFF", H(erased) } });
+        var items = read.GetProperty("items").EnumerateArray().ToArray();
+        Assert.Equal(10, items[0].GetProperty("entity").GetProperty("geometry").GetProperty("length").GetDouble(), 9);
+        Assert.Equal("OBJECT_NOT_FOUND", items[1].GetProperty("error").GetProperty("code").GetString());
+        Assert.Equal("OBJECT_ERASED", items[2].GetProperty("error").GetProperty("code").GetString());
+        Assert.Equal(2, read.GetProperty("failed_count").GetInt32());
+
+        var compact = _bridge.Data("inspect_objects", new { handles = new[] { H(line) }, detail_sections = new[] { "properties" } }).GetProperty("items")[0].GetProperty("entity");
+        Assert.Equal(JsonValueKind.Null, compact.GetProperty("geometry").ValueKind);
+        Assert.Equal("0", compact.GetProperty("properties").GetProperty("layer").GetString());
+
+        var assessment = _bridge.Data("inspect_objects", new { handles = new[] { H(line) }, erase_assessment = true }).GetProperty("erase_assessment");
+        Assert.True(assessment.GetProperty("eligible").GetBoolean());
+        Assert.Equal("ordinary", assessment.GetProperty("targets")[0].GetProperty("kind").GetString());
+
+        Assert.Equal("BATCH_READ_FAILED", _bridge.Error("inspect_objects", new { handles = new[] { "FFFF" } }));
+    }
+
+    [Fact]
+    public void GetStructurePagesASectionAndInspectBlockWalksReferences()
+    {
+        var db = _bridge.Drawing.Database;
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            var layers = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForWrite);
+            foreach (var name in new[] { "A", "B" }) layers.Add(new LayerTableRecord { Name = name });
+            var blocks = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
+            var door = new BlockTableRecord { Name = "Door" };
+            blocks.Add(door);
+            door.AppendEntity(new Line(Point3d.Origin, new Point3d(1, 0, 0)));
+            var model = (BlockTableRecord)tr.GetObject(blocks[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+            model.AppendEntity(new BlockReference(new Point3d(10, 0, 0), door.ObjectId));
+            tr.Commit();
+        }
+        var first = _bridge.Data("get_structure", new { section = "layers", page_size = 2 });
+        Assert.Equal(3, first.GetProperty("total_count").GetInt32());
+        var rest = _bridge.Data("get_structure", new { section = "layers", page_size = 2, cursor = first.GetProperty("next_cursor").GetString() });
+        Assert.Equal(["0", "A", "B"], first.GetProperty("items").EnumerateArray().Concat(rest.GetProperty("items").EnumerateArray()).Select(r => r.GetProperty("name").GetString()));
+
+        var nodes = _bridge.Data("inspect_block", new { space = "model" }).GetProperty("nodes").EnumerateArray().ToArray();
+        Assert.Equal(["BlockReference", "Line"], nodes.Select(n => n.GetProperty("summary").GetProperty("type").GetString()));
+        Assert.Equal("expanded", nodes[0].GetProperty("reference").GetProperty("expansion").GetString());
+        Assert.Equal(11, nodes[1].GetProperty("detail").GetProperty("geometry").GetProperty("end")[0].GetDouble(), 9);
+        Assert.Equal("depth_limit", _bridge.Data("inspect_block", new { space = "model", max_depth = 0 }).GetProperty("warnings")[0].GetString());
+    }
+
+    [Fact]
+    public void RefusesWhatCadReaderChecks()
+    {
+        var id = _bridge.Document.GetProperty("document_id").GetString();
+        Assert.Equal("INVALID_ARGUMENT", _bridge.Error("read_everything"));
+        Assert.Equal("INVALID_ARGUMENT", _bridge.Error("query_objects", new { page_size = "many" }));
+        Assert.Equal("STALE_DOCUMENT", _bridge.Error("get_document", new { expected_revision = "0.0" }));
+
+        var other = new Drawing();
+        Assert.Equal("DOCUMENT_NOT_ACTIVE", _bridge.Error("get_document", new { document_id = id }));
+        other.Dispose();
+        Assert.Equal("DOCUMENT_CLOSED", _bridge.Error("get_document", new { document_id = Guid.NewGuid().ToString() }));
+
+        for (int i = 0; i < 40; i++) _bridge.Drawing.Append(new MText { Contents = new string('x', 8000) });
+        Assert.Equal("RESPONSE_LIMIT_EXCEEDED", _bridge.Error("inspect_objects", new { handles = _bridge.Data("query_objects", new { page_size = 40 }).GetProperty("items").EnumerateArray().Select(i => i.GetProperty("ref").GetProperty("handle").GetString()).ToArray() }));
+
+        _bridge.Drawing.Dispose();
+        Assert.Equal("NO_DOCUMENT", _bridge.Error("get_document"));
+    }
+}
