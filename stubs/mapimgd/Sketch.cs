@@ -48,10 +48,11 @@ namespace Multicad.Mc3D
         public bool ApplyConstraints(bool all)
         {
             var ok = true;
+            foreach (var c in Net.Items.Values.ToList()) if (!c.IsDimensional) Turn(c);
             foreach (var (id, c) in Net.Items.ToList())
             {
                 if (!c.IsDimensional) continue;
-                var value = Document?.Value(c.VarId) is double v ? (c.Type == ConstraintType.DimAngular ? v * Math.PI / 180 : v) : c.Param;
+                var value = Document?.Value(c.VarId) is double v ? v : c.Param;
                 Apply(c, value);
                 var measured = Measure(c);
                 Net.Items[id] = c.With(value);
@@ -62,10 +63,10 @@ namespace Multicad.Mc3D
         }
         SketchItem? Item(IConstraintObjectInfo? o) => o is null ? null : _items.GetValueOrDefault(o.ObjectId) is { } c && c.Segments is { } s && o.PolylineSegmentIndex >= 0 ? s.ElementAtOrDefault(o.PolylineSegmentIndex) : _items.GetValueOrDefault(o.ObjectId);
         /// <summary>The end, start or center of the referenced curve nearest to its picked point (the start for no pick).</summary>
+        static Point3d[] Points(SketchItem c) => c.Kind == EntityGeometryType.Line ? [c.A, c.B] : [c.A + new Vector3d(Math.Cos(c.S), Math.Sin(c.S), 0) * c.R, c.A + new Vector3d(Math.Cos(c.E), Math.Sin(c.E), 0) * c.R, c.A];
         Point3d At(IConstraintObjectInfo o)
         {
-            var c = Item(o)!;
-            var candidates = c.Kind == EntityGeometryType.Line ? new[] { c.A, c.B } : new[] { c.A + new Vector3d(Math.Cos(c.S), Math.Sin(c.S), 0) * c.R, c.A + new Vector3d(Math.Cos(c.E), Math.Sin(c.E), 0) * c.R, c.A };
+            var candidates = Points(Item(o)!);
             if (!double.IsFinite(o.PointRefOnObject.X)) return candidates[0];
             var (u, v) = _plane.ToPlane(o.PointRefOnObject);
             return candidates.MinBy(p => p.DistanceTo(new(u, v, 0)));
@@ -88,6 +89,34 @@ namespace Multicad.Mc3D
                 _ => double.NaN
             };
         }
+        /// <summary>Changes a curve for the solver; the points picked on it at its start, end or center move with them.</summary>
+        void Set(McObjectId id, SketchItem now)
+        {
+            var old = Points(_items[id]);
+            _items[id] = now;
+            IConstraintObjectInfo? Follow(IConstraintObjectInfo? o)
+            {
+                if (o is not ObjectRef r || r.ObjectId != id || r.PolylineSegmentIndex >= 0 || !double.IsFinite(r.PointRefOnObject.X)) return o;
+                var (u, v) = _plane.ToPlane(r.PointRefOnObject);
+                var i = Array.FindIndex(old, p => p.DistanceTo(new(u, v, 0)) <= 1e-9 * Math.Max(1, Math.Abs(u) + Math.Abs(v)));
+                return i < 0 ? o : r with { PointRefOnObject = TransformPointSketchToWorld(Points(now)[i]) };
+            }
+            foreach (var c in Net.Items.Values) (c.FirstObject, c.SecondObject, c.ThirdObject) = (Follow(c.FirstObject), Follow(c.SecondObject), Follow(c.ThirdObject));
+        }
+        /// <summary>Horizontal and vertical turn a line, parallel and perpendicular the second line, about its start.</summary>
+        void Turn(ConstraintInfo c)
+        {
+            if (c.Type is not (ConstraintType.GeomHorizontal or ConstraintType.GeomVertical or ConstraintType.GeomParallel or ConstraintType.GeomPerpendicular)) return;
+            var two = c.Type is ConstraintType.GeomParallel or ConstraintType.GeomPerpendicular;
+            var (a, b) = (Item(c.FirstObject), Item(c.SecondObject));
+            var id = (two ? c.SecondObject : c.FirstObject)?.ObjectId ?? McObjectId.Null;
+            if (a?.Kind != EntityGeometryType.Line || two && b?.Kind != EntityGeometryType.Line || !_items.TryGetValue(id, out var line) || line.Segments is not null) return;
+            var d = (line.B - line.A).GetNormal();
+            var target = c.Type switch { ConstraintType.GeomHorizontal => Vector3d.XAxis, ConstraintType.GeomVertical => Vector3d.YAxis, _ => (a.B - a.A).GetNormal() };
+            if (c.Type == ConstraintType.GeomPerpendicular) target = new Vector3d(-target.Y, target.X, 0);
+            if (d.DotProduct(target) < 0) target = -target;
+            if ((d - target).Length > 1e-12) Set(id, line with { B = line.A + target * line.A.DistanceTo(line.B) });
+        }
         /// <summary>Radius and diameter resize the arc; a line length moves the line's end; an angle turns the second line about its start.</summary>
         void Apply(ConstraintInfo c, double value)
         {
@@ -95,13 +124,13 @@ namespace Multicad.Mc3D
             if (!double.IsFinite(value) || !_items.TryGetValue(id, out var a) || a.Segments is not null) return;
             var b = c.SecondObject is { } s ? _items.GetValueOrDefault(s.ObjectId) : null;
             if (c.Type is ConstraintType.DimRadial or ConstraintType.DimDiametric && a.Kind == EntityGeometryType.CircArc)
-                _items[id] = a with { R = c.Type == ConstraintType.DimRadial ? value : value / 2 };
+                Set(id, a with { R = c.Type == ConstraintType.DimRadial ? value : value / 2 });
             else if (c.Type == ConstraintType.DimLinear && a.Kind == EntityGeometryType.Line && (b is null || ReferenceEquals(a, b)) && a.A.DistanceTo(a.B) > 0)
-                _items[id] = a with { B = a.A + (a.B - a.A).GetNormal() * value };
+                Set(id, a with { B = a.A + (a.B - a.A).GetNormal() * value });
             else if (c.Type == ConstraintType.DimAngular && a.Kind == EntityGeometryType.Line && b?.Kind == EntityGeometryType.Line && !double.IsNaN(Measure(c)))
             {
                 var turn = Math.Atan2(a.B.Y - a.A.Y, a.B.X - a.A.X) + Math.Sign(Math.IEEERemainder(Math.Atan2(b.B.Y - b.A.Y, b.B.X - b.A.X) - Math.Atan2(a.B.Y - a.A.Y, a.B.X - a.A.X), 2 * Math.PI) + 1e-300) * value;
-                _items[c.SecondObject!.ObjectId] = b with { B = b.A + new Vector3d(Math.Cos(turn), Math.Sin(turn), 0) * b.A.DistanceTo(b.B) };
+                Set(c.SecondObject!.ObjectId, b with { B = b.A + new Vector3d(Math.Cos(turn), Math.Sin(turn), 0) * b.A.DistanceTo(b.B) });
             }
         }
     }
@@ -183,7 +212,7 @@ namespace Multicad.DatabaseServices.Constraints
             {
                 var value = double.IsFinite(c.Param) ? c.Param : _sketch?.Measure(c) ?? double.NaN;
                 if (!double.IsFinite(value)) return McObjectId.Null;
-                var angle = c.Type == ConstraintType.DimAngular;
+                var angle = c.Type == ConstraintType.DimAngular && _sketch is null; // a sketch keeps its angles in radians
                 c.Param = value;
                 c.VarId = _document.AddVariable(_sketch?.ID ?? _document.ID, angle ? value * 180 / Math.PI : value, angle, DocumentVariables.VariableType.Dim2DConstraint);
             }
@@ -191,6 +220,13 @@ namespace Multicad.DatabaseServices.Constraints
             Net.Items[id] = c;
             if (solve) ApplyAllConstraints();
             return id;
+        }
+        /// <summary>Removes a constraint and the variable of a dimension.</summary>
+        public bool RemoveConstraint(McObjectId id)
+        {
+            if (!Net.Items.Remove(id, out var c)) return false;
+            if (!c.VarId.IsNull) _document.Variables.Remove(c.VarId);
+            return true;
         }
         public bool ApplyAllConstraints() => _sketch?.ApplyConstraints(true) ?? true;
         public void Dispose() { }
