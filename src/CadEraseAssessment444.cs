@@ -13,7 +13,19 @@ internal static class CadEraseAssessment444
     {
         var handles = args.Handles!;
         var erase = new ModifyArguments(instance, state.Id, state.Revision, "", "Millimeters", [new EraseSpec(handles)]);
-        try { return ModelBodyEraseWriter429.ReadAssessment(erase, state, tr, cancellation.ThrowIfCancellationRequested); }
+        Action cancel = cancellation.ThrowIfCancellationRequested;
+        try
+        {
+            // Native model roots are planned by the whole-model erase; ordinary entities by the generic erase.
+            if (ModelBodyEraseWriter429.Handles(erase, state, tr)) return ModelBodyEraseWriter429.ReadAssessment(erase, state, tr, cancel);
+            var db = state.Document.Database;
+            CadModifier.Preview(erase, CadModifier.Resolve(erase, db, tr, cancel), tr, cancel);
+            return EraseAssessment444.Eligible(handles, handles.Select(handle =>
+            {
+                var entity = (Entity)tr.GetObject(CadStructureWriter.Find(db, handle), OpenMode.ForRead);
+                return new EraseAssessmentTarget444(new EntityRef(instance, state.Id, Validation.NormalizeHandle(handle)), EntityAdapter.Summary(entity, entity.OwnerId, instance, state.Id).type, "ordinary", null, []);
+            }).ToArray(), []);
+        }
         catch (DomainException refusal) { return EraseAssessment444.Refused(handles, refusal.Error); }
     }
 }

@@ -104,7 +104,7 @@ public sealed class ReadTests : IDisposable
         Assert.Equal("0", compact.GetProperty("properties").GetProperty("layer").GetString());
 
         var assessment = _bridge.Data("inspect_objects", new { handles = new[] { H(line) }, erase_assessment = true }).GetProperty("erase_assessment");
-        Assert.True(assessment.GetProperty("eligible").GetBoolean());
+        Assert.True(assessment.GetProperty("eligible").GetBoolean(), assessment.ToString());
         Assert.Equal("ordinary", assessment.GetProperty("targets")[0].GetProperty("kind").GetString());
 
         Assert.Equal("BATCH_READ_FAILED", _bridge.Error("inspect_objects", new { handles = new[] { "FFFF" } }));
@@ -134,7 +134,9 @@ public sealed class ReadTests : IDisposable
         var nodes = _bridge.Data("inspect_block", new { space = "model" }).GetProperty("nodes").EnumerateArray().ToArray();
         Assert.Equal(["BlockReference", "Line"], nodes.Select(n => n.GetProperty("summary").GetProperty("type").GetString()));
         Assert.Equal("expanded", nodes[0].GetProperty("reference").GetProperty("expansion").GetString());
-        Assert.Equal(11, nodes[1].GetProperty("detail").GetProperty("geometry").GetProperty("end")[0].GetDouble(), 9);
+        // A nested entity reads in its definition's coordinates, with the transform into the root space beside it.
+        Assert.Equal(1, nodes[1].GetProperty("detail").GetProperty("geometry").GetProperty("end")[0].GetDouble(), 9);
+        Assert.Equal(10, nodes[1].GetProperty("parent_transform")[3].GetDouble(), 9);
         Assert.Equal("depth_limit", _bridge.Data("inspect_block", new { space = "model", max_depth = 0 }).GetProperty("warnings")[0].GetString());
     }
 
@@ -144,7 +146,7 @@ public sealed class ReadTests : IDisposable
         var id = _bridge.Document.GetProperty("document_id").GetString();
         Assert.Equal("INVALID_ARGUMENT", _bridge.Error("read_everything"));
         Assert.Equal("INVALID_ARGUMENT", _bridge.Error("query_objects", new { page_size = "many" }));
-        Assert.Equal("STALE_DOCUMENT", _bridge.Error("get_document", new { expected_revision = "0.0" }));
+        Assert.Equal("STALE_DOCUMENT", _bridge.Error("get_document", new { expected_revision = "9.9" }));
 
         var other = new Drawing();
         Assert.Equal("DOCUMENT_NOT_ACTIVE", _bridge.Error("get_document", new { document_id = id }));

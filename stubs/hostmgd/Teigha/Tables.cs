@@ -236,7 +236,9 @@ public sealed class LayerTableRecord : SymbolTableRecord
     public bool IsPlottable { get; set; } = true;
     public bool IsHidden { get; set; }
     public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
-    public ObjectId LinetypeObjectId { get; set; }
+    ObjectId _linetype;
+    /// <summary>Continuous until set, as for a new layer.</summary>
+    public ObjectId LinetypeObjectId { get => _linetype.IsNull && !ObjectId.IsNull ? ((LinetypeTable)Database.LinetypeTableId.Target!)["Continuous"] : _linetype; set => _linetype = value; }
     public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
     public Transparency Transparency { get; set; } = new(255);
     public string Description { get; set; } = "";
