@@ -22,4 +22,5 @@ internal sealed record ModifiedEntities(string operation_id, string status, bool
     ContourCornerResult343[]? contour_corner_results = null, SolidStockChange353[]? stock_changes = null,
     TableTopologyChange354[]? table_topology_changes = null, ToleranceFrameChange356[]? tolerance_changes = null,
     SolidImprintChange393[]? imprint_changes = null, RepetitionResult407[]? repetition_results = null,
-    ModelSketchVisibilityChange436[]? sketch_visibility_changes = null, TextFormatChange442[]? text_format_changes = null);
+    ModelSketchVisibilityChange436[]? sketch_visibility_changes = null, TextFormatChange442[]? text_format_changes = null,
+    ModelParameterChange[]? parameter_changes = null);

@@ -39,6 +39,10 @@ namespace Multicad.DatabaseServices.DocumentVariables
         public bool SetVariableExpression(McObjectId id, string expression)
         {
             if (!All.TryGetValue(id, out var v)) return false;
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            bool Reaches(string text) => Expression.Names(text).Any(n => n.Equals(v.Name, StringComparison.OrdinalIgnoreCase)
+                || seen.Add(n) && All.Values.FirstOrDefault(x => x.Name.Equals(n, StringComparison.OrdinalIgnoreCase)) is { } x && Reaches(x.Expression));
+            if (Reaches(expression)) return false;
             var values = All.Values.Where(x => x != v && x.Value is not null).ToDictionary(x => x.Name, x => x.Value!.Value, StringComparer.OrdinalIgnoreCase);
             if (Expression.Evaluate(expression, values) is null) return false;
             All[id] = v with { Expression = expression };
@@ -48,6 +52,36 @@ namespace Multicad.DatabaseServices.DocumentVariables
             foreach (var host in GetDependentOn3dObjects(id)!) if (host.GetObject() is Mc3D.HistoryItem item && item.Status == Constants.McItemStatus.Ok) item._status = Constants.McItemStatus.NeedUpdate;
             return All[id].Value is not null;
         }
+        /// <summary>A new user variable; null when the name is not a free identifier or the expression cannot be evaluated.</summary>
+        public McObjectId AddVariable(string name, string expression)
+        {
+            if (!Free(name, McObjectId.Null)) return McObjectId.Null;
+            var id = _document.AddVariable(McObjectId.Null, 0, false, VariableType.User);
+            All[id] = All[id] with { Name = name };
+            if (SetVariableExpression(id, expression)) return id;
+            All.Remove(id);
+            return McObjectId.Null;
+        }
+        /// <summary>Removes a user variable that no other variable names.</summary>
+        public bool RemoveVariable(McObjectId id)
+            => All.TryGetValue(id, out var v) && v.Type == VariableType.User && GetDependentOnVariables(id)!.Count == 0 && All.Remove(id);
+        /// <summary>Renames a variable and the references to it in other expressions.</summary>
+        public bool RenameVariable(McObjectId id, string name)
+        {
+            if (!All.TryGetValue(id, out var v) || !Free(name, id)) return false;
+            foreach (var d in GetDependentOnVariables(id)!)
+                All[d] = All[d] with { Expression = System.Text.RegularExpressions.Regex.Replace(All[d].Expression, @"[A-Za-z_]\w*", m => m.Value.Equals(v.Name, StringComparison.OrdinalIgnoreCase) ? name : m.Value) };
+            All[id] = v with { Name = name };
+            return true;
+        }
+        /// <summary>Evaluates an expression with the given names' values.</summary>
+        public bool EvaluateExpression(string expression, IReadOnlyDictionary<string, double> values, out double value)
+        {
+            value = Expression.Evaluate(expression, new Dictionary<string, double>(values, StringComparer.OrdinalIgnoreCase)) ?? double.NaN;
+            return !double.IsNaN(value);
+        }
+        bool Free(string name, McObjectId self) => System.Text.RegularExpressions.Regex.IsMatch(name, @"^[A-Za-z_]\w*$") && !name.Equals("pi", StringComparison.OrdinalIgnoreCase)
+            && !All.Any(p => p.Key != self && p.Value.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
         public void Dispose() { }
     }
 
