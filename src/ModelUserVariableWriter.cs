@@ -30,7 +30,7 @@ internal static class ModelUserVariableWriter
         for (var i = 0; i < edits.Length; i++)
         {
             var edit = edits[i];
-            if (edit.Operation == "create")
+            if (edit.Operation == "create_model_user_variable")
             {
                 ModelVariableEdit.CheckName(m, after, edit.Name, "");
                 ModelVariableEdit.Need(edit.Expression is not null, "INVALID_ARGUMENT", "A new user variable needs an expression.", new { index = i });
@@ -40,7 +40,7 @@ internal static class ModelUserVariableWriter
             var node = ModelVariableEdit.Find(after, edit.VariableId);
             ModelVariableEdit.Need(node.User, "OUT_OF_SCOPE", "Only user variables are edited here; set a feature parameter with set_model_parameter.", new { index = i, variable_id = node.Key });
             ModelVariableEdit.Stale(node, edit.ExpectedExpression, node.Expression);
-            if (edit.Operation == "delete") { after.Remove(node.Key); deleted.Add(node); targets.Add((i, node)); continue; }
+            if (edit.Operation == "delete_model_user_variable") { after.Remove(node.Key); deleted.Add(node); targets.Add((i, node)); continue; }
             ModelVariableEdit.Need(edit.Expression is not null, "INVALID_ARGUMENT", "set_model_user_variable needs an expression.", new { index = i });
             targets.Add((i, after[node.Key] = node with { Expression = edit.Expression!.Trim() }));
         }
