@@ -76,7 +76,7 @@ internal static class ModelUserVariableWriter
             trace("bodies_rebuilt");
             string Key(Node n) => created.TryGetValue(n.Key, out var id) ? id.ToString() : n.Key;
             var users = plan.Targets.Select(t => (t.Index, Now: changes.LastOrDefault(c => c.After.Key == Key(t.Node))?.After ?? t.Node))
-                .Select(t => new ModelUserVariableChange(t.Index, Key(t.Now), t.Now.Name, t.Now.Expression, t.Now.Value, plan.Edits[t.Index].Operation)).ToArray();
+                .Select(t => new ModelUserVariableChange(t.Index, Key(t.Now), t.Now.Name, t.Now.Expression, t.Now.Value, plan.Edits[t.Index].Operation.Split('_')[0])).ToArray();
             var edited = plan.Targets.Select(t => Key(t.Node)).ToHashSet(StringComparer.OrdinalIgnoreCase);
             return ModelVariableEdit.Receipt(job, state, context, args.OperationId, bodies,
                 ModelVariableEdit.Report(changes.Where(c => !edited.Contains(c.After.Key)), edited), users);
