@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Multicad;
 using Multicad.Mc3D;
+using NanoCAD.Contracts;
 
 namespace NanoCADBridge;
 
@@ -30,4 +31,45 @@ internal static class ModelExtrusionExtentEditor
             complete = !toFace || current, distance_unit = "drawing_units"
         };
     }
+    /// <summary>The requested end: blind (default), through_all, to_face or thin.</summary>
+    internal static ExtrudeParamExtType Mode(JsonElement d) => (d.TryGetProperty("extent", out var e) ? e.GetString() : "blind") switch
+    {
+        "blind" => ExtrudeParamExtType.Blind, "through_all" => ExtrudeParamExtType.ThroughAll, "to_face" => ExtrudeParamExtType.ToFace, "thin" => ExtrudeParamExtType.Thin,
+        _ => throw new DomainException("INVALID_ARGUMENT", "extent is blind, through_all, to_face or thin.", false)
+    };
+
+    internal static bool ReplacesFormulas(JsonElement d) => d.TryGetProperty("replace_formulas", out var r) && r.GetBoolean();
+
+    static bool Driven(ExtrudeParamExtType mode) => mode is ExtrudeParamExtType.Blind or ExtrudeParamExtType.Thin;
+
+    /// <summary>A driven end needs a finite positive distance; the taper (radians) stays below a right angle.</summary>
+    internal static void Validate(ExtrudeFeature extrusion, JsonElement d)
+    {
+        var mode = Mode(d);
+        if (Driven(mode) && !(d.GetProperty("distance").GetDouble() is var distance && double.IsFinite(distance) && distance > 0) ||
+            d.GetProperty("taper_angle").GetDouble() is var taper && !(double.IsFinite(taper) && Math.Abs(taper) < Math.PI / 2))
+            throw new DomainException("INVALID_ARGUMENT", "distance is a finite positive length and taper_angle a finite angle below a right angle.", false);
+    }
+
+    /// <summary>Sets the end, its distance and taper drivers (unless a formula keeps them) and the terminal face.</summary>
+    internal static void Apply(ExtrudeFeature extrusion, JsonElement d, McObjectId face)
+    {
+        var mode = Mode(d);
+        extrusion.Extent = mode;
+        if (mode == ExtrudeParamExtType.ToFace) extrusion.TerminalFaceId = face;
+        using var variables = extrusion.DbEntity.Document!.GetDocumentVariablesManager(default);
+        void Drive(McObjectId variable, double value)
+        {
+            if (ModelNumericDriverEditor.RetainedExpression(extrusion, variable, value) is null &&
+                !variables.SetVariableExpression(variable, value.ToString("R", System.Globalization.CultureInfo.InvariantCulture)))
+                throw new DomainException("MODEL_UPDATE_FAILED", "Native extrusion rejected a driver value.", false);
+        }
+        if (Driven(mode)) Drive(extrusion.DistanceParamVarID, d.GetProperty("distance").GetDouble());
+        Drive(extrusion.TaperAngleParamVarID, d.GetProperty("taper_angle").GetDouble() * 180 / Math.PI);
+    }
+
+    internal static bool Verify(ExtrudeFeature extrusion, JsonElement d) => extrusion.Extent == Mode(d)
+        && (!Driven(Mode(d)) || ModelParameterSnapshot.Near(extrusion.Distance, d.GetProperty("distance").GetDouble()))
+        && ModelParameterSnapshot.Near(extrusion.Angle, d.GetProperty("taper_angle").GetDouble())
+        && (Mode(d) != ExtrudeParamExtType.ToFace || !extrusion.TerminalFaceId.IsNull);
 }

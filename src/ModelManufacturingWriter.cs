@@ -589,7 +589,7 @@ internal static class ModelManufacturingWriter {
             Need(b.Contents.Where(x=>!b.ExternalSources.Contains(x.ToString())).All(now.Contains)&&now.Contains(created),"MODEL_STATE_UNAVAILABLE","Existing history was lost.");
             // Path items after the write plus created datums form the set excluded from the
             // identity comparison for edits.
-            var paths=NativePathSources.Read(now,job.CheckCancellation);paths.UnionWith(createdDatums.Select(x=>x.ToString()));
+            var pathItems=NativePathSources.Read(now,job.CheckCancellation);pathItems.UnionWith(createdDatums.Select(x=>x.ToString()));
             using(var readTx=state.Document.Database.TransactionManager.StartTransaction()){
                 // Projected sources are checked again over the new history, this time with no
                 // feature exempt.
@@ -610,7 +610,7 @@ internal static class ModelManufacturingWriter {
             Need(owner.HostSolidID==b.Body.ID&&b.Body.LastPartItemID==(add&&b.Views.ViewIds.Length==0?created:b.Views.LastHistoryItem),"MODEL_STATE_UNAVAILABLE","Feature ownership or final history link changed.");
             // On edits the set of non-path, non-external items must be identical before and after,
             // so no history item gained or lost identity.
-            if(!add)Need(now.Where(x=>!paths.Contains(x.ToString())&&!b.ExternalSources.Contains(x.ToString())).ToHashSet().SetEquals(b.Contents.Where(x=>!b.ExternalSources.Contains(x.ToString()))),"MODEL_STATE_UNAVAILABLE","Editing parameters changed existing history identities.");
+            if(!add)Need(now.Where(x=>!pathItems.Contains(x.ToString())&&!b.ExternalSources.Contains(x.ToString())).ToHashSet().SetEquals(b.Contents.Where(x=>!b.ExternalSources.Contains(x.ToString()))),"MODEL_STATE_UNAVAILABLE","Editing parameters changed existing history identities.");
             // Additions with sources must list every source among their dependencies; a null
             // dependency list counts as empty and fails.
             if(add&&b.Sources.Length!=0){var dependsOn=owner.GetDependsOn(false,false)??new List<McObjectId>();

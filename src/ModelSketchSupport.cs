@@ -27,4 +27,9 @@ internal static class ModelSketchSupport
             element_count = sketch.GetContainingObjects(true, false, false).Count
         };
     }
+    /// <summary>Support changes run through the sketch support writer; this route refuses them.</summary>
+    internal static void Apply(PlanarSketch sketch, System.Text.Json.JsonElement d, HashSet<Multicad.McObjectId> createdDatums) =>
+        throw new NanoCAD.Contracts.DomainException("UNSUPPORTED_OPERATION", "Change a sketch's support with set_model_sketch_support's own writer.", false);
+
+    internal static bool Verify(PlanarSketch sketch, System.Text.Json.JsonElement d) => false;
 }

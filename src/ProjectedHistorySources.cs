@@ -1,4 +1,5 @@
 using Multicad;
+using Multicad.Constants;
 using Multicad.Mc3D;
 using NanoCAD.Contracts;
 using Teigha.DatabaseServices;
@@ -48,5 +49,19 @@ internal static class ProjectedHistorySources
                 throw new DomainException("SOURCE_UNAVAILABLE", "A history source is not a live drawing entity.", false, new { source_id = pair.Key.ToString() });
             return new Source(pair.Key.ToString(), Validation.NormalizeHandle(entity.Handle.ToString()), [.. pair.Value.Projections], [.. pair.Value.Axes], [.. pair.Value.Anchors]);
         }).ToArray();
+    }
+    /// <summary>An intentionally suppressed item whose inputs still resolve.</summary>
+    internal static bool HealthySuppressed(HistoryItem item) => item.IsSuppressed && item.Status is McItemStatus.Ok or McItemStatus.NeedUpdate;
+
+    /// <summary>Every item built from a source is healthy (Ok or intentionally suppressed); the exempt one may await its update.</summary>
+    internal static void Healthy(McObjectId[] contents, Source[] sources, string? exempt = null)
+    {
+        foreach (var user in sources.SelectMany(s => s.projection_ids.Concat(s.revolution_axis_ids).Concat(s.rotation_anchor_ids)).Distinct())
+        {
+            var item = contents.FirstOrDefault(x => x.ToString() == user).GetObjectOfType<HistoryItem>();
+            if (item is null || !(item.Status == McItemStatus.Ok || HealthySuppressed(item) ||
+                string.Equals(user, exempt, StringComparison.OrdinalIgnoreCase) && item.Status == McItemStatus.NeedUpdate))
+                throw new DomainException("SOURCE_UNAVAILABLE", "An item built from a projected source is not healthy.", false, new { item_id = user });
+        }
     }
 }

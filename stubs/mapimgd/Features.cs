@@ -169,7 +169,7 @@ namespace Multicad.Mc3D
         public bool SetPlacement(IppDefinition placement)
         {
             if (!placement.TargetPlaneId.IsFace || placement.DefType == IppDefinitionType.Dif_TwoEdges && placement._edges.Length != 2) return false;
-            _placement = (IppDefinition)placement.Clone(); BindOffsets(); _status = Constants.McItemStatus.NeedUpdate;
+            _placement = (IppDefinition)placement.Clone(); BindOffsets(); _status = Constants.McItemStatus.NeedUpdate; _frame = null;
             return true;
         }
         /// <summary>Two-edge offsets live in variables the hole hosts, made on first use.</summary>
@@ -213,6 +213,16 @@ namespace Multicad.Mc3D
         public McObjectId GetSourceItemFeature(int index) => index >= 0 && index < _sources.Count ? _sources[index] : McObjectId.Null;
         public bool HasSubFeatureItems => _sources.Any(s => s.GetObject() is ArrayFeature);
         public List<ArrayElementIndex>? GetSuppressedElementsIndices() => _suppressedElements.ToList();
+        /// <summary>Suppresses or restores one repeated element (not the source, 0:0): circular ones by Index1, rectangular by both.</summary>
+        public bool SetElementSuppressed(ArrayElementIndex index, bool suppressed)
+        {
+            var (i, j) = (index.Index1, index.Index2);
+            if (!(this switch { CircularPatternFeature c => i > 0 && i < c.Size && j == 0, RectangularPatternFeature r => i >= 0 && j >= 0 && i < r.SizeX && j < r.SizeY && i + j > 0, _ => false })) return false;
+            _suppressedElements.RemoveAll(x => x.Index1 == i && x.Index2 == j);
+            if (suppressed) _suppressedElements.Add(new(i, j));
+            _status = Constants.McItemStatus.NeedUpdate;
+            return true;
+        }
         /// <summary>The object that gives the pattern's direction of the given index (0: first direction or axis, 1: second direction).</summary>
         public virtual McGeomParam? GetDirection(int index) => null;
         internal override IEnumerable<McObjectId> Inputs() => _sources;
@@ -252,7 +262,7 @@ namespace Multicad.Mc3D
         public bool SetPlane(McObjectId plane)
         {
             if (plane.GetObject() is not WorkPlane && Service.GetFEVGeometry(plane)?.GeometryType != FEVGeometryType.eFEVPlane) return false;
-            _plane = plane; _status = Constants.McItemStatus.NeedUpdate;
+            _plane = plane; _status = Constants.McItemStatus.NeedUpdate; _frame = null;
             return true;
         }
         internal override IEnumerable<McObjectId> Inputs() => base.Inputs().Append(_plane);

@@ -94,6 +94,7 @@ namespace Multicad.Mc3D
             if (_status == McItemStatus.Erased) return false;
             if (!EntityId.IsNull) base.EraseCore();
             _status = McItemStatus.Erased;
+            Host?._contents.Remove(ID);
             return true;
         }
         /// <summary>Reads a numeric parameter kept in a document variable (angles: degrees there, radians here).</summary>
@@ -110,6 +111,27 @@ namespace Multicad.Mc3D
     public abstract class FeatureEntity : HistoryItem
     {
         public PartFeatureOperation PartOperation { get; set; }
+        /// <summary>Its effect on the body (see FeatureEffects): the frame it was built on, the key it was applied with, what it removed, added or moved.</summary>
+        internal object? _frame;
+        internal string? _applied;
+        internal List<Teigha.DatabaseServices.Solid3d> _removed = new(), _added = new();
+        internal Teigha.Geometry.Matrix3d? _moved;
+        internal override void UpdateCore()
+        {
+            base.UpdateCore();
+            if (_status == McItemStatus.Erased || Host is not { } host) return;
+            _frame ??= FeatureEffects.Frame(this);
+            var key = _suppressed || _status != McItemStatus.Ok ? null : FeatureEffects.Key(this);
+            if (key == _applied) return;
+            host.Edit(solid => { FeatureEffects.Revert(this, solid); if (key is not null) FeatureEffects.Apply(this, solid); });
+            _applied = key;
+        }
+        internal override bool EraseCore()
+        {
+            if (_applied is not null) Host?.Edit(solid => FeatureEffects.Revert(this, solid));
+            _applied = null;
+            return base.EraseCore();
+        }
     }
 
     /// <summary>A solid body with its model history. Its database entity is a Solid3d.</summary>
@@ -134,6 +156,11 @@ namespace Multicad.Mc3D
         {
             UpdateCore();
             return _contents.Select(id => id.GetObject()).OfType<HistoryItem>().All(i => i._suppressed || i._status == McItemStatus.Ok);
+        }
+        /// <summary>Changes the body's Solid3d in its own transaction.</summary>
+        internal void Edit(Action<Solid3d> change)
+        {
+            if (!EntityId.IsNull && !EntityId.IsErased) ID.Store!.Write(tx => change((Solid3d)tx.GetObject(EntityId, OpenMode.ForWrite)));
         }
         /// <summary>Appends a new item at the end of the history, hosted by this body in its document.</summary>
         internal T Append<T>(T item) where T : HistoryItem
@@ -192,6 +219,37 @@ namespace Multicad.Mc3D
         }
         public MirrorFeature? AddMirrorFeature(McObjectId[] sources, McObjectId plane) =>
             sources.Length != 0 && sources.All(Owns) && plane.GetObject() is WorkPlane ? Append(new MirrorFeature { _sources = sources.ToList(), _plane = plane }) : null;
+        public RectangularPatternFeature? AddRectangularPatternFeature(McObjectId[] sources, McGeomParam direction1, int count1, double step1, McGeomParam? direction2, int count2, double step2)
+        {
+            if (sources.Length == 0 || !sources.All(Owns) || direction1.IsNull || count1 < 1 || count2 < 1 || !double.IsFinite(step1 + step2)) return null;
+            var p = Append(new RectangularPatternFeature { _sources = sources.ToList(), _directions = new[] { direction1, direction2 }.OfType<McGeomParam>().Where(d => !d.IsNull).Select(d => (McGeomParam)d.Clone()).ToList() });
+            (p._sizeX, p._stepX, p._sizeY, p._stepY) = (p.Variable(count1), p.Variable(step1), p.Variable(count2), p.Variable(step2));
+            return p;
+        }
+        /// <summary>Hollows the body to a wall of the thickness, opening the faces (inside for Forward, outside for Reverse).</summary>
+        public ThicknessFeature? AddThicknessFeature(List<McObjectId> openFaces, double thickness, FeatureDirection direction)
+        {
+            if (!(thickness > 0) || !openFaces.All(f => f.IsFace && Owns(f))) return null;
+            var t = Append(new ThicknessFeature { _openFaces = openFaces.ToList(), Direction = direction });
+            t._thickness = t.Variable(thickness);
+            return t;
+        }
+        /// <summary>Turns the body about the world X, Y and Z axes through the origin (radians, applied in that order).</summary>
+        public AssocRotateFeature AddAssocRotateFeature(double x, double y, double z)
+        {
+            var r = Append(new AssocRotateFeature());
+            (r._x, r._y, r._z) = (r.Variable(x, true), r.Variable(y, true), r.Variable(z, true));
+            return r;
+        }
+        /// <summary>Revolves a profile of this body about an axis (an edge, a work axis or a drawing line, which joins the contents as a source).</summary>
+        public RevolveFeature? AddRevolveFeature(McObjectId profile, McGeomParam axis, double angle)
+        {
+            if (profile.GetObject() is not SketchProfile || !Owns(profile) || axis.IsNull || !(angle > 0 && angle <= 2 * Math.PI + 1e-12)) return null;
+            if (axis.ID.Sub == 0 && axis.ID.GetObject() is not HistoryItem && !_contents.Contains(axis.ID)) _contents.Add(axis.ID);
+            var f = Append(new RevolveFeature { _profile = profile, _axis = (McGeomParam)axis.Clone(), IsFull = angle >= 2 * Math.PI - 1e-12 });
+            (f._angle, f._angle2) = (f.Variable(angle, true), f.Variable(0, true));
+            return f;
+        }
         public FilletFeature? AddFilletFeature(List<McObjectId> edges, double radius) => EdgeFeature(() => new FilletFeature(), edges, radius);
         public ChamferFeature? AddChamferFeature(List<McObjectId> edges, double distance) => EdgeFeature(() => new ChamferFeature(), edges, distance);
         T? EdgeFeature<T>(Func<T> make, List<McObjectId> edges, double size) where T : EdgeFeature
