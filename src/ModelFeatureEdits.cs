@@ -41,6 +41,27 @@ internal static class ModelFeatureEdits
     /// <summary>The body's history item of type T with this id: OUT_OF_SCOPE when absent, UNSUPPORTED_ENTITY_TYPE when of another kind.</summary>
     internal static T Feature<T>(Body b, string? id, Action? cancel) where T : class => ModelProfileDiscovery348.Find<T>(b.Solid, id ?? "", cancel ?? (() => { }));
 
+    /// <summary>Joins the tool to the body's solid or cuts it away, as the feature the writer added asks.</summary>
+    internal static void Combine(Body b, Solid3d tool, bool cut, DocumentState state)
+    {
+        using var tx = state.Document.Database.TransactionManager.StartTransaction();
+        ((Solid3d)tx.GetObject(b.Source, OpenMode.ForWrite)).BooleanOperation(cut ? BooleanOperationType.Subtract : BooleanOperationType.Join, tool);
+        tx.Commit();
+    }
+
+    internal static PartFeatureOperation Operation(string value) => value switch
+    {
+        "add" => PartFeatureOperation.OperAdd, "cut" => PartFeatureOperation.OperCut,
+        _ => throw new DomainException("INVALID_ARGUMENT", "part_operation is add or cut.", false)
+    };
+
+    /// <summary>The body's solid volume now.</summary>
+    internal static double Volume(Body b, DocumentState state)
+    {
+        using var tx = state.Document.Database.TransactionManager.StartTransaction();
+        return ModelFeatureOracle.Read((Solid3d)tx.GetObject(b.Source, OpenMode.ForRead)).Volume;
+    }
+
     internal static ModifiedEntities Receipt(ModifyArguments args, EntityRef body) => new(args.OperationId, "committed", false, [body], [], [], [], "single_command");
 
     /// <summary>Write returns the feature it added or changed; Verify checks it after the rebuild.</summary>
