@@ -86,7 +86,8 @@ internal static class ModelFeatureEdits
             Need(b.Solid.RebuildPart(), "MODEL_UPDATE_FAILED", "The body did not rebuild without errors.");
             stage = "verify";
             verify(b, feature);
-            ModelViewFollowers.Verify(b.Solid, b.Views, job.CheckCancellation, true);
+            if (b.Solid.LastPartItemID == b.Views.LastHistoryItem) ModelViewFollowers.Verify(b.Solid, b.Views, job.CheckCancellation, true);
+            else ModelViewFollowers.VerifyAfterInsertion(b.Solid, b.Views, feature, job.CheckCancellation, true);
             EntityRef body;
             using (var tx = state.Document.Database.TransactionManager.StartTransaction())
             {
