@@ -9,6 +9,18 @@ internal static class ModelSketchLifecycleReader362
 {
     internal sealed record Discovery(object? Inventory, ModelSketchRead362[] Sketches);
 
+    internal static void Need([System.Diagnostics.CodeAnalysis.DoesNotReturnIf(false)] bool ok, string code, string message)
+    { if (!ok) throw new DomainException(code, message); }
+
+    /// <summary>A live sketch of the document's drawing with this id (OBJECT_NOT_FOUND otherwise).</summary>
+    internal static PlanarSketch Resolve(string id, Multicad.DatabaseServices.McDocument document, Action cancel)
+    {
+        cancel();
+        var sketch = document.GetObjectIds().FirstOrDefault(x => x.ToString().Equals(id, StringComparison.OrdinalIgnoreCase)).GetObjectOfType<PlanarSketch>();
+        Need(sketch is not null && sketch.Status != Multicad.Constants.McItemStatus.Erased, "OBJECT_NOT_FOUND", "No live sketch has this id.");
+        return sketch;
+    }
+
     /// <summary>Sketches of all Model Space bodies (paged, with include) and the requested ones.</summary>
     internal static Discovery Read(DocumentState state, Transaction tx, Action cancel, bool include, string? cursor, string[]? ids, string[] handles, string instance)
     {

@@ -1,0 +1,37 @@
+using System.Text.Json;
+using Multicad;
+using Multicad.Constants;
+using Multicad.DatabaseServices;
+using Multicad.Mc3D;
+using NanoCAD.Contracts;
+using Teigha.DatabaseServices;
+
+namespace NanoCADBridge;
+
+/// <summary>A work plane resolved by id and captured as it stands: its read, datum_token and a stored record with its direct dependents.</summary>
+internal static class ModelDatumPlaneState353
+{
+    internal sealed record Snapshot(WorkPlane Plane, McObjectId Body, McDocument Document, ModelDatumPlaneRead353 Read, string Token, JsonElement Stored);
+
+    /// <summary>A live work plane of the owner's drawing with this id (OBJECT_NOT_FOUND otherwise).</summary>
+    internal static WorkPlane Resolve(string id, McDocument owner, Action cancel)
+    {
+        cancel();
+        var found = owner.GetObjectIds().FirstOrDefault(x => x.ToString().Equals(id, StringComparison.OrdinalIgnoreCase)).GetObjectOfType<WorkPlane>();
+        if (found is null || found.Status == McItemStatus.Erased)
+            throw new DomainException("OBJECT_NOT_FOUND", "No live work plane has this id.", false, new { id });
+        return found;
+    }
+
+    /// <summary>The token is the datum_token inspect_model_history reports for the plane (with the body's handle when the body hosts it).</summary>
+    internal static Snapshot Capture(WorkPlane plane, Mc3dSolid body, DocumentState state, Transaction tx, Action cancel)
+    {
+        cancel();
+        var handle = plane.HostSolidID == body.ID
+            ? Validation.NormalizeHandle(ModelHistoryEditGuard.CurrentRepresentation(body, state, tx, cancel).Handle.ToString()) : null;
+        var read = ModelDatumPlaneReader353.Describe(plane, handle);
+        var dependents = plane.GetDependent().Select(id => id.ToString()).Order(StringComparer.OrdinalIgnoreCase).ToArray();
+        return new(plane, body.ID, plane.DbEntity.Document ?? ModelProfileDiscovery348.OwnerDocument(body, state), read, read.datum_token,
+            Wire.Element(new { datum = read, dependents }));
+    }
+}
