@@ -22,6 +22,15 @@ namespace Multicad.Mc3D
     {
         internal McObjectId _sketch;
         public McObjectId ParentSketchID => _sketch;
+        internal List<List<McObjectId>> _regions = new();
+        /// <summary>The loops of sketch elements the profile takes; none means every closed loop of its sketch.</summary>
+        public List<List<McObjectId>> GetRegions() => _regions.Select(r => r.ToList()).ToList();
+        public bool SetRegions(List<List<McObjectId>> loops)
+        {
+            if (_sketch.GetObject() is not PlanarSketch s || loops.Any(l => l.Count == 0 || !l.All(s.ContainsObject))) return false;
+            (_regions, _status) = (loops.Select(l => l.ToList()).ToList(), Constants.McItemStatus.NeedUpdate);
+            return true;
+        }
         /// <summary>The feature built from this profile, if any.</summary>
         public McObjectId Dependent3dFeatureID => GetDependent().FirstOrDefault(d => d.GetObject() is FeatureEntity);
         internal override IEnumerable<McObjectId> Inputs() => [_sketch];
@@ -40,6 +49,13 @@ namespace Multicad.Mc3D
     {
         internal McObjectId _profile, _distance, _taper, _distance2, _taper2;
         public McObjectId ProfileID => _profile;
+        /// <summary>Builds the extrusion from another profile of its body.</summary>
+        public bool SetProfileID(McObjectId profile)
+        {
+            if (profile.GetObject() is not SketchProfile p || p.HostSolidID != HostSolidID) return false;
+            (_profile, _status) = (profile, Constants.McItemStatus.NeedUpdate);
+            return true;
+        }
         public ExtrudeParamExtType Extent { get; set; }
         public ExtrudeParamExtType Extent2 { get; set; }
         public FeatureDirection Direction { get; set; }
@@ -306,7 +322,19 @@ namespace Multicad.Mc3D
         public WPLDefinitionType DefinitionType { get; internal set; }
         public List<McGeomParam>? GetDefinitionParams() => _definition.Select(p => (McGeomParam)p.Clone()).ToList();
         public McObjectId ParamVarID => _param;
-        public Plane3d? Position => new(_position.Origin, _position.DirU, _position.DirV);
+        /// <summary>An offset plane lies its parameter's distance along the normal of its base (a work plane or planar face).</summary>
+        public Plane3d? Position => _definition.Count == 1 && !_param.IsNull
+            ? PlaneOf(_definition[0].ID) is { } b ? new(b.Origin + b.Normal * Get(_param), b.DirU, b.DirV) : null
+            : new(_position.Origin, _position.DirU, _position.DirV);
+        /// <summary>Redefines an offset plane on another base; the base must be planar and not built on this plane.</summary>
+        public bool SetDefinitionParams(List<McGeomParam> references)
+        {
+            if (_param.IsNull || references.Count != 1 || PlaneOf(references[0].ID) is null || references[0].ID == ID
+                || references[0].ID.GetObject() is HistoryItem h && h.GetDependsOn(true, false).Contains(ID)) return false;
+            (_definition, _status) = (references.Select(r => (McGeomParam)r.Clone()).ToList(), Constants.McItemStatus.NeedUpdate);
+            return true;
+        }
+        internal static Plane3d? PlaneOf(McObjectId id) => id.IsNull ? null : id.GetObject() is WorkPlane w ? w.Position : Service.GetFEVGeometry(id)?.Plane;
         internal override IEnumerable<McObjectId> Inputs() => _definition.Select(p => p.ID).Append(_param);
     }
 

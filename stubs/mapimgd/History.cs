@@ -157,6 +157,15 @@ namespace Multicad.Mc3D
             return f;
         }
 
+        /// <summary>A work plane offset along the normal of a work plane or planar face; the offset lives in a document variable.</summary>
+        public WorkPlane? AddWorkPlane(McObjectId basePlane, double offset)
+        {
+            if (WorkPlane.PlaneOf(basePlane) is null || basePlane.IsFace && !Owns(basePlane) || !double.IsFinite(offset)) return null;
+            var plane = Append(new WorkPlane { DefinitionType = WPLDefinitionType.eDefParameterized, _definition = [new McGeomParam { ID = basePlane }] });
+            plane._param = plane.Variable(offset);
+            return plane;
+        }
+
         public LoftFeature? AddLoftFeature(McObjectId profile, McObjectId[] sections)
         {
             var all = sections.Prepend(profile).ToList();

@@ -39,6 +39,28 @@ namespace Multicad.Mc3D
         public McObjectId AddLine(Point3d start, Point3d end) => Add(new(EntityGeometryType.Line, start, end));
         public McObjectId AddArc(Point3d center, double radius, double startAngle, double endAngle) => Add(new(EntityGeometryType.CircArc, center, center, radius, startAngle, endAngle));
         McObjectId Add(SketchItem item) { var id = ID.Store!.NewId(); _items[id] = item; return id; }
+        /// <summary>Gives a line or arc new sketch coordinates; false for another kind of element.</summary>
+        public bool SetLine(McObjectId id, Point3d start, Point3d end) => Set(id, EntityGeometryType.Line, new(EntityGeometryType.Line, start, end));
+        public bool SetArc(McObjectId id, Point3d center, double radius, double startAngle, double endAngle) => Set(id, EntityGeometryType.CircArc, new(EntityGeometryType.CircArc, center, center, radius, startAngle, endAngle));
+        bool Set(McObjectId id, EntityGeometryType kind, SketchItem item) { if (_items.GetValueOrDefault(id)?.Kind != kind) return false; _items[id] = item; _status = McItemStatus.NeedUpdate; return true; }
+        /// <summary>Removes an element no constraint binds.</summary>
+        public bool RemoveObject(McObjectId id) =>
+            !Net.Items.Values.Any(c => new[] { c.FirstObject, c.SecondObject, c.ThirdObject }.Any(o => o?.ObjectId == id)) && _items.Remove(id) && (_status = McItemStatus.NeedUpdate) == McItemStatus.NeedUpdate;
+        /// <summary>Puts the sketch on a plane, lying on a face or work plane (or on none); its curves keep their sketch coordinates.</summary>
+        public bool SetPlane(Plane3d plane, McObjectId planarEntity)
+        {
+            if (!planarEntity.IsNull && (WorkPlane.PlaneOf(planarEntity) is not { } p || !Coplanar(p, plane))) return false;
+            (_plane, _support, _status) = (new(plane.Origin, plane.DirU, plane.DirV), planarEntity, McItemStatus.NeedUpdate);
+            return true;
+        }
+        static bool Coplanar(Plane3d a, Plane3d b) => Math.Abs(Math.Abs(a.Normal.DotProduct(b.Normal)) - 1) <= 1e-9 && Math.Abs((b.Origin - a.Origin).DotProduct(a.Normal)) <= 1e-7;
+        /// <summary>A sketch follows its support along the normal when the support moves.</summary>
+        internal override void UpdateCore()
+        {
+            base.UpdateCore();
+            if (WorkPlane.PlaneOf(_support) is { } p && Math.Abs(Math.Abs(p.Normal.DotProduct(_plane.Normal)) - 1) <= 1e-9)
+                _plane = new(_plane.Origin + p.Normal * (p.Origin - _plane.Origin).DotProduct(p.Normal), _plane.DirU, _plane.DirV);
+        }
 
         public bool IsInEditMode => !ID.IsNull && ID.Store!.EditSketch == ID;
         public bool EnterEditMode() { var store = ID.Store!; if (!store.EditSketch.IsNull || _status == McItemStatus.Erased) return false; store.EditSketch = ID; return true; }
