@@ -15,7 +15,7 @@ namespace NanoCADBridge;
 
 internal static class ModelHistoryWrite
 {
-    internal delegate P Resolver<T, P>(T edit, Mc3dSolid body, DocumentState state, Transaction tx, Action cancel);
+    internal delegate P Resolver<T, P>(T edit, Mc3dSolid body, DocumentState state, Transaction tx, Action cancel, string bridge);
 
     internal static void Need([DoesNotReturnIf(false)] bool ok, string code, string message, object? details = null)
     { if (!ok) throw new DomainException(code, message, false, details); }
@@ -28,6 +28,16 @@ internal static class ModelHistoryWrite
         return item;
     }
 
+    /// <summary>A face of the body named by its model_face_id in a face inventory whose face_token is still current (STALE_TOPOLOGY, SUBENTITY_NOT_FOUND otherwise).</summary>
+    internal static Multicad.McObjectId Face(Mc3dSolid body, string? faceId, string? token, DocumentState state, Transaction tx, string bridge, Action cancel)
+    {
+        var faces = Wire.Element(ModelFaceReader.Capture(ModelHistoryEditGuard.CurrentRepresentation(body, state, tx, cancel), state, bridge, CancellationToken.None, cancel));
+        Need(faces.GetProperty("face_token").GetString() == token, "STALE_TOPOLOGY", "Read the body's current model faces (face_token) first.");
+        var rows = faces.GetProperty("faces").EnumerateArray().Where(f => f.GetProperty("model_face_id").GetString()!.Equals(faceId, StringComparison.OrdinalIgnoreCase)).ToArray();
+        Need(rows.Length == 1, "SUBENTITY_NOT_FOUND", "The face is not a current face of the body.", new { face_id = faceId });
+        return Multicad.McObjectId.FromGsMarker(body.ID, long.Parse(rows[0].GetProperty("marker").GetString()!, System.Globalization.CultureInfo.InvariantCulture));
+    }
+
     static T[] Edits<T>(ModifyArguments args) where T : EditSpec
     {
         WriteSpace.Check(args);
@@ -36,17 +46,17 @@ internal static class ModelHistoryWrite
         return args.Operations.Cast<T>().ToArray();
     }
 
-    static (P Plan, Mc3dSolid Body, string Handle) Resolve<T, P>(T edit, Resolver<T, P> resolve, DocumentState state, Transaction tx, Action cancel) where T : EditSpec
+    static (P Plan, Mc3dSolid Body, string Handle) Resolve<T, P>(T edit, Resolver<T, P> resolve, DocumentState state, Transaction tx, Action cancel, string bridge) where T : EditSpec
     {
         Need(edit.Handles.Length == 1, "INVALID_ARGUMENT", "Name exactly one model body in handles.");
         var body = ModelProfileDiscovery348.Body(edit.Handles[0], state, tx);
         var handle = Validation.NormalizeHandle(ModelHistoryEditGuard.CurrentRepresentation(body, state, tx, cancel).Handle.ToString());
-        return (resolve(edit, body, state, tx, cancel), body, handle);
+        return (resolve(edit, body, state, tx, cancel, bridge), body, handle);
     }
 
     internal static void Preflight<T, P>(ModifyArguments args, DocumentState state, Transaction tx, Action? cancel, Resolver<T, P> resolve) where T : EditSpec
     {
-        foreach (var edit in Edits<T>(args)) Resolve(edit, resolve, state, tx, cancel ?? (() => { }));
+        foreach (var edit in Edits<T>(args)) Resolve(edit, resolve, state, tx, cancel ?? (() => { }), args.BridgeId);
     }
 
     /// <summary>apply makes one edit and returns its change record; receipt puts the records in the receipt; restored checks an undo.</summary>
@@ -62,7 +72,7 @@ internal static class ModelHistoryWrite
             undo = new McUndoPoint(false);
             undo.Start();
             using var tx = state.Document.Database.TransactionManager.StartTransaction();
-            var plans = edits.Select(edit => Resolve(edit, resolve, state, tx, job.CheckCancellation)).ToArray();
+            var plans = edits.Select(edit => Resolve(edit, resolve, state, tx, job.CheckCancellation, args.BridgeId)).ToArray();
             (started, stage) = (true, "native_edit");
             var changes = plans.Select((plan, index) => { job.CheckCancellation(); return apply(plan.Plan, index, new(args.BridgeId, args.DocumentId, plan.Handle), tx); }).ToArray();
             stage = "rebuild";

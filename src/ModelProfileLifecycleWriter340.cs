@@ -16,7 +16,7 @@ internal static class ModelProfileLifecycleWriter340
 
     internal static bool Handles(ModifyArguments args) => args.Operations.Any(e => e is ModelProfileLifecycleEdit340);
 
-    static Plan Resolve(ModelProfileLifecycleEdit340 edit, Mc3dSolid body, DocumentState state, Transaction tx, Action cancel)
+    static Plan Resolve(ModelProfileLifecycleEdit340 edit, Mc3dSolid body, DocumentState state, Transaction tx, Action cancel, string bridge)
     {
         if (edit.Action == "create_model_profile_on_sketch")
         {

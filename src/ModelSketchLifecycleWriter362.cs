@@ -15,7 +15,7 @@ internal static class ModelSketchLifecycleWriter362
 
     internal static bool Handles(ModifyArguments args) => args.Operations.Any(e => e is ModelSketchLifecycleEdit362);
 
-    static Plan Resolve(ModelSketchLifecycleEdit362 edit, Mc3dSolid body, DocumentState state, Transaction tx, Action cancel)
+    static Plan Resolve(ModelSketchLifecycleEdit362 edit, Mc3dSolid body, DocumentState state, Transaction tx, Action cancel, string bridge)
     {
         var sketch = ModelHistoryWrite.Member<PlanarSketch>(body, edit.SketchId, cancel);
         var history = ModelInventoryBudget.History(body, cancel);

@@ -18,7 +18,7 @@ internal static class ModelSketchVisibilityWriter436
 
     internal static bool Handles(ModifyArguments args) => args.Operations.Any(e => e is ModelSketchVisibilitySpec436);
 
-    static Plan Resolve(ModelSketchVisibilitySpec436 edit, Mc3dSolid body, DocumentState state, Transaction tx, Action cancel)
+    static Plan Resolve(ModelSketchVisibilitySpec436 edit, Mc3dSolid body, DocumentState state, Transaction tx, Action cancel, string bridge)
         => new(edit, body, ModelHistoryWrite.Member<PlanarSketch>(body, edit.SketchId, cancel), state, cancel);
 
     internal static void Preflight(ModifyArguments args, DocumentState state, Transaction tx, Action? cancel)

@@ -17,7 +17,7 @@ internal static class ModelSketchWriter
 
     internal static bool Handles(ModifyArguments args) => args.Operations.Any(e => e is ModelSketchEdit);
 
-    static Plan Resolve(ModelSketchEdit edit, Mc3dSolid body, DocumentState state, Transaction tx, Action cancel)
+    static Plan Resolve(ModelSketchEdit edit, Mc3dSolid body, DocumentState state, Transaction tx, Action cancel, string bridge)
     {
         var sketch = ModelHistoryWrite.Member<PlanarSketch>(body, edit.SketchId, cancel);
         if (edit.Operation == "set_model_sketch_frame")
