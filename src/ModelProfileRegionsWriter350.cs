@@ -8,6 +8,36 @@ namespace NanoCADBridge;
 /// <summary>Sets which regions of its sketch a profile takes (set_model_profile_regions); its read half finds the regions.</summary>
 internal static class ModelProfileRegionsWriter350
 {
+    sealed record Plan(SketchProfile Profile, List<List<Multicad.McObjectId>> Loops);
+
+    internal static bool Handles(NanoCAD.Contracts.ModifyArguments args) => args.Operations.Any(e => e is SetModelProfileRegionsEdit);
+
+    /// <summary>The token must be current; each index names one distinct region of the read.</summary>
+    static Plan Resolve(SetModelProfileRegionsEdit edit, Mc3dSolid body, DocumentState state, Transaction tx, Action cancel, string bridge)
+    {
+        var read = Read(edit.Handles[0], [edit.ProfileId], new Arguments(), state, tx, cancel)[0];
+        ModelHistoryWrite.Need(read.regions_token == edit.RegionsToken, "PRECONDITION_FAILED", "Read the profile's current regions_token first.", new { profile_id = edit.ProfileId });
+        ModelHistoryWrite.Need(edit.Regions.Length > 0 && edit.Regions.Distinct().Count() == edit.Regions.Length && edit.Regions.All(i => i >= 0 && i < read.regions.Length),
+            "INVALID_ARGUMENT", "regions lists distinct indexes of the profile's regions.", new { region_count = read.regions.Length });
+        var (profile, sketch) = ModelProfileElementsWriter358.Profile(body, edit.ProfileId, cancel);
+        var elements = sketch.GetContainingObjects(true, false, false);
+        return new(profile, edit.Regions.Select(i => read.regions[i].element_ids.Select(id => elements.First(x => x.ToString() == id)).ToList()).ToList());
+    }
+
+    internal static void Preflight(NanoCAD.Contracts.ModifyArguments args, DocumentState state, Transaction tx, Action? cancel)
+        => ModelHistoryWrite.Preflight<SetModelProfileRegionsEdit, Plan>(args, state, tx, cancel, Resolve);
+
+    static object Apply(Plan plan, int index, NanoCAD.Contracts.EntityRef body, Transaction tx)
+    {
+        ModelHistoryWrite.Need(plan.Profile.SetRegions(plan.Loops) && plan.Profile.GetRegions().Select(r => r.ToHashSet()).Zip(plan.Loops).All(p => p.First.SetEquals(p.Second)),
+            "MODEL_UPDATE_FAILED", "The profile does not take the requested regions.", new { index });
+        return new ModelFeatureMapping(index, body, plan.Profile.ID.ToString(), "set_model_profile_regions");
+    }
+
+    internal static NanoCAD.Contracts.Result Execute(NanoCAD.Contracts.ModifyArguments args, DocumentState state, NanoCAD.Ipc.WriteJob job, NanoCAD.Contracts.ReadContext context, NanoCAD.Ipc.JsonLog log)
+        => ModelHistoryWrite.Run<SetModelProfileRegionsEdit, Plan>(args, state, job, context, log, Resolve, Apply,
+            (receipt, changes) => receipt with { feature_mappings = changes.Cast<ModelFeatureMapping>().ToArray() });
+
     /// <summary>Each id must name a profile in the body's current history (OUT_OF_SCOPE otherwise) whose sketch is a sketch of that body.</summary>
     internal static ModelProfileRegionsRead350[] Read(string handle, string[] ids, Arguments args, DocumentState state, Transaction tx, Action cancel)
     {
@@ -17,8 +47,10 @@ internal static class ModelProfileRegionsWriter350
         {
             var (profile, sketch) = ModelProfileElementsWriter358.Profile(body, id, cancel);
             var (regions, open, complete) = Regions(sketch, cancel);
+            var taken = profile.GetRegions().Select(r => r.Select(x => x.ToString()).ToHashSet()).ToArray();
             var read = new ModelProfileRegionsRead350(profile.ID.ToString(), sketch.ID.ToString(), regions, open, complete,
-                ModelSketchConstraintObservation353.Read(body, sketch, cancel), ModelProfileDiscovery348.Token(new { regions, open }));
+                ModelSketchConstraintObservation353.Read(body, sketch, cancel), ModelProfileDiscovery348.Token(new { regions, open }),
+                regions.Select((r, i) => taken.Any(t => t.SetEquals(r.element_ids)) ? i : -1).Where(i => i >= 0).ToArray());
             budget.Add(read);
             return read;
         }).ToArray();
