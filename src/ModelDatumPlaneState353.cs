@@ -34,4 +34,24 @@ internal static class ModelDatumPlaneState353
         return new(plane, body.ID, plane.DbEntity.Document ?? ModelProfileDiscovery348.OwnerDocument(body, state), read, read.datum_token,
             Wire.Element(new { datum = read, dependents }));
     }
+
+    /// <summary>An offset work plane of the body for revision: its revision_token must be current.</summary>
+    internal static WorkPlane Revised(Mc3dSolid body, string handle, string id, string token, DocumentState state, Transaction tx, Action cancel)
+    {
+        var read = ModelDatumPlaneRevisionReader354.Read(handle, [id], new Arguments(), state, tx, cancel)[0];
+        ModelHistoryWrite.Need(read.revision_token == token, "PRECONDITION_FAILED", "Read the work plane's current revision_token first.", new { datum_id = id });
+        var plane = ModelHistoryWrite.Member<WorkPlane>(body, id, cancel);
+        ModelHistoryWrite.Need(!plane.ParamVarID.IsNull && plane.GetDefinitionParams() is [_], "UNSUPPORTED_ENTITY_TYPE", "Only an offset work plane is revised here.", new { datum_id = id });
+        return plane;
+    }
+
+    /// <summary>True when the plane lies parallel to its base at this distance along the base's normal.</summary>
+    internal static bool IsOffset(WorkPlane plane, double offset)
+    {
+        var source = plane.GetDefinitionParams()?.FirstOrDefault()?.ID ?? McObjectId.Null;
+        using var at = plane.Position;
+        using var basis = source.GetObjectOfType<WorkPlane>()?.Position ?? Service.GetFEVGeometry(source)?.Plane;
+        return at is not null && basis is not null && Math.Abs(Math.Abs(at.Normal.DotProduct(basis.Normal)) - 1) <= 1e-9
+            && Math.Abs((at.Origin - basis.Origin).DotProduct(basis.Normal) - offset) <= 1e-9 * Math.Max(1, Math.Abs(offset));
+    }
 }
