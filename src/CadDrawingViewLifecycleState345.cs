@@ -88,6 +88,18 @@ internal static class CadDrawingViewLifecycleState345
         return (refs.ToArray(), null);
     }
 
+    /// <summary>A view an edit regenerated, as the receipt reports it: its entity, native id, token now and Model sources.</summary>
+    internal sealed record Changed(EntityRef view_ref, string mc_id, string? view_token, string? view_token_unavailable_reason, EntityRef[]? source_refs);
+
+    internal static Changed Change(CadDrawingViewEditState.View view, CadDrawingViewEditState.Snapshot drawing, Transaction tx, StructureWriteArguments args, Action cancel)
+    {
+        CadDrawingViewEditState.Need(drawing.Views.Any(item => item.Id == view.Id && item.Entity == view.Entity), "The view is not in the reading it came from.", "OBJECT_IDENTITY_MISMATCH");
+        var entity = (Entity)tx.GetObject(view.Entity, OpenMode.ForRead);
+        var (token, reason) = TryToken(view.Native, entity, view.Layout, tx, cancel);
+        var sources = SourceRefs(view.Native.GetTop3dEntitiesInView(), entity.Database, tx, args.BridgeId, args.DocumentId, cancel).Refs;
+        return new(new(args.BridgeId, args.DocumentId, Handle(view.Entity)), view.Id.ToString(), token, reason, sources);
+    }
+
     /// <summary>Refuses a result whose wire form passes the byte limit.</summary>
     internal static void Bytes(object value, Action cancel, long limit)
     {

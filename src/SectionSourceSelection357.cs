@@ -58,6 +58,25 @@ internal static class SectionSourceSelection357
             "Existing section source settings changed.", "MODEL_UPDATE_FAILED");
     }
 
+    /// <summary>
+    /// What a fresh planar section supports: a straight two-point cut, perpendicular non-zero viewing and
+    /// vertical directions, at least one source, and existing sections whose selections are still Model bodies.
+    /// </summary>
+    internal static void RequireSupportedScope(CreateSectionViewEdit spec, JsonElement snapshot, Action cancel)
+    {
+        cancel();
+        var (a, b) = (spec.ViewingDirection, spec.VerticalDirection);
+        double Length(NanoCAD.Contracts.Point3 p) => Math.Sqrt(p.X * p.X + p.Y * p.Y + p.Z * p.Z);
+        SectionViewState.Need(spec.SourceHandles.Length > 0 && spec.SectionLine.Length == 2 && Length(a) > 1e-9 && Length(b) > 1e-9
+            && Math.Abs(a.X * b.X + a.Y * b.Y + a.Z * b.Z) <= 1e-9 * Length(a) * Length(b),
+            "A planar section needs sources, a two-point cut line and perpendicular viewing and vertical directions.", "INVALID_ARGUMENT");
+        var bodies = snapshot.GetProperty("common").GetProperty("bodies").EnumerateArray()
+            .Select(body => body.GetProperty("projection_id").GetString()).ToHashSet();
+        SectionViewState.Need(snapshot.GetProperty("section_settings").EnumerateArray().All(item => item.GetProperty("selected_source_ids") is var chosen
+                && (chosen.ValueKind == JsonValueKind.Null || chosen.EnumerateArray().All(id => bodies.Contains(id.GetString())))),
+            "An existing section selects bodies that are no longer Model solids.", "MODEL_STATE_UNAVAILABLE");
+    }
+
     internal static SectionSourceSelectionRead357 Read(Section section, DocumentState state, Transaction tx, Action cancel)
     {
         var selected = section.GetSourceObjects();

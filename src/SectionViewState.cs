@@ -101,7 +101,8 @@ internal static class SectionViewState
         return new
         {
             mc_id = section.ID.ToString(), name = section.Name,
-            state = section.State == Section.StateType.kPlane ? "Plane" : section.State.ToString(),
+            state = section.State == Section.StateType.kPlane ? "Plane" : section.State.ToString(), status = section.Status.ToString(),
+            associated_plane_id = section.AssociatedPlaneID.IsNull ? null : section.AssociatedPlaneID.ToString(),
             live_section_enabled = section.LiveSectionEnabled, vertices = section.Vertices.Select(Coordinates).ToArray(),
             viewing_direction = Coordinates(section.ViewingDirection), vertical_direction = Coordinates(section.VerticalDirection),
             source_selection = section.GetSourceObjects() is null ? "all_model_bodies" : "selected_bodies",

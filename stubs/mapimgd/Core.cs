@@ -13,6 +13,7 @@ using Teigha.DatabaseServices;
 
 namespace Multicad
 {
+    [System.Text.Json.Serialization.JsonConverter(typeof(McObjectIdJson))]
     public readonly struct McObjectId : IEquatable<McObjectId>
     {
         internal readonly int Doc;
@@ -48,6 +49,13 @@ namespace Multicad
         public static bool operator ==(McObjectId a, McObjectId b) => a.Equals(b);
         public static bool operator !=(McObjectId a, McObjectId b) => !a.Equals(b);
         public override string ToString() => IsNull ? "0" : $"{Doc}:{(Key < 0 ? "~" + (-Key) : Key.ToString("X"))}" + (Sub == 0 ? "" : $"/{"FEV"[Sub - 1]}{GsMarker}");
+    }
+
+    /// <summary>In JSON an id is its text.</summary>
+    internal sealed class McObjectIdJson : System.Text.Json.Serialization.JsonConverter<McObjectId>
+    {
+        public override McObjectId Read(ref System.Text.Json.Utf8JsonReader reader, Type type, System.Text.Json.JsonSerializerOptions options) => throw new NotSupportedException();
+        public override void Write(System.Text.Json.Utf8JsonWriter writer, McObjectId value, System.Text.Json.JsonSerializerOptions options) => writer.WriteStringValue(value.ToString());
     }
 
     public abstract class McObject : IDisposable
@@ -270,6 +278,8 @@ namespace Multicad.DatabaseServices
                 var space = (BlockTableRecord)tx.GetObject(document.SpaceId, OpenMode.ForWrite);
                 var host = o.CreateHostEntity();
                 host.SetDatabaseDefaults(store.Db);
+                // Drawing views go to the VIEWS layer when the drawing has one.
+                if (o is DrawingView && ((LayerTable)tx.GetObject(store.Db.LayerTableId, OpenMode.ForRead)).Has("VIEWS")) host.Layer = "VIEWS";
                 store.Bind(o, space.AppendEntity(host));
                 tx.AddNewlyCreatedDBObject(host, true);
             });

@@ -113,6 +113,10 @@ namespace Multicad.Mc3D
             return true;
         }
         public StateType State { get; set; }
+        /// <summary>Ok once the section has a cut line.</summary>
+        public McItemStatus Status => _vertices.Length >= 2 ? McItemStatus.Ok : McItemStatus.NeedUpdate;
+        /// <summary>The stand-in never ties a section to a datum plane.</summary>
+        public McObjectId AssociatedPlaneID => McObjectId.Null;
         public bool LiveSectionEnabled { get; set; }
         public Vector3d VerticalDirection { get; set; } = Vector3d.ZAxis;
         public Vector3d ViewingDirection { get; set; } = Vector3d.YAxis;
