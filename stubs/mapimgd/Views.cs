@@ -8,7 +8,7 @@ namespace Multicad.Mc3D
 {
     public class DrawingView : HistoryItem
     {
-        public enum ViewDirectionType { Front, kViewFront = Front, Top, Bottom, Left, Right, IsoTopLeft, IsoTopRight, IsoBottomLeft, IsoBottomRight }
+        public enum ViewDirectionType { kViewFront, Front = kViewFront, Top, Bottom, Left, Right, IsoTopLeft, IsoTopRight, IsoBottomLeft, IsoBottomRight }
         internal List<McObjectId> _sources = new();
         internal McObjectId _section, _root;
         internal bool _isSection;
