@@ -59,30 +59,40 @@ namespace Multicad.Mc3D
             return child;
         }
 
-        /// <summary>The source bodies' edges projected onto the sheet; arcs seen edge-on or obliquely become 16 segments.</summary>
+        /// <summary>
+        /// The source bodies' edges projected onto the sheet; arcs seen edge-on or obliquely become 16 segments.
+        /// A section view shows only what lies beyond its section's cut plane (through the first vertex, facing the viewing direction).
+        /// </summary>
         public List<EntityGeometry>? GetViewGeometry(bool supergeom, int flags = 0)
         {
             var (proj, place, k) = (ProjPlane, ViewPlane, DbEntity.DScale);
             Point3d Map(Point3d p) { var (x, y) = proj.ToPlane(p); return place.ToWorld(x * k, y * k); }
+            var cut = IsBasedOnSection && _section.GetObject() is Section { Vertices.Length: >= 2 } s ? (s.Vertices[0], s.ViewingDirection) : ((Point3d, Vector3d)?)null;
+            double Side(Point3d p) => cut is var (o, d) ? (p - o).DotProduct(d) : 1;
             var result = new List<EntityGeometry>();
+            void Segment(Point3d a, Point3d b)
+            {
+                double sa = Side(a), sb = Side(b);
+                if (sa < 0 && sb < 0) return;
+                if (sa < 0) a = a + (b - a) * (sa / (sa - sb)); else if (sb < 0) b = a + (b - a) * (sa / (sa - sb));
+                if (a.DistanceTo(b) > 1e-12) result.Add(new(new LineSeg3d(Map(a), Map(b))));
+            }
             foreach (var source in _sources)
                 foreach (var edge in McTopology.Of(source).Where(s => s.Kind == 2))
                 {
                     var curve = edge.Geometry().AsCurve();
-                    if (curve is LineSeg3d line) result.Add(new(new LineSeg3d(Map(line.StartPoint), Map(line.EndPoint))));
-                    else if (curve is CircArc3d arc && Math.Abs(arc.Normal.DotProduct(proj.Normal)) > 1 - 1e-9)
+                    if (curve is LineSeg3d line) Segment(line.StartPoint, line.EndPoint);
+                    else if (curve is CircArc3d arc && Math.Abs(arc.Normal.DotProduct(proj.Normal)) > 1 - 1e-9
+                        && Enumerable.Range(0, 17).All(i => Side(arc.PointAt(arc.StartAng + (arc.EndAng - arc.StartAng) * i / 16)) >= 0))
                     {
                         var sign = arc.Normal.DotProduct(proj.Normal);
                         var r = place.DirU * proj.ToPlane(proj.Origin + arc.RefVector).U + place.DirV * proj.ToPlane(proj.Origin + arc.RefVector).V;
                         result.Add(new(sign > 0 ? new CircArc3d(Map(arc.Center), place.Normal, r, arc.Radius * k, arc.StartAng, arc.EndAng)
                             : new CircArc3d(Map(arc.Center), place.Normal, r, arc.Radius * k, -arc.EndAng, -arc.StartAng)));
                     }
-                    else if (curve is CircArc3d oblique)
+                    else if (curve is CircArc3d split)
                         for (int i = 0; i < 16; i++)
-                        {
-                            double a0 = oblique.StartAng + (oblique.EndAng - oblique.StartAng) * i / 16, a1 = oblique.StartAng + (oblique.EndAng - oblique.StartAng) * (i + 1) / 16;
-                            result.Add(new(new LineSeg3d(Map(oblique.PointAt(a0)), Map(oblique.PointAt(a1)))));
-                        }
+                            Segment(split.PointAt(split.StartAng + (split.EndAng - split.StartAng) * i / 16), split.PointAt(split.StartAng + (split.EndAng - split.StartAng) * (i + 1) / 16));
                 }
             return result;
         }
