@@ -23,8 +23,16 @@ internal static class ModelSketchLifecycleReader362
             var consumers = profiles.SelectMany(id => ModelProfileDiscovery348.Consumers(id.GetObjectOfType<SketchProfile>()!, history)).Distinct().ToArray();
             return new ModelSketchRead362(sketch.ID.ToString(), new EntityRef(instance, state.Id, x.Handle), ModelProfileDiscovery348.Id(sketch.HostSolidID),
                 sketch.Name, sketch.Status.ToString(), sketch.IsSuppressed, sketch.IsInEditMode, ModelSketchSupport.Read(sketch),
-                sketch.GetContainingObjects(true, false, false).Select(id => id.ToString()).ToArray(), profiles.Select(id => id.ToString()).ToArray(), consumers);
+                sketch.GetContainingObjects(true, false, false).Select(id => id.ToString()).ToArray(), profiles.Select(id => id.ToString()).ToArray(), consumers, Inputs(sketch, state, tx, cancel));
         }).ToArray();
         return new(inventory, sketches);
+    }
+
+    /// <summary>The sketch's constraint inputs and binding token; null when its constraint network cannot be read.</summary>
+    static object? Inputs(PlanarSketch sketch, DocumentState state, Transaction tx, Action cancel)
+    {
+        using var manager = NativeSketchMembers385.Manager(sketch, false);
+        try { return manager?.GetAllConstraints() is { } keys ? NativeSketchMembers385.Capture(sketch, state, tx, cancel, manager, keys).Stored : null; }
+        catch (DomainException) { return null; }
     }
 }
