@@ -9,7 +9,7 @@ namespace NanoCADBridge;
 /// (snake_case, angles in *_degrees), read by ModelManufacturingWriter.
 /// </summary>
 [WireType("add_model_hole", "set_model_hole", "add_model_thread", "set_model_thread", "add_model_circular_pattern", "set_model_circular_pattern",
-    "add_model_mirror", "set_model_mirror", "add_model_loft", "set_model_loft", "add_model_sweep", "set_model_sweep", "set_model_extrusion_extent")]
+    "add_model_mirror", "set_model_mirror", "add_model_loft", "set_model_loft", "add_model_sweep", "set_model_sweep")]
 internal sealed class ModelManufacturingEdit : EditSpec
 {
     public string Operation { get; set; } = "";
