@@ -16,7 +16,10 @@ public sealed class BridgeApplication : IExtensionApplication
 {
     DocumentRegistry? _documents;
     CadReader? _reader;
+    CadWriter? _writer;
     PipeServer? _server;
+    /// <summary>The recorded result of each write by its operation_id: the same operation_id again is answered from here.</summary>
+    readonly Dictionary<string, Result> _ledger = new();
 
     public string BridgeId { get; private set; } = "";
 
@@ -26,12 +29,36 @@ public sealed class BridgeApplication : IExtensionApplication
         var log = new JsonLog();
         _documents = new DocumentRegistry();
         _reader = new CadReader(BridgeId, _documents, log);
+        _writer = new CadWriter(BridgeId, _documents, log);
         _server = new PipeServer(PipeServer.ConfiguredName, Handle, log);
         Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage($"NanoCADBridge: pipe {_server.Name}, bridge id {BridgeId}\n");
     }
 
     /// <summary>Runs one request; the pipe server calls it on the thread that called Initialize.</summary>
-    internal Result Handle(Request request, CancellationToken cancellation) => _reader!.Execute(request, cancellation);
+    internal Result Handle(Request request, CancellationToken cancellation) => request.operation switch
+    {
+        "create_entities" => Write(request, () => Validation.Read<CreateArguments>(request.arguments), cancellation),
+        "modify_entities" => Write(request, () => Validation.Read<ModifyArguments>(request.arguments), cancellation),
+        "modify_structure" => Write(request, () => Validation.Read<StructureWriteArguments>(request.arguments), cancellation),
+        "set_model_parameter" => Write(request, () => Validation.Read<ModelParameterArguments>(request.arguments), cancellation),
+        _ => _reader!.Execute(request, cancellation),
+    };
+
+    /// <summary>Preflight, then Execute with a job that answers a repeated operation_id from the ledger.</summary>
+    Result Write(Request request, Func<IWriteArguments> read, CancellationToken cancellation)
+    {
+        try
+        {
+            var args = read();
+            if (string.IsNullOrEmpty(args.OperationId)) throw new DomainException("INVALID_ARGUMENT", "operation_id is required.");
+            var job = new WriteJob(request.operation, request.requestId, args.OperationId, args, cancellation, _ledger);
+            if (job.Replayed is { } recorded) return recorded;
+            var state = _writer!.Preflight(args, false);
+            return _writer.Execute(job, state);
+        }
+        catch (DomainException error) { return Result.Fail(request.requestId, error.Error, null); }
+        catch (OperationCanceledException) { return Result.Fail(request.requestId, new DomainError("CANCELLED", "The client went away before the write started."), null); }
+    }
 
     public void Terminate()
     {
