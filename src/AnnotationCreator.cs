@@ -5,7 +5,7 @@ using Teigha.Geometry;
 namespace NanoCADBridge;
 
 /// <summary>
-/// Builds text multileaders, tables and hatches in local XY with the styles Resolve found (style:
+/// Builds text multileaders, tables and hatches (an associative one empty) in local XY with the styles Resolve found (style:
 /// the text style; annotationStyle: the multileader or table style), and completes them once they
 /// are in the database.
 /// </summary>
@@ -19,6 +19,8 @@ internal static class AnnotationCreator
         MLeaderSpec leader => Leader(leader, style, annotationStyle),
         TableSpec table => Table(table, annotationStyle),
         HatchSpec hatch => Hatch(hatch),
+        // Its boundary, pattern and association are set by CadAssociativeHatch.Complete once it is in the database.
+        AssociativeHatchSpec => new Hatch(),
         _ => throw Invalid("Unsupported annotation type."),
     };
 
