@@ -142,6 +142,32 @@ public sealed class CreateTests : IDisposable
     }
 
     [Fact]
+    public void SolidsFromFacesCurvesAndFinishes()
+    {
+        var box = _bridge.Create(new { type = "solid", kind = "box", center = P(0, 0, 0), size = P(10, 10, 10) })[0];
+        var topology = _bridge.Data("inspect_solid_topology", new { handles = new[] { box } });
+        var token = topology.GetProperty("snapshot_token").GetString();
+        var top = topology.GetProperty("faces").EnumerateArray().First(f => f.GetProperty("bounds").GetProperty("min")[2].GetDouble() > 4.9).GetProperty("native_id").GetString();
+        var edge = topology.GetProperty("edges")[0].GetProperty("native_id").GetString();
+        var path = _bridge.Create(new { type = "line", start = P(0, 20), end = P(10, 20) })[0];
+        var spline = _bridge.Create(new { type = "spline", degree = 1, control_points = new[] { P(0, 30), P(10, 30) }, knots = new[] { 0.0, 0, 1, 1 } })[0];
+        var h = _bridge.Create(
+            new { type = "face_profile_solid", profile_face = new { handle = box, topology_token = token, face_id = top }, distance = 2 },
+            new { type = "curve_solid", path_handle = path, radius = 1 },
+            new { type = "curve_spline", spline_handle = spline, height = 3 },
+            new { type = "solid_finishing_copy", source_handle = box, kind = "fillet_copy", topology_token = token, subentities = new[] { edge }, size = 1 },
+            new { type = "swept_solid", profile = new[] { P(0, 0), P(2, 0), P(2, 2) }, height = 3 });
+        Assert.Equal(200, Geometry(h[0]).GetProperty("volume").GetDouble(), 6);
+        Assert.Equal([-5, -5, 5], Xyz(Geometry(h[0]).GetProperty("bounds").GetProperty("min")));
+        Assert.Equal(10 * Math.PI, Geometry(h[1]).GetProperty("volume").GetDouble(), 0);
+        Assert.Equal(30, Geometry(h[2]).GetProperty("area").GetDouble(), 9);
+        Assert.Equal(1000, Geometry(h[3]).GetProperty("volume").GetDouble(), 6);
+        Assert.Equal(6, Geometry(h[4]).GetProperty("volume").GetDouble(), 6);
+        // A finish bound to another snapshot refuses before anything is cloned.
+        Assert.Equal("STALE_TOPOLOGY", _bridge.Write("create_entities", new { entities = new[] { new { type = "solid_finishing_copy", source_handle = box, kind = "fillet_copy", topology_token = "0", subentities = new[] { edge }, size = 1 } } }).GetProperty("error").GetProperty("code").GetString());
+    }
+
+    [Fact]
     public void ModelExtrusionMakesABodyWithHistory()
     {
         var result = _bridge.Write("create_entities", new
@@ -180,6 +206,9 @@ public sealed class CreateTests : IDisposable
         Assert.Equal(once.GetProperty("data").GetProperty("created")[0].GetProperty("handle").GetString(), again.GetProperty("data").GetProperty("created")[0].GetProperty("handle").GetString());
         Assert.True(again.GetProperty("data").GetProperty("replayed").GetBoolean());
         Assert.Equal(2, _bridge.Data("query_objects").GetProperty("items").GetArrayLength());
+
+        using (var readOnly = new Drawing(readOnly: true))
+            Assert.Equal("DOCUMENT_READ_ONLY", Code(_bridge.Write("create_entities", new { entities = new[] { line } })));
 
         db.Insunits = UnitsValue.Inches;
         Assert.Equal("UNSUPPORTED_UNITS", Code(_bridge.Write("create_entities", new { entities = new[] { line } })));

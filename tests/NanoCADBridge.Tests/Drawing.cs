@@ -10,7 +10,8 @@ namespace NanoCADBridge.Tests;
 /// <summary>Opens a fresh drawing in the stand-in host for one test and closes it afterwards.</summary>
 public sealed class Drawing : IDisposable
 {
-    public Document Document { get; } = Application.DocumentManager.Open(Path.Combine(Path.GetTempPath(), $"test-{Guid.NewGuid():N}.dwg"));
+    public Drawing(bool readOnly = false) { Document = Application.DocumentManager.Open(Path.Combine(Path.GetTempPath(), $"test-{Guid.NewGuid():N}.dwg"), readOnly); }
+    public Document Document { get; }
     public Database Database => Document.Database;
 
     /// <summary>Appends entities to Model space in one committed transaction and returns their ids.</summary>
