@@ -110,6 +110,24 @@ public sealed class CreateTests : IDisposable
     }
 
     [Fact]
+    public void DimensionWithAssociationsFollowsItsSources()
+    {
+        var line = _bridge.Create(new { type = "line", start = P(0, 0), end = P(8, 0) })[0];
+        var result = _bridge.Write("create_entities", new
+        {
+            entities = new[] { new { type = "dimension", kind = "aligned", first = P(0, 0), second = P(8, 0), dim_line_point = P(4, 3),
+                associations = new[] { new { role = "xline1", handle = line, snap = "start" }, new { role = "xline2", handle = line, snap = "end" } } } },
+        });
+        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
+        Assert.Contains(result.GetProperty("warnings").EnumerateArray(), w => w.GetString()!.StartsWith("NATIVE_DIMENSION_ASSOCIATION"));
+        var dimension = result.GetProperty("data").GetProperty("created")[0].GetProperty("handle").GetString()!;
+        Assert.Equal(8, Geometry(dimension).GetProperty("measurement").GetDouble(), 9);
+        // A binding to a point the source does not have is refused before anything is written.
+        var wrong = _bridge.Write("create_entities", new { entities = new[] { new { type = "dimension", first = P(0, 0), second = P(8, 0), associations = new[] { new { role = "xline1", handle = line, snap = "center" } } } } });
+        Assert.False(wrong.GetProperty("success").GetBoolean());
+    }
+
+    [Fact]
     public void SolidsAndCopiesReadBackAsAsked()
     {
         var h = _bridge.Create(
