@@ -22,9 +22,10 @@ internal sealed class NativeOwnedMetadata
 
     /// <summary>
     /// The owned data: the extension dictionary's entries (with includeDictionary), whether it has
-    /// fields, its reactors (with includeReactors) and extended data; each entry goes to add.
+    /// fields, its reactors (with includeReactors) and extended data; each entry goes to add. A list
+    /// of records (the dictionary's entries, then one of the rest), as CadSolidReplacement409 reads it.
     /// </summary>
-    public static object Capture(Entity entity, Transaction tx, Action cancel, bool includeDictionary, Action<object>? add = null, bool includeReactors = true)
+    public static object[] Capture(Entity entity, Transaction tx, Action cancel, bool includeDictionary, Action<object>? add = null, bool includeReactors = true)
     {
         cancel();
         object[]? dictionary = null;
@@ -32,11 +33,11 @@ internal sealed class NativeOwnedMetadata
             dictionary = ((DBDictionary)tx.GetObject(entity.ExtensionDictionary, OpenMode.ForRead)).Cast<DBDictionaryEntry>()
                 .Select(e => { cancel(); object item = new { key = e.Key, type = tx.GetObject(e.Value, OpenMode.ForRead).GetType().Name, handle = e.Value.Handle.ToString() }; add?.Invoke(item); return item; }).ToArray();
         using var reactors = entity.GetPersistentReactorIds();
-        return new
+        return [.. dictionary ?? [], new
         {
             extension_dictionary = dictionary, has_fields = entity.HasFields,
             reactors = includeReactors ? reactors.Select(id => id.Handle.ToString()).OrderBy(h => h, StringComparer.Ordinal).ToArray() : null,
             xdata = entity.XData is { } xdata ? Buffer(xdata, cancel, add ?? (_ => { })) : null,
-        };
+        }];
     }
 }
