@@ -19,6 +19,8 @@ internal static class AnnotationCreator
         MLeaderSpec leader => Leader(leader, style, annotationStyle),
         TableSpec table => Table(table, annotationStyle),
         HatchSpec hatch => Hatch(hatch),
+        // Its pattern, plane and loops are set by CadAssociativeHatch.Complete once it is in the database.
+        AssociativeHatchSpec => new Hatch(),
         _ => throw Invalid("Unsupported annotation type."),
     };
 

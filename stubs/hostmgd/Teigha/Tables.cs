@@ -134,13 +134,14 @@ public sealed class Database : DisposableWrapper
         => TryGetObjectId(handle, out var id) ? id : throw new Runtime.Exception(ErrorStatus.KeyNotFound, "Unknown handle.");
 
     internal DBObject? Lookup(long handle) => _objects.GetValueOrDefault(handle);
-    /// <summary>Gives the object a handle in this database, owned by owner, and raises ObjectAppended.</summary>
-    internal ObjectId Add(DBObject obj, ObjectId owner)
+    /// <summary>Gives the object a handle in this database, owned by owner, and raises ObjectAppended (unless quiet: a part made on first read, outside any transaction).</summary>
+    internal ObjectId Add(DBObject obj, ObjectId owner, bool quiet = false)
     {
         if (!obj.ObjectId.IsNull) throw new Runtime.Exception(ErrorStatus.InvalidInput, "Object is already in a database.");
         var id = new ObjectId(this, _nextHandle++);
         obj.ObjectId = id; obj.OwnerId = owner;
         _objects[id.Handle.Value] = obj;
+        if (quiet) return id;
         TransactionManager.TopTransaction?.Added(obj);
         ObjectAppended?.Invoke(this, new ObjectEventArgs(obj));
         return id;
@@ -221,7 +222,7 @@ public class BlockTableRecord : SymbolTableRecord, IEnumerable
     {
         get
         {
-            if (_drawOrder.IsNull && !ObjectId.IsNull) { _drawOrder = Database.Add(new DrawOrderTable(), ObjectId); }
+            if (_drawOrder.IsNull && !ObjectId.IsNull) { _drawOrder = Database.Add(new DrawOrderTable(), ObjectId, true); }
             return _drawOrder;
         }
     }
