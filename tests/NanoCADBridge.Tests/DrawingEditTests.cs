@@ -291,4 +291,30 @@ public sealed class DrawingEditTests : IDisposable
         Assert.Equal(("NO", "42"), (attribute.GetProperty("tag").GetString(), attribute.GetProperty("text").GetString()));
         Assert.Equal("OBJECT_NOT_FOUND", Code(Structure(new { type = "nested_attribute", reference = H(nested), tag = "XX", value = "42" })));
     }
+    [Fact]
+    public void EditKindsDoNotShareARequestAndLockedTargetsStay()
+    {
+        var (circle, line) = (Circle(0, 5), _bridge.Drawing.Line());
+        object Radius(double radius) => new { type = "drawing_circle", handles = new[] { H(circle) }, radius };
+        Assert.Equal("INVALID_OPERATION_ORDER", Code(Modify(Radius(7), new { type = "move", handles = new[] { H(line) }, displacement = new { x = 0, y = 5, z = 0 } })));
+        Assert.Equal("INVALID_OPERATION_ORDER", Code(Structure(new { type = "create_group", name = "G1", handles = new[] { H(line) } }, new { type = "create_layer", name = "A" })));
+        Assert.Empty(Names("groups"));
+        Assert.Equal(["0"], Names("layers"));
+        Ok(Structure(new { type = "set_layer", name = "0", locked = true }));
+        Assert.Equal("LAYER_UNAVAILABLE", Code(Modify(Radius(9))));
+        Assert.Equal(5, Geometry(circle).GetProperty("radius").GetDouble(), 9);
+    }
+
+    [Fact]
+    public void ARepeatedOperationIdAnswersFromTheLedger()
+    {
+        var array = Array(_bridge.Drawing.Line());
+        var explode = new { operation_id = "explode-1", operations = new[] { new { type = "native_explode", handles = new[] { array } } } };
+        var first = Ok(_bridge.Write("modify_entities", explode));
+        var again = _bridge.Write("modify_entities", explode);
+        Assert.Equal(first.GetProperty("created").ToString(), Ok(again).GetProperty("created").ToString());
+        var erase = new { operation_id = "erase-1", operations = new[] { new { type = "erase", handles = new[] { first.GetProperty("created")[0].GetProperty("handle").GetString() } } } };
+        Assert.Equal(Ok(_bridge.Write("modify_entities", erase)).GetProperty("erased").ToString(), Ok(_bridge.Write("modify_entities", erase)).GetProperty("erased").ToString());
+        Assert.Equal(5, _bridge.Data("query_objects").GetProperty("items").GetArrayLength());
+    }
 }

@@ -81,7 +81,7 @@ public sealed class GenericEditTests : IDisposable
         var frame = _bridge.Drawing.Append(new FeatureControlFrame("{\\Fgdt;j}%%v0.1", Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis))[0];
         var data = Ok(Modify(new { type = "set_tolerance", handles = new[] { H(frame) }, text = "{\\Fgdt;u}%%v0.05" }));
         Assert.Equal("{\\Fgdt;u}%%v0.05", data.GetProperty("tolerance_changes")[0].GetProperty("text").GetString());
-        Assert.Contains("0.05", Geometry(frame).ToString());
+        Assert.Equal("{\\Fgdt;u}%%v0.05", Geometry(frame).GetProperty("text").GetString());
         Assert.Equal("UNSUPPORTED_ENTITY_TYPE", Code(Modify(new { type = "set_tolerance", handles = new[] { H(_bridge.Drawing.Line()) }, text = "x" })));
     }
 
@@ -211,7 +211,7 @@ public sealed class GenericEditTests : IDisposable
         var viewport = data.GetProperty("changes")[0].GetProperty("target").GetProperty("handle").GetString();
         Ok(Structure(new { type = "set_viewport", handle = viewport, view_height = 25, locked = true }));
         var read = Section("viewports").Single(r => r.GetProperty("ref").GetProperty("handle").GetString() == viewport).GetProperty("properties");
-        Assert.Contains("25", read.ToString());
+        Assert.Equal((25.0, true, 100.0), (read.GetProperty("view_height").GetDouble(), read.GetProperty("is_locked").GetBoolean(), read.GetProperty("width").GetDouble()));
 
         var outline = new Polyline();
         foreach (var (x, y) in new[] { (60.0, 70.0), (140.0, 70.0), (100.0, 130.0) }) outline.AddVertexAt(outline.NumberOfVertices, new Point2d(x, y), 0, 0, 0);
@@ -224,6 +224,7 @@ public sealed class GenericEditTests : IDisposable
         }
         Ok(Structure(new { type = "clip_viewport", handle = viewport, boundary = H(boundary) }));
         Assert.Contains(H(boundary), Section("viewport_clipping").Single(r => r.GetProperty("ref").GetProperty("handle").GetString() == viewport).ToString());
+        Assert.True(Section("viewports").Single(r => r.GetProperty("ref").GetProperty("handle").GetString() == viewport).GetProperty("properties").GetProperty("clipped").GetBoolean());
         Assert.Equal("INVALID_ARGUMENT", Code(Structure(new { type = "clip_viewport", handle = viewport, boundary = H(_bridge.Drawing.Line()) })));
 
         Ok(Structure(new { type = "delete_viewport", handle = viewport }));
