@@ -16,6 +16,8 @@ public sealed class Bridge : IDisposable
 
     public Bridge()
     {
+        // The host loads the MultiCAD assemblies before the plug-in starts; its model reads look for them.
+        foreach (var name in new[] { "mapimgd", "MapiBaseTypes" }) System.Reflection.Assembly.Load(name);
         Environment.SetEnvironmentVariable("NANOCAD_BRIDGE_PIPE", $"nanocad-test-{Guid.NewGuid():N}");
         App.Initialize();
     }
