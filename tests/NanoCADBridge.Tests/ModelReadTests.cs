@@ -61,6 +61,7 @@ public sealed class ModelReadTests : IDisposable
         Assert.True(deletion.GetProperty("eligible").GetBoolean());
         Assert.Equal(64, deletion.GetProperty("deletion_token").GetString()!.Length);
 
+        Assert.Equal("INVALID_ARGUMENT", _bridge.Error("inspect_model_history"));
         Assert.Equal("OBJECT_NOT_FOUND", _bridge.Error("inspect_model_history", new { handles = new[] { "FFFF" } }));
         Assert.Equal("OUT_OF_SCOPE", _bridge.Error("inspect_model_history", new { handles = new[] { PaperLine() } }));
         Assert.Equal("UNSUPPORTED_ENTITY_TYPE", _bridge.Error("inspect_model_history", new { handles = new[] { _bridge.Drawing.Line().Handle.ToString() } }));
