@@ -40,6 +40,7 @@ internal static class Validation
         if (operation is "inspect_objects" or "analyze_geometry" or "inspect_solid_topology" or "get_model_variables" or "inspect_sketch_constraints" or "inspect_constraints" or "get_drawing_views" && args.Handles is not { Length: > 0 })
             throw Invalid("handles must name at least one object.");
         if (operation == "inspect_model_history" && args.Handles is null) throw Invalid("handles names the bodies whose history is read.");
+        if (operation == "inspect_constraints" && args.Handles!.Select(NormalizeHandle).Distinct().Count() != args.Handles!.Length) throw Invalid("handles names each object once.");
         if (operation == "inspect_solid_topology" && args.Handles!.Length != 1) throw Invalid("inspect_solid_topology reads exactly one handle.");
         if (operation == "inspect_sketch_constraints" && string.IsNullOrEmpty(args.ModelObjectId)) throw Invalid("model_object_id names the sketch to inspect.");
         if (args.GeometryStartIndex < 0 || args.GeometryPageSize is < 1 or > 1000) throw Invalid("geometry_start_index must not be negative and geometry_page_size must be between 1 and 1000.");

@@ -126,6 +126,7 @@ public sealed class ModelReadTests : IDisposable
 
         Assert.Equal("OUT_OF_SCOPE", _bridge.Error("inspect_constraints", new { handles = new[] { PaperLine() } }));
         Assert.Equal("OBJECT_NOT_FOUND", _bridge.Error("inspect_constraints", new { handles = new[] { "FFFF" } }));
+        Assert.Equal("INVALID_ARGUMENT", _bridge.Error("inspect_constraints", new { handles = new[] { a.Handle.ToString(), a.Handle.ToString().ToLowerInvariant() } }));
     }
 
     [Fact]
