@@ -150,7 +150,17 @@ namespace Multicad.Mc3D
             foreach (var id in _contents) if (id.GetObject() is HistoryItem item) item._status = McItemStatus.Erased;
             return true;
         }
-        internal override void UpdateCore() { foreach (var id in _contents) (id.GetObject() as HistoryItem)?.UpdateCore(); base.UpdateCore(); }
+        internal override void UpdateCore() { foreach (var id in _contents) (id.GetObject() as HistoryItem)?.UpdateCore(); base.UpdateCore(); Touch(); }
+        /// <summary>A rebuilt part changes its drawing entity: the body's Solid3d is opened for write, so its commit reports it modified.</summary>
+        void Touch()
+        {
+            if (EntityId.IsNull || EntityId.IsErased) return;
+            var manager = EntityId.Database.TransactionManager;
+            if (manager.TopTransaction is { } top) { top.GetObject(EntityId, OpenMode.ForWrite, false, true); return; }
+            using var tx = manager.StartTransaction();
+            tx.GetObject(EntityId, OpenMode.ForWrite, false, true);
+            tx.Commit();
+        }
         /// <summary>Rebuilds the part from its history; false when an unsuppressed item is in error.</summary>
         public bool RebuildPart()
         {

@@ -77,6 +77,8 @@ public sealed class ModelReadTests : IDisposable
         var added = _bridge.Write("modify_entities", new { operations = new[] { new { type = "add_sketch_constraints", handles = new[] { body }, sketch_id = sketch, expected_binding_token = inputs.GetProperty("binding_token").GetString(),
             constraints = new object[] { new { kind = "horizontal", first = bottom }, new { kind = "length", first = bottom, value = 10.0 } } } } });
         Assert.True(added.GetProperty("success").GetBoolean(), added.ToString());
+        // A history edit changes the body, so the drawing's revision moves on.
+        Assert.NotEqual(added.GetProperty("context").GetProperty("revision").GetString(), _bridge.Document.GetProperty("revision").GetString());
 
         var constraints = _bridge.Data("inspect_sketch_constraints", new { handles = new[] { body }, model_object_id = sketch });
         Assert.Equal(sketch, constraints.GetProperty("scope_id").GetString());
