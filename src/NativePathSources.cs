@@ -28,7 +28,7 @@ internal static class NativePathSources
         var consumers = new Dictionary<McObjectId, List<string>>();
         foreach (var id in list)
         {
-            cancel();
+            cancel?.Invoke();
             var path = id.GetObjectOfType<ExtrudeAlongPathFeature>()?.GetPath()
                 ?? (id.GetObjectOfType<LoftFeature>() is { LoftType: LoftType.Path } loft ? loft.Path is { } bound ? [bound] : [] : null);
             if (path is null) continue;
@@ -38,7 +38,7 @@ internal static class NativePathSources
         }
         foreach (var id in list)
         {
-            cancel();
+            cancel?.Invoke();
             if (id.GetObject() is HistoryItem || !consumers.TryGetValue(id, out var users)) continue;
             if (id.Handle == 0) failures[id.ToString()] = "native_path_source_has_no_drawing_entity";
             else details[id.ToString()] = new { kind = "path_source", id = id.ToString(), handle = id.Handle.ToString("X"), consumer_ids = users.ToArray(), verification = "current_native_identity_and_path_consumer" };

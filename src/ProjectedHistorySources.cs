@@ -31,7 +31,7 @@ internal static class ProjectedHistorySources
         }
         foreach (var id in contents)
         {
-            cancel();
+            cancel?.Invoke();
             if (id.GetObjectOfType<ProjectionSketchEnt>() is { } projection)
             {
                 Use(projection.SrcObjectID, id, 0);
@@ -43,7 +43,7 @@ internal static class ProjectedHistorySources
         }
         return uses.Select(pair =>
         {
-            cancel();
+            cancel?.Invoke();
             var handle = pair.Key.Handle;
             if (handle == 0 || !state.Document.Database.TryGetObjectId(new Handle(handle), out var entity) || entity.IsErased || entity.IsEffectivelyErased || tx.GetObject(entity, OpenMode.ForRead) is not Entity)
                 throw new DomainException("SOURCE_UNAVAILABLE", "A history source is not a live drawing entity.", false, new { source_id = pair.Key.ToString() });

@@ -14,6 +14,9 @@ public sealed class Bridge : IDisposable
     public Drawing Drawing { get; } = new();
     public BridgeApplication App { get; } = new();
 
+    // The host loads the three stand-in assemblies before the plug-in, as nanoCAD does.
+    static Bridge() { foreach (var name in new[] { "hostmgd", "mapimgd", "MapiBaseTypes" }) System.Reflection.Assembly.Load(name); }
+
     public Bridge()
     {
         Environment.SetEnvironmentVariable("NANOCAD_BRIDGE_PIPE", $"nanocad-test-{Guid.NewGuid():N}");
