@@ -58,6 +58,7 @@ public sealed class BridgeApplication : IExtensionApplication
         }
         catch (DomainException error) { return Result.Fail(request.requestId, error.Error, null); }
         catch (OperationCanceledException) { return Result.Fail(request.requestId, new DomainError("CANCELLED", "The client went away before the write started."), null); }
+        catch (System.Exception error) { return Result.Fail(request.requestId, new DomainError("API_EXCEPTION", "Unexpected native failure before the write started.", false, new { error_type = error.GetType().Name, write_status = "not_started" }), null); }
     }
 
     public void Terminate()

@@ -50,6 +50,8 @@ internal static class Validation
         if (args.QueryBlock is { Name: null or "" } || args.QueryText is { Contains: null or "" }) throw Invalid("query_block.name and query_text.contains must not be empty.");
         if (args.QueryBounds is { } box && (box.Min is not { Length: 3 } || box.Max is not { Length: 3 } || box.Mode is not ("intersects" or "inside")))
             throw Invalid("query_bounds needs min and max of three numbers and mode intersects or inside.");
+        if (args.SketchConstraintParameterIds is { Length: > 0 } && args.ModelSketchIds is not { Length: 1 })
+            throw Invalid("sketch_constraint_parameter_ids are read within the one sketch model_sketch_ids names.");
         if (args.ReadSpace is not null and not ("model" or "paper")) throw Invalid("read_space must be model or paper.");
         return args;
     }

@@ -237,6 +237,9 @@ public sealed class GenericEditTests : IDisposable
         Ok(Structure(new { type = "create_style", kind = "text", name = "Notes", from = "Standard" }));
         Ok(Structure(new { type = "rename_style", kind = "text", name = "Notes", new_name = "Labels" }));
         Assert.Equal(["Labels", "Standard"], Section("text_styles").Select(r => r.GetProperty("name").GetString()).Order());
+        // The search for the style's users passes over the block record of a layout deleted before.
+        Ok(Structure(new { type = "create_layout", name = "Gone" }));
+        Ok(Structure(new { type = "delete_layout", name = "Gone" }));
         Ok(Structure(new { type = "delete_style", kind = "text", name = "Labels" }));
         Assert.Equal(["Standard"], Section("text_styles").Select(r => r.GetProperty("name").GetString()));
         Assert.Equal("OUT_OF_SCOPE", Code(Structure(new { type = "delete_style", kind = "text", name = "Standard" })));

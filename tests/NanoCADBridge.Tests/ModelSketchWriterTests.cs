@@ -124,7 +124,7 @@ public sealed class ModelSketchWriterTests : IDisposable
         Assert.Equal(20, constraint.GetProperty("parameter_value").GetDouble());
         Assert.Equal("INVALID_ARGUMENT", _m.Refused(body, new { type = "add_sketch_constraints", sketch_id = sketch, expected_binding_token = Binding(), constraints = new[] { new { kind = "length", first = "1:~999", value = 20.0 } } }));
 
-        var parameter = _m.Read(body, new { sketch_constraint_parameter_ids = new[] { id } }).GetProperty("sketch_constraint_parameter_edits")[0];
+        var parameter = _m.Read(body, new { model_sketch_ids = new[] { sketch }, sketch_constraint_parameter_ids = new[] { id } }).GetProperty("sketch_constraint_parameter_edits")[0];
         Assert.True(parameter.GetProperty("available").GetBoolean(), parameter.ToString());
         _m.Ok(body, new { type = "set_sketch_constraint_parameter", sketch_id = sketch, constraint_id = id, value = 25, expected_parameter_token = S(parameter, "parameter_token"), expected_variable_id = S(parameter, "variable_id") });
         Assert.Contains("25", Read());
