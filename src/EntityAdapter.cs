@@ -81,7 +81,16 @@ internal static class EntityAdapter
             _ => Array.Empty<Point3d>(),
         }).Select(P).ToArray(),
         rotation = d is RotatedDimension rotated ? rotated.Rotation : (double?)null,
+        association = Association(d),
         measurement = d.Measurement, text_override = d.DimensionText, text_position = P(d.TextPosition), dimension_style = d.DimensionStyle.IsNull ? null : d.DimensionStyle.Handle.ToString(), normal = V(d.Normal) };
+
+    /// <summary>The association state of a dimension kind that can be associated, with the token its edits must name.</summary>
+    static object? Association(Dimension d)
+    {
+        if (d.ObjectId.IsNull || !CadDimensionAssociation385.Supported(d.GetType()) || d.Database.TransactionManager.TopTransaction is not { } tr) return null;
+        var state = CadDimensionAssociation385.Capture(d, d.Database, tr, () => { }, ObjectId.Null);
+        return new { association_token = state.Token, associated = !state.Association.IsNull, points = state.Points };
+    }
 
     static object Text(DBText t) => new { text = t.TextString, position = P(t.Position), alignment_point = P(t.AlignmentPoint), height = t.Height, rotation = t.Rotation, width_factor = t.WidthFactor, oblique = t.Oblique, horizontal_mode = t.HorizontalMode.ToString(), vertical_mode = t.VerticalMode.ToString(), normal = V(t.Normal), style = t.TextStyleName };
 

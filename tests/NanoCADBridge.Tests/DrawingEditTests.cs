@@ -41,8 +41,7 @@ public sealed class DrawingEditTests : IDisposable
     {
         var line = _bridge.Drawing.Line();
         var dimension = _bridge.Drawing.Append(new AlignedDimension(new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(5, 5, 0), "", Db.Dimstyle))[0];
-        // No read gives the token of a dimension yet without association, so the first is taken from the drawing.
-        string Token() { using var tr = Db.TransactionManager.StartTransaction(); return CadDimensionAssociation385.Capture((Dimension)tr.GetObject(dimension, OpenMode.ForRead), Db, tr, () => { }, ObjectId.Null).Token; }
+        string Token() => _bridge.Data("inspect_objects", new { handles = new[] { H(dimension) } }).GetProperty("items")[0].GetProperty("entity").GetProperty("geometry").GetProperty("association").GetProperty("association_token").GetString()!;
         var change = Ok(Modify(new { type = "associate_dimension", handles = new[] { H(dimension) }, association_token = Token(), bindings = new object[] { new { role = "xline1", handle = H(line), snap = "start" }, new { role = "xline2", handle = H(line), snap = "end" } } }))
             .GetProperty("association_changes")[0];
         Assert.Equal([H(line)], change.GetProperty("sources").EnumerateArray().Select(s => s.GetString()));
