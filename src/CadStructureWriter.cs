@@ -245,7 +245,7 @@ internal static partial class CadStructureWriter
         {
             DBDictionary d => d.Cast<DBDictionaryEntry>().Select(e => e.Value), System.Collections.IEnumerable items => items.Cast<ObjectId>(), _ => [],
         };
-        var ids = Members(db.BlockTableId).Where(id => !id.IsErased).SelectMany(Members).Concat(Members(db.DimStyleTableId))
+        var ids = Members(db.BlockTableId).SelectMany(Members).Concat(Members(db.DimStyleTableId))
             .Concat(Members(db.TableStyleDictionaryId)).Concat(Members(db.MLeaderStyleDictionaryId));
         foreach (var id in ids)
         {

@@ -52,6 +52,8 @@ public sealed class ModelFeatureWriterTests : IDisposable
     public void FilletAndChamferRoundEdgesOfTheTopologySnapshot()
     {
         var (body, _) = _m.Body();
+        // Something erased earlier in the drawing does not disturb the feature's checks.
+        Assert.True(_m.Bridge.Write("modify_entities", new { operations = new[] { new { type = "erase", handles = new[] { Axis() } } } }).GetProperty("success").GetBoolean());
         string Token() => S(_m.Read(body, null, "inspect_solid_topology"), "snapshot_token");
         _m.Ok(body, new { type = "add_model_fillet", expected_last_item_id = _m.Last(body), topology_token = Token(), edge_ids = new[] { "1" }, size = 2 });
         Assert.Equal("fillet", Kind(_m.Nodes(body)[^1]));
@@ -73,6 +75,9 @@ public sealed class ModelFeatureWriterTests : IDisposable
         _m.Ok(body, new { type = "set_model_shell_thickness", feature_id = S(shell, "mc_id"), expected_last_item_id = _m.Last(body), thickness = 2 });
         Assert.Equal(2, _m.Node(body, S(shell, "mc_id")).GetProperty("parameters").GetProperty("thickness").GetDouble());
         Assert.Equal("OUT_OF_SCOPE", _m.Refused(body, new { type = "set_model_shell_thickness", feature_id = "1:~999", expected_last_item_id = _m.Last(body), thickness = 2 }));
+        // The rebuilt shell still reads face by face, and the body can go.
+        Assert.NotEqual(0, _m.Faces(body).GetProperty("faces").GetArrayLength());
+        Assert.True(_m.Bridge.Write("modify_entities", new { operations = new[] { new { type = "erase", handles = new[] { body } } } }).GetProperty("success").GetBoolean());
     }
 
     [Fact]

@@ -220,8 +220,8 @@ internal sealed class SolidTopology
                 var ids = new List<int>(); var s = s0;
                 while (used.Add(s))
                 {
-                    int id = edgeOf.TryGetValue(s, out var e) ? e : edgeOf[(s.b, s.a)];
-                    if (ids.Count == 0 || ids[^1] != id) ids.Add(id);
+                    // A side with no edge lies on a crack a boolean left; the loop passes over it.
+                    if (edgeOf.TryGetValue(s, out var id) || edgeOf.TryGetValue((s.b, s.a), out id)) { if (ids.Count == 0 || ids[^1] != id) ids.Add(id); }
                     s = next[s.b].FirstOrDefault(x => !used.Contains(x)); if (s == default) break;
                 }
                 if (ids.Count > 1 && ids[0] == ids[^1]) ids.RemoveAt(ids.Count - 1);

@@ -178,7 +178,8 @@ public abstract class SymbolTable : DBObject, IEnumerable
     SymbolTableRecord? Find(string name) => _records.Select(id => id.Target).OfType<SymbolTableRecord>()
         .FirstOrDefault(r => !r.IsErased && string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
     public ObjectId this[string name] => Find(name)?.ObjectId ?? throw new Runtime.Exception(ErrorStatus.KeyNotFound, $"No record named {name}.");
-    public IEnumerator GetEnumerator() => _records.ToList().GetEnumerator();
+    /// <summary>The live records, as the host enumerates them: erased ones are passed over.</summary>
+    public IEnumerator GetEnumerator() => _records.Where(id => !id.IsErased).ToList().GetEnumerator();
 }
 
 public sealed class BlockTable : SymbolTable { }
@@ -202,7 +203,8 @@ public class BlockTableRecord : SymbolTableRecord, IEnumerable
         _entities.Add(id);
         return id;
     }
-    public IEnumerator<ObjectId> GetEnumerator() => _entities.ToList().GetEnumerator();
+    /// <summary>The live entities, as the host enumerates them: erased ones are passed over.</summary>
+    public IEnumerator<ObjectId> GetEnumerator() => _entities.Where(id => !id.IsErased).ToList().GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     public ObjectId LayoutId { get; set; }
     public bool IsLayout => !LayoutId.IsNull;
