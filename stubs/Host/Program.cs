@@ -5,6 +5,7 @@
 using System.Reflection;
 using HostMgd.ApplicationServices;
 using Teigha.DatabaseServices;
+using Teigha.Geometry;
 using Teigha.Runtime;
 
 if (args.Length < 1) { Console.Error.WriteLine("usage: Host <drawing path>"); return 2; }
@@ -54,7 +55,16 @@ static string Run(string command, string[] words)
         case "attach_point_cloud":
             // The user's attach command: a point cloud from a plain points file into Model space.
             return $"attached {PointCloud.Attach(active!.Database, string.Join(' ', words)).Handle}";
+        case "constrain_parallel":
+            // The user's parametric tool: two lines of the active sheet made parallel.
+            var sheet = Multicad.DatabaseServices.McDocumentsManager.GetActiveSheet()!;
+            Ref Whole(string handle) => new(Multicad.McObjectId.FromHandle(Convert.ToInt64(handle, 16), Multicad.DatabaseServices.McDocument.ActiveDocument!.ID), -1, new(double.NaN, double.NaN, double.NaN), Multicad.McObjectId.Null);
+            using (var manager = sheet.Get2dConstraintsManager(Multicad.DatabaseServices.Constraints.Constraint2dNetType.ACAD, sheet.ID, new Plane(Point3d.Origin, Vector3d.ZAxis))!)
+                manager.AddConstraint(new Multicad.DatabaseServices.Constraints.ConstraintInfo { Type = Multicad.DatabaseServices.Constraints.ConstraintType.GeomParallel, FirstObject = Whole(words[0]), SecondObject = Whole(words[1]) }, true);
+            return $"constrained {words[0]} {words[1]}";
         default:
-            return $"unknown command {command}; commands: select, open, activate, layout, attach_point_cloud, quit";
+            return $"unknown command {command}; commands: select, open, activate, layout, attach_point_cloud, constrain_parallel, quit";
     }
 }
+
+sealed record Ref(Multicad.McObjectId ObjectId, int PolylineSegmentIndex, Multicad.Geometry.Point3d PointRefOnObject, Multicad.McObjectId SubentId) : Multicad.DatabaseServices.Constraints.IConstraintObjectInfo;
