@@ -55,6 +55,10 @@ internal static class CadBlockFromObjects407
                     job.CheckCancellation();
                     var member = (Entity)entity.Clone();
                     block.AppendEntity(member); tr.AddNewlyCreatedDBObject(member, true);
+                    // A reference's attributes are its own objects: they move with copies of their own.
+                    if (entity is BlockReference source && member is BlockReference copy)
+                        foreach (var id in source.AttributeCollection)
+                        { var attribute = (AttributeReference)((AttributeReference)tr.GetObject(id, OpenMode.ForRead)).Clone(); copy.AttributeCollection.AppendAttribute(attribute, copy); tr.AddNewlyCreatedDBObject(attribute, true); }
                     tr.GetObject(entity.ObjectId, OpenMode.ForWrite).Erase();
                 }
                 var reference = new BlockReference(basePoint, block.ObjectId);

@@ -55,6 +55,35 @@ static string Run(string command, string[] words)
         case "attach_point_cloud":
             // The user's attach command: a point cloud from a plain points file into Model space.
             return $"attached {PointCloud.Attach(active!.Database, string.Join(' ', words)).Handle}";
+        case "attribute_block":
+            // The user's block definition with one attribute: attribute_block <name> <tag> <default text>.
+            using (var tr = active!.Database.TransactionManager.StartTransaction())
+            {
+                var blocks = (BlockTable)tr.GetObject(active.Database.BlockTableId, OpenMode.ForWrite);
+                var block = new BlockTableRecord { Name = words[0] };
+                blocks.Add(block);
+                block.AppendEntity(new AttributeDefinition { Tag = words[1], TextString = words[2] });
+                tr.Commit();
+                return $"defined {words[0]}";
+            }
+        case "insert":
+            // The user's insert: insert <block> <x> <y> into the current space, its attributes filled from their definitions.
+            using (var tr = active!.Database.TransactionManager.StartTransaction())
+            {
+                var db = active.Database;
+                var definition = (BlockTableRecord)tr.GetObject(((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))[words[0]], OpenMode.ForRead);
+                var reference = new BlockReference(new Point3d(double.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture), double.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture), 0), definition.ObjectId);
+                ((BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(reference);
+                foreach (ObjectId id in definition)
+                    if (tr.GetObject(id, OpenMode.ForRead) is AttributeDefinition attribute)
+                    {
+                        var value = new AttributeReference();
+                        value.SetAttributeFromBlock(attribute, reference.BlockTransform);
+                        reference.AttributeCollection.AppendAttribute(value, reference);
+                    }
+                tr.Commit();
+                return $"inserted {reference.Handle}";
+            }
         case "constrain_parallel":
             // The user's parametric tool: two lines of the active sheet made parallel.
             var sheet = Multicad.DatabaseServices.McDocumentsManager.GetActiveSheet()!;
@@ -63,7 +92,7 @@ static string Run(string command, string[] words)
                 manager.AddConstraint(new Multicad.DatabaseServices.Constraints.ConstraintInfo { Type = Multicad.DatabaseServices.Constraints.ConstraintType.GeomParallel, FirstObject = Whole(words[0]), SecondObject = Whole(words[1]) }, true);
             return $"constrained {words[0]} {words[1]}";
         default:
-            return $"unknown command {command}; commands: select, open, activate, layout, attach_point_cloud, constrain_parallel, quit";
+            return $"unknown command {command}; commands: select, open, activate, layout, attach_point_cloud, constrain_parallel, attribute_block, insert, quit";
     }
 }
 

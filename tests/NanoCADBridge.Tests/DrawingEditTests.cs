@@ -316,4 +316,25 @@ public sealed class DrawingEditTests : IDisposable
         Assert.Equal(Ok(_bridge.Write("modify_entities", erase)).GetProperty("erased").ToString(), Ok(_bridge.Write("modify_entities", erase)).GetProperty("erased").ToString());
         Assert.Equal(5, _bridge.Data("query_objects").GetProperty("items").GetArrayLength());
     }
+
+    [Fact]
+    public void BlockFromObjectsTakesAReferenceWithItsAttributes()
+    {
+        ObjectId reference;
+        using (var tr = Db.TransactionManager.StartTransaction())
+        {
+            var blocks = (BlockTable)tr.GetObject(Db.BlockTableId, OpenMode.ForWrite);
+            var inner = new BlockTableRecord { Name = "IN" }; blocks.Add(inner);
+            var definition = new AttributeDefinition { Tag = "NO", TextString = "7" }; inner.AppendEntity(definition);
+            var model = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForWrite);
+            var insert = new BlockReference(Point3d.Origin, inner.ObjectId); reference = model.AppendEntity(insert);
+            var value = new AttributeReference(); value.SetAttributeFromBlock(definition, Matrix3d.Identity);
+            insert.AttributeCollection.AppendAttribute(value, insert);
+            tr.Commit();
+        }
+        Ok(Structure(new { type = "block_from_objects", name = "OUT", handles = new[] { H(reference) }, base_point = new { x = 0, y = 0, z = 0 } }));
+        var nested = Nodes("OUT").Single(n => n.GetProperty("reference").ValueKind == JsonValueKind.Object).GetProperty("reference");
+        Assert.Equal("7", nested.GetProperty("attributes")[0].GetProperty("text").GetString());
+    }
+
 }

@@ -256,6 +256,8 @@ public class BlockReference : Entity
     public bool IsDynamicBlock { get; set; }
     public string Name => (BlockTableRecord.Target as BlockTableRecord)?.Name ?? "";
     public AttributeCollection AttributeCollection { get; private set; } = new();
+    /// <summary>A copy holds no attributes: they are objects of the original's.</summary>
+    public override object Clone() { var copy = (BlockReference)base.Clone(); copy.AttributeCollection = new(); return copy; }
     /// <summary>Maps block definition coordinates into the owner's: base point, scale, rotation, then insertion point.</summary>
     public Matrix3d BlockTransform
     {
