@@ -100,28 +100,8 @@ internal static class ModelExtrusionCreator
             }
             var result = Result.Ok(job.OriginalRequestId, new CreatedEntities(args.OperationId, "committed", false, created.ToArray(), "single_command", reports.ToArray()), context, []);
             Trace("native_commit");
-            job.BeginCommit();
-            var closing = undo;
-            undo = null;
-            closing.Stop();
-            job.RecordCommit(result);
-            return result;
+            return ModelUndoStep.Commit(job, ref undo, result);
         }
-        catch (Exception ex)
-        {
-            if (job.CommittedResult is { } committed) return committed;
-            var status = "not_started";
-            // Everything since the undo point started is put back: the bodies, their histories,
-            // variables and solids. If that fails too, the outcome is unknown.
-            if (undo is not null)
-            {
-                try { undo.Undo(true); status = "rolled_back"; }
-                catch { status = "unknown"; }
-            }
-            var code = ex is DomainException domain ? domain.Error.code : ex is OperationCanceledException ? "CANCELLED" : "MODEL_EXTRUSION_FAILED";
-            return job.Error(status == "unknown" ? "WRITE_OUTCOME_UNKNOWN" : code,
-                status == "unknown" ? "Native model extrusion started and could not be undone; inspect the document before another write and do not repeat it with a new operation_id." : ex.Message,
-                status, context, new { cause = code, stage, validation = (ex as DomainException)?.Error.details, native_error_status = (ex as Teigha.Runtime.Exception)?.ErrorStatus.ToString() });
-        }
+        catch (Exception ex) { return ModelUndoStep.Fail(job, undo, ex, context, stage, "MODEL_EXTRUSION_FAILED", "Native model extrusion started and could not be undone; inspect the document before another write and do not repeat it with a new operation_id."); }
     }
 }

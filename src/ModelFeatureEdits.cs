@@ -97,26 +97,8 @@ internal static class ModelFeatureEdits
                 body = new(args.BridgeId, args.DocumentId, Validation.NormalizeHandle(id.Handle.ToString()));
             }
             var result = ModelViewFollowers.WithWarnings(Result.Ok(job.OriginalRequestId, receipt(b, feature, body), context, [warning]), b.Views);
-            job.BeginCommit();
-            var closing = undo;
-            undo = null;
-            closing.Stop();
-            job.RecordCommit(result);
-            return result;
+            return ModelUndoStep.Commit(job, ref undo, result);
         }
-        catch (Exception ex)
-        {
-            if (job.CommittedResult is { } committed) return committed;
-            var status = "not_started";
-            if (undo is not null)
-            {
-                try { undo.Undo(true); status = "rolled_back"; }
-                catch { status = "unknown"; }
-            }
-            var code = ex is DomainException domain ? domain.Error.code : ex is OperationCanceledException ? "CANCELLED" : failure;
-            return job.Error(status == "unknown" ? "WRITE_OUTCOME_UNKNOWN" : code,
-                status == "unknown" ? "The model edit started and could not be undone; inspect the body before another write." : ex.Message,
-                status, context, new { cause = code, stage, validation = (ex as DomainException)?.Error.details });
-        }
+        catch (Exception ex) { return ModelUndoStep.Fail(job, undo, ex, context, stage, failure, "The model edit started and could not be undone; inspect the body before another write."); }
     }
 }

@@ -82,27 +82,10 @@ internal static class ModelHistoryWrite
             var bodies = plans.Select(p => p.Handle).Distinct().Select(h => new EntityRef(args.BridgeId, args.DocumentId, h)).ToArray();
             var result = Result.Ok(job.OriginalRequestId, receipt(new ModifiedEntities(args.OperationId, "committed", false, bodies, [], [], [], "single_command"), changes), context, []);
             stage = "native_commit";
-            job.BeginCommit();
-            var closing = undo;
-            undo = null;
-            closing.Stop();
-            job.RecordCommit(result);
+            ModelUndoStep.Commit(job, ref undo, result);
             log.Write(job.Operation, job.OriginalRequestId, "model_history_edit", 0L, WireTypes.NameOf(typeof(T)), job.OperationId);
             return result;
         }
-        catch (Exception ex)
-        {
-            if (job.CommittedResult is { } committed) return committed;
-            var status = "not_started";
-            if (undo is not null)
-            {
-                try { undo.Undo(true); if (started) status = restored?.Invoke() ?? true ? "rolled_back" : "unknown"; }
-                catch { status = "unknown"; }
-            }
-            var code = ex is DomainException domain ? domain.Error.code : ex is OperationCanceledException ? "CANCELLED" : "MODEL_EDIT_FAILED";
-            return job.Error(status == "unknown" ? "WRITE_OUTCOME_UNKNOWN" : code,
-                status == "unknown" ? "The model edit started and could not be undone; inspect the document before another write and do not repeat it with a new operation_id." : ex.Message,
-                status, context, new { cause = code, stage, validation = (ex as DomainException)?.Error.details });
-        }
+        catch (Exception ex) { return ModelUndoStep.Fail(job, undo, ex, context, stage, "MODEL_EDIT_FAILED", "The model edit started and could not be undone; inspect the document before another write and do not repeat it with a new operation_id.", started, restored); }
     }
 }

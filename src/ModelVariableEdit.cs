@@ -218,26 +218,8 @@ internal static class ModelVariableEdit
             Trace("undo_point_started");
             var result = apply(plan, Trace);
             Trace("native_commit");
-            job.BeginCommit();
-            var closing = undo;
-            undo = null;
-            closing.Stop();
-            job.RecordCommit(result);
-            return result;
+            return ModelUndoStep.Commit(job, ref undo, result);
         }
-        catch (Exception ex)
-        {
-            if (job.CommittedResult is { } committed) return committed;
-            var status = "not_started";
-            if (undo is not null)
-            {
-                try { undo.Undo(true); status = "rolled_back"; }
-                catch { status = "unknown"; }
-            }
-            var code = ex is DomainException domain ? domain.Error.code : ex is OperationCanceledException ? "CANCELLED" : "MODEL_UPDATE_FAILED";
-            return job.Error(status == "unknown" ? "WRITE_OUTCOME_UNKNOWN" : code,
-                status == "unknown" ? "The variable edit started and could not be undone; inspect the document before another write and do not repeat it with a new operation_id." : ex.Message,
-                status, context, new { cause = code, stage, validation = (ex as DomainException)?.Error.details });
-        }
+        catch (Exception ex) { return ModelUndoStep.Fail(job, undo, ex, context, stage, "MODEL_UPDATE_FAILED", "The variable edit started and could not be undone; inspect the document before another write and do not repeat it with a new operation_id."); }
     }
 }

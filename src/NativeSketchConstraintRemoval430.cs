@@ -83,26 +83,8 @@ internal static class NativeSketchConstraintRemoval430
             var result = Result.Ok(job.OriginalRequestId, new ModifiedEntities(args.OperationId, "committed", false, [body], [], [], [], "single_command",
                 sketch_constraint_changes: changes), context, after.Part.Warnings);
             Trace("native_commit");
-            job.BeginCommit();
-            var closing = undo;
-            undo = null;
-            closing.Stop();
-            job.RecordCommit(result);
-            return result;
+            return ModelUndoStep.Commit(job, ref undo, result);
         }
-        catch (Exception ex)
-        {
-            if (job.CommittedResult is { } committed) return committed;
-            var status = "not_started";
-            if (undo is not null)
-            {
-                try { undo.Undo(true); status = "rolled_back"; }
-                catch { status = "unknown"; }
-            }
-            var code = ex is DomainException domain ? domain.Error.code : ex is OperationCanceledException ? "CANCELLED" : "SKETCH_CONSTRAINT_WRITE_FAILED";
-            return job.Error(status == "unknown" ? "WRITE_OUTCOME_UNKNOWN" : code,
-                status == "unknown" ? "The relation removal started and could not be undone; inspect the sketch before another write." : ex.Message,
-                status, context, new { cause = code, stage, validation = (ex as DomainException)?.Error.details });
-        }
+        catch (Exception ex) { return ModelUndoStep.Fail(job, undo, ex, context, stage, "SKETCH_CONSTRAINT_WRITE_FAILED", "The relation removal started and could not be undone; inspect the sketch before another write."); }
     }
 }
