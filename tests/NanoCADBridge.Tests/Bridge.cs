@@ -19,8 +19,6 @@ public sealed class Bridge : IDisposable
 
     public Bridge()
     {
-        // The host loads nanoCAD's MultiCAD assemblies before any plug-in.
-        foreach (var name in new[] { "mapimgd", "MapiBaseTypes" }) System.Reflection.Assembly.Load(name);
         Environment.SetEnvironmentVariable("NANOCAD_BRIDGE_PIPE", $"nanocad-test-{Guid.NewGuid():N}");
         App.Initialize();
     }
