@@ -1,8 +1,8 @@
 /*
  * create_entities for model_extrusion: each spec becomes a new MultiCAD body in Model space whose
  * history holds a sketch of the inline profile on its plane, a profile of that sketch and a blind
- * extrusion (distance and taper angles in document variables); the body's Solid3d is the profile
- * extruded for real. Resolve checks the batch, space, layers, distance, direction, operation,
+ * extrusion (distance and taper angles in document variables); the part's rebuild makes the body's
+ * Solid3d, which must hold the profile's area times the distance. Resolve checks the batch, space, layers, distance, direction, operation,
  * plane and profile without writing. Execute builds every body under one undo point, verifies the
  * history and the solid's volume, and undoes the whole step on any failure before the commit.
  */
@@ -85,8 +85,7 @@ internal static class ModelExtrusionCreator
                 // locked current layer must not stop it being opened.
                 var solid = db.TryGetObjectId(new Handle(body.ID.Handle), out var id) ? tr.GetObject(id, OpenMode.ForWrite, false, true) as Solid3d : null;
                 Need(solid is not null, "MODEL_UPDATE_FAILED", "Native body has no Solid3d.", new { index });
-                ModelExtrusionFactory.Extrude(solid!, spec, plans[index].Contour);
-                solid.LayerId = plans[index].Layer;
+                solid!.LayerId = plans[index].Layer;
                 using (var outline = ModelExtrusionFactory.Outline(plans[index].Contour))
                 {
                     var expected = outline.Area * spec.Distance;

@@ -3,8 +3,7 @@
  * has ModelInlineSketchInitialization413 validate it as native input, and maps the primitives back
  * to the plane's X and Y as pieces (lines, arcs with a center and signed sweep, a whole circle);
  * it refuses a profile that encloses no area. CreateProfile appends a sketch holding those pieces
- * and a profile of it to a body's history; Outline and Extrude build the same contour as a closed
- * polyline and extrude it for real into the body's Solid3d.
+ * and a profile of it to a body's history; Outline gives the same contour as a closed polyline.
  */
 using Multicad.Mc3D;
 using NanoCAD.Contracts;
@@ -107,16 +106,5 @@ internal static class ModelExtrusionFactory
         observeConstruction?.Invoke(sketch, profile);
         trace("profile_created");
         return (sketch, profile);
-    }
-
-    /// <summary>Makes the solid the contour extruded by the spec's distance and direction, placed on the spec's plane.</summary>
-    internal static void Extrude(Solid3d solid, ModelExtrusionSpec spec, Piece[] pieces)
-    {
-        using var outline = Outline(pieces);
-        using var options = new SweepOptions();
-        var direction = Direction(spec);
-        solid.CreateExtrudedSolid(outline, new Vector3d(0, 0, direction == FeatureDirection.Reverse ? -spec.Distance : spec.Distance), options);
-        solid.TransformBy(DrawingWorkplaneNative.Matrix(spec.Plane) *
-            Matrix3d.Displacement(new Vector3d(0, 0, direction == FeatureDirection.Symmetric ? -spec.Distance / 2 : 0)));
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Deletes one history item of a body with every item built from it, as a fresh deletion read
  * describes them (its token must still hold and the item must be eligible). Dependents go first,
- * latest first; the stand-in takes each deleted feature's effect out of the body's solid.
+ * latest first; the part's rebuild takes each deleted feature's effect out of the body's solid.
  */
 using Multicad;
 using Multicad.Mc3D;

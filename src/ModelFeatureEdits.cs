@@ -1,9 +1,9 @@
 /*
  * The common frame of the model feature writers that CadWriter names alone: Resolve checks the one
  * edit's body (a current top-level Model Space representation on a usable layer whose history still
- * ends where the client read it), Run applies a write under an undo point, rebuilds the body (the
- * stand-in's features change its solid there), verifies and commits; a failure before the commit is
- * undone and reported as rolled_back.
+ * ends where the client read it), Run applies a write under an undo point, rebuilds the body (its
+ * features make its solid there), verifies and commits; a failure before the commit is undone and
+ * reported as rolled_back.
  */
 using System.Diagnostics.CodeAnalysis;
 using Multicad;
@@ -40,14 +40,6 @@ internal static class ModelFeatureEdits
 
     /// <summary>The body's history item of type T with this id: OUT_OF_SCOPE when absent, UNSUPPORTED_ENTITY_TYPE when of another kind.</summary>
     internal static T Feature<T>(Body b, string? id, Action? cancel) where T : class => ModelProfileDiscovery348.Find<T>(b.Solid, id ?? "", cancel ?? (() => { }));
-
-    /// <summary>Joins the tool to the body's solid or cuts it away, as the feature the writer added asks.</summary>
-    internal static void Combine(Body b, Solid3d tool, bool cut, DocumentState state)
-    {
-        using var tx = state.Document.Database.TransactionManager.StartTransaction();
-        ((Solid3d)tx.GetObject(b.Source, OpenMode.ForWrite)).BooleanOperation(cut ? BooleanOperationType.Subtract : BooleanOperationType.Join, tool);
-        tx.Commit();
-    }
 
     internal static PartFeatureOperation Operation(string value) => value switch
     {

@@ -1,5 +1,5 @@
 /*
- * Suppresses or restores one history item of a body; the stand-in's rebuild takes a suppressed
+ * Suppresses or restores one history item of a body; the part's rebuild takes a suppressed
  * feature's effect out of the body's solid and puts it back on restore.
  */
 using Multicad.Mc3D;

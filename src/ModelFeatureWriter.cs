@@ -1,8 +1,7 @@
 /*
  * Adds a feature built from inline profiles to a body: an extrusion of one section, or a loft
  * through several (ModelLoftFactory: one sketch and profile per section, along a path or guide
- * rails when given). The writer builds the shape for real (the stand-in lofts plain sections only)
- * and joins it to, or cuts it from, the body's solid.
+ * rails when given) that adds to or cuts the body; the part's rebuild makes the new shape.
  */
 using Multicad;
 using Multicad.Mc3D;
@@ -40,9 +39,8 @@ internal static class ModelFeatureWriter
 
     internal static void Preflight(ModifyArguments args, DocumentState state, Transaction tx, Action? cancel = null) => Resolve(args, state, tx, cancel);
 
-    static McObjectId Write(Body b, ModelFeatureEdit e, ModelExtrusionFactory.Piece[][] contours, DocumentState state, Action cancel)
+    static McObjectId Write(Body b, ModelFeatureEdit e, DocumentState state, Action cancel)
     {
-        var tool = new Solid3d();
         FeatureEntity feature;
         if (e.Extrusion is { } x)
         {
@@ -51,21 +49,10 @@ internal static class ModelFeatureWriter
             Need(extrusion is not null, "MODEL_UPDATE_FAILED", "Native extrusion was not created.");
             extrusion.Name = "Extrusion";
             feature = extrusion;
-            ModelExtrusionFactory.Extrude(tool, x, contours[0]);
         }
-        else
-        {
-            var (_, loft, _) = ModelLoftFactory.Append(b.Solid, e.Loft!, state, cancel, _ => { });
-            feature = loft;
-            if (loft.LoftType == LoftType.Sections)
-            {
-                var outlines = e.Loft!.Sections.Zip(contours, (s, c) => { var o = ModelExtrusionFactory.Outline(c); o.TransformBy(DrawingWorkplaneNative.Matrix(s.Plane)); return (Entity)o; }).ToArray();
-                tool.CreateLoftedSolid(outlines, [], null, new LoftOptionsBuilder().ToLoftOptions());
-            }
-        }
+        else feature = ModelLoftFactory.Append(b.Solid, e.Loft!, state, cancel, _ => { }).loft;
         feature.PartOperation = Operation(e.PartOperation);
         ModelViewFollowers.CompleteInsertion(b.Views, feature.ID);
-        if (!tool.IsNull) Combine(b, tool, feature.PartOperation == PartFeatureOperation.OperCut, state);
         return feature.ID;
     }
 
@@ -75,7 +62,7 @@ internal static class ModelFeatureWriter
         var before = 0.0;
         return Run(args, state, job, context, log, "MODEL_FEATURE_FAILED", "MODEL_FEATURE_ADDED: Review the new shape and the drawing views of this body.",
             tx => (p = Resolve(args, state, tx, job.CheckCancellation)).Body,
-            b => { before = Volume(b, state); return Write(b, p.Edit, p.Contours, state, job.CheckCancellation); },
+            b => { before = Volume(b, state); return Write(b, p.Edit, state, job.CheckCancellation); },
             (b, id) =>
             {
                 var after = Volume(b, state);

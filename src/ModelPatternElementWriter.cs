@@ -1,6 +1,6 @@
 /*
  * Suppresses or restores one repeated element of a body's pattern; the source element (0, 0) and
- * indices outside the pattern's counts are refused. The stand-in's rebuild drops or brings back that
+ * indices outside the pattern's counts are refused. The part's rebuild drops or brings back that
  * element's copy of the sources in the body's solid.
  */
 using Multicad.Mc3D;

@@ -4,7 +4,7 @@
  * spreads the count evenly, a partial one puts the last copy at the angle) or along one or two
  * straight direction edges (rectangular: counts and spacings); the edges come from an edge read
  * whose token must still hold. An edit changes the counts, spacings or angle through the pattern's
- * variables. The stand-in's rebuild repeats the sources' cuts and additions in the body's solid.
+ * variables. The part's rebuild repeats the sources' cuts and additions in the body's solid.
  */
 using Multicad;
 using Multicad.DatabaseServices.Constraints;

@@ -1,6 +1,6 @@
 /*
  * Places a body by an associative rotation about the world axes: a new rotation feature, or the
- * angles of an existing one through its variables. The stand-in's rebuild turns the body's solid;
+ * angles of an existing one through its variables. The part's rebuild turns the body's solid;
  * the receipt gives the matrix of the whole rotation.
  */
 using Multicad;

@@ -1,7 +1,7 @@
 /*
  * Adds a revolution of an inline profile to a body: a sketch and profile of the section, then a
- * revolution about a Model space line (the line joins the body's contents as the axis source). The
- * writer revolves the profile for real and joins it to, or cuts it from, the body's solid.
+ * revolution about a Model space line (the line joins the body's contents as the axis source) that
+ * adds to or cuts the body; the part's rebuild makes the revolved shape.
  */
 using Multicad;
 using Multicad.Mc3D;
@@ -40,22 +40,14 @@ internal static class ModelRevolutionWriter
 
     internal static void Preflight(ModifyArguments args, DocumentState state, Transaction tx, Action? cancel = null) => Resolve(args, state, tx, cancel);
 
-    /// <summary>Adds the revolution of the profile and revolves its outline (plane coordinates) into the body's solid.</summary>
-    internal static McObjectId Revolve(Body b, SketchProfile profile, SketchPlaneSpec plane, ModelExtrusionFactory.Piece[] pieces, Axis axis, double degrees, string operation, DocumentState state)
+    /// <summary>Adds the revolution of the profile about the axis.</summary>
+    internal static McObjectId Revolve(Body b, SketchProfile profile, Axis axis, double degrees, string operation)
     {
         var feature = b.Solid.AddRevolveFeature(profile.ID, new McGeomParam { ID = axis.Id }, degrees * Math.PI / 180);
         Need(feature is not null, "MODEL_UPDATE_FAILED", "Native revolution creation failed.");
         feature.Name = "Revolution";
         feature.PartOperation = Operation(operation);
         ModelViewFollowers.CompleteInsertion(b.Views, feature.ID);
-        var matrix = DrawingWorkplaneNative.Matrix(plane);
-        var local = matrix.Inverse();
-        using var outline = ModelExtrusionFactory.Outline(pieces);
-        using var options = new RevolveOptions();
-        var tool = new Solid3d();
-        tool.CreateRevolvedSolid(outline, axis.Start.TransformBy(local), (axis.End - axis.Start).TransformBy(local), degrees * Math.PI / 180, 0, options);
-        tool.TransformBy(matrix);
-        Combine(b, tool, feature.PartOperation == PartFeatureOperation.OperCut, state);
         return feature.ID;
     }
 
@@ -80,7 +72,7 @@ internal static class ModelRevolutionWriter
                 before = Volume(b, state);
                 var (_, made) = ModelExtrusionFactory.CreateProfile(b.Solid, p.Edit.Section!, job.CheckCancellation, _ => { });
                 profile = made.ID;
-                return Revolve(b, made, p.Edit.Section!.Plane, p.Pieces, p.Axis, p.Edit.AngleDegrees, p.Edit.PartOperation, state);
+                return Revolve(b, made, p.Axis, p.Edit.AngleDegrees, p.Edit.PartOperation);
             },
             (b, id) => Verify(id, profile, p.Axis, p.Edit.AngleDegrees, before, b, state),
             (_, id, body) => Receipt(args, body) with { revolution_changes = [new(0, body, id.ToString(), "added")] });

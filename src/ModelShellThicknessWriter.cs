@@ -1,6 +1,6 @@
 /*
  * Changes the common wall thickness of a body's shell through its thickness variable (refused when a
- * formula drives it); the stand-in's rebuild hollows the body again.
+ * formula drives it); the part's rebuild hollows the body again.
  */
 using Multicad.DatabaseServices.Constraints;
 using Multicad.Mc3D;
@@ -41,7 +41,7 @@ internal static class ModelShellThicknessWriter
                 Need(variables.SetVariableExpression(p.Driver.Variable, p.Edit.Thickness.ToString("R", System.Globalization.CultureInfo.InvariantCulture)), "MODEL_UPDATE_FAILED", "Native shell rejected the thickness.");
                 return p.Shell.ID;
             },
-            (_, _) => ModelShellWriter.Verify(p.Shell, p.Edit.Thickness, null, 0, state, job.CheckCancellation),
+            (_, _) => ModelShellWriter.Verify(p.Shell, p.Edit.Thickness, null, 0, 0, state, job.CheckCancellation),
             (_, id, body) => Receipt(args, body) with { shell_changes = [new(0, body, id.ToString(), p.Edit.Thickness)] });
     }
 }

@@ -1,6 +1,7 @@
 /*
  * Adds a shell to a body: its open faces come from a face read whose token must still hold and must
- * be planar; the stand-in's rebuild hollows the body's solid, so the body must lose volume.
+ * be planar; the part's rebuild hollows the body's solid: inside its faces the body loses volume,
+ * outside them its extents grow.
  */
 using System.Globalization;
 using System.Text.Json;
@@ -15,7 +16,7 @@ namespace NanoCADBridge;
 
 internal static class ModelShellWriter
 {
-    sealed record Plan(Body Body, ModelShellEdit Edit, List<McObjectId> Faces, double Volume);
+    sealed record Plan(Body Body, ModelShellEdit Edit, List<McObjectId> Faces, double Volume, double Size);
 
     internal static bool Handles(ModifyArguments args) => args.Operations.Any(e => e is ModelShellEdit);
 
@@ -34,18 +35,22 @@ internal static class ModelShellWriter
             Need(face.TryGetProperty("plane", out var plane) && plane.ValueKind == JsonValueKind.Object, "UNSUPPORTED_FACE_TYPE", "Open faces of a shell are planar.", new { face_id = id });
             return McObjectId.FromGsMarker(b.Solid.ID, long.Parse(face.GetProperty("marker").GetString()!, CultureInfo.InvariantCulture));
         }).ToList();
-        return new(b, e, faces, ModelFeatureOracle.Read((Solid3d)tx.GetObject(b.Source, OpenMode.ForRead)).Volume);
+        var solid = (Solid3d)tx.GetObject(b.Source, OpenMode.ForRead);
+        return new(b, e, faces, ModelFeatureOracle.Read(solid).Volume, Size(solid));
     }
 
     internal static void Preflight(ModifyArguments args, DocumentState state, Transaction tx, Action? cancel = null) => Resolve(args, state, tx, cancel);
 
-    /// <summary>The shell holds its thickness and open faces, and the body lost volume (inside) or gained it (outside).</summary>
-    internal static void Verify(ThicknessFeature shell, double thickness, bool? outside, double volumeBefore, DocumentState state, Action cancel)
+    static double Size(Solid3d solid) => solid.IsNull ? 0 : solid.GeometricExtents.MinPoint.DistanceTo(solid.GeometricExtents.MaxPoint);
+
+    /// <summary>The shell holds its thickness and open faces, and the body lost volume (inside) or grew in extent (outside).</summary>
+    internal static void Verify(ThicknessFeature shell, double thickness, bool? outside, double volumeBefore, double sizeBefore, DocumentState state, Action cancel)
     {
         using var tx = state.Document.Database.TransactionManager.StartTransaction();
-        var volume = ModelFeatureOracle.Read((Solid3d)tx.GetObject(ModelHistoryEditGuard.CurrentRepresentation(shell.HostSolidID.GetObjectOfType<Mc3dSolid>()!, state, tx, cancel), OpenMode.ForRead)).Volume;
-        Need(ModelParameterSnapshot.Near(shell.GetFaceThickness(McObjectId.Null), thickness) && (outside is null || (outside.Value ? volume > volumeBefore : volume < volumeBefore)),
-            "NATIVE_GEOMETRY_MISMATCH", "The shell did not keep its thickness or hollow the body.", new { volume_before = volumeBefore, volume_after = volume });
+        var solid = (Solid3d)tx.GetObject(ModelHistoryEditGuard.CurrentRepresentation(shell.HostSolidID.GetObjectOfType<Mc3dSolid>()!, state, tx, cancel), OpenMode.ForRead);
+        var (volume, size) = (ModelFeatureOracle.Read(solid).Volume, Size(solid));
+        Need(ModelParameterSnapshot.Near(shell.GetFaceThickness(McObjectId.Null), thickness) && (outside is null || (outside.Value ? size > sizeBefore : volume < volumeBefore)),
+            "NATIVE_GEOMETRY_MISMATCH", "The shell did not keep its thickness or hollow the body.", new { volume_before = volumeBefore, volume_after = volume, size_before = sizeBefore, size_after = size });
     }
 
     internal static Result Execute(ModifyArguments args, DocumentState state, WriteJob job, ReadContext context, JsonLog log)
@@ -65,7 +70,7 @@ internal static class ModelShellWriter
             {
                 var shell = id.GetObjectOfType<ThicknessFeature>()!;
                 Need(shell.OutFaces?.ToHashSet().SetEquals(p!.Faces) == true, "MODEL_UPDATE_FAILED", "Native shell lost its open faces.");
-                Verify(shell, p.Edit.Thickness, p.Edit.Outside, p.Volume, state, job.CheckCancellation);
+                Verify(shell, p.Edit.Thickness, p.Edit.Outside, p.Volume, p.Size, state, job.CheckCancellation);
             },
             (_, id, body) => Receipt(args, body) with { shell_changes = [new(0, body, id.ToString(), p!.Edit.Thickness)] });
     }

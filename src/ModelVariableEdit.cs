@@ -118,75 +118,20 @@ internal static class ModelVariableEdit
                 "MODEL_UPDATE_FAILED", "A variable does not hold its planned expression and value.", new { variable_id = c.After.Key });
     }
 
-    /// <summary>
-    /// Re-solves the sketches among the hosts of the changed variables and rebuilds their bodies; a
-    /// body made by one blind extrusion gets its solid extruded again from the profile. Returns the
-    /// bodies' handles.
-    /// </summary>
+    /// <summary>Re-solves the sketches among the hosts of the changed variables and rebuilds their bodies; returns the bodies' handles.</summary>
     internal static string[] Rebuild(IEnumerable<Node> changed, DocumentState state, Action cancel)
     {
         var hosts = changed.Select(n => n.Host).Distinct().ToArray();
         foreach (var sketch in hosts.Select(h => h.GetObjectOfType<PlanarSketch>()).OfType<PlanarSketch>())
             Need(sketch.ApplyConstraints(true), "CONSTRAINT_SOLVE_FAILED", "A sketch does not satisfy its changed dimensions.", new { sketch_id = sketch.ID.ToString() });
-        var db = state.Document.Database;
         return Bodies(hosts).Select(body =>
         {
-            using var tr = db.TransactionManager.StartTransaction();
+            using var tr = state.Document.Database.TransactionManager.StartTransaction();
             var id = ModelHistoryEditGuard.CurrentRepresentation(body, state, tr, cancel);
             Need(body.RebuildPart(), "MODEL_UPDATE_FAILED", "The body's history does not rebuild.", new { model_id = body.ID.ToString() });
-            var features = body.GetPartContents(false).Select(x => x.GetObject()).OfType<FeatureEntity>().Where(f => f.Status != McItemStatus.Erased && !f.IsSuppressed).ToArray();
-            if (features is [ExtrudeFeature { PartOperation: PartFeatureOperation.OperAdd, Extent: ExtrudeParamExtType.Blind, Angle: 0, Distance2: 0 } e]
-                && e.ProfileID.GetObjectOfType<SketchProfile>()?.ParentSketchID.GetObjectOfType<PlanarSketch>() is { } sketch && Pieces(sketch) is { } pieces)
-            {
-                using var plane = sketch.Plane;
-                static Point3 P(double x, double y, double z) => new(x, y, z);
-                var spec = new ModelExtrusionSpec
-                {
-                    Profile = new(), Distance = e.Distance, Direction = ModelExtrusionExtentEditor.Name(e.Direction),
-                    Plane = new(P(plane.Origin.X, plane.Origin.Y, plane.Origin.Z), P(plane.DirU.X, plane.DirU.Y, plane.DirU.Z), P(plane.DirV.X, plane.DirV.Y, plane.DirV.Z))
-                };
-                var solid = (Solid3d)tr.GetObject(id, OpenMode.ForWrite, false, true);
-                ModelExtrusionFactory.Extrude(solid, spec, pieces);
-                using var outline = ModelExtrusionFactory.Outline(pieces);
-                Need(!solid.IsNull && Math.Abs(solid.MassProperties.Volume - outline.Area * e.Distance) <= 0.02 * outline.Area * e.Distance,
-                    "MODEL_UPDATE_FAILED", "The body's solid does not have the extruded profile's volume.", new { model_id = body.ID.ToString() });
-            }
             tr.Commit();
             return Validation.NormalizeHandle(id.Handle.ToString());
         }).ToArray();
-    }
-
-    /// <summary>The sketch's lines and arcs as one closed contour in plane coordinates, or null.</summary>
-    static ModelExtrusionFactory.Piece[]? Pieces(PlanarSketch sketch)
-    {
-        using var plane = sketch.Plane;
-        Point2 Flat(Multicad.Geometry.Point3d p) => new((p - plane.Origin).DotProduct(plane.DirU), (p - plane.Origin).DotProduct(plane.DirV));
-        static bool Near(Point2 a, Point2 b) => Math.Abs(a.X - b.X) + Math.Abs(a.Y - b.Y) <= 1e-8 * (1 + Math.Abs(a.X) + Math.Abs(a.Y));
-        var free = new List<ModelExtrusionFactory.Piece>();
-        foreach (var g in sketch.GetAllItemsGeometry().Values)
-        {
-            if (g.LineSeg is { } l) free.Add(new("line", Flat(l.StartPoint), Flat(l.EndPoint), Flat(l.StartPoint), 0, 0));
-            else if (g.CircArc is { } a)
-            {
-                var (c, sweep) = (Flat(a.Center), (a.EndAng - a.StartAng) * Math.Sign(a.Normal.DotProduct(plane.Normal)));
-                free.Add(Math.Abs(Math.Abs(sweep) - 2 * Math.PI) < 1e-9 ? new("circle", new(c.X + a.Radius, c.Y), new(c.X + a.Radius, c.Y), c, a.Radius, 2 * Math.PI)
-                    : new("arc", Flat(a.StartPoint), Flat(a.EndPoint), c, a.Radius, sweep));
-            }
-            else return null;
-        }
-        if (free.Count == 0 || free.Count > 1 && free.Any(p => p.Kind == "circle")) return null;
-        var chain = new List<ModelExtrusionFactory.Piece> { free[0] };
-        free.RemoveAt(0);
-        while (free.Count > 0)
-        {
-            var end = chain[^1].End;
-            var i = free.FindIndex(p => Near(p.Start, end) || Near(p.End, end));
-            if (i < 0) return null;
-            var p = free[i];
-            free.RemoveAt(i);
-            chain.Add(Near(p.Start, end) ? p : p with { Start = p.End, End = p.Start, Sweep = -p.Sweep });
-        }
-        return Near(chain[^1].End, chain[0].Start) ? chain.ToArray() : null;
     }
 
     internal static ModelParameterChange[] Report(IEnumerable<Change> changes, ISet<string> set) => changes.Select(c => new ModelParameterChange(

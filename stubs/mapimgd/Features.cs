@@ -185,7 +185,7 @@ namespace Multicad.Mc3D
         public bool SetPlacement(IppDefinition placement)
         {
             if (!placement.TargetPlaneId.IsFace || placement.DefType == IppDefinitionType.Dif_TwoEdges && placement._edges.Length != 2) return false;
-            _placement = (IppDefinition)placement.Clone(); BindOffsets(); _status = Constants.McItemStatus.NeedUpdate; _frame = null;
+            _placement = (IppDefinition)placement.Clone(); BindOffsets(); _status = Constants.McItemStatus.NeedUpdate;
             return true;
         }
         /// <summary>Two-edge offsets live in variables the hole hosts, made on first use.</summary>
@@ -278,7 +278,7 @@ namespace Multicad.Mc3D
         public bool SetPlane(McObjectId plane)
         {
             if (plane.GetObject() is not WorkPlane && Service.GetFEVGeometry(plane)?.GeometryType != FEVGeometryType.eFEVPlane) return false;
-            _plane = plane; _status = Constants.McItemStatus.NeedUpdate; _frame = null;
+            _plane = plane; _status = Constants.McItemStatus.NeedUpdate;
             return true;
         }
         internal override IEnumerable<McObjectId> Inputs() => base.Inputs().Append(_plane);

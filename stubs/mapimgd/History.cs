@@ -1,7 +1,7 @@
 // Stands in for nanoCAD's managed API (Multicad.Mc3D): nanoCAD is not on these machines.
 // A body (Mc3dSolid) keeps its part contents as an ordered list of history items; each item keeps
-// its parameters (numeric ones in document variables) and the ids it depends on. What a modelling
-// kernel would recompute from them (the body's shape) is not rebuilt: the body keeps its Solid3d.
+// its parameters (numeric ones in document variables) and the ids it depends on. An update rebuilds
+// the body's Solid3d from them (PartBuild).
 using Multicad.Constants;
 using Multicad.DatabaseServices;
 using Multicad.Geometry;
@@ -111,27 +111,6 @@ namespace Multicad.Mc3D
     public abstract class FeatureEntity : HistoryItem
     {
         public PartFeatureOperation PartOperation { get; set; }
-        /// <summary>Its effect on the body (see FeatureEffects): the frame it was built on, the key it was applied with, what it removed, added or moved.</summary>
-        internal object? _frame;
-        internal string? _applied;
-        internal List<Teigha.DatabaseServices.Solid3d> _removed = new(), _added = new();
-        internal Teigha.Geometry.Matrix3d? _moved;
-        internal override void UpdateCore()
-        {
-            base.UpdateCore();
-            if (_status == McItemStatus.Erased || Host is not { } host) return;
-            _frame ??= FeatureEffects.Frame(this);
-            var key = _suppressed || _status != McItemStatus.Ok ? null : FeatureEffects.Key(this);
-            if (key == _applied) return;
-            host.Edit(solid => { FeatureEffects.Revert(this, solid); if (key is not null) FeatureEffects.Apply(this, solid); });
-            _applied = key;
-        }
-        internal override bool EraseCore()
-        {
-            if (_applied is not null) Host?.Edit(solid => FeatureEffects.Revert(this, solid));
-            _applied = null;
-            return base.EraseCore();
-        }
     }
 
     /// <summary>A solid body with its model history. Its database entity is a Solid3d.</summary>
@@ -139,6 +118,12 @@ namespace Multicad.Mc3D
     {
         internal List<McObjectId> _contents = new();
         internal McObjectId _booleanHost;
+        /// <summary>The name of each B-rep face of the rebuilt solid, and the gs marker each face or edge name keeps.</summary>
+        internal Dictionary<int, string>? _faceNames;
+        internal Dictionary<string, long> _markers = new();
+        internal long _faceCount, _edgeCount;
+        /// <summary>A name's marker for the life of the body: faces 4n+1, edges 4n+2, numbered as they first appear.</summary>
+        internal long Marker(string name, byte kind) => _markers.TryGetValue(name, out var m) ? m : _markers[name] = 4 * (kind == 1 ? ++_faceCount : ++_edgeCount) + kind;
         internal override Entity CreateHostEntity() => new Solid3d();
         public List<McObjectId> GetPartContents(bool withSubItems) => _contents.ToList();
         public McObjectId LastPartItemID => _contents.Count == 0 ? McObjectId.Null : _contents[^1];
@@ -150,7 +135,7 @@ namespace Multicad.Mc3D
             foreach (var id in _contents) if (id.GetObject() is HistoryItem item) item._status = McItemStatus.Erased;
             return true;
         }
-        internal override void UpdateCore() { foreach (var id in _contents) (id.GetObject() as HistoryItem)?.UpdateCore(); base.UpdateCore(); Touch(); }
+        internal override void UpdateCore() { PartBuild.Run(this); base.UpdateCore(); Touch(); }
         /// <summary>A rebuilt part changes its drawing entity: the body's Solid3d is opened for write, so its commit reports it modified.</summary>
         void Touch()
         {
@@ -294,13 +279,16 @@ namespace Multicad.Mc3D
     }
 
     /// <summary>
-    /// Faces and edges of a body's Solid3d by gs marker (face 4n+1, edge 4n+2 for B-rep face or edge n),
-    /// with their geometry: planes, cylinders found from a face's equal coaxial arcs, lines and arcs.
-    /// The body itself stands as the feature that made each one.
+    /// Faces and edges of a body's Solid3d by gs marker, with their geometry: planes, cylinders found
+    /// from a face's equal coaxial arcs, lines and arcs. A rebuilt body names its faces (PartBuild) and
+    /// an edge goes by the names of its two faces, so each keeps its marker while it exists; a solid
+    /// without names numbers them by B-rep id (face 4n+1, edge 4n+2). The feature a face's name starts
+    /// with made it; otherwise the body stands as its maker.
     /// </summary>
     internal static class McTopology
     {
-        internal sealed record Subent(long Marker, byte Kind, FEVGeometryType Type, object? Value, long[] Links, McObjectId Creator)
+        internal sealed record Subent(long Marker, byte Kind, FEVGeometryType Type, object? Value, long[] Links, McObjectId Creator,
+            Teigha.Geometry.Vector3d Out = default, Teigha.Geometry.Point3d Mid = default)
         {
             internal FEVGeometry Geometry() => new(Type, Value);
         }
@@ -308,43 +296,54 @@ namespace Multicad.Mc3D
         internal static Subent? Find(McObjectId body, long marker) => Of(body).FirstOrDefault(s => s.Marker == marker);
         internal static List<Subent> Of(McObjectId body)
         {
+            if (PartBuild.Of(body) is { } build) return build.Topology;
             var entity = body.GetObject() is McEntity e ? e.EntityId : body.Store is { } store && store.Db.TryGetObjectId(new Handle(body.Key), out var id) ? id : ObjectId.Null;
             if (entity.IsNull || entity.IsErased || entity.Read() is not Solid3d { IsNull: false } solid) return [];
             var mass = solid.MassProperties;
             var key = FormattableString.Invariant($"{solid.NumChanges}|{mass.Volume:R}|{mass.Centroid}");
             if (Cache.TryGetValue(solid, out var hit) && hit.Item1 == key) return hit.Item2;
-            var list = Compute(solid, body);
+            var list = Compute(solid, body, (body.GetObject() as Mc3dSolid)?._faceNames);
             Cache.AddOrUpdate(solid, Tuple.Create(key, list));
             return list;
         }
         static Point3d P(Teigha.Geometry.Point3d p) => new(p.X, p.Y, p.Z);
         static Vector3d V(Teigha.Geometry.Vector3d v) => new(v.X, v.Y, v.Z);
-        static List<Subent> Compute(Solid3d solid, McObjectId body)
+        internal static List<Subent> Compute(Solid3d solid, McObjectId body, Dictionary<int, string>? names)
         {
             using var brep = new Teigha.BoundaryRepresentation.Brep(solid);
             static int Id(Teigha.BoundaryRepresentation.BrepEntity x) => (int)x.SubentityPath.SubentId.IndexPtr;
-            var faces = brep.Faces.ToDictionary(Id, f => (f.Surface, Edges: f.Loops.SelectMany(l => l.Edges).Select(Id).Distinct().ToArray()));
-            var list = new List<Subent>();
-            foreach (var edge in brep.Edges)
+            var faces = brep.Faces.ToDictionary(Id, f => (f.Surface, f.IsOrientToSurface, Edges: f.Loops.SelectMany(l => l.Edges).Select(Id).Distinct().ToArray()));
+            var owner = body.GetObject() as Mc3dSolid;
+            if (owner is null || names is null || !faces.Keys.All(names.ContainsKey)) names = null;
+            var edges = brep.Edges.Select(edge => (Id: Id(edge), Faces: faces.Where(f => f.Value.Edges.Contains(Id(edge))).Select(f => f.Key).ToArray(), Shape: solid.CopyEdge(edge.SubentityPath.SubentId) switch
             {
-                var (type, value) = solid.CopyEdge(edge.SubentityPath.SubentId) switch
-                {
-                    Line l => (FEVGeometryType.eFEVLine, (object)new LineSeg3d(P(l.StartPoint), P(l.EndPoint))),
-                    Circle c => (FEVGeometryType.eFEVArc, new CircArc3d(P(c.Center), V(c.Normal), V(c.Normal.GetPerpendicularVector()), c.Radius, 0, 2 * Math.PI)),
-                    Arc a => (FEVGeometryType.eFEVArc, new CircArc3d(P(a.Center), V(a.Normal), V(a.Normal.GetPerpendicularVector()), a.Radius, a.StartAngle, a.StartAngle + a.TotalAngle)),
-                    _ => (FEVGeometryType.eFEVOther, null)
-                };
-                list.Add(new(4L * Id(edge) + 2, 2, type, value, faces.Where(f => f.Value.Edges.Contains(Id(edge))).Select(f => 4L * f.Key + 1).ToArray(), body));
-            }
-            foreach (var (id, (surface, edges)) in faces)
+                Line l => (FEVGeometryType.eFEVLine, (object?)new LineSeg3d(P(l.StartPoint), P(l.EndPoint))),
+                Circle c => (FEVGeometryType.eFEVArc, new CircArc3d(P(c.Center), V(c.Normal), V(c.Normal.GetPerpendicularVector()), c.Radius, 0, 2 * Math.PI)),
+                Arc a => (FEVGeometryType.eFEVArc, new CircArc3d(P(a.Center), V(a.Normal), V(a.Normal.GetPerpendicularVector()), a.Radius, a.StartAngle, a.StartAngle + a.TotalAngle)),
+                _ => (FEVGeometryType.eFEVOther, null)
+            })).ToList();
+            long Face(int id) => names is null ? 4L * id + 1 : owner!.Marker(names[id], 1);
+            var seen = new Dictionary<string, int>();
+            var edgeMarkers = edges.ToDictionary(e => e.Id, e =>
             {
-                var arcs = edges.Select(i => list.First(s => s.Marker == 4L * i + 2).Value).OfType<CircArc3d>().ToList();
+                if (names is null) return 4L * e.Id + 2;
+                var pair = string.Join("|", e.Faces.Select(f => names[f]).Order(StringComparer.Ordinal));
+                return owner!.Marker($"{pair}#{seen[pair] = seen.GetValueOrDefault(pair) + 1}", 2);
+            });
+            McObjectId Creator(int face) => names?[face] is { } n && long.TryParse(n[..n.IndexOfAny([':', '/'])], out var k) && new McObjectId(body.Doc, k).GetObject() is HistoryItem ? new(body.Doc, k) : body;
+            var list = edges.Select(e => new Subent(edgeMarkers[e.Id], 2, e.Shape.Item1, e.Shape.Item2, e.Faces.Select(Face).ToArray(), body)).ToList();
+            foreach (var (id, (surface, orient, edgeIds)) in faces)
+            {
+                var arcs = edgeIds.Select(i => edges.First(x => x.Id == i).Shape.Item2).OfType<CircArc3d>().ToList();
                 object? value = surface is Teigha.Geometry.Plane p ? new Plane3d(P(p.PointOnPlane), V(p.Normal)) : null;
                 if (value is null && arcs.Count >= 2 && arcs.MaxBy(a => a.Center.DistanceTo(arcs[0].Center)) is var far && far!.Center.DistanceTo(arcs[0].Center) > 1e-9
                     && (far.Center - arcs[0].Center).GetNormal() is var axis && arcs.All(a => Math.Abs(a.Radius - arcs[0].Radius) <= 1e-6 * a.Radius
                         && a.Normal.CrossProduct(axis).Length <= 1e-6 && (a.Center - arcs[0].Center).CrossProduct(axis).Length <= 1e-6 * a.Radius))
                     value = new Cylinder3d(arcs[0].Center, axis, arcs[0].Radius, far.Center.DistanceTo(arcs[0].Center));
-                list.Add(new(4L * id + 1, 1, value switch { Plane3d => FEVGeometryType.eFEVPlane, Cylinder3d => FEVGeometryType.eFEVCylinder, _ => FEVGeometryType.eFEVOther }, value, edges.Select(i => 4L * i + 2).ToArray(), body));
+                var ends = edgeIds.Select(i => edges.First(x => x.Id == i).Shape.Item2).OfType<Curve3d>().SelectMany(c => new[] { c.StartPoint, c.EndPoint }).ToList();
+                var mid = ends.Count == 0 ? default : new Teigha.Geometry.Point3d(ends.Average(q => q.X), ends.Average(q => q.Y), ends.Average(q => q.Z));
+                list.Add(new(Face(id), 1, value switch { Plane3d => FEVGeometryType.eFEVPlane, Cylinder3d => FEVGeometryType.eFEVCylinder, _ => FEVGeometryType.eFEVOther }, value,
+                    edgeIds.Select(i => edgeMarkers[i]).ToArray(), Creator(id), surface is Teigha.Geometry.Plane q ? (orient ? q.Normal : -q.Normal) : default, mid));
             }
             return list;
         }

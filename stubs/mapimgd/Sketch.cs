@@ -1,7 +1,7 @@
 // Stands in for nanoCAD's managed API (Multicad.Mc3D, Multicad.DatabaseServices.Constraints): nanoCAD is not on these machines.
 // A planar sketch keeps its curves in sketch coordinates and its 2D constraints; a dimensional
 // constraint's value lives in a document variable, and solving applies radius, length and angle
-// dimensions to the curves they bind.
+// dimensions to the curves they bind; the lines that meet a moved end keep meeting it.
 using Multicad.Constants;
 using Multicad.DatabaseServices;
 using Multicad.DatabaseServices.Constraints;
@@ -111,11 +111,15 @@ namespace Multicad.Mc3D
                 _ => double.NaN
             };
         }
-        /// <summary>Changes a curve for the solver; the points picked on it at its start, end or center move with them.</summary>
+        /// <summary>Changes a curve for the solver; the points picked on it at its start, end or center move with them, and so do the ends of lines that met it there.</summary>
         void Set(McObjectId id, SketchItem now)
         {
             var old = Points(_items[id]);
             _items[id] = now;
+            foreach (var (from, to) in old.Zip(Points(now)).Where(p => p.First.DistanceTo(p.Second) > 1e-12).ToList())
+                foreach (var (k, line) in _items.Where(x => x.Key != id && x.Value is { Kind: EntityGeometryType.Line, Segments: null }).ToList())
+                    if (line.A.DistanceTo(from) <= 1e-9 * Math.Max(1, Math.Abs(from.X) + Math.Abs(from.Y))) Set(k, line with { A = to });
+                    else if (line.B.DistanceTo(from) <= 1e-9 * Math.Max(1, Math.Abs(from.X) + Math.Abs(from.Y))) Set(k, line with { B = to });
             IConstraintObjectInfo? Follow(IConstraintObjectInfo? o)
             {
                 if (o is not ObjectRef r || r.ObjectId != id || r.PolylineSegmentIndex >= 0 || !double.IsFinite(r.PointRefOnObject.X)) return o;

@@ -39,6 +39,11 @@ public sealed class Model : IDisposable
     public JsonElement[] Nodes(string handle) => History(handle).GetProperty("nodes").EnumerateArray().ToArray();
     public JsonElement Node(string handle, string id) => Nodes(handle).Single(n => n.GetProperty("mc_id").GetString() == id);
     public JsonElement Variables(string handle) => Read(handle, null, "get_model_variables").GetProperty("variables");
+    /// <summary>The body's solid as inspect_objects reads it (volume, bounds min and max).</summary>
+    public JsonElement Solid(string handle) => Bridge.Data("inspect_objects", new { handles = new[] { handle } }).GetProperty("items")[0].GetProperty("entity").GetProperty("geometry");
+    public double Volume(string handle) => Solid(handle).GetProperty("volume").GetDouble();
+    /// <summary>Equal within the given tolerance, by default 0.5%: curved faces are faceted (64 sides a turn).</summary>
+    public static void Near(double expected, double actual, double? tolerance = null) => Assert.InRange(actual, expected - (tolerance ?? 0.005 * expected), expected + (tolerance ?? 0.005 * expected));
     public JsonElement Faces(string handle) => Read(handle, new { include_native_model_faces = true }, "inspect_solid_topology").GetProperty("native_model_faces");
     public JsonElement Edges(string handle) => Read(handle, new { include_native_model_edges = true }, "inspect_solid_topology").GetProperty("native_model_edges");
 

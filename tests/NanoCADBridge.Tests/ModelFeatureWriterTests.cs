@@ -74,10 +74,19 @@ public sealed class ModelFeatureWriterTests : IDisposable
         Assert.Equal("STALE_TOPOLOGY", _m.Refused(body, new { type = "add_model_shell", expected_last_item_id = _m.Last(body), face_token = "stale", open_face_ids = new[] { S(top, "model_face_id") }, thickness = 1 }));
         _m.Ok(body, new { type = "set_model_shell_thickness", feature_id = S(shell, "mc_id"), expected_last_item_id = _m.Last(body), thickness = 2 });
         Assert.Equal(2, _m.Node(body, S(shell, "mc_id")).GetProperty("parameters").GetProperty("thickness").GetDouble());
+        Near(2000 - 16 * 6 * 8, _m.Volume(body), 1e-6);
         Assert.Equal("OUT_OF_SCOPE", _m.Refused(body, new { type = "set_model_shell_thickness", feature_id = "1:~999", expected_last_item_id = _m.Last(body), thickness = 2 }));
         // The rebuilt shell still reads face by face, and the body can go.
         Assert.NotEqual(0, _m.Faces(body).GetProperty("faces").GetArrayLength());
         Assert.True(_m.Bridge.Write("modify_entities", new { operations = new[] { new { type = "erase", handles = new[] { body } } } }).GetProperty("success").GetBoolean());
+
+        (body, _) = _m.Body();
+        faces = _m.Faces(body);
+        top = faces.GetProperty("faces").EnumerateArray().First(f => f.GetProperty("plane").GetProperty("origin")[2].GetDouble() == 10);
+        _m.Ok(body, new { type = "add_model_shell", expected_last_item_id = _m.Last(body), face_token = S(faces, "face_token"), open_face_ids = new[] { S(top, "model_face_id") }, thickness = 1, outside = true });
+        var bounds = _m.Solid(body).GetProperty("bounds");
+        Assert.Equal([-1.0, -1, -1, 21, 11, 10], bounds.GetProperty("min").EnumerateArray().Concat(bounds.GetProperty("max").EnumerateArray()).Select(v => Math.Round(v.GetDouble(), 6)));
+        Near(22 * 12 * 11 - 2000, _m.Volume(body), 1e-6);
     }
 
     [Fact]
@@ -107,33 +116,50 @@ public sealed class ModelFeatureWriterTests : IDisposable
     [Fact]
     public void ManufacturingHoleMirrorLoftAndSweep()
     {
-        var (body, ids) = _m.Body();
+        var (body, ids) = _m.Body(Extrusion(Rect(-10, -5, 10, 5)));
         var faces = _m.Faces(body);
         var top = faces.GetProperty("faces").EnumerateArray().First(f => f.GetProperty("plane").GetProperty("origin")[2].GetDouble() == 10);
-        var hole = new { face_token = S(faces, "face_token"), face_id = S(top, "model_face_id"), center = new[] { 5.0, 5, 10 }, diameter = 3, through = false, depth = 4, seat = "none", flat_bottom = true };
+        var hole = new { face_token = S(faces, "face_token"), face_id = S(top, "model_face_id"), center = new[] { 5.0, 0, 10 }, diameter = 6, through = false, depth = 5, seat = "none", flat_bottom = true };
         _m.Ok(body, new { type = "add_model_hole", expected_last_item_id = _m.Last(body), definition = hole });
         var added = _m.Nodes(body)[^1];
         Assert.Equal("hole", Kind(added));
-        _m.Ok(body, new { type = "set_model_hole", feature_id = S(added, "mc_id"), expected_last_item_id = _m.Last(body), definition = hole with { } });
+        _m.Ok(body, new { type = "set_model_hole", feature_id = S(added, "mc_id"), expected_last_item_id = _m.Last(body), definition = hole with { diameter = 8, depth = 7 } });
+        Near(2000 - Math.PI * 16 * 7, _m.Volume(body));
+        Assert.Equal(S(top, "model_face_id"), _m.Node(body, S(added, "mc_id")).GetProperty("parameters").GetProperty("face_id").GetString());
         Assert.Equal("STALE_TOPOLOGY", _m.Refused(body, new { type = "add_model_hole", expected_last_item_id = _m.Last(body), definition = new { face_token = "stale", face_id = S(top, "model_face_id"), center = new[] { 5.0, 5, 10 }, diameter = 3, through = true, seat = "none", flat_bottom = true } }));
 
-        _m.Ok(body, new { type = "add_model_mirror", expected_last_item_id = _m.Last(body), definition = new { source_feature_ids = new[] { S(ids, "feature_id") }, reference_plane = "YZ" } });
+        _m.Ok(body, new { type = "add_model_mirror", expected_last_item_id = _m.Last(body), definition = new { source_feature_ids = new[] { S(added, "mc_id") }, reference_plane = "YZ" } });
         Assert.Equal("mirror", Kind(_m.Nodes(body)[^1]));
+        Near(2000 - 2 * Math.PI * 16 * 7, _m.Volume(body));
+
+        // A second box above the first: a loft of their profiles fills the gap and the holes, a sweep adds its path's length of the profile below.
+        _m.Ok(body, new { type = "add_model_feature", expected_last_item_id = _m.Last(body), part_operation = "add", extrusion = Extrusion(Rect(-10, -5, 10, 5), 5, XY(30)) });
+        var profiles = _m.Nodes(body).Where(n => Kind(n) == "profile").Select(n => S(n, "mc_id")).ToArray();
+        _m.Ok(body, new { type = "add_model_loft", expected_last_item_id = _m.Last(body), definition = new { profile_ids = profiles, part_operation = "add" } });
+        Near(200 * 35, _m.Volume(body), 1e-6);
+        var path = _m.Bridge.Drawing.Append(new Line(new Point3d(0, 0, 0), new Point3d(0, 0, -20)))[0].Handle.ToString();
+        _m.Ok(body, new { type = "add_model_sweep", expected_last_item_id = _m.Last(body), definition = new { profile_id = S(ids, "profile_id"), path_handles = new[] { path }, taper_angle = 0.0, orientation = "normal_to_path", part_operation = "add" } });
+        Near(200 * 55, _m.Volume(body), 1e-6);
     }
 
     [Fact]
     public void RebuildSuppressionReorderDeletionAndErase()
     {
         var (body, ids) = _m.Body();
+        var top = _m.Faces(body).GetProperty("faces").EnumerateArray().First(f => f.GetProperty("plane").GetProperty("origin")[2].GetDouble() == 10);
         _m.Ok(body, new { type = "add_model_feature", expected_last_item_id = _m.Last(body), part_operation = "cut", extrusion = Extrusion(Rect(5, 2, 10, 8), 5, XY(10), "reverse") });
         var cut = S(_m.Nodes(body)[^1], "mc_id");
+        Assert.Equal(10, _m.Faces(body).GetProperty("faces").EnumerateArray().Single(f => S(f, "model_face_id") == S(top, "model_face_id")).GetProperty("plane").GetProperty("origin")[2].GetDouble());
+        Near(2000 - 150, _m.Volume(body), 1e-6);
         _m.Ok(body, new { type = "rebuild_model", expected_last_item_id = _m.Last(body) });
         Assert.Equal("PRECONDITION_FAILED", _m.Refused(body, new { type = "rebuild_model", expected_last_item_id = S(ids, "feature_id") }));
 
         _m.Ok(body, new { type = "set_model_feature_suppression", feature_id = cut, expected_last_item_id = _m.Last(body) });
         Assert.True(_m.Node(body, cut).GetProperty("suppressed").GetBoolean());
+        Near(2000, _m.Volume(body), 1e-6);
         _m.Ok(body, new { type = "set_model_feature_suppression", feature_id = cut, expected_last_item_id = _m.Last(body), suppressed = false });
         Assert.False(_m.Node(body, cut).GetProperty("suppressed").GetBoolean());
+        Near(2000 - 150, _m.Volume(body), 1e-6);
         Assert.Equal("OUT_OF_SCOPE", _m.Refused(body, new { type = "set_model_feature_suppression", feature_id = "1:~999", expected_last_item_id = _m.Last(body) }));
 
         // The cut's sketch may move first; the cut itself may not move before the profile it is built from.
@@ -146,6 +172,7 @@ public sealed class ModelFeatureWriterTests : IDisposable
         Assert.Equal("PRECONDITION_FAILED", _m.Refused(body, new { type = "delete_model_feature", feature_id = cut, deletion_token = "stale", expected_last_item_id = _m.Last(body) }));
         _m.Ok(body, new { type = "delete_model_feature", feature_id = cut, deletion_token = S(deletion, "deletion_token"), expected_last_item_id = _m.Last(body) });
         Assert.DoesNotContain(_m.Nodes(body), n => S(n, "mc_id") == cut);
+        Near(2000, _m.Volume(body), 1e-6);
 
         var mixed = _m.Bridge.Write("modify_entities", new { operations = new object[] { new { type = "erase", handles = new[] { body } }, new { type = "set_draw_order", handles = new[] { body }, position = "top" } } });
         Assert.Equal("INVALID_OPERATION_ORDER", mixed.GetProperty("error").GetProperty("code").GetString());

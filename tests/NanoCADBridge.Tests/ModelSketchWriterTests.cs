@@ -63,6 +63,8 @@ public sealed class ModelSketchWriterTests : IDisposable
         _m.Ok(body, new { type = "set_model_extrusion_extent", feature_id = feature, extent_token = S(extent, "extent_token"), extent = "blind", distance = 25, direction = "symmetric" });
         var terminal = _m.Node(body, feature).GetProperty("parameters").GetProperty("terminal");
         Assert.Equal(25, terminal.GetProperty("distance").GetDouble());
+        var bounds = _m.Solid(body).GetProperty("bounds");
+        Assert.Equal((-12.5, 12.5), (bounds.GetProperty("min")[2].GetDouble(), bounds.GetProperty("max")[2].GetDouble()));
         Assert.Equal("PRECONDITION_FAILED", _m.Refused(body, new { type = "set_model_extrusion_extent", feature_id = feature, extent_token = S(extent, "extent_token"), extent = "blind", distance = 5 }));
 
         var elements = _m.Read(body, new { model_profile_element_ids = new[] { second } }).GetProperty("profile_elements")[0];
@@ -140,6 +142,9 @@ public sealed class ModelSketchWriterTests : IDisposable
     {
         var (body, ids) = _m.Body();
         var distance = S(ids, "distance_variable_id");
+        var faces = _m.Faces(body);
+        var top = faces.GetProperty("faces").EnumerateArray().First(f => f.GetProperty("plane").GetProperty("origin")[2].GetDouble() == 10);
+        _m.Ok(body, new { type = "add_model_hole", expected_last_item_id = _m.Last(body), definition = new { face_token = S(faces, "face_token"), face_id = S(top, "model_face_id"), center = new[] { 10.0, 5, 10 }, diameter = 4, through = true, seat = "none", flat_bottom = true } });
         _m.Ok(body, new { type = "create_model_user_variable", name = "w", expression = "12" });
         var w = _m.Variables(body).EnumerateArray().Single(v => S(v, "name") == "w");
         _m.Ok(body, new { type = "set_model_user_variable", variable_id = S(w, "mc_id"), expression = "14", expected_expression = "12" });
@@ -154,6 +159,9 @@ public sealed class ModelSketchWriterTests : IDisposable
         var plain = Parameter(new { handle = body, parameter_id = distance, value = 15.0 });
         Assert.True(plain.GetProperty("success").GetBoolean(), plain.ToString());
         Assert.Equal(15, Variable(body, distance).GetProperty("value").GetDouble());
+        // The through hole follows the top face up.
+        Assert.Equal(15, _m.Solid(body).GetProperty("bounds").GetProperty("max")[2].GetDouble());
+        Near(200 * 15 - Math.PI * 4 * 15, _m.Volume(body));
         var plan = Parameter(new { handle = body, parameter_id = distance, expression = "w*2", uses_expression_plan = true, expected_expression = "15" });
         Assert.True(plan.GetProperty("success").GetBoolean(), plan.ToString());
         Assert.Equal(28, Variable(body, distance).GetProperty("value").GetDouble());
