@@ -1,7 +1,7 @@
 /*
  * The generic modify_entities path, for edits no specialised writer takes: erase, properties,
  * move, rotate, scale and 2D mirror, tolerance frame text, table cells and topology, and solid
- * slicing and replacement. Resolve checks every target (a live top-level entity of the requested
+ * slicing, replacement, offset and shell. Resolve checks every target (a live top-level entity of the requested
  * space on an unlocked local layer, of a kind its edit supports) and the layers, linetypes and
  * sources the edits name, reading only. Preview proves each transform on a detached copy and plans
  * table and solid edits, still writing nothing. Apply performs the edits in the caller's
@@ -211,6 +211,7 @@ internal static partial class CadModifier
             erased.Distinct(StringComparer.Ordinal).Select(Ref).ToArray(), made.Select(Ref).ToArray(),
             Array.Empty<CopyMapping>(), "single_command",
             slice_mappings: slices.Count == 0 ? null : slices.ToArray(),
+            stock_changes: resolved.StockChanges.Count == 0 ? null : resolved.StockChanges.ToArray(),
             table_topology_changes: tables.Count == 0 ? null : tables.ToArray(),
             tolerance_changes: tolerances.Count == 0 ? null : tolerances.ToArray());
     }

@@ -1,7 +1,9 @@
 /*
- * CadModifier's solid edits: slicing a solid by a plane (CadSolidSlicer) and replacing a solid's
- * body by a copy of another's (CadSolidReplacement409). The slice's other side joins the source's
- * space as a new entity; a replacement is planned in Resolve and written alone.
+ * CadModifier's solid edits: slicing a solid by a plane (CadSolidSlicer), replacing a solid's
+ * body by a copy of another's (CadSolidReplacement409), and offsetting or shelling a whole solid
+ * (CadSolidStockEditor353, SolidFinisher). The slice's other side joins the source's space as a new
+ * entity; a replacement is planned in Resolve and written alone; offsets and shells bind to the
+ * topology token the client read and report the body before and after.
  */
 using NanoCAD.Contracts;
 using Teigha.DatabaseServices;
@@ -13,6 +15,7 @@ internal static partial class CadModifier
     internal sealed partial record Resolved
     {
         public CadSolidReplacement409.Plan? SolidReplacement { get; set; }
+        public List<SolidStockChange353> StockChanges { get; } = [];
     }
 
     static partial void SolidCheck(EditSpec op, Entity? entity, ref bool? ok)
@@ -23,6 +26,11 @@ internal static partial class CadModifier
                   && s.PlaneNormal.X * s.PlaneNormal.X + s.PlaneNormal.Y * s.PlaneNormal.Y + s.PlaneNormal.Z * s.PlaneNormal.Z > 1e-20;
         else if (op is SolidReplacement409 r)
             ok = entity is not null ? entity.GetType() == typeof(Solid3d) : r.Handles.Length == 1 && !string.IsNullOrWhiteSpace(r.Source);
+        else if (op is SolidOffsetEdit353 o)
+            ok = entity is not null ? entity.GetType() == typeof(Solid3d) : double.IsFinite(o.Distance) && o.Distance != 0 && o.TopologyToken != "";
+        else if (op is SolidFinishingEditSpec f)
+            ok = entity is not null ? entity.GetType() == typeof(Solid3d)
+                : f.Kind == "shell" && f.TopologyToken != "" && double.IsFinite(f.Size) && f.Size > 0 && f.ShellSide is "inside" or "outside";
     }
 
     static partial void ResolveSolids(ModifyArguments args, Resolved resolved, Database db, Transaction tr, Action cancel)
@@ -61,6 +69,17 @@ internal static partial class CadModifier
                 break;
             case SolidReplacement409:
                 CadSolidReplacement409.Apply(resolved.SolidReplacement!, (Solid3d)entity, tr, cancel, created);
+                break;
+            case SolidOffsetEdit353 offset:
+                var (before, after) = CadSolidStockEditor353.Offset(offset, (Solid3d)entity, source, cancel);
+                resolved.StockChanges.Add(CadSolidStockEditor353.OffsetChange(index, offset, source, before, after));
+                break;
+            case SolidFinishingEditSpec shell:
+                var start = CadSolidStockEditor353.Measure((Solid3d)entity, cancel);
+                var copy = new SolidFinishingCopySpec { SourceHandle = source.handle, Kind = "shell_copy", TopologyToken = shell.TopologyToken,
+                    Subentities = shell.Subentities, Size = shell.Size, ShellSide = shell.ShellSide };
+                var end = SolidFinisher.Apply(copy, (Solid3d)entity, source, false, cancel);
+                resolved.StockChanges.Add(CadSolidStockEditor353.ShellChange(index, shell, source, start, end));
                 break;
         }
     }

@@ -7,7 +7,7 @@ internal sealed class CreateSectionViewEdit : StructureEdit
 {
     public string Name { get; init; } = "";
     public string[] SourceHandles { get; init; } = [];
-    public Point3[] SectionLine { get; init; } = [];
+    public required Point3[] SectionLine { get; init; }
     public Point3 ViewingDirection { get; init; } = new(0, 1, 0);
     public Point3 VerticalDirection { get; init; } = new(0, 0, 1);
     public Point2 Origin { get; init; } = new(0, 0);

@@ -115,8 +115,11 @@ internal static class EntityAdapter
         if (!Geometry.TryGetValue(entity.GetType(), out var read))
             throw new DomainException("UNSUPPORTED_ENTITY_TYPE", "Geometry for this type is not supported.", false, new { summary });
         object? bounds = entity.Bounds is { } box ? new { min = P(box.MinPoint), max = P(box.MaxPoint) } : null;
+        // Editable as modify_entities takes it: a top-level entity on an unlocked local layer.
+        var editable = summary.space != "block_definition"
+            && entity.Database.TransactionManager.TopTransaction?.GetObject(entity.LayerId, OpenMode.ForRead) is LayerTableRecord { IsLocked: false, IsDependent: false };
         return new EntityDetail(summary, read(entity), StoredProperties(entity), includeOverrides ? new { bounds } : null,
-            includeEditing ? new { transformable = true, erasable = true } : null);
+            includeEditing ? new { transformable = editable, erasable = editable } : null);
     }
 
     /// <summary>The display properties stored on the entity itself, ByLayer and ByBlock values as they are.</summary>

@@ -9,7 +9,8 @@ namespace NanoCAD.Contracts;
 /// concrete subclass of the base in the bridge's assembly is read under its WireType names, or its
 /// name in snake_case without trailing digits and without a Spec or Edit suffix (LineSpec is
 /// "line", SetDrawOrder407 is "set_draw_order"). A string property Operation or Action left empty by
-/// the JSON takes the type name, so one class can stand for several operations.
+/// the JSON takes the type name, so one class can stand for several operations. A name two classes
+/// share is read as the one whose required members the object carries, the one requiring more first.
 /// </summary>
 public sealed class WireTypes(params Type[] bases) : JsonConverterFactory
 {
@@ -27,10 +28,13 @@ public sealed class WireTypes(params Type[] bases) : JsonConverterFactory
 
     sealed class Reader<T> : JsonConverter<T> where T : class
     {
-        static readonly Dictionary<string, Type> Types = typeof(T).Assembly.GetTypes()
+        static readonly ILookup<string, Type> Types = typeof(T).Assembly.GetTypes()
             .Where(t => t.IsSubclassOf(typeof(T)) && !t.IsAbstract && !t.IsGenericTypeDefinition)
             .SelectMany(t => (t.GetCustomAttribute<WireTypeAttribute>()?.Names ?? [NameOf(t)]).Select(name => (name, t)))
-            .ToDictionary(p => p.name, p => p.t);
+            .OrderByDescending(p => Required(p.t).Length).ToLookup(p => p.name, p => p.t);
+
+        static string[] Required(Type t) => t.GetProperties().Where(p => p.IsDefined(typeof(System.Runtime.CompilerServices.RequiredMemberAttribute), false))
+            .Select(p => JsonNamingPolicy.SnakeCaseLower.ConvertName(p.Name)).ToArray();
 
         public override T Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
@@ -39,7 +43,8 @@ public sealed class WireTypes(params Type[] bases) : JsonConverterFactory
             if (element.ValueKind != JsonValueKind.Object || !element.TryGetProperty("type", out var typeElement) || typeElement.ValueKind != JsonValueKind.String)
                 throw new JsonException($"Each {NameOf(typeof(T))} needs a string \"type\".");
             var name = typeElement.GetString()!;
-            if (!Types.TryGetValue(name, out var type)) throw new JsonException($"Unknown type \"{name}\".");
+            var type = Types[name].FirstOrDefault(t => Required(t).All(p => element.TryGetProperty(p, out _))) ?? Types[name].FirstOrDefault()
+                ?? throw new JsonException($"Unknown type \"{name}\".");
             var value = (T)(element.Deserialize(type, options) ?? throw new JsonException($"Empty \"{name}\"."));
             foreach (var property in new[] { "Operation", "Action" })
                 if (type.GetProperty(property) is { CanWrite: true, PropertyType: var p } info && p == typeof(string) && info.GetValue(value) is null or "")

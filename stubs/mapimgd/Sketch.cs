@@ -53,6 +53,13 @@ namespace Multicad.Mc3D
             (_plane, _support, _status) = (new(plane.Origin, plane.DirU, plane.DirV), planarEntity, McItemStatus.NeedUpdate);
             return true;
         }
+        /// <summary>Binds the frame to two straight edges: origin at the origin edge's start, X axis along the axis edge, normal kept.</summary>
+        public bool SetPlane(McObjectId originEdge, McObjectId axisEdge)
+        {
+            if (Service.GetFEVGeometry(originEdge)?.LineSeg is not { } o || Service.GetFEVGeometry(axisEdge)?.LineSeg is not { } a) return false;
+            var (x, n) = ((a.EndPoint - a.StartPoint).GetNormal(), _plane.Normal);
+            return Math.Abs(x.DotProduct(n)) <= 1e-9 && SetPlane(new Plane3d(o.StartPoint, x, n.CrossProduct(x)), _support);
+        }
         static bool Coplanar(Plane3d a, Plane3d b) => Math.Abs(Math.Abs(a.Normal.DotProduct(b.Normal)) - 1) <= 1e-9 && Math.Abs((b.Origin - a.Origin).DotProduct(a.Normal)) <= 1e-7;
         /// <summary>A sketch follows its support along the normal when the support moves.</summary>
         internal override void UpdateCore()

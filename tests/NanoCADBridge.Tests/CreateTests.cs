@@ -201,11 +201,13 @@ public sealed class CreateTests : IDisposable
     }
 
     [Fact]
-    public void PreflightRefusesAndAnOperationIdWritesOnce()
+    public void PreflightRefuses()
     {
         string Code(JsonElement result) => result.GetProperty("error").GetProperty("code").GetString()!;
         var line = new { type = "line", start = P(0, 0), end = P(1, 0) };
         Assert.Equal("STALE_DOCUMENT", Code(_bridge.Write("create_entities", new { entities = new[] { line }, expected_revision = "9.9" })));
+        foreach (var write in new[] { "create_entities", "modify_entities", "modify_structure" }) Assert.Equal("INVALID_ARGUMENT", Code(_bridge.Write(write, new { })));
+        Assert.Equal("INVALID_ARGUMENT", Code(_bridge.Write("modify_structure", new { operations = new[] { new { type = "create_section_view", name = "S" } } })));
         Assert.Equal("LAYER_UNAVAILABLE", Code(_bridge.Write("create_entities", new { entities = new[] { new { type = "line", start = P(0, 0), end = P(1, 0), layer = "Nope" } } })));
         Assert.Equal("TEXT_STYLE_UNAVAILABLE", Code(_bridge.Write("create_entities", new { entities = new[] { new { type = "text", text = "x", position = P(0, 0), text_style = "Nope" } } })));
         Assert.Equal("DIMENSION_STYLE_UNAVAILABLE", Code(_bridge.Write("create_entities", new { entities = new[] { new { type = "dimension", first = P(0, 0), second = P(1, 0), dimension_style = "Nope" } } })));
@@ -218,12 +220,6 @@ public sealed class CreateTests : IDisposable
         using (var tr = db.TransactionManager.StartTransaction()) { ((LayerTableRecord)tr.GetObject(db.Clayer, OpenMode.ForWrite)).IsLocked = true; tr.Commit(); }
         Assert.Equal("LAYER_UNAVAILABLE", Code(_bridge.Write("create_entities", new { entities = new[] { line } })));
         using (var tr = db.TransactionManager.StartTransaction()) { ((LayerTableRecord)tr.GetObject(db.Clayer, OpenMode.ForWrite)).IsLocked = false; tr.Commit(); }
-
-        var once = _bridge.Write("create_entities", new { entities = new[] { line }, operation_id = "same" });
-        var again = _bridge.Write("create_entities", new { entities = new[] { line }, operation_id = "same" });
-        Assert.Equal(once.GetProperty("data").GetProperty("created")[0].GetProperty("handle").GetString(), again.GetProperty("data").GetProperty("created")[0].GetProperty("handle").GetString());
-        Assert.True(again.GetProperty("data").GetProperty("replayed").GetBoolean());
-        Assert.Equal(2, _bridge.Data("query_objects").GetProperty("items").GetArrayLength());
 
         using (var readOnly = new Drawing(readOnly: true))
             Assert.Equal("DOCUMENT_READ_ONLY", Code(_bridge.Write("create_entities", new { entities = new[] { line } })));

@@ -312,9 +312,8 @@ public sealed class DrawingEditTests : IDisposable
         var first = Ok(_bridge.Write("modify_entities", explode));
         var again = _bridge.Write("modify_entities", explode);
         Assert.Equal(first.GetProperty("created").ToString(), Ok(again).GetProperty("created").ToString());
-        var erase = new { operation_id = "erase-1", operations = new[] { new { type = "erase", handles = new[] { first.GetProperty("created")[0].GetProperty("handle").GetString() } } } };
-        Assert.Equal(Ok(_bridge.Write("modify_entities", erase)).GetProperty("erased").ToString(), Ok(_bridge.Write("modify_entities", erase)).GetProperty("erased").ToString());
-        Assert.Equal(5, _bridge.Data("query_objects").GetProperty("items").GetArrayLength());
+        Assert.True(again.GetProperty("data").GetProperty("replayed").GetBoolean());
+        Assert.Equal(6, _bridge.Data("query_objects").GetProperty("items").GetArrayLength());
     }
 
     [Fact]

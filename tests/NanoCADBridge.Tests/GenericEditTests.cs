@@ -131,6 +131,28 @@ public sealed class GenericEditTests : IDisposable
     }
 
     [Fact]
+    public void SolidsAreOffsetAndShelledLikeTheirFinishedCopies()
+    {
+        var solid = Box(10);
+        JsonElement Topology(ObjectId id) => _bridge.Data("inspect_solid_topology", new { handles = new[] { H(id) } });
+        Assert.Equal("STALE_TOPOLOGY", Code(Modify(new { type = "solid_offset", handles = new[] { H(solid) }, distance = 1, topology_token = "0" })));
+        Assert.Equal(1, Ok(Modify(new { type = "solid_offset", handles = new[] { H(solid) }, distance = 1, topology_token = Topology(solid).GetProperty("snapshot_token").GetString() })).GetProperty("stock_changes")[0].GetProperty("offset").GetDouble());
+        Assert.Equal(1728, Geometry(solid).GetProperty("volume").GetDouble(), 6);
+        foreach (var faces in new[] { 0, 1 })
+        {
+            object Shell(ObjectId id, string type, string kind)
+            {
+                var topology = Topology(id);
+                return new { type, kind, handles = new[] { H(id) }, source_handle = H(id), topology_token = topology.GetProperty("snapshot_token").GetString(), subentities = topology.GetProperty("faces").EnumerateArray().Take(faces).Select(f => f.GetProperty("native_id").GetString()).ToArray(), size = 1 };
+            }
+            var (box, copy) = (Box(10), Id(_bridge.Create(Shell(Box(10), "solid_finishing_copy", "shell_copy"))[0]));
+            Ok(Modify(Shell(box, "solid_finishing", "shell")));
+            Assert.Equal(faces == 0 ? 488 : 424, Geometry(copy).GetProperty("volume").GetDouble(), 6);
+            Assert.Equal(Geometry(copy).GetProperty("volume").GetDouble(), Geometry(box).GetProperty("volume").GetDouble(), 6);
+        }
+    }
+
+    [Fact]
     public void ResolveRefusesUnknownErasedForeignAndLockedTargets()
     {
         var line = _bridge.Drawing.Line();
@@ -142,6 +164,7 @@ public sealed class GenericEditTests : IDisposable
         Assert.Equal("OUT_OF_SCOPE", Code(Modify(Move(H(_bridge.Drawing.Database.LayerTableId)))));
         Ok(Structure(new { type = "set_layer", name = "0", locked = true }));
         Assert.Equal("LAYER_UNAVAILABLE", Code(Modify(Move(H(line)))));
+        Assert.False(Entity(line).GetProperty("editing").GetProperty("transformable").GetBoolean());
         Assert.Equal([0.0, 0, 0], Xyz(Geometry(line).GetProperty("start")));
     }
 

@@ -41,6 +41,23 @@ public sealed class ModelSketchWriterTests : IDisposable
     }
 
     [Fact]
+    public void SketchFrameBindsToTwoBodyEdges()
+    {
+        var (body, _) = _m.Body();
+        _m.Ok(body, new { type = "add_model_feature", expected_last_item_id = _m.Last(body), extrusion = Extrusion(Rect(0, 0, 5, 5), 5, XY(60)) });
+        var sketch = S(_m.Nodes(body)[^3], "mc_id");
+        var edges = _m.Edges(body);
+        string Edge(int axis, double at) => S(edges.GetProperty("edges").EnumerateArray().First(e => new[] { "start", "end" }.All(p => e.GetProperty(p)[axis].GetDouble() == at && e.GetProperty(p)[2].GetDouble() == 10)), "model_edge_id");
+        object Frame(string token) => new { type = "set_model_sketch_frame", feature_id = sketch, expected_last_item_id = _m.Last(body), definition = new { edge_token = token, origin_edge_id = Edge(1, 0), axis_edge_id = Edge(0, 20) } };
+        Assert.Equal("STALE_TOPOLOGY", _m.Refused(body, Frame("stale")));
+        _m.Ok(body, Frame(S(edges, "edge_token")));
+        var frame = Sketch(body, sketch);
+        Assert.Equal([0.0, 10], frame.GetProperty("origin").EnumerateArray().Skip(1).Select(v => v.GetDouble()));
+        Assert.InRange(frame.GetProperty("origin")[0].GetDouble(), 0, 20);
+        Assert.Equal(1, Math.Abs(frame.GetProperty("x_axis")[1].GetDouble()), 9);
+    }
+
+    [Fact]
     public void ProfilesElementsRegionsRebindAndExtent()
     {
         var (body, ids) = _m.Body();

@@ -137,6 +137,7 @@ public sealed class ReadTests : IDisposable
         // A nested entity reads in its definition's coordinates, with the transform into the root space beside it.
         Assert.Equal(1, nodes[1].GetProperty("detail").GetProperty("geometry").GetProperty("end")[0].GetDouble(), 9);
         Assert.Equal(10, nodes[1].GetProperty("parent_transform")[3].GetDouble(), 9);
+        Assert.False(nodes[1].GetProperty("detail").GetProperty("editing").GetProperty("erasable").GetBoolean());
         Assert.Equal("depth_limit", _bridge.Data("inspect_block", new { space = "model", max_depth = 0 }).GetProperty("warnings")[0].GetString());
     }
 
