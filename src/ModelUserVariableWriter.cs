@@ -1,5 +1,6 @@
 /*
- * Creates, sets and deletes user variables of the drawing. Preflight applies the batch in order to
+ * Creates, sets and deletes user variables of the drawing; one is made in the document of the body
+ * the edit names, when it names one. Preflight applies the batch in order to
  * the variable graph: a new name must be free, a set or delete must name a user variable, a deleted
  * one must be named by no expression, and the plan must have no cycle or unknown name. Execute
  * creates and sets in dependency order, deletes last, checks the values against the plan and
@@ -61,7 +62,7 @@ internal static class ModelUserVariableWriter
             var created = new Dictionary<string, Multicad.McObjectId>();
             foreach (var c in plan.Changes)
             {
-                if (c.Before is null) created[c.After.Key] = m.AddVariable(c.After.Name, c.After.Expression);
+                if (c.Before is null) { using var owner = ModelVariableEdit.Manager(state, plan.Edits[int.Parse(c.After.Key[4..])].Handles); created[c.After.Key] = owner.AddVariable(c.After.Name, c.After.Expression); }
                 else if (c.Before.Expression != c.After.Expression)
                     ModelVariableEdit.Need(m.SetVariableExpression(c.After.Native, c.After.Expression), "MODEL_UPDATE_FAILED", "The expression was not accepted.", new { variable_id = c.After.Key });
                 ModelVariableEdit.Need(c.Before is not null || !created[c.After.Key].IsNull, "MODEL_UPDATE_FAILED", "The user variable was not created.", new { name = c.After.Name });

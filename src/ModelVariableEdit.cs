@@ -30,6 +30,15 @@ internal static class ModelVariableEdit
     internal static DocumentVariablesManager Manager(DocumentState state)
         => ModelProfileDiscovery348.DrawingDocument(state).GetDocumentVariablesManager(Multicad.DatabaseServices.Constraints.Constraint2dNetType.eSketch);
 
+    /// <summary>The variables manager of the document of the body the handles name (that body's design variables), else the drawing's.</summary>
+    internal static DocumentVariablesManager Manager(DocumentState state, string[] handles)
+    {
+        if (handles is not [var handle]) return Manager(state);
+        using var tx = state.Document.Database.TransactionManager.StartTransaction();
+        return ModelProfileDiscovery348.OwnerDocument(ModelProfileDiscovery348.Body(handle, state, tx), state)
+            .GetDocumentVariablesManager(Multicad.DatabaseServices.Constraints.Constraint2dNetType.eSketch);
+    }
+
     internal static Dictionary<string, Node> Graph(DocumentVariablesManager m, Action cancel)
     {
         var ids = m.GetAllVariables() ?? throw new DomainException("VARIABLES_UNAVAILABLE", "The SDK did not return a variable inventory.");

@@ -202,13 +202,15 @@ namespace Multicad.DatabaseServices
         public RenderMode ViewRenderMode { get; set; }
     }
 
-    /// <summary>A drawing (key 0) or one of its sheets (keyed by the layout's block record).</summary>
+    /// <summary>A drawing (key 0), one of its sheets (keyed by the layout's block record), or a part's own document on a sheet.</summary>
     public class McDocument : McObject
     {
-        internal McDocument(ObjectId space) { Space = space; }
+        internal McDocument(ObjectId space, bool part = false) { Space = space; IsPart = part; }
         internal readonly ObjectId Space;
+        /// <summary>A body's document: its history items, work planes, origin planes and the variables made in it are its own.</summary>
+        internal readonly bool IsPart;
         internal Dictionary<string, ConstraintNet> Nets = new();
-        /// <summary>Variables belong to the drawing; its sheets share them.</summary>
+        /// <summary>Variables are kept with the drawing, each marked with the document it was made in; its sheets list them all, a part its own.</summary>
         Dictionary<McObjectId, DocumentVariables.Variable> _variables = new();
         int _variableCount;
         internal Dictionary<McObjectId, DocumentVariables.Variable> Variables => Store.Drawing._variables;
@@ -243,7 +245,7 @@ namespace Multicad.DatabaseServices
         {
             var id = Store.NewId();
             var n = ++Store.Drawing._variableCount;
-            Variables[id] = new((angular ? "a" : "d") + n, type, Num(value), value, host, angular);
+            Variables[id] = new((angular ? "a" : "d") + n, type, Num(value), value, host, angular, ID);
             return id;
         }
         internal double? Value(McObjectId variable) => Variables.GetValueOrDefault(variable)?.Value;
@@ -267,7 +269,7 @@ namespace Multicad.DatabaseServices
 
     public static class McObjectManager
     {
-        /// <summary>Adds the object to the document, creating the database entity it stands for in the document's space.</summary>
+        /// <summary>Adds the object to the document, creating the database entity it stands for in the document's space; a body gets a part document there.</summary>
         public static bool Add2Document(McDbEntity entity, McDocument document)
         {
             var o = entity.Owner;
@@ -283,7 +285,7 @@ namespace Multicad.DatabaseServices
                 store.Bind(o, space.AppendEntity(host));
                 tx.AddNewlyCreatedDBObject(host, true);
             });
-            o.DocId = document.ID;
+            o.DocId = o is Mc3dSolid && !document.IsPart ? store.Register(new McDocument(document.Space, true)) : document.ID;
             return true;
         }
         /// <summary>Brings every object of the active drawing up to date: bodies rebuild, views regenerate.</summary>

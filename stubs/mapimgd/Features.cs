@@ -163,7 +163,7 @@ namespace Multicad.Mc3D
     {
         internal HoleFeatureType _type;
         internal IppDefinition _placement = IppDefinition.Create(IppDefinitionType.Dif_FixedPos);
-        internal McObjectId _thread, _offset1, _offset2;
+        internal McObjectId _offset1, _offset2;
         public double Diameter { get; set; }
         public double Depth { get; set; }
         public bool IsFullDepth { get; set; }
@@ -196,7 +196,8 @@ namespace Multicad.Mc3D
             else { if (!Near(Get(_offset1), _placement.Param1)) Set(_offset1, _placement.Param1); if (!Near(Get(_offset2), _placement.Param2)) Set(_offset2, _placement.Param2); }
         }
         static bool Near(double a, double b) => Math.Abs(a - b) <= 1e-12 * Math.Max(1, Math.Abs(a));
-        public ThreadFeature? GetThread() => _thread.GetObject() as ThreadFeature;
+        /// <summary>The live thread on a face this hole made.</summary>
+        public ThreadFeature? GetThread() => Host?._contents.Select(id => id.GetObject()).OfType<ThreadFeature>().FirstOrDefault(t => t._status != Constants.McItemStatus.Erased && t.ThreadFaceId.HostFeatureOrParentId == ID);
         internal override IEnumerable<McObjectId> Inputs() => _placement._edges.Select(e => e.ID).Prepend(_placement.TargetPlaneId);
     }
 
@@ -212,7 +213,9 @@ namespace Multicad.Mc3D
         public double Length { get => IsFullLength ? Cylinder?.Length ?? double.NaN : Get(_length); set => Set(_length, value); }
         public McObjectId PitchVarID => _pitch;
         public McObjectId LengthVarID => _length;
-        Cylinder3d? Cylinder => Service.GetFEVGeometry(ThreadFaceId)?.CylinderSurf;
+        /// <summary>The face's cylinder, or the last one read while the face was there.</summary>
+        Cylinder3d? Cylinder => _cylinder = Service.GetFEVGeometry(ThreadFaceId)?.CylinderSurf ?? _cylinder;
+        internal Cylinder3d? _cylinder;
         /// <summary>Major and minor diameters of an ISO metric profile on the face's cylinder (d1 = d - 1.0825 P).</summary>
         public double MaxDiameter => 2 * (Cylinder?.Radius ?? double.NaN) + (IsInternal ? 1.0825 * Pitch : 0);
         public double MinDiameter => MaxDiameter - 1.0825 * Pitch;
@@ -339,6 +342,7 @@ namespace Multicad.Mc3D
         /// <summary>Redefines an offset plane on another base; the base must be planar and not built on this plane.</summary>
         public bool SetDefinitionParams(List<McGeomParam> references)
         {
+            references = references.Select(r => new McGeomParam { ID = Host?.OwnOrigin(r.ID) ?? r.ID }).ToList();
             if (_param.IsNull || references.Count != 1 || PlaneOf(references[0].ID) is null || references[0].ID == ID
                 || references[0].ID.GetObject() is HistoryItem h && h.GetDependsOn(true, false).Contains(ID)) return false;
             (_definition, _status) = (references.Select(r => (McGeomParam)r.Clone()).ToList(), Constants.McItemStatus.NeedUpdate);

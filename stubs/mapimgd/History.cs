@@ -164,6 +164,9 @@ namespace Multicad.Mc3D
             _contents.Add(item.ID);
             return item;
         }
+        /// <summary>An origin plane of another document stands for this part's own origin plane of that kind.</summary>
+        internal McObjectId OwnOrigin(McObjectId plane) => plane.GetObject() is WorkPlane { _host.IsNull: true, Document: { } other } && other.ID != DocId
+            && Array.IndexOf(other.Gcs, plane) is >= 0 and var i && Document is { } own ? own.Get3dHistory().GetGCSElement((GCSElementType)i).ID : plane;
         bool Owns(McObjectId id) => id.Sub != 0 ? new McObjectId(id.Doc, id.Key) == ID : _contents.Contains(id);
         /// <summary>A sketch on the plane at the end of the history; its curves are added in sketch coordinates.</summary>
         public PlanarSketch AddPlanarSketch(Plane3d plane) => Append(new PlanarSketch { _plane = new(plane.Origin, plane.DirU, plane.DirV) });
@@ -182,6 +185,7 @@ namespace Multicad.Mc3D
         /// <summary>A work plane offset along the normal of a work plane or planar face; the offset lives in a document variable.</summary>
         public WorkPlane? AddWorkPlane(McObjectId basePlane, double offset)
         {
+            basePlane = OwnOrigin(basePlane);
             if (WorkPlane.PlaneOf(basePlane) is null || basePlane.IsFace && !Owns(basePlane) || !double.IsFinite(offset)) return null;
             var plane = Append(new WorkPlane { DefinitionType = WPLDefinitionType.eDefParameterized, _definition = [new McGeomParam { ID = basePlane }] });
             plane._param = plane.Variable(offset);

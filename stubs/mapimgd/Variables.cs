@@ -7,7 +7,7 @@ namespace Multicad.DatabaseServices.DocumentVariables
 {
     [Flags] public enum VariableType { User = 1, FeatureParameter = 2, Dim2DConstraint = 4 }
 
-    internal sealed record Variable(string Name, VariableType Type, string Expression, double? Value, McObjectId Host, bool Angular);
+    internal sealed record Variable(string Name, VariableType Type, string Expression, double? Value, McObjectId Host, bool Angular, McObjectId Owner);
 
     public sealed class VariableInfo
     {
@@ -24,7 +24,7 @@ namespace Multicad.DatabaseServices.DocumentVariables
         Dictionary<McObjectId, Variable> All => _document.Variables;
         public McObjectId DocumentId => _document.ID;
         public Constraints.Constraint2dNetType ConstraintsNetworkType { get; }
-        public List<McObjectId>? GetAllVariables() => All.Keys.ToList();
+        public List<McObjectId>? GetAllVariables() => All.Where(p => !_document.IsPart || p.Value.Owner == _document.ID).Select(p => p.Key).ToList();
         public VariableInfo? GetVariableInfo(McObjectId id) => All.TryGetValue(id, out var v) ? new(v) : null;
         public bool GetVariableValue(McObjectId id, out double value) { value = All.GetValueOrDefault(id)?.Value ?? double.NaN; return All.GetValueOrDefault(id)?.Value is not null; }
         public McObjectId GetVariableHostObjectId(McObjectId id) => All.GetValueOrDefault(id)?.Host ?? McObjectId.Null;

@@ -126,13 +126,21 @@ public sealed class ModelFeatureWriterTests : IDisposable
         _m.Ok(body, new { type = "set_model_hole", feature_id = S(added, "mc_id"), expected_last_item_id = _m.Last(body), definition = hole with { diameter = 8, depth = 7 } });
         Near(2000 - Math.PI * 16 * 7, _m.Volume(body));
         Assert.Equal(S(top, "model_face_id"), _m.Node(body, S(added, "mc_id")).GetProperty("parameters").GetProperty("face_id").GetString());
+        // A thread on the hole's wall, started at its rim, is the hole's thread.
+        faces = _m.Faces(body);
+        var edges = _m.Edges(body);
+        var wall = faces.GetProperty("faces").EnumerateArray().First(f => f.TryGetProperty("cylinder", out var c) && c.ValueKind == JsonValueKind.Object);
+        var rim = edges.GetProperty("edges").EnumerateArray().First(e => e.GetProperty("circle") is { ValueKind: JsonValueKind.Object } c && c.GetProperty("center")[2].GetDouble() == 10);
+        _m.Ok(body, new { type = "add_model_thread", expected_last_item_id = _m.Last(body), definition = new { face_token = S(faces, "face_token"), face_id = S(wall, "model_face_id"), edge_token = S(edges, "edge_token"), front_edge_id = S(rim, "model_edge_id"), pitch = 1.25, right_handed = true, @internal = true, full_length = true } });
+        Assert.Equal(S(_m.Nodes(body)[^1], "mc_id"), _m.Node(body, S(added, "mc_id")).GetProperty("parameters").GetProperty("thread_id").GetString());
         Assert.Equal("STALE_TOPOLOGY", _m.Refused(body, new { type = "add_model_hole", expected_last_item_id = _m.Last(body), definition = new { face_token = "stale", face_id = S(top, "model_face_id"), center = new[] { 5.0, 5, 10 }, diameter = 3, through = true, seat = "none", flat_bottom = true } }));
 
         _m.Ok(body, new { type = "add_model_mirror", expected_last_item_id = _m.Last(body), definition = new { source_feature_ids = new[] { S(added, "mc_id") }, reference_plane = "YZ" } });
         Assert.Equal("mirror", Kind(_m.Nodes(body)[^1]));
         Near(2000 - 2 * Math.PI * 16 * 7, _m.Volume(body));
 
-        // A second box above the first: a loft of their profiles fills the gap and the holes, a sweep adds its path's length of the profile below.
+        // A second box above a first: a loft of their profiles fills the gap, a sweep adds its path's length of the profile below.
+        (body, ids) = _m.Body(Extrusion(Rect(-10, -5, 10, 5)));
         _m.Ok(body, new { type = "add_model_feature", expected_last_item_id = _m.Last(body), part_operation = "add", extrusion = Extrusion(Rect(-10, -5, 10, 5), 5, XY(30)) });
         var profiles = _m.Nodes(body).Where(n => Kind(n) == "profile").Select(n => S(n, "mc_id")).ToArray();
         _m.Ok(body, new { type = "add_model_loft", expected_last_item_id = _m.Last(body), definition = new { profile_ids = profiles, part_operation = "add" } });

@@ -121,6 +121,9 @@ public sealed class ModelSketchWriterTests : IDisposable
         // A sketch may rest only on a support made before it: the base sketch is refused, a later one moves onto the plane.
         var plane = _m.Read(body, new { model_datum_plane_ids = new[] { datum } }).GetProperty("datum_planes")[0];
         Assert.Equal("PRECONDITION_FAILED", _m.Refused(body, new { type = "set_model_sketch_support", sketch_id = S(ids, "sketch_id"), kind = "workplane", id = datum, token = S(plane, "datum_token"), flip = false, geometry = "preserve" }));
+        // A work plane offset from the origin XY plane carries it too.
+        _m.Ok(body, new { type = "add_model_datum_plane", base_id = S(xy, "datum_id"), datum_token = S(xy, "datum_token"), offset = 60 });
+        datum = S(_m.Nodes(body)[^1], "mc_id");
         _m.Ok(body, new { type = "add_model_feature", expected_last_item_id = _m.Last(body), extrusion = Extrusion(Rect(0, 0, 5, 5), 5, XY(60)) });
         var sketch = S(_m.Nodes(body)[^3], "mc_id");
         plane = _m.Read(body, new { model_datum_plane_ids = new[] { datum } }).GetProperty("datum_planes")[0];
@@ -188,6 +191,9 @@ public sealed class ModelSketchWriterTests : IDisposable
         var multi = Parameter(new { scope_handles = new[] { body, other }, expressions = new[] { new { parameter_id = distance, expression = "20" }, new { parameter_id = S(otherIds, "distance_variable_id"), expression = "depth/2" } } });
         Assert.True(multi.GetProperty("success").GetBoolean(), multi.ToString());
         Assert.Equal(10, Variable(other, S(otherIds, "distance_variable_id")).GetProperty("value").GetDouble());
+        // Each body lists its own parameters and the user variables made on it.
+        Assert.DoesNotContain(_m.Variables(body).EnumerateArray(), v => S(v, "mc_id") == S(otherIds, "distance_variable_id"));
+        Assert.DoesNotContain(_m.Variables(other).EnumerateArray(), v => S(v, "mc_id") == distance || S(v, "name") == "w");
         Assert.Equal("OUT_OF_SCOPE", Parameter(new { scope_handles = new[] { body }, expressions = new[] { new { parameter_id = S(otherIds, "distance_variable_id"), expression = "5" } } }).GetProperty("error").GetProperty("code").GetString());
 
         _m.Ok(body, new { type = "delete_model_user_variable", variable_id = S(w, "mc_id") });
