@@ -1,10 +1,10 @@
 /*
  * The generic modify_structure path, for operations no specialised writer takes: layers, paper
- * layouts, block definitions, paper viewports with their clipping and lifecycle, native styles and
- * the view fitted to handles. Resolve checks every operation and sorts it into the group whose
- * check runs after commit, reading only. Preview builds the expected final state of edited
- * viewports on detached copies. Apply performs the operations in request order in the caller's
- * transaction and returns one change per operation; the caller commits.
+ * layouts, block definitions, paper viewports with their clipping and lifecycle, native styles,
+ * external references and the view fitted to handles. Resolve checks every operation and sorts it
+ * into the group whose check runs after commit, reading only. Preview builds the expected final
+ * state of edited viewports on detached copies. Apply performs the operations in request order in
+ * the caller's transaction and returns one change per operation; the caller commits.
  */
 using NanoCAD.Contracts;
 using NanoCAD.Ipc;
@@ -20,9 +20,9 @@ internal static partial class CadStructureWriter
     internal sealed record Item(int Index, StructureEdit Edit, ObjectId Target);
 
     internal sealed record Resolved(List<Item> Layers, List<Item> Layouts, List<Item> Blocks, List<Item> Viewports,
-        List<Item> NewViewports, List<Item> ViewportLifecycle, List<Item> ViewportClipping, List<Item> NativeStyleLifecycle, List<Item> Views)
+        List<Item> NewViewports, List<Item> ViewportLifecycle, List<Item> ViewportClipping, List<Item> NativeStyleLifecycle, List<Item> Views, List<Item> References)
     {
-        public IEnumerable<Item> All => new[] { Layers, Layouts, Blocks, Viewports, NewViewports, ViewportLifecycle, ViewportClipping, NativeStyleLifecycle, Views }
+        public IEnumerable<Item> All => new[] { Layers, Layouts, Blocks, Viewports, NewViewports, ViewportLifecycle, ViewportClipping, NativeStyleLifecycle, Views, References }
             .SelectMany(items => items).OrderBy(item => item.Index);
     }
 
@@ -50,7 +50,7 @@ internal static partial class CadStructureWriter
     internal static Resolved Resolve(StructureWriteArguments args, Database db, Transaction tr, Action cancel, Action<string>? warn)
     {
         if (args.Operations.Length == 0) throw Fail("INVALID_ARGUMENT", "operations must hold at least one operation.");
-        var r = new Resolved(new(), new(), new(), new(), new(), new(), new(), new(), new());
+        var r = new Resolved(new(), new(), new(), new(), new(), new(), new(), new(), new(), new());
         // Names created or given by earlier operations of the batch, by kind, and records the batch deletes.
         var claimed = new HashSet<string>(StringComparer.OrdinalIgnoreCase); var deleted = new HashSet<ObjectId>();
         void Claim(string kind, string name, int index)
@@ -71,6 +71,7 @@ internal static partial class CadStructureWriter
                     var viewport = Live(Viewport(e, db, tr, i), i);
                     (e.Operation switch { "set_viewport" => r.Viewports, "delete_viewport" => r.ViewportLifecycle, _ => r.ViewportClipping }).Add(new(i, e, viewport));
                     break;
+                case ExternalReferenceEdit385 e: r.References.Add(new(i, e, Reference(e, db, tr, i, Claim))); break;
                 case NativeStyleEdit352 e: r.NativeStyleLifecycle.Add(new(i, e, Live(Style(e, db, tr, i, cancel, Claim), i))); break;
                 case ViewFitEdit e:
                     bool checkedFit = false; CheckFit(e, db, tr, cancel, ref checkedFit);
@@ -145,6 +146,23 @@ internal static partial class CadStructureWriter
         if (block.IsLayout || block.IsAnonymous || block.IsFromExternalReference || block.IsDependent)
             throw Fail("OUT_OF_SCOPE", "Only local named block definitions are edited.", new { index = i, block = e.Name });
         return block.ObjectId;
+    }
+
+    static bool Drawing(ExternalReferenceEdit385 e) => Path.GetExtension(e.Path).Equals(".dwg", StringComparison.OrdinalIgnoreCase);
+    static string ReferenceName(ExternalReferenceEdit385 e) => e.Name ?? Path.GetFileNameWithoutExtension(e.Path);
+
+    /// <summary>An existing drawing or image file by its full path, and a name free among block definitions (a drawing) or images.</summary>
+    static ObjectId Reference(ExternalReferenceEdit385 e, Database db, Transaction tr, int i, Action<string, string, int> claim)
+    {
+        if (!Path.IsPathRooted(e.Path) || !File.Exists(e.Path)) throw Fail("OBJECT_NOT_FOUND", "path names no existing file by its full path.", new { index = i, path = e.Path });
+        if (!Drawing(e) && Path.GetExtension(e.Path).ToLowerInvariant() is not (".png" or ".jpg" or ".jpeg" or ".bmp" or ".tif" or ".tiff" or ".gif"))
+            throw Fail("INVALID_ARGUMENT", "path names a .dwg drawing or a raster image.", new { index = i, path = e.Path });
+        if (!double.IsFinite(e.Position.X) || !double.IsFinite(e.Position.Y) || !Positive(e.Scale)) throw Fail("INVALID_ARGUMENT", "The position is finite and the scale positive.", new { index = i });
+        var name = ReferenceName(e); Name(name, i);
+        var images = RasterImageDef.GetImageDictionary(db);
+        if (Drawing(e) ? ((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead)).Has(name) : !images.IsNull && ((DBDictionary)tr.GetObject(images, OpenMode.ForRead)).Contains(name))
+            throw Fail("NAME_CONFLICT", "A block definition or image with that name exists.", new { index = i, name });
+        claim(Drawing(e) ? "block" : "image", name, i); return ObjectId.Null;
     }
 
     /// <summary>A paper layout's block, by layout name.</summary>
@@ -283,7 +301,7 @@ internal static partial class CadStructureWriter
     }
 
     internal static ModifiedStructure Apply(StructureWriteArguments args, Resolved resolved, Planned planned, Transaction tr,
-        Database db, WriteJob job, Action<string> phase, List<string> documentation)
+        Database db, WriteJob job, Action<string> phase, List<string> documentation, List<DBObject> additions)
     {
         var changes = new List<StructureChange>(); var created = new List<EntityRef>(); var erased = new List<EntityRef>(); var views = new List<CameraView>();
         EntityRef Ref(ObjectId id) => new(args.BridgeId, args.DocumentId, Validation.NormalizeHandle(id.Handle.ToString()));
@@ -394,6 +412,23 @@ internal static partial class CadStructureWriter
                     if (e.Operation == "delete_style") target.Erase();
                     else { Rename(target, e.NewName!); dictionary?.SetAt(e.NewName!, target); }
                     Change(item, item.Target, e.Kind + "_style", e.Operation == "delete_style" ? e.Name : e.NewName);
+                    break;
+                }
+                case ExternalReferenceEdit385 e:
+                {
+                    // A drawing becomes an external reference block placed by a BlockReference; an image a definition placed by a RasterImage.
+                    var at = new Point3d(e.Position.X, e.Position.Y, 0); Entity placed;
+                    if (Drawing(e)) placed = new BlockReference(at, db.AttachXref(e.Path, ReferenceName(e))) { ScaleFactors = new Scale3d(e.Scale) };
+                    else
+                    {
+                        var images = RasterImageDef.GetImageDictionary(db);
+                        var image = new RasterImageDef { SourceFileName = e.Path }; additions.Add(image);
+                        Add(images.IsNull ? RasterImageDef.CreateImageDictionary(db) : images, image, ReferenceName(e));
+                        placed = new RasterImage { ImageDefId = image.ObjectId, Orientation = new CoordinateSystem3d(at, new Vector3d(e.Scale, 0, 0), new Vector3d(0, e.Scale, 0)) };
+                    }
+                    additions.Add(placed);
+                    ((BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(placed); tr.AddNewlyCreatedDBObject(placed, true);
+                    Change(item, placed.ObjectId, "external_reference", ReferenceName(e), true);
                     break;
                 }
                 case ViewFitEdit e:

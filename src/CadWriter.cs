@@ -1230,7 +1230,7 @@ namespace NanoCADBridge
                     _log.Write(job.Operation, job.OriginalRequestId, "structure_edit_begin", 0L, "write_open", job.OperationId);
                     payload = CadStructureWriter.Apply(
                         structureWrite, resolved, structurePreview, tr,
-                        state.Document.Database, job, VerifyPhase, documentation);
+                        state.Document.Database, job, VerifyPhase, documentation, additions);
                     if (recoveryNotGuaranteed) payload =
                         ((ModifiedStructure)payload) with { undo_history = "not_guaranteed" };
                     // Each resolved group adds its own post-commit check. += appends to the

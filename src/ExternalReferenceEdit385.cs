@@ -1,6 +1,6 @@
 namespace NanoCADBridge;
 
-/// <summary>Attaches an external reference (a drawing or a raster image file) at Position; CadStructureWriter does not take it yet.</summary>
+/// <summary>Attaches an external reference (a drawing or a raster image file) at Position and Scale in the current space, named Name or the file's name.</summary>
 internal sealed class ExternalReferenceEdit385 : StructureEdit
 {
     public required string Path { get; init; }

@@ -205,6 +205,28 @@ public sealed class GenericEditTests : IDisposable
     }
 
     [Fact]
+    public void ExternalReferencesAttachDrawingsAndImages()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var (plan, photo) = (Path.Combine(folder, "Plan.dwg"), Path.Combine(folder, "photo.png"));
+        File.WriteAllText(plan, "x"); File.WriteAllText(photo, "x");
+        var placed = Ok(Structure(new { type = "external_reference", path = plan, position = new { x = 10, y = 20 }, scale = 2 })).GetProperty("created")[0].GetProperty("handle").GetString();
+        var xref = Record("blocks", "Plan").GetProperty("external_reference");
+        Assert.Equal((plan, "attach", true, true), (xref.GetProperty("path").GetString(), xref.GetProperty("attachment").GetString(), xref.GetProperty("file_found").GetBoolean(), xref.GetProperty("resolved").GetBoolean()));
+        var reference = _bridge.Data("inspect_block", new { space = "model" }).GetProperty("nodes")[0].GetProperty("reference");
+        Assert.Equal(("external_reference", 20.0, 2.0), (reference.GetProperty("expansion").GetString(), reference.GetProperty("position")[1].GetDouble(), reference.GetProperty("scale")[0].GetDouble()));
+        var image = Ok(Structure(new { type = "external_reference", path = photo, scale = 3 })).GetProperty("created")[0].GetProperty("handle").GetString();
+        Assert.Equal([placed, image], _bridge.Data("query_objects").GetProperty("items").EnumerateArray().Select(i => i.GetProperty("ref").GetProperty("handle").GetString()));
+        var revision = _bridge.Document.GetProperty("revision").GetString();
+        Assert.Equal("OBJECT_NOT_FOUND", Code(Structure(new { type = "external_reference", path = Path.Combine(folder, "gone.dwg") })));
+        Assert.Equal("NAME_CONFLICT", Code(Structure(new { type = "create_layer", name = "Walls" }, new { type = "external_reference", path = plan })));
+        Assert.Equal("NAME_CONFLICT", Code(Structure(new { type = "external_reference", path = photo })));
+        Assert.Equal(revision, _bridge.Document.GetProperty("revision").GetString());
+        Assert.DoesNotContain(Section("layers"), r => r.GetProperty("name").GetString() == "Walls");
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
     public void ViewportsAreCreatedChangedClippedAndDeleted()
     {
         var data = Ok(Structure(new { type = "create_viewport", layout = "Layout1", center = new { x = 100, y = 100, z = 0 }, width = 100, height = 80, view_center = new { x = 0, y = 0, z = 0 }, view_height = 50 }));

@@ -7,6 +7,11 @@ namespace Teigha.DatabaseServices;
 public class RasterImageDef : DBObject
 {
     public string SourceFileName { get; set; } = "";
+    const string Key = "ACAD_IMAGE_DICT";
+    static DBDictionary Root(Database db) => (DBDictionary)db.NamedObjectsDictionaryId.Target!;
+    /// <summary>The dictionary of image definitions, by name; null until created.</summary>
+    public static ObjectId GetImageDictionary(Database db) => Root(db).Contains(Key) ? Root(db).GetAt(Key) : ObjectId.Null;
+    public static ObjectId CreateImageDictionary(Database db) => Root(db).SetAt(Key, new DBDictionary());
 }
 
 /// <summary>An image placed by its lower-left corner and its u and v edge vectors.</summary>
@@ -17,6 +22,7 @@ public class RasterImage : Entity
     public Point3d Origin { get; set; }
     public Vector3d U { get; set; } = Vector3d.XAxis;
     public Vector3d V { get; set; } = Vector3d.YAxis;
+    public CoordinateSystem3d Orientation { get => new(Origin, U, V); set => (Origin, U, V) = (value.Origin, value.Xaxis, value.Yaxis); }
     protected override IEnumerable<Point3d> ExtentPoints() => [Origin, Origin + U, Origin + V, Origin + U + V];
     public override void TransformBy(Matrix3d m) { var (u, v) = (Origin + U, Origin + V); Origin = Origin.TransformBy(m); U = u.TransformBy(m) - Origin; V = v.TransformBy(m) - Origin; }
 }

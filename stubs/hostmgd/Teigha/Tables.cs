@@ -81,6 +81,8 @@ public sealed class Database : DisposableWrapper
         CurrentSpaceId = model;
     }
 
+    /// <summary>Adds a block definition named blockName that records fileName as an external reference.</summary>
+    public ObjectId AttachXref(string fileName, string blockName) => Table<BlockTable>(BlockTableId).Add(new BlockTableRecord { Name = blockName, PathName = fileName, IsFromExternalReference = true });
     T Table<T>(ObjectId id) where T : DBObject => (T)Lookup(id.Handle.Value)!;
     /// <summary>Adds a layout that owns the given block record.</summary>
     public ObjectId AddLayout(string name, ObjectId block, int tabOrder)
@@ -159,7 +161,8 @@ public abstract class SymbolTableRecord : DBObject
 {
     public string Name { get; set; } = "";
     public bool IsDependent => Name.Contains('|');
-    public bool IsResolved => true;
+    /// <summary>An external reference's block is resolved while its file exists.</summary>
+    public bool IsResolved => this is not BlockTableRecord { IsFromExternalReference: true } xref || File.Exists(xref.PathName);
 }
 
 public abstract class SymbolTable : DBObject, IEnumerable
