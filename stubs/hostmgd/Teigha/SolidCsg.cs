@@ -67,7 +67,8 @@ internal static class SolidCsg
         while (stack.Count > 0)
         {
             var (node, list) = stack.Pop(); if (list.Count == 0) continue;
-            if (!node.HasPlane) { node.N = list[0].N; node.W = list[0].W; node.HasPlane = true; }
+            // A node takes its first polygon's plane and keeps that polygon, even one whose corners stray from it.
+            if (!node.HasPlane) { node.N = list[0].N; node.W = list[0].W; node.HasPlane = true; node.Polys.Add(list[0]); list.RemoveAt(0); }
             List<Poly> front = new(), back = new();
             foreach (var p in list) Split(node, p, node.Polys, node.Polys, front, back, eps);
             if (front.Count > 0) stack.Push((node.Front ??= new Node(), front));
