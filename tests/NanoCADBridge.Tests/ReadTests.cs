@@ -73,6 +73,22 @@ public sealed class ReadTests : IDisposable
     }
 
     [Fact]
+    public void LengthsBoundsAndAreasAreExactAtVerticesArcsAndEllipses()
+    {
+        object V(double x, double y, double bulge = 0) => new { point = new { x, y }, bulge };
+        var h = _bridge.Create(new { type = "polyline", vertices = new[] { V(0, 100), V(10, 100), V(10, 110), V(20, 110) } },
+            new { type = "polyline", vertices = new[] { V(0, 0), V(8, 0, 0.5), V(8, 6) }, closed = true },
+            new { type = "polyline", vertices = new[] { V(0, 0), V(16, 0), V(8, 28) }, closed = true },
+            new { type = "ellipse", center = new { x = 50, y = 0 }, major_axis = new { x = 6, y = 0 }, radius_ratio = 0.5 });
+        Assert.Equal(30, _bridge.Data("analyze_geometry", new { handles = new[] { h[0] } }).GetProperty("total_length").GetDouble(), 9);
+        var bounds = _bridge.Data("inspect_objects", new { handles = new[] { h[1] } }).GetProperty("items")[0].GetProperty("entity").GetProperty("overrides").GetProperty("bounds");
+        Assert.Equal([9.5, 6, 0], bounds.GetProperty("max").EnumerateArray().Select(v => Math.Round(v.GetDouble(), 9)));
+        Assert.Equal([h[2]], Handles(_bridge.Data("query_objects", new { query_bounds = new { min = new[] { 7, 27.99, -1 }, max = new[] { 9.0, 29, 1 } } })));
+        var hatch = _bridge.Create(new { type = "associative_hatch", boundaries = new[] { new[] { h[3] } } })[0];
+        Assert.Equal(18 * Math.PI, _bridge.Data("analyze_geometry", new { handles = new[] { hatch } }).GetProperty("total_area").GetDouble(), 9);
+    }
+
+    [Fact]
     public void GetSelectionReadsWhatTheHostSelected()
     {
         var line = _bridge.Drawing.Line();

@@ -42,14 +42,39 @@ public class Polyline : Curve
         if (_vertices.Count == 0) throw new Runtime.Exception(ErrorStatus.InvalidInput, "Empty polyline.");
         int i = Math.Clamp((int)Math.Floor(param), 0, Math.Max(0, Segments - 1)); double t = param - i;
         if (Segments == 0) return ToWorld(_vertices[0].point);
+        var a = _vertices[i].point; var b = _vertices[(i + 1) % _vertices.Count].point;
+        if (ArcAt(i) is not (var center, var radius, var start, var sweep)) return ToWorld(new Point2d(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t));
+        return ToWorld(new Point2d(center.X + radius * Math.Cos(start + sweep * t), center.Y + radius * Math.Sin(start + sweep * t)));
+    }
+    /// <summary>Segment i's arc in the plane (center, radius, start angle, signed sweep); null for a straight one.</summary>
+    (Point2d center, double radius, double start, double sweep)? ArcAt(int i)
+    {
         var (a, bulge, _, _) = _vertices[i]; var b = _vertices[(i + 1) % _vertices.Count].point;
-        if (bulge == 0) return ToWorld(new Point2d(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t));
+        if (bulge == 0) return null;
         double sweep = 4 * Math.Atan(bulge), chord = a.GetDistanceTo(b), radius = chord / (2 * Math.Sin(Math.Abs(sweep) / 2));
         var mid = new Point2d((a.X + b.X) / 2, (a.Y + b.Y) / 2); var dir = new Vector2d((b.X - a.X) / chord, (b.Y - a.Y) / chord);
         double offset = radius * Math.Cos(sweep / 2) * Math.Sign(bulge);
         var center = new Point2d(mid.X - dir.Y * offset, mid.Y + dir.X * offset);
-        double start = Math.Atan2(a.Y - center.Y, a.X - center.X) + sweep * t;
-        return ToWorld(new Point2d(center.X + radius * Math.Cos(start), center.Y + radius * Math.Sin(start)));
+        return (center, radius, Math.Atan2(a.Y - center.Y, a.X - center.X), sweep);
+    }
+    /// <summary>Exact per segment: its chord or arc length times the part of its parameter covered.</summary>
+    public override double LengthBetween(double from, double to)
+    {
+        double lo = Math.Min(from, to), hi = Math.Max(from, to), length = 0;
+        for (int i = Math.Max(0, (int)Math.Floor(lo)); i < Math.Min(hi, Segments); i++)
+            length += (ArcAt(i) is (_, var r, _, var s) ? r * Math.Abs(s) : _vertices[i].point.GetDistanceTo(_vertices[(i + 1) % _vertices.Count].point)) * (Math.Min(hi, i + 1) - Math.Max(lo, i));
+        return length;
+    }
+    /// <summary>The vertices, and on each arc the points where a world coordinate is extreme.</summary>
+    protected override IEnumerable<Point3d> ExtentPoints()
+    {
+        for (int i = 0; i < _vertices.Count; i++) yield return GetPoint3dAt(i);
+        var m = Matrix3d.PlaneToWorld(Normal); Vector3d u = Vector3d.XAxis.TransformBy(m), v = Vector3d.YAxis.TransformBy(m);
+        for (int i = 0; i < Segments; i++)
+            if (ArcAt(i) is (_, _, var start, var sweep))
+                foreach (var angle in new[] { Math.Atan2(v.X, u.X), Math.Atan2(v.Y, u.Y), Math.Atan2(v.Z, u.Z) })
+                    for (int k = 0; k < 2; k++)
+                        if ((((angle + k * Math.PI - start) * Math.Sign(sweep)) % (2 * Math.PI) + 2 * Math.PI) % (2 * Math.PI) is var t && t <= Math.Abs(sweep)) yield return PointAt(i + t / Math.Abs(sweep));
     }
     public double Area
     {
@@ -259,7 +284,7 @@ public class Hatch : Entity
     public ObjectIdCollection GetAssociatedObjectIds() => Associative ? new(_loops.SelectMany(l => l.Sources).Where(id => id.IsValid && !id.IsErased).Distinct().ToArray()) : new();
     public void RemoveAssociatedObjectIds() { Associative = false; }
     /// <summary>Outer loops add, the loops inside them subtract.</summary>
-    public double Area => _loops.Sum(l => (l.LoopType.HasFlag(HatchLoopTypes.External) || l.LoopType.HasFlag(HatchLoopTypes.Outermost) || _loops.Count == 1 ? 1 : -1) * l.Curves.Sum(c => c switch { Circle circle => circle.Area, Polyline p => p.Area, _ => 0 }));
+    public double Area => _loops.Sum(l => (l.LoopType.HasFlag(HatchLoopTypes.External) || l.LoopType.HasFlag(HatchLoopTypes.Outermost) || _loops.Count == 1 ? 1 : -1) * l.Curves.Sum(c => c switch { Circle circle => circle.Area, Polyline p => p.Area, Ellipse e => Math.PI * e.MajorRadius * e.MinorRadius, _ => 0 }));
     protected override IEnumerable<Point3d> ExtentPoints() => _loops.SelectMany(l => l.Curves).SelectMany(c => new[] { c.GeometricExtents.MinPoint, c.GeometricExtents.MaxPoint });
     public override void TransformBy(Matrix3d m) { foreach (var c in _loops.SelectMany(l => l.Curves)) c.TransformBy(m); Normal = Normal.TransformBy(m).GetNormal(); }
 }
