@@ -254,6 +254,14 @@ public sealed class GenericEditTests : IDisposable
         Assert.Equal([500.0, 300], view.GetProperty("center_view").EnumerateArray().Select(v => Math.Round(v.GetDouble(), 6)).ToArray());
         Assert.InRange(view.GetProperty("height").GetDouble(), 20, 30);
         Assert.Equal("INVALID_ARGUMENT", Code(Structure(new { type = "fit_view", handles = new[] { H(circle) }, padding = 1 })));
+        // Each space keeps its own view, and switching layout moves the revision.
+        double CenterX() => _bridge.Data("get_document", new { include_view = true }).GetProperty("view").GetProperty("center_view")[0].GetDouble();
+        var revision = _bridge.Document.GetProperty("revision").GetString();
+        LayoutManager.Current.CurrentLayout = "Layout1";
+        Assert.NotEqual(revision, _bridge.Document.GetProperty("revision").GetString());
+        Assert.Equal(0, CenterX());
+        LayoutManager.Current.CurrentLayout = "Model";
+        Assert.Equal(500, CenterX(), 6);
     }
 
     [Fact]

@@ -67,8 +67,9 @@ public static class Application
     {
         bool changed = !Variables.TryGetValue(name, out var old) || !Equals(old, value);
         Variables[name] = value;
-        SystemVariableChanged?.Invoke(null!, new SystemVariableChangedEventArgs(name.ToUpperInvariant(), changed));
+        RaiseSystemVariableChanged(name, changed);
     }
+    internal static void RaiseSystemVariableChanged(string name, bool changed) => SystemVariableChanged?.Invoke(null!, new SystemVariableChangedEventArgs(name.ToUpperInvariant(), changed));
 }
 
 public sealed class DocumentCollection : IEnumerable

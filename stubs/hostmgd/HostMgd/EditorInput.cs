@@ -35,10 +35,15 @@ public sealed class Editor
         return live.Length == 0 ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(live));
     }
     public void SetImpliedSelection(ObjectId[] ids) { _implied = (ObjectId[])ids.Clone(); _document.RaiseImpliedSelectionChanged(); }
-    /// <summary>The current view of the active space, as a new record that is in no database.</summary>
+    /// <summary>The current view of the active space, as a new record that is in no database; each space keeps its own.</summary>
     public ViewTableRecord GetCurrentView() => (ViewTableRecord)CurrentView.Clone();
     public void SetCurrentView(ViewTableRecord view) { CurrentView = (ViewTableRecord)view.Clone(); }
-    ViewTableRecord CurrentView { get; set; } = new() { Height = 297, Width = 528, CenterPoint = new Point2d(0, 0) };
+    readonly Dictionary<ObjectId, ViewTableRecord> _views = new();
+    ViewTableRecord CurrentView
+    {
+        get => _views.TryGetValue(_document.Database.CurrentSpaceId, out var view) ? view : new() { Height = 297, Width = 528, CenterPoint = new Point2d(0, 0) };
+        set => _views[_document.Database.CurrentSpaceId] = value;
+    }
     public ObjectId CurrentViewportObjectId => ObjectId.Null;
     /// <summary>Writes to the command line, which for the stand-in host is its console.</summary>
     public void WriteMessage(string message) => Console.Out.Write(message);

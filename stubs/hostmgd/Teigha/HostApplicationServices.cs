@@ -7,7 +7,7 @@ public static class HostApplicationServices
     public static Database? WorkingDatabase { get; set; }
 }
 
-/// <summary>Switches the working database's current layout, and with it the current space.</summary>
+/// <summary>Switches the working database's current layout, and with it the current space; CTAB's change is raised.</summary>
 public sealed class LayoutManager
 {
     public static LayoutManager Current { get; } = new();
@@ -16,7 +16,7 @@ public sealed class LayoutManager
     public string CurrentLayout
     {
         get => Layouts.NameAt(((BlockTableRecord)Db.CurrentSpaceId.Target!).LayoutId);
-        set => Db.CurrentSpaceId = ((Layout)Layouts.GetAt(value).Target!).BlockTableRecordId;
+        set { var before = CurrentLayout; Db.CurrentSpaceId = ((Layout)Layouts.GetAt(value).Target!).BlockTableRecordId; HostMgd.ApplicationServices.Application.RaiseSystemVariableChanged("CTAB", before != CurrentLayout); }
     }
     public ObjectId GetLayoutId(string name) => Layouts.Contains(name) ? Layouts.GetAt(name) : ObjectId.Null;
     public bool LayoutExists(string name) => Layouts.Contains(name);
