@@ -89,8 +89,8 @@ static string Run(string command, string[] words)
             var sheet = Multicad.DatabaseServices.McDocumentsManager.GetActiveSheet()!;
             Ref Whole(string handle) => new(Multicad.McObjectId.FromHandle(Convert.ToInt64(handle, 16), Multicad.DatabaseServices.McDocument.ActiveDocument!.ID), -1, new(double.NaN, double.NaN, double.NaN), Multicad.McObjectId.Null);
             using (var manager = sheet.Get2dConstraintsManager(Multicad.DatabaseServices.Constraints.Constraint2dNetType.ACAD, sheet.ID, new Plane(Point3d.Origin, Vector3d.ZAxis))!)
-                manager.AddConstraint(new Multicad.DatabaseServices.Constraints.ConstraintInfo { Type = Multicad.DatabaseServices.Constraints.ConstraintType.GeomParallel, FirstObject = Whole(words[0]), SecondObject = Whole(words[1]) }, true);
-            return $"constrained {words[0]} {words[1]}";
+                return manager.AddConstraint(new Multicad.DatabaseServices.Constraints.ConstraintInfo { Type = Multicad.DatabaseServices.Constraints.ConstraintType.GeomParallel, FirstObject = Whole(words[0]), SecondObject = Whole(words[1]) }, true).IsNull
+                    ? $"not constrained {words[0]} {words[1]}: the constraint was not added" : $"constrained {words[0]} {words[1]}";
         default:
             return $"unknown command {command}; commands: select, open, activate, layout, attach_point_cloud, constrain_parallel, attribute_block, insert, quit";
     }
