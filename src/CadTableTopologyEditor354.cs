@@ -225,10 +225,10 @@ internal static class CadTableTopologyEditor354 {
             cancel();
             CadTableEditingReader.ContentValue? value = pair.Value;
             // Cells in the aggregation set must be non-null Long or Double. Aggregate-only cells
-            // may also be empty or String, so inserted text cells can feed only aggregates.
+            // may also be empty, String or General, so inserted text cells can feed only aggregates.
             CadTableEditingReader.Need(aggregation.Contains(pair.Key)
                 ? value is not null && value.data_type is "Long" or "Double"
-                : value is null || value.data_type is "Long" or "Double" or "String",
+                : value is null || value.data_type is "Long" or "Double" or "String" or "General",
                 aggregation.Contains(pair.Key)
                     ? "Arithmetic structural references need retained numeric native cells; " +
                         "aggregate-only references may include ordinary empty/String cells."

@@ -101,6 +101,19 @@ public sealed class GenericEditTests : IDisposable
     }
 
     [Fact]
+    public void GeneralCellsWhoseTextReadsAsANumberFeedFormulas()
+    {
+        var table = _bridge.Create(new { type = "table", position = new { x = 0, y = 0 }, rows = 4, columns = 2, cells = new[] { new[] { "2" }, new[] { "5" }, new[] { "11" } } })[0];
+        Ok(Modify(new { type = "set_table_formula_range", handles = new[] { table }, row = 3, column = 0, function = "Sum" }));
+        // A structural edit keeps a Sum over such cells.
+        Ok(Modify(new { type = "insert_rows", handles = new[] { table }, table_token = Geometry(Id(table)).GetProperty("token").GetString(), index = 4, count = 1, size = 5, values = new[] { new[] { "x", "y" } } }));
+        Ok(Modify(new { type = "set_table_cell", handles = new[] { table }, row = 3, column = 1, formula = "=A1+A2*2" }));
+        var values = Geometry(Id(table)).GetProperty("values");
+        Assert.Equal("=Sum(A1:A3)", values[6].GetProperty("formula").GetString());
+        Assert.Equal([18.0, 12], values.EnumerateArray().Skip(6).Take(2).Select(v => v.GetProperty("native_value").GetDouble()));
+    }
+
+    [Fact]
     public void TableRowsAndColumnsInsertAndDeleteAgainstTheToken()
     {
         var table = Table();

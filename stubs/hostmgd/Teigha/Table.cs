@@ -15,7 +15,7 @@ public class Table : Entity
 {
     sealed class Cell : ICopyable
     {
-        public string Text = ""; public string? Formula; public DataType DataType = DataType.String; public UnitType UnitType = UnitType.Unitless;
+        public string Text = ""; public string? Formula; public DataType DataType = DataType.General; public UnitType UnitType = UnitType.Unitless;
         public CellStates State; public ObjectId TextStyle; public double Rotation, Scale = 1; public bool AutoScale;
         public object Copy() => MemberwiseClone();
     }
@@ -61,9 +61,9 @@ public class Table : Entity
     public bool IsAutoScale(int row, int column, int content) => At(row, column).AutoScale;
     public void SetTextStyleId(int row, int column, int content, ObjectId style) => At(row, column).TextStyle = style;
 
-    /// <summary>The cell's value: a formula is evaluated, a numeric cell parsed, anything else is its text.</summary>
+    /// <summary>The cell's value: a formula is evaluated, a numeric or general cell whose text reads as a number parsed, anything else is its text.</summary>
     public object? GetValue(int row, int column) => At(row, column) is { Formula: not null } ? Value(row, column, 0) : Literal(At(row, column));
-    static object? Literal(Cell c) => c.DataType is DataType.Long or DataType.Double && double.TryParse(c.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : c.Text;
+    static object? Literal(Cell c) => c.DataType is DataType.Long or DataType.Double or DataType.General && double.TryParse(c.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : c.Text;
     static string Format(object? value) => value is double d ? d.ToString("R", CultureInfo.InvariantCulture) : value?.ToString() ?? "";
 
     double Value(int row, int column, int depth)
