@@ -101,6 +101,19 @@ public sealed class GenericEditTests : IDisposable
     }
 
     [Fact]
+    public void GeneralCellsWhoseTextReadsAsANumberFeedFormulas()
+    {
+        var table = _bridge.Create(new { type = "table", position = new { x = 0, y = 0 }, rows = 4, columns = 2, cells = new[] { new[] { "2" }, new[] { "5" }, new[] { "11" } } })[0];
+        Ok(Modify(new { type = "set_table_formula_range", handles = new[] { table }, row = 3, column = 0, function = "Sum" }));
+        // A structural edit keeps a Sum over such cells.
+        Ok(Modify(new { type = "insert_rows", handles = new[] { table }, table_token = Geometry(Id(table)).GetProperty("token").GetString(), index = 4, count = 1, size = 5, values = new[] { new[] { "x", "y" } } }));
+        Ok(Modify(new { type = "set_table_cell", handles = new[] { table }, row = 3, column = 1, formula = "=A1+A2*2" }));
+        var values = Geometry(Id(table)).GetProperty("values");
+        Assert.Equal("=Sum(A1:A3)", values[6].GetProperty("formula").GetString());
+        Assert.Equal([18.0, 12], values.EnumerateArray().Skip(6).Take(2).Select(v => v.GetProperty("native_value").GetDouble()));
+    }
+
+    [Fact]
     public void TableRowsAndColumnsInsertAndDeleteAgainstTheToken()
     {
         var table = Table();
@@ -299,6 +312,14 @@ public sealed class GenericEditTests : IDisposable
         Assert.Equal([500.0, 300], view.GetProperty("center_view").EnumerateArray().Select(v => Math.Round(v.GetDouble(), 6)).ToArray());
         Assert.InRange(view.GetProperty("height").GetDouble(), 20, 30);
         Assert.Equal("INVALID_ARGUMENT", Code(Structure(new { type = "fit_view", handles = new[] { H(circle) }, padding = 1 })));
+        // Each space keeps its own view, and switching layout moves the revision.
+        double CenterX() => _bridge.Data("get_document", new { include_view = true }).GetProperty("view").GetProperty("center_view")[0].GetDouble();
+        var revision = _bridge.Document.GetProperty("revision").GetString();
+        LayoutManager.Current.CurrentLayout = "Layout1";
+        Assert.NotEqual(revision, _bridge.Document.GetProperty("revision").GetString());
+        Assert.Equal(0, CenterX());
+        LayoutManager.Current.CurrentLayout = "Model";
+        Assert.Equal(500, CenterX(), 6);
     }
 
     [Fact]
