@@ -52,13 +52,15 @@ namespace Multicad.Mc3D
             {
                 _solid.TransformBy(TG.Matrix3d.Rotation(r.Get(r._z, true), TG.Vector3d.ZAxis, TG.Point3d.Origin) * TG.Matrix3d.Rotation(r.Get(r._y, true), TG.Vector3d.YAxis, TG.Point3d.Origin)
                     * TG.Matrix3d.Rotation(r.Get(r._x, true), TG.Vector3d.XAxis, TG.Point3d.Origin));
-                Index();
+                // A turn keeps the B-rep's faces and their ids, so each keeps its name.
+                _faces = Faces(_solid).Select(x => (_names[(int)(x.Marker / 4)], x)).ToList();
+                Topology = McTopology.Compute(_solid, _body.ID, _names);
                 return;
             }
             if (f is ThicknessFeature t)
             {
                 var open = (t._openFaces ?? []).Select(id => _names.FirstOrDefault(n => _body.Marker(n.Value, 1) == id.GsMarker).Key).ToArray();
-                if (open.Contains(0)) throw new Teigha.Runtime.Exception(Teigha.Runtime.ErrorStatus.InvalidInput, "An open face of the shell is gone.");
+                if (open.Contains(0)) throw Fail("An open face of the shell is gone.");
                 var w = t.GetFaceThickness(McObjectId.Null);
                 var before = _faces.ToList();
                 _solid.ShellBody(open.Select(i => new SubentityId(SubentityType.Face, new IntPtr(i))).ToArray(), t.Direction == FeatureDirection.Reverse ? w : -w);
@@ -74,24 +76,20 @@ namespace Multicad.Mc3D
             }
         }
 
+        static Teigha.Runtime.Exception Fail(string message) => new(Teigha.Runtime.ErrorStatus.InvalidInput, message);
         static IEnumerable<McTopology.Subent> Faces(Solid3d s) => McTopology.Compute(s, McObjectId.Null, null).Where(x => x.Kind == 1);
 
         /// <summary>Names each face after the first candidate on its surface (a split face's later pieces get a count), else as the feature's own.</summary>
         void Rename(FeatureEntity f, List<(string Name, McTopology.Subent Face)> candidates)
         {
             var (seen, fresh, eps) = (new Dictionary<string, int>(), 0, 1e-6 * Size());
-            _names = new();
+            (_names, _faces) = (new(), new());
             foreach (var face in Faces(_solid))
             {
                 var name = candidates.FirstOrDefault(c => Same(c.Face, face, eps)).Name ?? $"{f.ID.Key}/{++fresh}";
                 seen[name] = seen.GetValueOrDefault(name) + 1;
-                _names[(int)(face.Marker / 4)] = seen[name] == 1 ? name : $"{name}'{seen[name]}";
+                _faces.Add((_names[(int)(face.Marker / 4)] = seen[name] == 1 ? name : $"{name}'{seen[name]}", face));
             }
-            Index();
-        }
-        void Index()
-        {
-            _faces = Faces(_solid).Select(x => (_names[(int)(x.Marker / 4)], x)).ToList();
             Topology = McTopology.Compute(_solid, _body.ID, _names);
         }
         static bool Same(McTopology.Subent a, McTopology.Subent b, double eps) => (a.Value, b.Value) switch
@@ -138,7 +136,7 @@ namespace Multicad.Mc3D
                     });
                 case LoftFeature l:
                     var loft = new Solid3d();
-                    loft.CreateLoftedSolid(l._sections.Select(p => Loops(p).Loops.First()).ToArray(), [], null, new LoftOptionsBuilder { Closed = l.Closed }.ToLoftOptions());
+                    loft.CreateLoftedSolid(l._sections.Select(p => Loops(p).Loops.FirstOrDefault() ?? throw Fail("A loft section has no closed loop.")).ToArray(), [], null, new LoftOptionsBuilder { Closed = l.Closed }.ToLoftOptions());
                     return [(cut, loft)];
                 case ExtrudeAlongPathFeature w:
                     return Profile(w.ProfileID, cut, (loop, _, _) =>
@@ -150,7 +148,7 @@ namespace Multicad.Mc3D
                             s.CreateSweptSolid(loop, path, new SweepOptions());
                             if (result is null) result = s; else result.BooleanOperation(BooleanOperationType.Join, s);
                         }
-                        return result ?? throw new Teigha.Runtime.Exception(Teigha.Runtime.ErrorStatus.InvalidInput, "A sweep needs a path curve.");
+                        return result ?? throw Fail("A sweep needs a path curve.");
                     });
                 case HoleFeature h when McTopology.Find(_body.ID, h.FaceId.GsMarker) is { Value: Geometry.Plane3d face } at && h.Diameter > 0:
                     var (n, lead) = (at.Out, 1e-3 * h.Diameter);
@@ -212,7 +210,7 @@ namespace Multicad.Mc3D
                 if (result is null) result = s;
                 else result.BooleanOperation(loops.Take(i).Count(l => Inside(l, loops[i].StartPoint)) % 2 == 1 ? BooleanOperationType.Subtract : BooleanOperationType.Join, s);
             }
-            if (result is null) throw new Teigha.Runtime.Exception(Teigha.Runtime.ErrorStatus.InvalidInput, "The profile has no closed loop.");
+            if (result is null) throw Fail("The profile has no closed loop.");
             return [(cut, result)];
         }
         static bool Inside(Polyline loop, TG.Point3d p)
