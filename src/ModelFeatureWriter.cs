@@ -16,7 +16,7 @@ internal static class ModelFeatureWriter
 {
     internal static bool Handles(ModifyArguments args) => args.Operations.Any(e => e is ModelFeatureEdit);
 
-    static (Body Body, ModelFeatureEdit Edit, ModelExtrusionFactory.Piece[][] Contours) Resolve(ModifyArguments args, DocumentState state, Transaction tx, Action? cancel)
+    static (Body Body, ModelFeatureEdit Edit) Resolve(ModifyArguments args, DocumentState state, Transaction tx, Action? cancel)
     {
         Need(args.Operations is [ModelFeatureEdit { Extrusion: null, Loft: not null } or ModelFeatureEdit { Extrusion: not null, Loft: null }],
             "INVALID_ARGUMENT", "One feature per request: an extrusion or a loft.");
@@ -34,7 +34,8 @@ internal static class ModelFeatureWriter
             Need(sections.Length >= 2, "INVALID_ARGUMENT", "A loft needs two or more sections.");
             ModelLoftFactory.ResolvePaths(e.Loft!, state, tx);
         }
-        return (b, e, sections.Select(s => ModelExtrusionFactory.Contour(s, cancel ?? (() => { }))).ToArray());
+        foreach (var s in sections) ModelExtrusionFactory.Contour(s, cancel ?? (() => { }));
+        return (b, e);
     }
 
     internal static void Preflight(ModifyArguments args, DocumentState state, Transaction tx, Action? cancel = null) => Resolve(args, state, tx, cancel);
@@ -58,7 +59,7 @@ internal static class ModelFeatureWriter
 
     internal static Result Execute(ModifyArguments args, DocumentState state, WriteJob job, ReadContext context, JsonLog log)
     {
-        (Body Body, ModelFeatureEdit Edit, ModelExtrusionFactory.Piece[][] Contours) p = default;
+        (Body Body, ModelFeatureEdit Edit) p = default;
         var before = 0.0;
         return Run(args, state, job, context, log, "MODEL_FEATURE_FAILED", "MODEL_FEATURE_ADDED: Review the new shape and the drawing views of this body.",
             tx => (p = Resolve(args, state, tx, job.CheckCancellation)).Body,

@@ -29,13 +29,14 @@ internal static class ModelRevolutionWriter
         return new(McObjectId.FromHandle(id.Handle.Value, ModelProfileDiscovery348.DrawingDocument(state).ID), l.StartPoint, l.EndPoint);
     }
 
-    static (Body Body, ModelRevolutionEdit Edit, ModelExtrusionFactory.Piece[] Pieces, Axis Axis) Resolve(ModifyArguments args, DocumentState state, Transaction tx, Action? cancel)
+    static (Body Body, ModelRevolutionEdit Edit, Axis Axis) Resolve(ModifyArguments args, DocumentState state, Transaction tx, Action? cancel)
     {
         Need(args.Operations is [ModelRevolutionEdit { Section: not null }], "INVALID_ARGUMENT", "One revolution with a section per request.");
         var e = (ModelRevolutionEdit)args.Operations[0];
         var b = ModelFeatureEdits.Resolve(args, e.ExpectedLastItemId, state, tx, cancel);
         Operation(e.PartOperation);
-        return (b, e, ModelExtrusionFactory.Contour(e.Section!, cancel ?? (() => { })), ResolveAxis(e.AxisHandle, e.AngleDegrees, state, tx));
+        ModelExtrusionFactory.Contour(e.Section!, cancel ?? (() => { }));
+        return (b, e, ResolveAxis(e.AxisHandle, e.AngleDegrees, state, tx));
     }
 
     internal static void Preflight(ModifyArguments args, DocumentState state, Transaction tx, Action? cancel = null) => Resolve(args, state, tx, cancel);
@@ -63,7 +64,7 @@ internal static class ModelRevolutionWriter
 
     internal static Result Execute(ModifyArguments args, DocumentState state, WriteJob job, ReadContext context, JsonLog log)
     {
-        (Body Body, ModelRevolutionEdit Edit, ModelExtrusionFactory.Piece[] Pieces, Axis Axis) p = default;
+        (Body Body, ModelRevolutionEdit Edit, Axis Axis) p = default;
         var (before, profile) = (0.0, McObjectId.Null);
         return Run(args, state, job, context, log, "MODEL_REVOLUTION_FAILED", "MODEL_REVOLUTION_ADDED: Review the revolved shape and the drawing views of this body.",
             tx => (p = Resolve(args, state, tx, job.CheckCancellation)).Body,
