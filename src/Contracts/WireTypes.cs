@@ -28,10 +28,10 @@ public sealed class WireTypes(params Type[] bases) : JsonConverterFactory
 
     sealed class Reader<T> : JsonConverter<T> where T : class
     {
-        static readonly ILookup<string, Type> Types = typeof(T).Assembly.GetTypes()
+        static readonly ILookup<string, (Type Type, string[] Required)> Types = typeof(T).Assembly.GetTypes()
             .Where(t => t.IsSubclassOf(typeof(T)) && !t.IsAbstract && !t.IsGenericTypeDefinition)
-            .SelectMany(t => (t.GetCustomAttribute<WireTypeAttribute>()?.Names ?? [NameOf(t)]).Select(name => (name, t)))
-            .OrderByDescending(p => Required(p.t).Length).ToLookup(p => p.name, p => p.t);
+            .SelectMany(t => (t.GetCustomAttribute<WireTypeAttribute>()?.Names ?? [NameOf(t)]).Select(name => (name, t, required: Required(t))))
+            .OrderByDescending(p => p.required.Length).ToLookup(p => p.name, p => (p.t, p.required));
 
         static string[] Required(Type t) => t.GetProperties().Where(p => p.IsDefined(typeof(System.Runtime.CompilerServices.RequiredMemberAttribute), false))
             .Select(p => JsonNamingPolicy.SnakeCaseLower.ConvertName(p.Name)).ToArray();
@@ -43,7 +43,7 @@ public sealed class WireTypes(params Type[] bases) : JsonConverterFactory
             if (element.ValueKind != JsonValueKind.Object || !element.TryGetProperty("type", out var typeElement) || typeElement.ValueKind != JsonValueKind.String)
                 throw new JsonException($"Each {NameOf(typeof(T))} needs a string \"type\".");
             var name = typeElement.GetString()!;
-            var type = Types[name].FirstOrDefault(t => Required(t).All(p => element.TryGetProperty(p, out _))) ?? Types[name].FirstOrDefault()
+            var type = Types[name].Where(t => t.Required.All(p => element.TryGetProperty(p, out _))).Concat(Types[name]).Select(t => t.Type).FirstOrDefault()
                 ?? throw new JsonException($"Unknown type \"{name}\".");
             var value = (T)(element.Deserialize(type, options) ?? throw new JsonException($"Empty \"{name}\"."));
             foreach (var property in new[] { "Operation", "Action" })
