@@ -73,22 +73,26 @@ namespace Multicad.Mc3D
         public bool EnterEditMode() { var store = ID.Store!; if (!store.EditSketch.IsNull || _status == McItemStatus.Erased) return false; store.EditSketch = ID; return true; }
         public bool ExitEditMode() { if (!IsInEditMode) return false; ID.Store!.EditSketch = McObjectId.Null; return true; }
 
-        /// <summary>Applies every dimension to the curves it binds; true when all dimensions then hold.</summary>
+        /// <summary>Turns the lines of the relations and applies every dimension to the curves it binds, pass after pass until a whole pass moves nothing;
+        /// false when that takes more than a few passes.</summary>
         public bool ApplyConstraints(bool all)
         {
-            var ok = true;
-            foreach (var c in Net.Items.Values.ToList()) if (!c.IsDimensional) Turn(c);
-            foreach (var (id, c) in Net.Items.ToList())
-            {
-                if (!c.IsDimensional) continue;
-                var value = Document?.Value(c.VarId) is double v ? v : c.Param;
-                Apply(c, value);
-                var measured = Measure(c);
-                Net.Items[id] = c.With(value);
-                ok &= Math.Abs(measured - value) <= 1e-9 * Math.Max(1, Math.Abs(value));
-            }
             _status = McItemStatus.NeedUpdate;
-            return ok;
+            for (var pass = 0; pass < 16; pass++)
+            {
+                var moved = false;
+                foreach (var c in Net.Items.Values.ToList()) if (!c.IsDimensional) moved |= Turn(c);
+                foreach (var (id, c) in Net.Items.ToList())
+                {
+                    if (!c.IsDimensional) continue;
+                    var value = Document?.Value(c.VarId) is double v ? v : c.Param;
+                    moved |= !(Math.Abs(Measure(c) - value) <= 1e-9 * Math.Max(1, Math.Abs(value)));
+                    Apply(c, value);
+                    Net.Items[id] = c.With(value);
+                }
+                if (!moved) return true;
+            }
+            return false;
         }
         SketchItem? Item(IConstraintObjectInfo? o) => o is null ? null : _items.GetValueOrDefault(o.ObjectId) is { } c && c.Segments is { } s && o.PolylineSegmentIndex >= 0 ? s.ElementAtOrDefault(o.PolylineSegmentIndex) : _items.GetValueOrDefault(o.ObjectId);
         /// <summary>The end, start or center of the referenced curve nearest to its picked point (the start for no pick).</summary>
@@ -136,19 +140,21 @@ namespace Multicad.Mc3D
             }
             foreach (var c in Net.Items.Values) (c.FirstObject, c.SecondObject, c.ThirdObject) = (Follow(c.FirstObject), Follow(c.SecondObject), Follow(c.ThirdObject));
         }
-        /// <summary>Horizontal and vertical turn a line, parallel and perpendicular the second line, about its start.</summary>
-        void Turn(ConstraintInfo c)
+        /// <summary>Horizontal and vertical turn a line, parallel and perpendicular the second line, about its start; true when the line moved.</summary>
+        bool Turn(ConstraintInfo c)
         {
-            if (c.Type is not (ConstraintType.GeomHorizontal or ConstraintType.GeomVertical or ConstraintType.GeomParallel or ConstraintType.GeomPerpendicular)) return;
+            if (c.Type is not (ConstraintType.GeomHorizontal or ConstraintType.GeomVertical or ConstraintType.GeomParallel or ConstraintType.GeomPerpendicular)) return false;
             var two = c.Type is ConstraintType.GeomParallel or ConstraintType.GeomPerpendicular;
             var (a, b) = (Item(c.FirstObject), Item(c.SecondObject));
             var id = (two ? c.SecondObject : c.FirstObject)?.ObjectId ?? McObjectId.Null;
-            if (a?.Kind != EntityGeometryType.Line || two && b?.Kind != EntityGeometryType.Line || !_items.TryGetValue(id, out var line) || line.Segments is not null) return;
+            if (a?.Kind != EntityGeometryType.Line || two && b?.Kind != EntityGeometryType.Line || !_items.TryGetValue(id, out var line) || line.Segments is not null) return false;
             var d = (line.B - line.A).GetNormal();
             var target = c.Type switch { ConstraintType.GeomHorizontal => Vector3d.XAxis, ConstraintType.GeomVertical => Vector3d.YAxis, _ => (a.B - a.A).GetNormal() };
             if (c.Type == ConstraintType.GeomPerpendicular) target = new Vector3d(-target.Y, target.X, 0);
             if (d.DotProduct(target) < 0) target = -target;
-            if ((d - target).Length > 1e-12) Set(id, line with { B = line.A + target * line.A.DistanceTo(line.B) });
+            if ((d - target).Length <= 1e-12) return false;
+            Set(id, line with { B = line.A + target * line.A.DistanceTo(line.B) });
+            return true;
         }
         /// <summary>Radius and diameter resize the arc; a line length moves the line's end; an angle turns the second line about its start.</summary>
         void Apply(ConstraintInfo c, double value)

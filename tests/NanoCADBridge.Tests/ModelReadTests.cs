@@ -73,9 +73,10 @@ public sealed class ModelReadTests : IDisposable
         var (body, report) = Extrusion();
         var sketch = report.GetProperty("sketch_id").GetString()!;
         var inputs = _bridge.Data("inspect_model_history", new { handles = new[] { body }, model_sketch_ids = new[] { sketch } }).GetProperty("document_sketches")[0].GetProperty("native_inputs");
-        var bottom = inputs.GetProperty("members")[0].GetProperty("member_id").GetString();
+        var (bottom, right) = (inputs.GetProperty("members")[0].GetProperty("member_id").GetString(), inputs.GetProperty("members")[1].GetProperty("member_id").GetString());
+        // The right edge's length is set after the bottom's moved its start; the solve turns it upright again.
         var added = _bridge.Write("modify_entities", new { operations = new[] { new { type = "add_sketch_constraints", handles = new[] { body }, sketch_id = sketch, expected_binding_token = inputs.GetProperty("binding_token").GetString(),
-            constraints = new object[] { new { kind = "horizontal", first = bottom }, new { kind = "length", first = bottom, value = 10.0 } } } } });
+            constraints = new object[] { new { kind = "horizontal", first = bottom }, new { kind = "perpendicular", first = bottom, second = right }, new { kind = "length", first = bottom, value = 8.0 }, new { kind = "length", first = right, value = 4.0 } } } } });
         Assert.True(added.GetProperty("success").GetBoolean(), added.ToString());
         // A history edit changes the body, so the drawing's revision moves on.
         Assert.NotEqual(added.GetProperty("context").GetProperty("revision").GetString(), _bridge.Document.GetProperty("revision").GetString());
@@ -83,16 +84,17 @@ public sealed class ModelReadTests : IDisposable
         var constraints = _bridge.Data("inspect_sketch_constraints", new { handles = new[] { body }, model_object_id = sketch });
         Assert.Equal(sketch, constraints.GetProperty("scope_id").GetString());
         var rows = constraints.GetProperty("constraints");
-        Assert.Equal(["GeomHorizontal", "DimLinear"], Texts(rows, "type"));
+        Assert.Equal(["GeomHorizontal", "GeomPerpendicular", "DimLinear", "DimLinear"], Texts(rows, "type"));
         Assert.Equal(bottom, rows[0].GetProperty("first").GetProperty("object_id").GetString());
-        Assert.Equal(10, rows[1].GetProperty("parameter_value").GetDouble(), 9);
-        var variable = rows[1].GetProperty("variable_id").GetString();
+        Assert.Equal(8, rows[2].GetProperty("parameter_value").GetDouble(), 9);
+        Assert.Equal([8, 0, 0, 8, 4, 0], new[] { "first", "second" }.SelectMany(end => rows[3].GetProperty(end).GetProperty("point").EnumerateArray().Select(v => Math.Round(v.GetDouble(), 9))));
+        var variable = rows[2].GetProperty("variable_id").GetString();
 
         var variables = _bridge.Data("get_model_variables", new { handles = new[] { body } }).GetProperty("variables");
         var distance = variables.EnumerateArray().Single(v => v.GetProperty("mc_id").GetString() == report.GetProperty("distance_variable_id").GetString());
         Assert.Equal((3.0, "FeatureParameter", report.GetProperty("feature_id").GetString()), (distance.GetProperty("value").GetDouble(), distance.GetProperty("type").GetString(), distance.GetProperty("host_object_id").GetString()));
         var dimension = variables.EnumerateArray().Single(v => v.GetProperty("mc_id").GetString() == variable);
-        Assert.Equal(("Millimeters", "sketch_dimension", sketch, rows[1].GetProperty("mc_id").GetString()),
+        Assert.Equal(("Millimeters", "sketch_dimension", sketch, rows[2].GetProperty("mc_id").GetString()),
             (dimension.GetProperty("value_unit").GetString(), dimension.GetProperty("owner_kind").GetString(), dimension.GetProperty("sketch_id").GetString(), dimension.GetProperty("constraint_id").GetString()));
         Assert.Equal("degrees", variables.EnumerateArray().Single(v => v.GetProperty("control_kind").GetString() == "extrusion_taper_angle").GetProperty("value_unit").GetString());
 

@@ -79,13 +79,22 @@ public sealed class ReadTests : IDisposable
         var h = _bridge.Create(new { type = "polyline", vertices = new[] { V(0, 100), V(10, 100), V(10, 110), V(20, 110) } },
             new { type = "polyline", vertices = new[] { V(0, 0), V(8, 0, 0.5), V(8, 6) }, closed = true },
             new { type = "polyline", vertices = new[] { V(0, 0), V(16, 0), V(8, 28) }, closed = true },
-            new { type = "ellipse", center = new { x = 50, y = 0 }, major_axis = new { x = 6, y = 0 }, radius_ratio = 0.5 });
+            new { type = "ellipse", center = new { x = 50, y = 50 }, major_axis = new { x = 6, y = 2 }, radius_ratio = 0.5 },
+            new { type = "arc", center = new { x = 0, y = 50 }, radius = 10, start_angle = 0.3, sweep_angle = 2.0 },
+            new { type = "arc", center = new { x = 0, y = -50 }, radius = 5, start_angle = 0, sweep_angle = Math.PI },
+            new { type = "line", start = new { x = -5, y = -50 }, end = new { x = 5, y = -50 } });
         Assert.Equal(30, _bridge.Data("analyze_geometry", new { handles = new[] { h[0] } }).GetProperty("total_length").GetDouble(), 9);
+        double[] Extent(string handle, string end) => _bridge.Data("analyze_geometry", new { handles = new[] { handle } }).GetProperty("extents").GetProperty(end).EnumerateArray().Select(v => v.GetDouble()).ToArray();
+        var (a, b, t) = (Math.Sqrt(40), Math.Sqrt(10), Math.Atan(1.0 / 3));
+        Assert.Equal(2 * Math.Sqrt(Math.Pow(a * Math.Cos(t), 2) + Math.Pow(b * Math.Sin(t), 2)), Extent(h[3], "max")[0] - Extent(h[3], "min")[0], 9);
+        Assert.Equal(2 * Math.Sqrt(Math.Pow(a * Math.Sin(t), 2) + Math.Pow(b * Math.Cos(t), 2)), Extent(h[3], "max")[1] - Extent(h[3], "min")[1], 9);
+        Assert.Equal([10 * Math.Cos(2.3), 10 * Math.Cos(0.3), 60], new[] { Extent(h[4], "min")[0], Extent(h[4], "max")[0], Extent(h[4], "max")[1] }, (x, y) => Math.Abs(x - y) < 1e-9);
         var bounds = _bridge.Data("inspect_objects", new { handles = new[] { h[1] } }).GetProperty("items")[0].GetProperty("entity").GetProperty("overrides").GetProperty("bounds");
         Assert.Equal([9.5, 6, 0], bounds.GetProperty("max").EnumerateArray().Select(v => Math.Round(v.GetDouble(), 9)));
         Assert.Equal([h[2]], Handles(_bridge.Data("query_objects", new { query_bounds = new { min = new[] { 7, 27.99, -1 }, max = new[] { 9.0, 29, 1 } } })));
-        var hatch = _bridge.Create(new { type = "associative_hatch", boundaries = new[] { new[] { h[3] } } })[0];
-        Assert.Equal(18 * Math.PI, _bridge.Data("analyze_geometry", new { handles = new[] { hatch } }).GetProperty("total_area").GetDouble(), 9);
+        // A loop of an arc and its chord encloses the half disc.
+        var hatch = _bridge.Create(new { type = "associative_hatch", boundaries = new[] { new[] { h[5], h[6] } } })[0];
+        Assert.Equal(12.5 * Math.PI, _bridge.Data("analyze_geometry", new { handles = new[] { hatch } }).GetProperty("total_area").GetDouble(), 9);
     }
 
     [Fact]

@@ -283,8 +283,25 @@ public class Hatch : Entity
     public void EvaluateHatch(bool underEstimateNumLines) => Evaluated = _loops.Count > 0 ? true : throw new Runtime.Exception(ErrorStatus.InvalidInput, "A hatch needs a boundary.");
     public ObjectIdCollection GetAssociatedObjectIds() => Associative ? new(_loops.SelectMany(l => l.Sources).Where(id => id.IsValid && !id.IsErased).Distinct().ToArray()) : new();
     public void RemoveAssociatedObjectIds() { Associative = false; }
-    /// <summary>Outer loops add, the loops inside them subtract.</summary>
-    public double Area => _loops.Sum(l => (l.LoopType.HasFlag(HatchLoopTypes.External) || l.LoopType.HasFlag(HatchLoopTypes.Outermost) || _loops.Count == 1 ? 1 : -1) * l.Curves.Sum(c => c switch { Circle circle => circle.Area, Polyline p => p.Area, Ellipse e => Math.PI * e.MajorRadius * e.MinorRadius, _ => 0 }));
+    /// <summary>Outer loops add, the loops inside them subtract; a loop of closed curves counts each, others enclose what their curves joined end to end enclose.</summary>
+    public double Area => _loops.Sum(l => (l.LoopType.HasFlag(HatchLoopTypes.External) || l.LoopType.HasFlag(HatchLoopTypes.Outermost) || _loops.Count == 1 ? 1 : -1)
+        * (l.Curves.All(c => c is Circle || c is Polyline { Closed: true } || c is Ellipse { Closed: true }) ? l.Curves.Sum(c => c switch { Circle circle => circle.Area, Polyline p => p.Area, Ellipse e => Math.PI * e.MajorRadius * e.MinorRadius, _ => 0 }) : Enclosed(l.Curves)));
+    /// <summary>The area inside curves chained end to end: the polygon through their ends (points along curves other than lines and arcs), each arc adding its circular segment.</summary>
+    static double Enclosed(Curve[] curves)
+    {
+        var left = curves.ToList(); var start = left[0].StartPoint; var at = start; double twice = 0;
+        void Edge(Point3d p) { twice += at.X * p.Y - p.X * at.Y; at = p; }
+        while (left.Count > 0)
+        {
+            var c = left.MinBy(c => Math.Min(c.StartPoint.DistanceTo(at), c.EndPoint.DistanceTo(at)))!; left.Remove(c);
+            var forward = c.StartPoint.DistanceTo(at) <= c.EndPoint.DistanceTo(at);
+            var points = c is Line or Arc ? [c.StartPoint, c.EndPoint] : Enumerable.Range(0, 257).Select(i => c.PointAt(c.StartParam + (c.EndParam - c.StartParam) * i / 256)).ToArray();
+            foreach (var p in forward ? points : points.Reverse()) Edge(p);
+            if (c is Arc a) twice += (forward ? 1 : -1) * Math.Sign(a.Normal.Z) * a.Radius * a.Radius * (a.TotalAngle - Math.Sin(a.TotalAngle));
+        }
+        Edge(start);
+        return Math.Abs(twice) / 2;
+    }
     protected override IEnumerable<Point3d> ExtentPoints() => _loops.SelectMany(l => l.Curves).SelectMany(c => new[] { c.GeometricExtents.MinPoint, c.GeometricExtents.MaxPoint });
     public override void TransformBy(Matrix3d m) { foreach (var c in _loops.SelectMany(l => l.Curves)) c.TransformBy(m); Normal = Normal.TransformBy(m).GetNormal(); }
 }

@@ -73,6 +73,13 @@ public abstract class Curve : Entity
     public virtual bool IsPlanar => true;
     public virtual Vector3d Normal { get; set; } = Vector3d.ZAxis;
     protected override IEnumerable<Point3d> ExtentPoints() { for (int i = 0; i <= 256; i++) yield return PointAt(StartParam + (EndParam - StartParam) * i / 256); }
+    /// <summary>The ends of a curve center + u cos t + v sin t between two parameters, and each point inside where an axis coordinate turns.</summary>
+    protected IEnumerable<Point3d> ConicExtentPoints(Point3d center, Vector3d u, Vector3d v)
+    {
+        yield return PointAt(StartParam); yield return PointAt(EndParam);
+        foreach (var (a, b) in new[] { (u.X, v.X), (u.Y, v.Y), (u.Z, v.Z) })
+            for (var t = Math.Atan2(b, a) + Math.PI * Math.Ceiling((StartParam - Math.Atan2(b, a)) / Math.PI); t < EndParam; t += Math.PI) yield return center + u * Math.Cos(t) + v * Math.Sin(t);
+    }
 }
 
 public class Line : Curve
@@ -127,6 +134,7 @@ public class Arc : Curve
     public override bool Closed => false;
     public override Point3d PointAt(double param) => Center + (Normal.GetPerpendicularVector() * Math.Cos(param) + Normal.CrossProduct(Normal.GetPerpendicularVector()) * Math.Sin(param)) * Radius;
     public override double LengthBetween(double from, double to) => Radius * Math.Abs(to - from);
+    protected override IEnumerable<Point3d> ExtentPoints() => ConicExtentPoints(Center, Normal.GetPerpendicularVector() * Radius, Normal.CrossProduct(Normal.GetPerpendicularVector()) * Radius);
     public double Thickness { get; set; }
     public override void TransformBy(Matrix3d m)
     {
@@ -156,6 +164,7 @@ public class Ellipse : Curve
     public override double EndParam => EndAngle <= StartAngle ? EndAngle + 2 * Math.PI : EndAngle;
     public override bool Closed => Math.Abs(EndParam - StartParam - 2 * Math.PI) < 1e-12;
     public override Point3d PointAt(double param) => Center + MajorAxis * Math.Cos(param) + MinorAxis * Math.Sin(param);
+    protected override IEnumerable<Point3d> ExtentPoints() => ConicExtentPoints(Center, MajorAxis, MinorAxis);
     public override void TransformBy(Matrix3d m) { var minor = MinorAxis.TransformBy(m); Center = Center.TransformBy(m); MajorAxis = MajorAxis.TransformBy(m); Normal = MajorAxis.CrossProduct(minor).GetNormal(); }
 }
 
