@@ -111,6 +111,7 @@ public class Circle : Curve
     public override double EndParam => 2 * Math.PI;
     public override Point3d PointAt(double param) => Center + (Normal.GetPerpendicularVector() * Math.Cos(param) + Normal.CrossProduct(Normal.GetPerpendicularVector()) * Math.Sin(param)) * Radius;
     public override double LengthBetween(double from, double to) => Radius * Math.Abs(to - from);
+    protected override IEnumerable<Point3d> ExtentPoints() => ConicExtentPoints(Center, Normal.GetPerpendicularVector() * Radius, Normal.CrossProduct(Normal.GetPerpendicularVector()) * Radius);
     public double Thickness { get; set; }
     public override void TransformBy(Matrix3d m)
     {
