@@ -432,17 +432,20 @@ internal static class CadTableTopologyEditor354 {
                 if (value.evaluation_unavailable_reason is not null) warnings?.Add("TABLE_FORMULA_EVALUATION_UNVERIFIED: A retained structural formula has no observed finite native value. Read its actual expression/cache and inspect the Table; no external value was substituted.");
             }
         }
-        // Each inserted cell must hold exactly one unmerged content whose text and value equal the
-        // requested literal, typed String and Unitless, with no formula.
+        // Each inserted cell must hold exactly one content whose text and value equal the requested
+        // literal, typed String and Unitless, with no formula; it is merged only where it lies
+        // inside a retained range that the insert grows.
         if (plan.Insert) for (int a = 0; a < edit.Values!.Length; a++) for (int b = 0; b < edit.Values[a].Length; b++)
         {
             cancel(); int row = plan.Rows ? plan.Index + a : a, column = plan.Rows ? b : plan.Index + b;
             CadTableEditingReader.CellValue cell = Cell(after, row, column);
             CadTableEditingReader.ContentValue? value = after.Values[row * after.Columns + column];
-            CadTableEditingReader.Need(cell.content_count == 1 && cell.merged_range is null && cell.text == edit.Values[a][b]
+            NanoCAD.Contracts.TableCellRangeSpec? grown = before.Cells.Select(item => MapRange(item.merged_range, plan)).FirstOrDefault(range => range is not null
+                && range.TopRow <= row && row <= range.BottomRow && range.LeftColumn <= column && column <= range.RightColumn);
+            CadTableEditingReader.Need(cell.content_count == 1 && cell.merged_range == grown && cell.text == edit.Values[a][b]
                 && value is not null && value.data_type == "String" && value.unit_type == "Unitless"
                 && value.formula is null && value.native_value.GetString() == edit.Values[a][b],
-                "Inserted native cells differ from their explicit literal matrix/type or unexpectedly acquired a merge/formula.",
+                "Inserted native cells differ from their explicit literal matrix/type or planned merge, or unexpectedly acquired a formula.",
                 "NATIVE_TABLE_MISMATCH");
         }
         warnings?.Add("NATIVE_TABLE_TOPOLOGY_CHANGED: Existing numeric inputs, explicit formats/layout/grids and stored formula meaning were retained through native row/column edits. Inspect actual formula caches and the readable engineering schedule. Legacy row-role datatype/unit defaults are unavailable; actual per-cell values/types/units stay observed. Recovery/Undo are not guaranteed.");

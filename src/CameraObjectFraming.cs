@@ -67,8 +67,10 @@ internal static class CameraObjectFraming
         }
         cancel();
         // The plane-to-world matrix for the view direction maps the X and Y axes into that plane,
-        // giving the screen's right and up vectors in world coordinates.
-        var mapping = Matrix3d.PlaneToWorld(new Vector3d(view.direction_wcs[0], view.direction_wcs[1], view.direction_wcs[2]));
+        // and turning them by the negative twist about the direction gives the screen's right and
+        // up vectors in world coordinates.
+        var direction = new Vector3d(view.direction_wcs[0], view.direction_wcs[1], view.direction_wcs[2]);
+        var mapping = Matrix3d.Rotation(-view.twist, direction, Point3d.Origin) * Matrix3d.PlaneToWorld(direction);
         var rx = Vector3d.XAxis.TransformBy(mapping); var up = Vector3d.YAxis.TransformBy(mapping);
         // The aspect comes from the view's own size; a height of 10 with width 17.78 gives about
         // 1.78.

@@ -139,7 +139,7 @@ internal static class ModelEdgeFeatureWriter
     /// </summary>
     internal static void Preflight(ModifyArguments args, DocumentState state, Transaction tx,
         Action? cancel = null) =>
-        Resolve((ModelEdgeFeatureSpec)args.Operations.Single(), args, state, tx, cancel);
+        Resolve(args.Operations.OfType<ModelEdgeFeatureSpec>().First(), args, state, tx, cancel);
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     internal static Result Execute(ModifyArguments args, DocumentState state, WriteJob job,

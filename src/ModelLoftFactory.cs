@@ -56,7 +56,7 @@ namespace NanoCADBridge
             if (s.PathHandle != null)
             {
                 loft.LoftType = LoftType.Path;
-                loft.Path = new() { ID = paths[0][0] };
+                loft.Path = new() { ID = paths[^1][0] };
             }
             else if (paths.Length != 0)
             {

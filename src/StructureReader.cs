@@ -137,7 +137,7 @@ reference=new InsertInfo(definitionInfo,Point(br.Position),Vector(br.Normal),new
 summary=summary with{type="BlockReference",detail_support="supported"};}
 else if(entity.GetType()==typeof(AttributeDefinition)){var ad=(AttributeDefinition)entity;attribute=Attribute(ad,ad.Tag,ad.Invisible,ad.Constant,parent,topLevel);summary=summary with{type="AttributeDefinition",detail_support="supported"};}
 else if(entity.GetType()==typeof(Line)||entity.GetType()==typeof(Circle)||entity.GetType()==typeof(Arc)||entity.GetType()==typeof(Ellipse)||entity.GetType()==typeof(Spline)||entity.GetType()==typeof(Polyline)||entity.GetType()==typeof(DBText)||entity.GetType()==typeof(MText)||entity.GetType()==typeof(Hatch))
-{summary=summary with{detail_support="supported"};detail=EntityAdapter.Detail(entity,summary,cancellation,true,true)with{coordinate_system="parent_definition"};}
+{summary=summary with{detail_support="supported"};detail=EntityAdapter.Detail(entity,summary,cancellation,true,true)with{coordinate_system=topLevel?rootScope.Kind=="paper"?"paper":"WCS":"parent_definition"};}
 else{warnings.Add("unsupported_entity_type");summary=summary with{type="Unknown",detail_support="unsupported_type"};}
 // Each node records the matrix of the space that holds it. Its serialized size, including
 // attributes, is counted before it is added, so the limit fails the walk rather than truncating

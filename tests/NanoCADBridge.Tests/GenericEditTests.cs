@@ -320,6 +320,12 @@ public sealed class GenericEditTests : IDisposable
         Assert.Equal(0, CenterX());
         LayoutManager.Current.CurrentLayout = "Model";
         Assert.Equal(500, CenterX(), 6);
+        // A view twisted a quarter turn shows world X upright, so a line along X sets the height.
+        var editor = HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Editor;
+        using (var twisted = editor.GetCurrentView()) { twisted.ViewTwist = Math.PI / 2; editor.SetCurrentView(twisted); }
+        var line = _bridge.Drawing.Append(new Line(new Point3d(0, 0, 0), new Point3d(100, 0, 0)))[0];
+        Ok(Structure(new { type = "fit_view", handles = new[] { H(line) }, padding = 0.1 }));
+        Assert.Equal(120, _bridge.Data("get_document", new { include_view = true }).GetProperty("view").GetProperty("height").GetDouble(), 6);
     }
 
     [Fact]
