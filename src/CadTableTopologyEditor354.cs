@@ -435,13 +435,13 @@ internal static class CadTableTopologyEditor354 {
         // Each inserted cell must hold exactly one content whose text and value equal the requested
         // literal, typed String and Unitless, with no formula; it is merged only where it lies
         // inside a retained range that the insert grows.
+        var ranges = before.Cells.Select(item => MapRange(item.merged_range, plan)).OfType<NanoCAD.Contracts.TableCellRangeSpec>().Distinct().ToArray();
         if (plan.Insert) for (int a = 0; a < edit.Values!.Length; a++) for (int b = 0; b < edit.Values[a].Length; b++)
         {
             cancel(); int row = plan.Rows ? plan.Index + a : a, column = plan.Rows ? b : plan.Index + b;
             CadTableEditingReader.CellValue cell = Cell(after, row, column);
             CadTableEditingReader.ContentValue? value = after.Values[row * after.Columns + column];
-            NanoCAD.Contracts.TableCellRangeSpec? grown = before.Cells.Select(item => MapRange(item.merged_range, plan)).FirstOrDefault(range => range is not null
-                && range.TopRow <= row && row <= range.BottomRow && range.LeftColumn <= column && column <= range.RightColumn);
+            NanoCAD.Contracts.TableCellRangeSpec? grown = ranges.FirstOrDefault(range => range.TopRow <= row && row <= range.BottomRow && range.LeftColumn <= column && column <= range.RightColumn);
             CadTableEditingReader.Need(cell.content_count == 1 && cell.merged_range == grown && cell.text == edit.Values[a][b]
                 && value is not null && value.data_type == "String" && value.unit_type == "Unitless"
                 && value.formula is null && value.native_value.GetString() == edit.Values[a][b],
