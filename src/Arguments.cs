@@ -19,9 +19,9 @@ internal sealed class Arguments
     public string? ReadSpace { get; init; }
     public string[]? Types { get; init; }
     public string[]? Layers { get; init; }
-    public CadTargetedRead407.BlockQuery? QueryBlock { get; init; }
-    public CadTargetedRead407.TextQuery? QueryText { get; init; }
-    public CadTargetedRead407.BoundsQuery? QueryBounds { get; init; }
+    public CadTargetedRead.BlockQuery? QueryBlock { get; init; }
+    public CadTargetedRead.TextQuery? QueryText { get; init; }
+    public CadTargetedRead.BoundsQuery? QueryBounds { get; init; }
     public string? Cursor { get; init; }
     public int PageSize { get; init; } = 100;
     public string? Section { get; init; }

@@ -37,7 +37,7 @@ using(var reactors=obj.GetPersistentReactorIds())
 Need(parent.Associative&&assoc.Cast<ObjectId>().Contains(id),"A retained Hatch reverse link has no matching forward source ID.","UNSUPPORTED_HATCH_BOUNDARY_DEPENDENCY");}}
  // This snapshot is the baseline that the checks after topology validation and after hatch
  // creation compare against.
- var before=CadHatchEditingReader.CaptureBoundary358(e,tr,c);
+ var before=CadHatchEditingReader.CaptureBoundary(e,tr,c);
  budget.Add(before);sources.Add(new Source(id,before));}}
 // The normal comes from the first Polyline in the group, else the first Circle, Ellipse or Arc, in
 // that type order. Lines and Splines supply none, so a group with only those falls back to the Z
@@ -47,9 +47,9 @@ var first=slots[0].Select(id=>(Entity)tr.GetObject(id,OpenMode.ForRead)).ToArray
 // a Z-axis normal, a start at (3,4,7) gives an elevation of 7. The measuring hatch is
 // non-associative and is disposed without being added to the database.
 var start=((Curve)first[0]).StartPoint;var wtp=Matrix3d.WorldToPlane(normal);double elevation=start.TransformBy(wtp).Z;using(var measure=new Hatch(){Normal=normal,Elevation=elevation,Associative=false}){
-var geometry=CadHatchAssociationTopology362.Validate(slots.Select(g=>g.Select(id=>(Entity)tr.GetObject(id,OpenMode.ForRead)).ToArray()).ToArray(),measure,c);
+var geometry=CadHatchAssociationTopology.Validate(slots.Select(g=>g.Select(id=>(Entity)tr.GetObject(id,OpenMode.ForRead)).ToArray()).ToArray(),measure,c);
 // This confirms that topology validation left every source exactly as it was snapshotted.
-foreach(var item in sources){c();var after=CadHatchEditingReader.CaptureBoundary358((Entity)tr.GetObject(item.Id,OpenMode.ForRead),tr,c);Need(BlockMoveGeometry.SameProperties(item.Before,after),"Native topology preparation changed a retained boundary source.","NATIVE_HATCH_SOURCE_CHANGED");}
+foreach(var item in sources){c();var after=CadHatchEditingReader.CaptureBoundary((Entity)tr.GetObject(item.Id,OpenMode.ForRead),tr,c);Need(BlockMoveGeometry.SameProperties(item.Before,after),"Native topology preparation changed a retained boundary source.","NATIVE_HATCH_SOURCE_CHANGED");}
 return new Boundary(spec,slots,normal,elevation,geometry,sources.ToArray());}}
 
 /// <summary>
@@ -79,11 +79,11 @@ foreach(var source in boundary.Sources){c();var entity=(Entity)tr.GetObject(sour
 // Two or more existing links fail, none adds one link, and exactly one is left as it is.
 Need(hasHatch<=1,"Native Hatch supplied duplicate source reverse links.","NATIVE_HATCH_MISMATCH");if(hasHatch==0)entity.AddPersistentReactor(hatch.ObjectId);}}
 // The evaluated hatch is checked against the geometry that Resolve captured.
-c();hatch.EvaluateHatch(true);c();CadHatchAssociationGeometry362.Verify(hatch,boundary.Geometry,c);
+c();hatch.EvaluateHatch(true);c();CadHatchAssociationGeometry.Verify(hatch,boundary.Geometry,c);
 // Each requested setting is re-read after evaluation. The normal must match exactly, the origin is
 // checked only if one was given, and the scale, angle and double flag are skipped for SOLID.
 Need(hatch.Associative&&hatch.PatternType==HatchPatternType.PreDefined&&hatch.PatternName.Equals(boundary.Spec.PatternName,StringComparison.OrdinalIgnoreCase)&&hatch.Normal==boundary.Normal&&Near(hatch.Elevation,boundary.Elevation)&&hatch.HatchStyle==(boundary.Spec.HatchStyle switch{"normal"=>HatchStyle.Normal,"outer"=>HatchStyle.Outer,_=>HatchStyle.IgnoreIslands})&&(boundary.Spec.OriginOcs==null||(Near(hatch.Origin.X,boundary.Spec.OriginOcs.X)&&Near(hatch.Origin.Y,boundary.Spec.OriginOcs.Y)))&&(solid||(Near(hatch.PatternAngle,boundary.Spec.PatternAngle)&&Near(hatch.PatternScale,boundary.Spec.PatternScale)&&!hatch.PatternDouble)),"Native Hatch did not retain requested source association and predefined pattern settings.","NATIVE_HATCH_MISMATCH");var hatchHandle=Handle(hatch.ObjectId);
 // Each source must now carry exactly one link to the hatch and be otherwise identical to its
 // baseline snapshot.
-foreach(var source in boundary.Sources){c();var entity=(Entity)tr.GetObject(source.Id,OpenMode.ForRead);using(var reactors=entity.GetPersistentReactorIds()){Need(reactors.Cast<ObjectId>().Count(id=>id==hatch.ObjectId)==1,"Native Hatch did not retain exactly one reverse source link.","NATIVE_HATCH_MISMATCH");var after=CadHatchEditingReader.CaptureBoundary358(entity,tr,c);Need(BlockMoveGeometry.SameProperties(WithoutOwnLink(source.Before,hatchHandle),WithoutOwnLink(after,hatchHandle)),"Native Hatch creation changed its source geometry, properties, identity or other retained dependencies.","NATIVE_HATCH_MISMATCH");}}}internal sealed record Source(ObjectId Id,System.Text.Json.JsonElement Before);
-internal sealed record Boundary(AssociativeHatchSpec Spec,ObjectId[][] Groups,Vector3d Normal,double Elevation,CadHatchAssociationGeometry362.Boundary[] Geometry,Source[] Sources);}}
+foreach(var source in boundary.Sources){c();var entity=(Entity)tr.GetObject(source.Id,OpenMode.ForRead);using(var reactors=entity.GetPersistentReactorIds()){Need(reactors.Cast<ObjectId>().Count(id=>id==hatch.ObjectId)==1,"Native Hatch did not retain exactly one reverse source link.","NATIVE_HATCH_MISMATCH");var after=CadHatchEditingReader.CaptureBoundary(entity,tr,c);Need(BlockMoveGeometry.SameProperties(WithoutOwnLink(source.Before,hatchHandle),WithoutOwnLink(after,hatchHandle)),"Native Hatch creation changed its source geometry, properties, identity or other retained dependencies.","NATIVE_HATCH_MISMATCH");}}}internal sealed record Source(ObjectId Id,System.Text.Json.JsonElement Before);
+internal sealed record Boundary(AssociativeHatchSpec Spec,ObjectId[][] Groups,Vector3d Normal,double Elevation,CadHatchAssociationGeometry.Boundary[] Geometry,Source[] Sources);}}

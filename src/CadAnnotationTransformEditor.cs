@@ -9,7 +9,7 @@ namespace NanoCADBridge;
 
 internal static class CadAnnotationTransformEditor
 {
-    /// <summary>Annotation types whose generated graphics follow a transform; dimensions are CadNativeDimensionBinding357's.</summary>
+    /// <summary>Annotation types whose generated graphics follow a transform; dimensions are CadNativeDimensionBinding's.</summary>
     internal static bool Supported(Type type) => type == typeof(DBText) || type == typeof(MText) || type == typeof(FeatureControlFrame) || type == typeof(Table);
 
     /// <summary>Edits that change an entity's placement.</summary>

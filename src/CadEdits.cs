@@ -86,7 +86,7 @@ internal static class CadEdits
             tr = db.TransactionManager.StartTransaction();
             var data = body(db, tr, () => { job.CheckCancellation(); started = true; });
             var result = Result.Ok(job.OriginalRequestId, data, context, warnings);
-            SerializedCapacity357.Check(result, 241664, job.CheckCancellation);
+            SerializedCapacity.Check(result, 241664, job.CheckCancellation);
             job.BeginCommit(); committing = true;
             tr.Commit();
             job.RecordCommit(result);

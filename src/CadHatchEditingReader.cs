@@ -13,7 +13,7 @@ internal static class CadHatchEditingReader
     /// The curve's type, handle, display properties, 17 evaluated points and its metadata: the
     /// handles of its persistent reactors, its extension dictionary and how much XData it holds.
     /// </summary>
-    internal static JsonElement CaptureBoundary358(Entity entity, Transaction tr, Action cancel)
+    internal static JsonElement CaptureBoundary(Entity entity, Transaction tr, Action cancel)
     {
         cancel();
         var curve = entity as Curve;

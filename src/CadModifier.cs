@@ -87,7 +87,7 @@ internal static partial class CadModifier
             RotateSpec r => Finite(r.Center.X, r.Center.Y, r.Center.Z, r.Angle),
             ScaleSpec s => Finite(s.Center.X, s.Center.Y, s.Center.Z, s.Factor) && s.Factor > 0,
             Mirror2dSpec m => Finite(m.First.X, m.First.Y, m.Second.X, m.Second.Y) && (m.First.X != m.Second.X || m.First.Y != m.Second.Y),
-            ToleranceEdit356 t => !string.IsNullOrWhiteSpace(t.Text),
+            ToleranceEdit t => !string.IsNullOrWhiteSpace(t.Text),
             _ => Part(op) ?? throw Fail("UNSUPPORTED_EDIT", "No writer takes this edit type.", new { index, type = WireTypes.NameOf(op.GetType()) }),
         };
         if (!ok) throw Fail("INVALID_ARGUMENT", "The edit's values are missing, not finite or out of range.", new { index, type = WireTypes.NameOf(op.GetType()) });
@@ -121,7 +121,7 @@ internal static partial class CadModifier
     {
         var ok = op switch
         {
-            ToleranceEdit356 => entity is FeatureControlFrame,
+            ToleranceEdit => entity is FeatureControlFrame,
             _ => Part(op, entity) ?? true,
         };
         if (!ok) throw Fail("UNSUPPORTED_ENTITY_TYPE", "The entity's type does not take this edit.", new { index, handle, type = entity.GetType().Name });
@@ -136,7 +136,7 @@ internal static partial class CadModifier
         for (var i = 0; i < args.Operations.Length; i++)
         {
             var op = args.Operations[i];
-            if (CadPlaneCurveTransforms394.Frame(op) is { } frame)
+            if (CadPlaneCurveTransforms.Frame(op) is { } frame)
                 foreach (var handle in op.Handles)
                 {
                     cancel();
@@ -161,7 +161,7 @@ internal static partial class CadModifier
         List<Entity> created, WriteJob job, List<string>? documentation = null)
     {
         var modified = new List<string>(); var erased = new List<string>(); var made = new List<string>();
-        var tolerances = new List<ToleranceFrameChange356>(); var tables = new List<TableTopologyChange354>();
+        var tolerances = new List<ToleranceFrameChange>(); var tables = new List<TableTopologyChange>();
         var slices = new List<SolidSliceMapping>();
         EntityRef Ref(string handle) => new(args.BridgeId, args.DocumentId, Validation.NormalizeHandle(handle));
         for (var i = 0; i < args.Operations.Length; i++)
@@ -180,20 +180,20 @@ internal static partial class CadModifier
                         if (p.Color is { } color) entity.ColorIndex = color;
                         if (!resolved.Linetypes[i].IsNull) entity.LinetypeId = resolved.Linetypes[i];
                         break;
-                    case ToleranceEdit356 t:
+                    case ToleranceEdit t:
                         ((FeatureControlFrame)entity).Text = t.Text;
-                        tolerances.Add(new ToleranceFrameChange356(i, Ref(handle), t.Text));
+                        tolerances.Add(new ToleranceFrameChange(i, Ref(handle), t.Text));
                         break;
                     default:
-                        if (CadPlaneCurveTransforms394.Frame(op) is { } frame)
+                        if (CadPlaneCurveTransforms.Frame(op) is { } frame)
                         {
-                            if (op is Mirror2dSpec && CadAnnotationMirrorEditor340.Supported(entity.GetType()))
-                                CadAnnotationMirrorEditor340.Mirror(entity, frame);
+                            if (op is Mirror2dSpec && CadAnnotationMirrorEditor.Supported(entity.GetType()))
+                                CadAnnotationMirrorEditor.Mirror(entity, frame);
                             else CadAnnotationTransformEditor.Transform(entity, frame);
                         }
                         else
                         {
-                            TableTopologyChange354? change = null; SolidSliceMapping? slice = null;
+                            TableTopologyChange? change = null; SolidSliceMapping? slice = null;
                             ApplyTable(args, i, entity, Ref(handle), tr, job.CheckCancellation, documentation, ref change);
                             ApplyTopology(args, i, entity, Ref(handle), tr, job.CheckCancellation, documentation, ref change);
                             ApplySolid(args, i, resolved, entity, Ref(handle), tr, created, job.CheckCancellation, ref slice);
@@ -230,11 +230,11 @@ internal static partial class CadModifier
     static partial void TableCheck(EditSpec op, Entity? entity, ref bool? ok);
     static partial void PreviewTable(ModifyArguments args, int index, Resolved resolved, Transaction tr, Action cancel);
     static partial void ApplyTable(ModifyArguments args, int index, Entity entity, EntityRef source,
-        Transaction tr, Action cancel, List<string>? documentation, ref TableTopologyChange354? change);
+        Transaction tr, Action cancel, List<string>? documentation, ref TableTopologyChange? change);
     static partial void TopologyCheck(EditSpec op, Entity? entity, ref bool? ok);
     static partial void PreviewTopology(ModifyArguments args, int index, Resolved resolved, Transaction tr, Action cancel);
     static partial void ApplyTopology(ModifyArguments args, int index, Entity entity, EntityRef source,
-        Transaction tr, Action cancel, List<string>? documentation, ref TableTopologyChange354? change);
+        Transaction tr, Action cancel, List<string>? documentation, ref TableTopologyChange? change);
     static partial void SolidCheck(EditSpec op, Entity? entity, ref bool? ok);
     static partial void ResolveSolids(ModifyArguments args, Resolved resolved, Database db, Transaction tr, Action cancel);
     static partial void PreviewSolid(ModifyArguments args, int index, Resolved resolved, Transaction tr, Action cancel);

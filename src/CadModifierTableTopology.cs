@@ -1,5 +1,5 @@
 /*
- * CadModifier's table row and column edits, planned and applied by CadTableTopologyEditor354: one
+ * CadModifier's table row and column edits, planned and applied by CadTableTopologyEditor: one
  * table per edit, checked against its token before anything is written.
  */
 using NanoCAD.Contracts;
@@ -22,13 +22,13 @@ internal static partial class CadModifier
     static partial void PreviewTopology(ModifyArguments args, int index, Resolved resolved, Transaction tr, Action cancel)
     {
         if (args.Operations[index] is not TableEditingSpec edit) return;
-        CadTableTopologyEditor354.CheckSource((Table)tr.GetObject(resolved.Sources[edit.Handles[0]], OpenMode.ForRead), edit, tr, cancel);
+        CadTableTopologyEditor.CheckSource((Table)tr.GetObject(resolved.Sources[edit.Handles[0]], OpenMode.ForRead), edit, tr, cancel);
     }
 
     static partial void ApplyTopology(ModifyArguments args, int index, Entity entity, EntityRef source,
-        Transaction tr, Action cancel, List<string>? documentation, ref TableTopologyChange354? change)
+        Transaction tr, Action cancel, List<string>? documentation, ref TableTopologyChange? change)
     {
         if (args.Operations[index] is not TableEditingSpec edit) return;
-        change = CadTableTopologyEditor354.Apply((Table)entity, edit, entity.Database, tr, cancel, index, source, documentation ?? new List<string>());
+        change = CadTableTopologyEditor.Apply((Table)entity, edit, entity.Database, tr, cancel, index, source, documentation ?? new List<string>());
     }
 }

@@ -41,7 +41,7 @@ internal static partial class CadModifier
 
     /// <summary>Writes the cell; a formula cell becomes a Double cell, and a formula without a finite value is reported.</summary>
     static partial void ApplyTable(ModifyArguments args, int index, Entity entity, EntityRef source,
-        Transaction tr, Action cancel, List<string>? documentation, ref TableTopologyChange354? change)
+        Transaction tr, Action cancel, List<string>? documentation, ref TableTopologyChange? change)
     {
         if (args.Operations[index] is not SetTableCellSpec cell) return;
         var table = (Table)entity;

@@ -52,7 +52,7 @@ internal sealed class CadReader
         // reports its value.
         var transactionEvidence = "not_started";
         Result result;
-        PointCloudReadScope402? pointCloudReadScope = null;
+        PointCloudReadScope? pointCloudReadScope = null;
         try
         {
             if (Environment.CurrentManagedThreadId != _uiThread)
@@ -77,7 +77,7 @@ internal sealed class CadReader
             // Only analyze_point_cloud gets a read scope. The outer copy in pointCloudReadScope
             // lets the catch handlers attach its event snapshot to the error details.
             using var readScope = request.operation == "analyze_point_cloud"
-                ? new PointCloudReadScope402(state)
+                ? new PointCloudReadScope(state)
                 : null;
             pointCloudReadScope = readScope;
             // These three cases run under an open-close transaction instead of a regular one;
@@ -133,7 +133,7 @@ internal sealed class CadReader
                 var warnings = Array.Empty<string>();
                 // Some readers return a HistoryOutcome wrapper; it is unwrapped so the client
                 // receives its data with its warnings moved to the result's warning list.
-                if (data is ModelSketchConstraintObservation353.HistoryOutcome historyOutcome)
+                if (data is ModelSketchConstraintObservation.HistoryOutcome historyOutcome)
                 {
                     data = historyOutcome.Data;
                     warnings = historyOutcome.Warnings;
@@ -150,7 +150,7 @@ internal sealed class CadReader
             {
                 // Disposal without Commit is the only way the transaction ends, on both the
                 // success and error paths.
-                using (PointCloudReadScope402.Stage("read_transaction_dispose"))
+                using (PointCloudReadScope.Stage("read_transaction_dispose"))
                     transaction.Dispose();
             }
             transactionEvidence = observationOnly
@@ -196,7 +196,7 @@ internal sealed class CadReader
                 var rawHandle = (long)ulong.Parse(arguments.Handles![0], NumberStyles.HexNumber, CultureInfo.InvariantCulture);
                 if (!document.Database.TryGetObjectId(new Handle(rawHandle), out var bodyId) || bodyId.IsNull || !bodyId.IsValid || bodyId.IsErased)
                     throw new DomainException("OBJECT_NOT_FOUND", "Model body changed before native face inspection.");
-                using var nativeTrace = new NativeTopologyReadTrace362(state);
+                using var nativeTrace = new NativeTopologyReadTrace(state);
                 var data = SolidTopologyReader.AttachNativeFaces(result.data, bodyId, state, _instance, cancellationToken, arguments.IncludeNativeModelFaces, arguments.IncludeNativeModelEdges);
                 cancellationToken.ThrowIfCancellationRequested();
                 if (state.Revision != context.revision)
@@ -274,7 +274,7 @@ internal sealed class CadReader
         var scope = selection ? state.SelectionRevision : null;
         var watch = Stopwatch.StartNew();
         // Counts entities rejected because their bounds could not be evaluated. respond reads it
-        // after paging finishes and reports it through CadTargetedRead407.Semantics.
+        // after paging finishes and reports it through CadTargetedRead.Semantics.
         var unavailableBounds = 0;
         // Turns one stored handle into a summary, or null when a filter rejects it. Filters apply
         // in order: types, layers (case-insensitive), block, text, then bounds, so later and
@@ -294,9 +294,9 @@ internal sealed class CadReader
             var summary = EntityAdapter.Summary(entity, modelId, _instance, state.Id, topLevel);
             if (args.Types is not null && !args.Types.Contains(summary.type)) return null;
             if (args.Layers is not null && !args.Layers.Contains(summary.layer.name, StringComparer.OrdinalIgnoreCase)) return null;
-            if (!CadTargetedRead407.MatchBlock(entity, args.QueryBlock, transaction, cancellationToken.ThrowIfCancellationRequested)) return null;
-            if (!CadTargetedRead407.MatchText(entity, args.QueryText, cancellationToken.ThrowIfCancellationRequested)) return null;
-            if (!CadTargetedRead407.MatchBounds(entity, args.QueryBounds, cancellationToken.ThrowIfCancellationRequested, out var boundsUnavailable))
+            if (!CadTargetedRead.MatchBlock(entity, args.QueryBlock, transaction, cancellationToken.ThrowIfCancellationRequested)) return null;
+            if (!CadTargetedRead.MatchText(entity, args.QueryText, cancellationToken.ThrowIfCancellationRequested)) return null;
+            if (!CadTargetedRead.MatchBounds(entity, args.QueryBounds, cancellationToken.ThrowIfCancellationRequested, out var boundsUnavailable))
             {
                 if (boundsUnavailable) unavailableBounds++;
                 return null;
@@ -310,7 +310,7 @@ internal sealed class CadReader
             ? (object)new Page(page.items, page.total_count, page.returned_count, page.complete, page.next_cursor, page.selection_revision)
             : new { items = page.items, total_count = page.total_count, returned_count = page.returned_count,
                 complete = page.complete, next_cursor = page.next_cursor,
-                selection_revision = page.selection_revision, match_semantics = CadTargetedRead407.Semantics(args, unavailableBounds) };
+                selection_revision = page.selection_revision, match_semantics = CadTargetedRead.Semantics(args, unavailableBounds) };
         // With a cursor, no enumeration happens; HandlePages continues from its stored handles.
         // The stop predicate turns true once the watch reaches 200 ms.
         if (args.Cursor is not null)
@@ -396,7 +396,7 @@ internal sealed class CadReader
                 // section list goes through the compact reader instead.
                 items.Add(args.DetailSections is null
                     ? (object)new ItemResult(raw, true, EntityAdapter.Detail(entity, summary, cancellationToken, includeOverrides: true, includeEditing: true), null)
-                    : new { handle = raw, success = true, entity = CadTargetedRead407.Compact(entity, summary, args.DetailSections, cancellationToken), error = (DomainError?)null });
+                    : new { handle = raw, success = true, entity = CadTargetedRead.Compact(entity, summary, args.DetailSections, cancellationToken), error = (DomainError?)null });
             }
             catch (DomainException error) { failures++; items.Add(new ItemResult(raw, false, null, error.Error)); }
             catch (Teigha.Runtime.Exception error) when (!error.ErrorStatus.ToString().Contains("Lock", StringComparison.OrdinalIgnoreCase)) { failures++; items.Add(new ItemResult(raw, false, null, new DomainError("OBJECT_READ_FAILED", "nanoCAD could not read this object.", false, new { api_status = error.ErrorStatus.ToString() }))); }
@@ -409,7 +409,7 @@ internal sealed class CadReader
         // with the assessment.
         if (args.EraseAssessment)
         {
-            var assessment = CadEraseAssessment444.Read(args, state, transaction, _instance, cancellationToken);
+            var assessment = CadEraseAssessment.Read(args, state, transaction, _instance, cancellationToken);
             return new { items, complete = failures == 0, failed_count = failures, erase_assessment = assessment };
         }
         // An empty handle list also lands here, since zero failures equals zero items, and raises

@@ -20,7 +20,7 @@ using static NanoCADBridge.NativeOwnedMetadata;
 
 namespace NanoCADBridge;
 
-internal static class CadSolidReplacement409
+internal static class CadSolidReplacement
 {
     /// <summary>
     /// Throws DomainException carrying the given code when the condition is false; callers that
@@ -74,7 +74,7 @@ internal static class CadSolidReplacement409
         });
         // Passes the finished snapshot to the serialized-size check, with a fixed limit, before
         // returning it.
-        SerializedCapacity357.Check(result, 229376L, cancel);
+        SerializedCapacity.Check(result, 229376L, cancel);
         return result;
     }
     /// <summary>
@@ -83,7 +83,7 @@ internal static class CadSolidReplacement409
     /// </summary>
     internal sealed record Plan(ObjectId Target, ObjectId Source, JsonElement TargetRoot, JsonElement SourceRoot,
         JsonElement SourceGeometry, bool HasAssocManager);
-    internal static Plan Prepare(SolidReplacement409 edit, Database db, Transaction tx, ObjectId target, ObjectId source, Action cancel)
+    internal static Plan Prepare(SolidReplacement edit, Database db, Transaction tx, ObjectId target, ObjectId source, Action cancel)
     {
         // Rejects a body that would replace itself before either object is opened.
         cancel(); Need(target != source, "Replacement source and target cannot share an identity.");
@@ -209,13 +209,13 @@ internal static class CadSolidSlicer
     }
 }
 
-internal static class CadSolidStockEditor353
+internal static class CadSolidStockEditor
 {
     /// <summary>
     /// Returns valid as null when the modeler cannot run the BRep check, and throws when the check
     /// reports false.
     /// </summary>
-    internal static SolidStockGeometry353 Measure(Solid3d body, Action cancel)
+    internal static SolidStockGeometry Measure(Solid3d body, Action cancel)
     {
         CadSolidEditor.CheckGeometry(body, cancel); var extents = body.GeometricExtents;
         bool? valid; cancel();
@@ -224,8 +224,8 @@ internal static class CadSolidStockEditor353
         // failure propagates.
         try { valid = brep.CheckEntity(); } catch (Teigha.Runtime.Exception ex) when (ex.ErrorStatus.ToString() is "NotImplemented" or "NotImplementedYet") { valid = null; }
         cancel(); if (valid == false) throw new DomainException("INVALID_GEOMETRY", "Native BRep validation reports an invalid direct wall/stock result.");
-        return new SolidStockGeometry353(body.MassProperties.Volume,
-            new SolidStockBounds353(new[] { extents.MinPoint.X, extents.MinPoint.Y, extents.MinPoint.Z },
+        return new SolidStockGeometry(body.MassProperties.Volume,
+            new SolidStockBounds(new[] { extents.MinPoint.X, extents.MinPoint.Y, extents.MinPoint.Z },
             new[] { extents.MaxPoint.X, extents.MaxPoint.Y, extents.MaxPoint.Z }), valid,
             valid is null ? "Native BRep validation is not implemented for this modeler; finite nonempty geometry and root preservation are observed." : null);
     }
@@ -260,7 +260,7 @@ internal static class CadSolidStockEditor353
     /// The root state must match before the body is measured, so a changed identity is reported
     /// ahead of any geometry.
     /// </summary>
-    private static SolidStockGeometry353 Verify(JsonElement before, Solid3d body, Action cancel)
+    private static SolidStockGeometry Verify(JsonElement before, Solid3d body, Action cancel)
     {
         CadSolidEditor.CheckGeometry(body, cancel);
         if (!ModelParameterSnapshot.Equivalent(before, Preserved(body, cancel)))
@@ -271,10 +271,10 @@ internal static class CadSolidStockEditor353
     /// Removes the selected faces when any are given; otherwise builds a closed shell by offsetting
     /// and subtracting.
     /// </summary>
-    internal static SolidStockGeometry353 Shell(SolidFinishingCopySpec spec, Solid3d body, SubentityId[] removed, Action cancel)
+    internal static SolidStockGeometry Shell(SolidFinishingCopySpec spec, Solid3d body, SubentityId[] removed, Action cancel)
     {
         var before = Preserved(body, cancel); cancel();
-        double offset = SolidShellSide353.NativeOffset(spec.ShellSide, spec.Size);
+        double offset = SolidShellSide.NativeOffset(spec.ShellSide, spec.Size);
         if (removed.Length > 0)
         {
             body.ShellBody(removed, offset);  // remove selected faces and hollow at offset
@@ -296,7 +296,7 @@ internal static class CadSolidStockEditor353
         }
         return Verify(before, body, cancel);
     }
-    internal static (SolidStockGeometry353 Before, SolidStockGeometry353 After) Offset(SolidOffsetEdit353 spec, Solid3d body, EntityRef reference, Action cancel)
+    internal static (SolidStockGeometry Before, SolidStockGeometry After) Offset(SolidOffsetEdit spec, Solid3d body, EntityRef reference, Action cancel)
     {
         // Captures the topology with no token-based cancellation and relies on the cancel callback
         // instead.
@@ -310,13 +310,13 @@ internal static class CadSolidStockEditor353
         body.OffsetBody(spec.Distance); // whole-body grow/shrink
         var after = Verify(beforeState, body, cancel); return (before, after);
     }
-    internal static SolidStockChange353 ShellChange(int index, SolidFinishingEditSpec spec, EntityRef source,
-        SolidStockGeometry353 before, SolidStockGeometry353 after)
+    internal static SolidStockChange ShellChange(int index, SolidFinishingEditSpec spec, EntityRef source,
+        SolidStockGeometry before, SolidStockGeometry after)
     {
         // Recomputes the offset the same way Shell does, so the reported value matches the applied
         // one.
-        double offset = SolidShellSide353.NativeOffset(spec.ShellSide, spec.Size);
-        return new SolidStockChange353(index, spec.Kind, source, spec.Subentities.Length == 0 ? "closed_shell" : "removed_opening_faces",
+        double offset = SolidShellSide.NativeOffset(spec.ShellSide, spec.Size);
+        return new SolidStockChange(index, spec.Kind, source, spec.Subentities.Length == 0 ? "closed_shell" : "removed_opening_faces",
             spec.ShellSide, offset, spec.Subentities, before, after,
             "actual whole-body WCS bounds and native volume; no general wall-thickness or clearance measurement",
             spec.Subentities.Length == 0 ? "native_offset_difference" : "native_shell_body");
@@ -326,8 +326,8 @@ internal static class CadSolidStockEditor353
     /// The direction follows the sign: a positive distance is "outward" and zero or below is
     /// "inward", so a distance of 0 is reported as inward.
     /// </summary>
-    internal static SolidStockChange353 OffsetChange(int index, SolidOffsetEdit353 spec, EntityRef source,
-        SolidStockGeometry353 before, SolidStockGeometry353 after) => new(index, spec.Operation, source, "whole_body_offset",
+    internal static SolidStockChange OffsetChange(int index, SolidOffsetEdit spec, EntityRef source,
+        SolidStockGeometry before, SolidStockGeometry after) => new(index, spec.Operation, source, "whole_body_offset",
             spec.Distance > 0 ? "outward" : "inward", spec.Distance, Array.Empty<string>(), before, after,
             "actual whole-body WCS bounds and native volume; no general wall-thickness or clearance measurement",
             "native_offset_body");

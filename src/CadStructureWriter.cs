@@ -71,8 +71,8 @@ internal static partial class CadStructureWriter
                     var viewport = Live(Viewport(e, db, tr, i), i);
                     (e.Operation switch { "set_viewport" => r.Viewports, "delete_viewport" => r.ViewportLifecycle, _ => r.ViewportClipping }).Add(new(i, e, viewport));
                     break;
-                case ExternalReferenceEdit385 e: r.References.Add(new(i, e, Reference(e, db, tr, i, Claim))); break;
-                case NativeStyleEdit352 e: r.NativeStyleLifecycle.Add(new(i, e, Live(Style(e, db, tr, i, cancel, Claim), i))); break;
+                case ExternalReferenceEdit e: r.References.Add(new(i, e, Reference(e, db, tr, i, Claim))); break;
+                case NativeStyleEdit e: r.NativeStyleLifecycle.Add(new(i, e, Live(Style(e, db, tr, i, cancel, Claim), i))); break;
                 case ViewFitEdit e:
                     bool checkedFit = false; CheckFit(e, db, tr, cancel, ref checkedFit);
                     if (!checkedFit) throw Fail("UNSUPPORTED_EDIT", "View fitting is not available in this build.", new { index = i });
@@ -148,11 +148,11 @@ internal static partial class CadStructureWriter
         return block.ObjectId;
     }
 
-    static bool Drawing(ExternalReferenceEdit385 e) => Path.GetExtension(e.Path).Equals(".dwg", StringComparison.OrdinalIgnoreCase);
-    static string ReferenceName(ExternalReferenceEdit385 e) => e.Name ?? Path.GetFileNameWithoutExtension(e.Path);
+    static bool Drawing(ExternalReferenceEdit e) => Path.GetExtension(e.Path).Equals(".dwg", StringComparison.OrdinalIgnoreCase);
+    static string ReferenceName(ExternalReferenceEdit e) => e.Name ?? Path.GetFileNameWithoutExtension(e.Path);
 
     /// <summary>An existing drawing or image file by its full path, and a name free among block definitions (a drawing) or images.</summary>
-    static ObjectId Reference(ExternalReferenceEdit385 e, Database db, Transaction tr, int i, Action<string, string, int> claim)
+    static ObjectId Reference(ExternalReferenceEdit e, Database db, Transaction tr, int i, Action<string, string, int> claim)
     {
         if (!Path.IsPathRooted(e.Path) || !File.Exists(e.Path)) throw Fail("OBJECT_NOT_FOUND", "path names no existing file by its full path.", new { index = i, path = e.Path });
         if (!Drawing(e) && Path.GetExtension(e.Path).ToLowerInvariant() is not (".png" or ".jpg" or ".jpeg" or ".bmp" or ".tif" or ".tiff" or ".gif"))
@@ -223,7 +223,7 @@ internal static partial class CadStructureWriter
         };
     }
 
-    static ObjectId Style(NativeStyleEdit352 e, Database db, Transaction tr, int i, Action cancel, Action<string, string, int> claim)
+    static ObjectId Style(NativeStyleEdit e, Database db, Transaction tr, int i, Action cancel, Action<string, string, int> claim)
     {
         var (_, current) = Styles(db, e.Kind, i);
         Name(e.Name, i);
@@ -394,7 +394,7 @@ internal static partial class CadStructureWriter
                     Change(item, item.Target, "viewport", null);
                     break;
                 }
-                case NativeStyleEdit352 e:
+                case NativeStyleEdit e:
                 {
                     var (container, _) = Styles(db, e.Kind, item.Index);
                     if (e.Operation == "create_style")
@@ -414,7 +414,7 @@ internal static partial class CadStructureWriter
                     Change(item, item.Target, e.Kind + "_style", e.Operation == "delete_style" ? e.Name : e.NewName);
                     break;
                 }
-                case ExternalReferenceEdit385 e:
+                case ExternalReferenceEdit e:
                 {
                     // A drawing becomes an external reference block placed by a BlockReference; an image a definition placed by a RasterImage.
                     var at = new Point3d(e.Position.X, e.Position.Y, 0); Entity placed;

@@ -90,7 +90,7 @@ namespace NanoCADBridge
             // create/modify requires Millimeters so no size meaning is silently changed.
             if ((args is not ModifyArguments modify ||
                 !modify.Operations.All(op => op is EraseSpec or PropertiesSpec
-                or ModelSketchVisibilitySpec436)) &&
+                or ModelSketchVisibilitySpec)) &&
                 (args is not StructureWriteArguments structureSettings ||
                 !StructureWriteValidation.IsSettingsOnly(structureSettings.Operations)) &&
                 doc.Database.Insunits != UnitsValue.Millimeters)
@@ -114,21 +114,21 @@ namespace NanoCADBridge
             {
                 // Modify requests go to the first writer whose Handles accepts them, so the order
                 // of this chain decides ownership when more than one could match.
-                // ModelBodyEraseWriter429.Handles also receives state and the transaction, so its
+                // ModelBodyEraseWriter.Handles also receives state and the transaction, so its
                 // choice depends on document objects and not just the request. Writers that need a
                 // non-null callback get a no-op when cancel is null. Table-formula requests are
                 // expanded and then checked by CadModifier, and anything unmatched falls to
                 // CadModifier.Resolve.
-                if (ModelBodyEraseWriter429.Handles(modify2, state, tr))
-                    ModelBodyEraseWriter429.Preflight(modify2, state, tr, cancel);
-                else if (CadTextFormat442.Handles(modify2))
-                    CadTextFormat442.Preflight(modify2, state, tr, cancel);
-                else if (CadAssociativeArray431.Handles(modify2)) CadAssociativeArray431.Preflight(
+                if (ModelBodyEraseWriter.Handles(modify2, state, tr))
+                    ModelBodyEraseWriter.Preflight(modify2, state, tr, cancel);
+                else if (CadTextFormat.Handles(modify2))
+                    CadTextFormat.Preflight(modify2, state, tr, cancel);
+                else if (CadAssociativeArray.Handles(modify2)) CadAssociativeArray.Preflight(
                 modify2, state, tr, cancel);
-                else if (CadDrawOrder407.Handles(modify2)) CadDrawOrder407.Preflight(modify2, state, tr, cancel);
-                else if (CadSolidImprintEditor393.Handles(modify2)) CadSolidImprintEditor393.Preflight(
+                else if (CadDrawOrder.Handles(modify2)) CadDrawOrder.Preflight(modify2, state, tr, cancel);
+                else if (CadSolidImprintEditor.Handles(modify2)) CadSolidImprintEditor.Preflight(
                 modify2, state, tr, cancel);
-                else if (CadNativeExplode386.Handles(modify2)) CadNativeExplode386.Preflight(
+                else if (CadNativeExplode.Handles(modify2)) CadNativeExplode.Preflight(
                 modify2, state, tr, cancel);
                 else if (DrawingProfileWriter.Handles(modify2)) DrawingProfileWriter.Preflight(
                 modify2, state, tr, cancel ?? (() => { }));
@@ -140,46 +140,46 @@ namespace NanoCADBridge
                 modify2, state, tr, cancel);
                 else if (ModelFeatureWriter.Handles(modify2)) ModelFeatureWriter.Preflight(
                 modify2, state, tr, cancel);
-                else if (ModelSketchVisibilityWriter436.Handles(modify2))
-                    ModelSketchVisibilityWriter436.Preflight(modify2, state, tr, cancel);
-                else if (ModelSketchLifecycleWriter362.Handles(modify2))
-                    ModelSketchLifecycleWriter362.Preflight(modify2, state, tr, cancel);
-                else if (ModelProfileLifecycleWriter340.Handles(modify2))
-                    ModelProfileLifecycleWriter340.Preflight(modify2, state, tr, cancel);
-                else if (ModelFeatureReorderWriter345.Handles(modify2))
-                    ModelFeatureReorderWriter345.Preflight(modify2, state, tr, cancel);
-                else if (ModelFeatureDeletionWriter378.Handles(modify2))
-                    ModelFeatureDeletionWriter378.Preflight(modify2, state, tr, cancel);
-                else if (ModelSketchConstraintParameterWriter379.Handles(modify2))
-                    ModelSketchConstraintParameterWriter379.Preflight(modify2, state, tr, cancel);
-                else if (NativeSketchConstraintRemoval430.Handles(modify2))
-                    NativeSketchConstraintRemoval430.Preflight(modify2, state, tr, cancel);
-                else if (ModelExtrusionExtentsWriter351.Handles(modify2))
-                    ModelExtrusionExtentsWriter351.Preflight(modify2, state, tr, cancel);
-                else if (ModelProfileElementsWriter358.Handles(modify2))
-                    ModelProfileElementsWriter358.Preflight(modify2, state, tr, cancel);
-                else if (ModelProfileRegionsWriter350.Handles(modify2))
-                    ModelProfileRegionsWriter350.Preflight(modify2, state, tr, cancel);
-                else if (ModelDatumPlaneRevisionWriter354.Handles(modify2))
-                    ModelDatumPlaneRevisionWriter354.Preflight(modify2, state, tr, cancel);
-                else if (ModelFaceDatumPlaneWriter356.Handles(modify2))
-                    ModelFaceDatumPlaneWriter356.Preflight(modify2, state, tr, cancel);
-                else if (ModelDatumPlaneWriter353.Handles(modify2))
-                    ModelDatumPlaneWriter353.Preflight(modify2, state, tr, cancel);
-                else if (ModelProfileRebindWriter349.Handles(modify2))
-                    ModelProfileRebindWriter349.Preflight(modify2, state, tr, cancel);
-                else if (CadHatchFillWriter377.Handles(modify2))
-                    CadHatchFillWriter377.Preflight(modify2, state, tr, cancel);
-                else if (CadDimensionAssociationWriter385.Handles(modify2))
-                    CadDimensionAssociationWriter385.Preflight(modify2, state, tr, cancel);
-                else if (CadHatchAssociationWriter358.Handles(modify2))
-                    CadHatchAssociationWriter358.Preflight(modify2, state, tr, cancel);
-                else if (CadHatchBoundaryWriter349.Handles(modify2))
-                    CadHatchBoundaryWriter349.Preflight(modify2, state, tr, cancel);
+                else if (ModelSketchVisibilityWriter.Handles(modify2))
+                    ModelSketchVisibilityWriter.Preflight(modify2, state, tr, cancel);
+                else if (ModelSketchLifecycleWriter.Handles(modify2))
+                    ModelSketchLifecycleWriter.Preflight(modify2, state, tr, cancel);
+                else if (ModelProfileLifecycleWriter.Handles(modify2))
+                    ModelProfileLifecycleWriter.Preflight(modify2, state, tr, cancel);
+                else if (ModelFeatureReorderWriter.Handles(modify2))
+                    ModelFeatureReorderWriter.Preflight(modify2, state, tr, cancel);
+                else if (ModelFeatureDeletionWriter.Handles(modify2))
+                    ModelFeatureDeletionWriter.Preflight(modify2, state, tr, cancel);
+                else if (ModelSketchConstraintParameterWriter.Handles(modify2))
+                    ModelSketchConstraintParameterWriter.Preflight(modify2, state, tr, cancel);
+                else if (NativeSketchConstraintRemoval.Handles(modify2))
+                    NativeSketchConstraintRemoval.Preflight(modify2, state, tr, cancel);
+                else if (ModelExtrusionExtentsWriter.Handles(modify2))
+                    ModelExtrusionExtentsWriter.Preflight(modify2, state, tr, cancel);
+                else if (ModelProfileElementsWriter.Handles(modify2))
+                    ModelProfileElementsWriter.Preflight(modify2, state, tr, cancel);
+                else if (ModelProfileRegionsWriter.Handles(modify2))
+                    ModelProfileRegionsWriter.Preflight(modify2, state, tr, cancel);
+                else if (ModelDatumPlaneRevisionWriter.Handles(modify2))
+                    ModelDatumPlaneRevisionWriter.Preflight(modify2, state, tr, cancel);
+                else if (ModelFaceDatumPlaneWriter.Handles(modify2))
+                    ModelFaceDatumPlaneWriter.Preflight(modify2, state, tr, cancel);
+                else if (ModelDatumPlaneWriter.Handles(modify2))
+                    ModelDatumPlaneWriter.Preflight(modify2, state, tr, cancel);
+                else if (ModelProfileRebindWriter.Handles(modify2))
+                    ModelProfileRebindWriter.Preflight(modify2, state, tr, cancel);
+                else if (CadHatchFillWriter.Handles(modify2))
+                    CadHatchFillWriter.Preflight(modify2, state, tr, cancel);
+                else if (CadDimensionAssociationWriter.Handles(modify2))
+                    CadDimensionAssociationWriter.Preflight(modify2, state, tr, cancel);
+                else if (CadHatchAssociationWriter.Handles(modify2))
+                    CadHatchAssociationWriter.Preflight(modify2, state, tr, cancel);
+                else if (CadHatchBoundaryWriter.Handles(modify2))
+                    CadHatchBoundaryWriter.Preflight(modify2, state, tr, cancel);
                 else if (ModelFeatureRevolutionWriter.Handles(modify2))
                     ModelFeatureRevolutionWriter.Preflight(modify2, state, tr, cancel ?? (() => { }));
-                else if (ModelSketchSupportWriter411.Handles(modify2))
-                    ModelSketchSupportWriter411.Preflight(modify2, state, tr, cancel);
+                else if (ModelSketchSupportWriter.Handles(modify2))
+                    ModelSketchSupportWriter.Preflight(modify2, state, tr, cancel);
                 else if (ModelManufacturingWriter.Handles(modify2)) ModelManufacturingWriter.Preflight(
                 modify2, state, tr, cancel);
                 else if (ModelPatternWriter.Handles(modify2)) ModelPatternWriter.Preflight(modify2, state, tr, cancel);
@@ -188,7 +188,7 @@ namespace NanoCADBridge
                 else if (ModelShellWriter.Handles(modify2)) ModelShellWriter.Preflight(modify2, state, tr, cancel);
                 else if (ModelShellThicknessWriter.Handles(modify2)) ModelShellThicknessWriter.Preflight(
                 modify2, state, tr, cancel);
-                else if (ModelRebuildWriter419.Handles(modify2)) ModelRebuildWriter419.Preflight(
+                else if (ModelRebuildWriter.Handles(modify2)) ModelRebuildWriter.Preflight(
                 modify2, state, tr, cancel);
                 else if (ModelFeatureSuppressionWriter.Handles(modify2))
                     ModelFeatureSuppressionWriter.Preflight(modify2, state, tr, cancel);
@@ -201,8 +201,8 @@ namespace NanoCADBridge
                 modify2, state, tr, cancel);
                 else if (ModelParameterNameWriter.Handles(modify2)) ModelParameterNameWriter.Preflight(
                 modify2, state, tr, cancel);
-                else if (CadTableFormulaRange350.Handles(modify2))
-                    CadModifier.Resolve(CadTableFormulaRange350.Expand(modify2, state, tr,
+                else if (CadTableFormulaRange.Handles(modify2))
+                    CadModifier.Resolve(CadTableFormulaRange.Expand(modify2, state, tr,
                         cancel ?? (() => { })), doc.Database, tr, cancel ?? (() => { }));
                 else CadModifier.Resolve(modify2, doc.Database, tr, cancel ?? (() => { }));
             }
@@ -212,21 +212,21 @@ namespace NanoCADBridge
                 // needs Operations to be a list of exactly one StructureLifecycleEdit with that
                 // operation string. A delete_layout mixed with other operations, or two of them,
                 // falls through to CadStructureWriter.
-                if (CadDrawingGroups431.Handles(structure)) CadDrawingGroups431.Preflight(
+                if (CadDrawingGroups.Handles(structure)) CadDrawingGroups.Preflight(
                 structure, state, tr, cancel);
-                else if (CadBlockFromObjects407.Handles(structure)) CadBlockFromObjects407.Preflight(
+                else if (CadBlockFromObjects.Handles(structure)) CadBlockFromObjects.Preflight(
                 structure, state, tr, cancel ?? (() => { }));
-                else if (CadBlockDefinitionGeometry388.Handles(structure))
-                    CadBlockDefinitionGeometry388.Preflight(structure, state, tr, cancel ?? (() => { }));
-                else if (CadBlockDefinitionText391.Handles(structure))
-                    CadBlockDefinitionText391.Preflight(structure, state, tr, cancel ?? (() => { }));
-                else if (CadBlockDefinitionMembers392.Handles(structure))
-                    CadBlockDefinitionMembers392.Preflight(structure, state, tr, cancel ?? (() => { }));
-                else if (CadNestedAttributeEditor393.Handles(structure))
-                    CadNestedAttributeEditor393.Preflight(structure, state, tr, cancel ?? (() => { }));
-                else if (CadBlockDefinitionRename349.Handles(structure))
-                    CadBlockDefinitionRename349.Preflight(structure, state, tr, cancel ?? (() => { }));
-                else if (CadSectionCutWriter351.Handles(structure)) CadSectionCutWriter351.Preflight(
+                else if (CadBlockDefinitionGeometry.Handles(structure))
+                    CadBlockDefinitionGeometry.Preflight(structure, state, tr, cancel ?? (() => { }));
+                else if (CadBlockDefinitionText.Handles(structure))
+                    CadBlockDefinitionText.Preflight(structure, state, tr, cancel ?? (() => { }));
+                else if (CadBlockDefinitionMembers.Handles(structure))
+                    CadBlockDefinitionMembers.Preflight(structure, state, tr, cancel ?? (() => { }));
+                else if (CadNestedAttributeEditor.Handles(structure))
+                    CadNestedAttributeEditor.Preflight(structure, state, tr, cancel ?? (() => { }));
+                else if (CadBlockDefinitionRename.Handles(structure))
+                    CadBlockDefinitionRename.Preflight(structure, state, tr, cancel ?? (() => { }));
+                else if (CadSectionCutWriter.Handles(structure)) CadSectionCutWriter.Preflight(
                 structure, state, tr, cancel ?? (() => { }));
                 else if (SectionViewWriter.Handles(structure)) SectionViewWriter.Preflight(
                 structure, state, tr, cancel ?? (() => { }));
@@ -234,8 +234,8 @@ namespace NanoCADBridge
                 structure, state, tr, cancel ?? (() => { }));
                 else if (CadDrawingViewEditWriter.Handles(structure))
                     CadDrawingViewEditWriter.Preflight(structure, state, tr, cancel ?? (() => { }));
-                else if (DrawingViewLifecycleWriter345.Handles(structure))
-                    DrawingViewLifecycleWriter345.Preflight(structure, state, tr, cancel ?? (() => { }));
+                else if (DrawingViewLifecycleWriter.Handles(structure))
+                    DrawingViewLifecycleWriter.Preflight(structure, state, tr, cancel ?? (() => { }));
                 else if (structure.Operations is [StructureLifecycleEdit lifecycle] &&
                         lifecycle.Operation == "delete_layout")
                     CadEmptyLayoutDeletionWriter.Resolve(structure, lifecycle, doc.Database, tr,
@@ -282,14 +282,14 @@ namespace NanoCADBridge
             // The reply budget is 224L * 1024L = 229,376 bytes. Each counted reference carries a
             // sixteen-hex-digit handle, the widest a 64-bit handle prints, so a batch too large to
             // report is refused before any document lookup.
-            var resultBudget = new SerializedCapacity357(224L * 1024L, cancel);
+            var resultBudget = new SerializedCapacity(224L * 1024L, cancel);
             foreach (var _ in args.Entities) { cancel?.Invoke();
                 var entityRef = new EntityRef(args.BridgeId, args.DocumentId, "FFFFFFFFFFFFFFFF");
                 resultBudget.Add(entityRef); entityRefs.Add(entityRef); }
             // Besides the running per-reference count, the whole CreatedEntities envelope is
             // measured against the same 229,376-byte limit, so fixed fields such as the operation
             // id are counted too.
-            SerializedCapacity357.Check(new CreatedEntities(args.OperationId, "committed", false,
+            SerializedCapacity.Check(new CreatedEntities(args.OperationId, "committed", false,
                 entityRefs.ToArray(), "not_guaranteed"), 224L * 1024L, cancel);
             // Resolved before the loop because source resolvers below take it. It also becomes
             // Dependencies.Model, the record Execute opens for write to append entities.
@@ -326,16 +326,16 @@ namespace NanoCADBridge
                     hatchBoundaries[i] = CadAssociativeHatch.Resolve(
                         associativeHatch, db, tr, model, cancel);
                 }
-                // Source ids for solid-like creations. The CurveSplineSpec408 and ProfileSolidSpec
+                // Source ids for solid-like creations. The CurveSplineSpec and ProfileSolidSpec
                 // results are wrapped in one-element arrays. Execute reads element 0 for these
                 // kinds and for the transform, drill and finishing copies.
                 if (e is RegionSpec region) solidSources[i] = RegionCreator.Resolve(region, db, tr, model);
-                else if (e is CurveSplineSpec408 surface4)
-                    solidSources[i] = new[] { CadCurveSplineCreator408.Resolve(surface4, db, tr, model, cancel) };
+                else if (e is CurveSplineSpec surface4)
+                    solidSources[i] = new[] { CadCurveSplineCreator.Resolve(surface4, db, tr, model, cancel) };
                 else if (e is ProfileSolidSpec profile)
                     solidSources[i] = new[] { ProfileSolidCreator.Resolve(profile, db, tr, model) };
-                else if (e is FaceProfileSolidSpec390 faceProfile) solidSources[i] =
-                    CadSolidFaceProfileCreator390.Resolve(faceProfile, db, tr, model,
+                else if (e is FaceProfileSolidSpec faceProfile) solidSources[i] =
+                    CadSolidFaceProfileCreator.Resolve(faceProfile, db, tr, model,
                         new EntityRef(args.BridgeId, args.DocumentId, faceProfile.ProfileFace.Handle),
                         cancel ?? (() => { }));
                 else if (e is CurveSolidSpec curveSolid) solidSources[i] =
@@ -390,10 +390,10 @@ namespace NanoCADBridge
                     FontCoverage.Require(tr, style.Dimtxsty, dimension.TextOverride);
                     styles[i] = style.ObjectId;
                     if (e is DimensionSpec linearDimension)
-                        CadDimensionAssociationWriter385.PreflightCreation(linearDimension, db, tr, model,
+                        CadDimensionAssociationWriter.PreflightCreation(linearDimension, db, tr, model,
                             cancel ?? (() => { }));
                 }
-                else if (e is ToleranceSpec356 tolerance)
+                else if (e is ToleranceSpec tolerance)
                 {
                     var dimensionStyles = (DimStyleTable)tr.GetObject(
                         db.DimStyleTableId, OpenMode.ForRead);
@@ -410,14 +410,14 @@ namespace NanoCADBridge
                         "Use a native local tolerance dimension style.", false);
                     styles[i] = style.ObjectId;
                 }
-                else if (e is MLeaderBlockSpec442 blockLeader)
-                    annotationStyles[i] = CadMLeaderInstance442.ResolveCreation(
+                else if (e is MLeaderBlockSpec blockLeader)
+                    annotationStyles[i] = CadMLeaderInstance.ResolveCreation(
                         blockLeader, db, tr, cancel ?? (() => { }));
                 else if (e is MLeaderSpec leader) { if (!st.Has(leader.TextStyle))
                         throw new DomainException("TEXT_STYLE_UNAVAILABLE", "Explicit leader text style does not exist.", false);
                     // A leader text style follows the same dependent, vertical and shape-file
                     // rules as plain text, but has no fixed-height test. A spec matched by the
-                    // MLeaderBlockSpec442 branch above never reaches this one. The text style id
+                    // MLeaderBlockSpec branch above never reaches this one. The text style id
                     // goes to Styles and the MLeader style to AnnotationStyles.
                     var textStyle = (TextStyleTableRecord)tr.GetObject(st[leader.TextStyle], OpenMode.ForRead);
                     if (textStyle.IsDependent || textStyle.IsVertical || textStyle.IsShapeFile)
@@ -474,8 +474,8 @@ namespace NanoCADBridge
             try {
                 if (spec.Workplane is not null)
                     created.TransformBy(DrawingWorkplaneNative.Matrix(spec.Workplane));
-                if (spec is PointSpec408 nativePoint)
-                    CadPointEditor408.VerifyCreated((DBPoint)created, nativePoint, () => { });
+                if (spec is PointSpec nativePoint)
+                    CadPointEditor.VerifyCreated((DBPoint)created, nativePoint, () => { });
                 return created; } catch { created.Dispose(); throw; } }
         /// <summary>
         /// Maps a spec to a new entity by testing types in order. The arc-length, jogged,
@@ -487,22 +487,22 @@ namespace NanoCADBridge
         private static Entity CreateLocal(EntitySpec spec, ObjectId style,
                                       ObjectId annotationStyle, Action? cancel = null)
         {
-            if (spec is WipeoutSpec431 wipeoutSpec)
-                return CadWipeout431.CreateLocal(wipeoutSpec, cancel);
-            if (spec is PointSpec408 nativePoint)
-                return CadPointEditor408.Create(nativePoint);
-            if (spec is ConstructionCurve443 constructionCurve)
-                return CadConstructionCurve443.Create(constructionCurve);
-            if (spec is SmoothPolylineSpec409 smoothPolyline)
-                return CadSmoothPolylineCreator409.CreateLocal(smoothPolyline, cancel);
-            if (spec is FitSplineSpec408 fitSpline)
-                return CadFitSplineCreator408.CreateLocal(fitSpline, null);
-            if (spec is SpatialFitSplineSpec441 spatialFitSpline)
-                return CadSpatialCurveCreator441.Create(spatialFitSpline, cancel);
-            if (spec is Polyline3dSpec441 polyline3d)
-                return CadSpatialCurveCreator441.Create(polyline3d, cancel);
-            if (spec is PeriodicFitSplineSpec441 periodicFitSpline)
-                return CadPeriodicFitSplineCreator441.CreateLocal(periodicFitSpline, cancel);
+            if (spec is WipeoutSpec wipeoutSpec)
+                return CadWipeout.CreateLocal(wipeoutSpec, cancel);
+            if (spec is PointSpec nativePoint)
+                return CadPointEditor.Create(nativePoint);
+            if (spec is ConstructionCurve constructionCurve)
+                return CadConstructionCurve.Create(constructionCurve);
+            if (spec is SmoothPolylineSpec smoothPolyline)
+                return CadSmoothPolylineCreator.CreateLocal(smoothPolyline, cancel);
+            if (spec is FitSplineSpec fitSpline)
+                return CadFitSplineCreator.CreateLocal(fitSpline, null);
+            if (spec is SpatialFitSplineSpec spatialFitSpline)
+                return CadSpatialCurveCreator.Create(spatialFitSpline, cancel);
+            if (spec is Polyline3dSpec polyline3d)
+                return CadSpatialCurveCreator.Create(polyline3d, cancel);
+            if (spec is PeriodicFitSplineSpec periodicFitSpline)
+                return CadPeriodicFitSplineCreator.CreateLocal(periodicFitSpline, cancel);
             if (spec is MTextSpec nativeMText)
                 return CadMTextCreator.Create(nativeMText, style);
             if (spec is SolidSpec box)
@@ -519,11 +519,11 @@ namespace NanoCADBridge
                 return SolidCreator.Create(swept);
             if (spec is MLeaderSpec or TableSpec or HatchSpec or AssociativeHatchSpec)
                 return AnnotationCreator.Create(spec, style, annotationStyle);
-            if (spec is ArcLengthDimensionSpec356 or JoggedRadiusDimensionSpec356)
-                return CadExtendedDimensions356.Create(
+            if (spec is ArcLengthDimensionSpec or JoggedRadiusDimensionSpec)
+                return CadExtendedDimensions.Create(
                     spec, style);
-            if (spec is ToleranceSpec356 tolerance)
-                return CadToleranceFrame356.Create(tolerance, style);
+            if (spec is ToleranceSpec tolerance)
+                return CadToleranceFrame.Create(tolerance, style);
             if (spec is AngularDimensionSpec or OrdinateDimensionSpec)
                 return CadAngularOrdinateCreator.Create(spec, style);
             if (spec is DimensionSpec d)
@@ -570,14 +570,14 @@ namespace NanoCADBridge
             if (spec is TextSpec t)
             {
                 // Normal, width factor and rotation are forced to +Z, 1.0 and 0 before
-                // CadTextFormat442.Create applies the spec's formatting; that call receives the
+                // CadTextFormat.Create applies the spec's formatting; that call receives the
                 // database that owns the resolved style.
                 var text = new DBText();
                 try {
                     text.TextString = t.Text; text.Position = Point(t.Position);
                     text.Height = t.Height; text.TextStyleId = style;
                     text.Normal = Vector3d.ZAxis; text.WidthFactor = 1.0; text.Rotation = 0;
-                    CadTextFormat442.Create(text, t, style.Database);
+                    CadTextFormat.Create(text, t, style.Database);
                     return text; } catch { text.Dispose(); throw; }
             }
             throw new DomainException("INVALID_ARGUMENT", "Unsupported creation type.", false);
@@ -628,7 +628,7 @@ namespace NanoCADBridge
                 // Any external-reference edit turns on extra write_checkpoint entries around
                 // preflight, structure resolution and disposal of raster and block objects.
                 referenceDiagnostics = args is StructureWriteArguments reference &&
-                    reference.Operations.Any(value => value is ExternalReferenceEdit385);
+                    reference.Operations.Any(value => value is ExternalReferenceEdit);
                 if (referenceDiagnostics) VerifyPhase("reference_context_preflight_before");
                 // insideCommand true skips the busy-command test. bound makes the write fail
                 // unless the registry still holds the same state object the job was bound to.
@@ -640,9 +640,9 @@ namespace NanoCADBridge
                 // closed before anything else opens. The expanded request replaces args, so every
                 // later test sees the expanded form.
                 if (args is ModifyArguments tableFormula &&
-                    CadTableFormulaRange350.Handles(tableFormula)) {
+                    CadTableFormulaRange.Handles(tableFormula)) {
                     using var tableRead = state.Document.Database.TransactionManager.StartTransaction();
-                    args = CadTableFormulaRange350.Expand(
+                    args = CadTableFormulaRange.Expand(
                         tableFormula, state, tableRead, job.CheckCancellation);
                 }
                 // From here each matched writer returns its own Result and runs its own
@@ -654,24 +654,24 @@ namespace NanoCADBridge
                     return ModelExtrusionCreator.Execute(
                         extrusionCreate, state, job, structureReferenceContext, _log);
                 // Body-erase detection reads document objects, so it needs a transaction; this one
-                // is closed before ModelBodyEraseWriter429.Execute runs.
+                // is closed before ModelBodyEraseWriter.Execute runs.
                 if (args is ModifyArguments bodyErase)
                 {
                     bool isBodyErase;
                     using (var eraseRead = state.Document.Database.TransactionManager.StartTransaction())
-                        isBodyErase = ModelBodyEraseWriter429.Handles(bodyErase, state, eraseRead);
-                    if (isBodyErase) return ModelBodyEraseWriter429.Execute(
+                        isBodyErase = ModelBodyEraseWriter.Handles(bodyErase, state, eraseRead);
+                    if (isBodyErase) return ModelBodyEraseWriter.Execute(
                         bodyErase, state, job, structureReferenceContext, _log);
                 }
-                if (args is ModifyArguments drawOrder && CadDrawOrder407.Handles(drawOrder))
-                    return CadDrawOrder407.Execute(
+                if (args is ModifyArguments drawOrder && CadDrawOrder.Handles(drawOrder))
+                    return CadDrawOrder.Execute(
                         drawOrder, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments solidImprint &&
-                    CadSolidImprintEditor393.Handles(solidImprint))
-                    return CadSolidImprintEditor393.Execute(
+                    CadSolidImprintEditor.Handles(solidImprint))
+                    return CadSolidImprintEditor.Execute(
                         solidImprint, state, job, structureReferenceContext, _log);
-                if (args is ModifyArguments explodable && CadNativeExplode386.Handles(explodable))
-                    return CadNativeExplode386.Execute(
+                if (args is ModifyArguments explodable && CadNativeExplode.Handles(explodable))
+                    return CadNativeExplode.Execute(
                         explodable, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments plannedModify &&
                     ModelPlacementWriter.Handles(plannedModify))
@@ -685,76 +685,76 @@ namespace NanoCADBridge
                     return ModelFeatureWriter.Execute(
                         featureModify, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments sketchVisibility &&
-                    ModelSketchVisibilityWriter436.Handles(sketchVisibility))
-                    return ModelSketchVisibilityWriter436.Execute(
+                    ModelSketchVisibilityWriter.Handles(sketchVisibility))
+                    return ModelSketchVisibilityWriter.Execute(
                         sketchVisibility, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments sketchLifecycle &&
-                    ModelSketchLifecycleWriter362.Handles(sketchLifecycle))
-                    return ModelSketchLifecycleWriter362.Execute(
+                    ModelSketchLifecycleWriter.Handles(sketchLifecycle))
+                    return ModelSketchLifecycleWriter.Execute(
                         sketchLifecycle, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments profileLifecycle &&
-                    ModelProfileLifecycleWriter340.Handles(profileLifecycle))
-                    return ModelProfileLifecycleWriter340.Execute(
+                    ModelProfileLifecycleWriter.Handles(profileLifecycle))
+                    return ModelProfileLifecycleWriter.Execute(
                         profileLifecycle, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments reorder &&
-                    ModelFeatureReorderWriter345.Handles(reorder))
-                    return ModelFeatureReorderWriter345.Execute(
+                    ModelFeatureReorderWriter.Handles(reorder))
+                    return ModelFeatureReorderWriter.Execute(
                         reorder, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments deletion &&
-                    ModelFeatureDeletionWriter378.Handles(deletion))
-                    return ModelFeatureDeletionWriter378.Execute(
+                    ModelFeatureDeletionWriter.Handles(deletion))
+                    return ModelFeatureDeletionWriter.Execute(
                         deletion, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments constraintParameter &&
-                    ModelSketchConstraintParameterWriter379.Handles(constraintParameter))
-                    return ModelSketchConstraintParameterWriter379.Execute(
+                    ModelSketchConstraintParameterWriter.Handles(constraintParameter))
+                    return ModelSketchConstraintParameterWriter.Execute(
                         constraintParameter, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments nativeConstraintRemoval &&
-                    NativeSketchConstraintRemoval430.Handles(nativeConstraintRemoval))
-                    return NativeSketchConstraintRemoval430.Execute(
+                    NativeSketchConstraintRemoval.Handles(nativeConstraintRemoval))
+                    return NativeSketchConstraintRemoval.Execute(
                         nativeConstraintRemoval, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments extrusionExtents &&
-                    ModelExtrusionExtentsWriter351.Handles(extrusionExtents))
-                    return ModelExtrusionExtentsWriter351.Execute(
+                    ModelExtrusionExtentsWriter.Handles(extrusionExtents))
+                    return ModelExtrusionExtentsWriter.Execute(
                         extrusionExtents, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments profileElements &&
-                    ModelProfileElementsWriter358.Handles(profileElements))
-                    return ModelProfileElementsWriter358.Execute(
+                    ModelProfileElementsWriter.Handles(profileElements))
+                    return ModelProfileElementsWriter.Execute(
                         profileElements, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments profileRegions &&
-                    ModelProfileRegionsWriter350.Handles(profileRegions))
-                    return ModelProfileRegionsWriter350.Execute(
+                    ModelProfileRegionsWriter.Handles(profileRegions))
+                    return ModelProfileRegionsWriter.Execute(
                         profileRegions, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments datumRevision &&
-                    ModelDatumPlaneRevisionWriter354.Handles(datumRevision))
-                    return ModelDatumPlaneRevisionWriter354.Execute(
+                    ModelDatumPlaneRevisionWriter.Handles(datumRevision))
+                    return ModelDatumPlaneRevisionWriter.Execute(
                         datumRevision, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments faceDatumRevision &&
-                    ModelFaceDatumPlaneWriter356.Handles(faceDatumRevision))
-                    return ModelFaceDatumPlaneWriter356.Execute(
+                    ModelFaceDatumPlaneWriter.Handles(faceDatumRevision))
+                    return ModelFaceDatumPlaneWriter.Execute(
                         faceDatumRevision, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments datumRetention &&
-                    ModelDatumPlaneWriter353.Handles(datumRetention))
-                    return ModelDatumPlaneWriter353.Execute(
+                    ModelDatumPlaneWriter.Handles(datumRetention))
+                    return ModelDatumPlaneWriter.Execute(
                         datumRetention, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments profileRebinding &&
-                    ModelProfileRebindWriter349.Handles(profileRebinding))
-                    return ModelProfileRebindWriter349.Execute(
+                    ModelProfileRebindWriter.Handles(profileRebinding))
+                    return ModelProfileRebindWriter.Execute(
                         profileRebinding, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments hatchRegeneration &&
-                    CadHatchFillWriter377.Handles(hatchRegeneration))
-                    return CadHatchFillWriter377.Execute(
+                    CadHatchFillWriter.Handles(hatchRegeneration))
+                    return CadHatchFillWriter.Execute(
                         hatchRegeneration, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments dimensionAssociation &&
-                    CadDimensionAssociationWriter385.Handles(dimensionAssociation))
-                    return CadDimensionAssociationWriter385.Execute(
+                    CadDimensionAssociationWriter.Handles(dimensionAssociation))
+                    return CadDimensionAssociationWriter.Execute(
                         dimensionAssociation, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments hatchAssociation &&
-                    CadHatchAssociationWriter358.Handles(hatchAssociation))
-                    return CadHatchAssociationWriter358.Execute(
+                    CadHatchAssociationWriter.Handles(hatchAssociation))
+                    return CadHatchAssociationWriter.Execute(
                         hatchAssociation, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments hatchBoundary &&
-                    CadHatchBoundaryWriter349.Handles(hatchBoundary))
-                    return CadHatchBoundaryWriter349.Execute(
+                    CadHatchBoundaryWriter.Handles(hatchBoundary))
+                    return CadHatchBoundaryWriter.Execute(
                         hatchBoundary, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments plannedFeatureRevolve &&
                     ModelFeatureRevolutionWriter.Handles(plannedFeatureRevolve))
@@ -762,8 +762,8 @@ namespace NanoCADBridge
                         plannedFeatureRevolve, state, job,
                         structureReferenceContext, _log);
                 if (args is ModifyArguments sketchSupport &&
-                    ModelSketchSupportWriter411.Handles(sketchSupport))
-                    return ModelSketchSupportWriter411.Execute(
+                    ModelSketchSupportWriter.Handles(sketchSupport))
+                    return ModelSketchSupportWriter.Execute(
                         sketchSupport, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments manufacturing &&
                     ModelManufacturingWriter.Handles(manufacturing))
@@ -786,8 +786,8 @@ namespace NanoCADBridge
                     return ModelShellThicknessWriter.Execute(
                         shellThickness, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments rebuild &&
-                    ModelRebuildWriter419.Handles(rebuild))
-                    return ModelRebuildWriter419.Execute(
+                    ModelRebuildWriter.Handles(rebuild))
+                    return ModelRebuildWriter.Execute(
                         rebuild, state, job, structureReferenceContext, _log);
                 if (args is ModifyArguments suppression &&
                     ModelFeatureSuppressionWriter.Handles(suppression))
@@ -830,46 +830,46 @@ namespace NanoCADBridge
                     : modelParameter.UsesExpressionPlan
                         ? ModelExpressionWriter.Execute(modelParameter, state, job, structureReferenceContext, _log)
                         : ModelParameterWriter.Execute(modelParameter, state, job, structureReferenceContext, _log);
-                // CadTextFormat442.Execute takes no log argument, unlike the writers around it.
-                if (args is ModifyArguments textFormat && CadTextFormat442.Handles(textFormat))
-                    return CadTextFormat442.Execute(
+                // CadTextFormat.Execute takes no log argument, unlike the writers around it.
+                if (args is ModifyArguments textFormat && CadTextFormat.Handles(textFormat))
+                    return CadTextFormat.Execute(
                         textFormat, state, job, structureReferenceContext);
-                if (args is ModifyArguments associative && CadAssociativeArray431.Handles(associative))
-                    return CadAssociativeArray431.Execute(
+                if (args is ModifyArguments associative && CadAssociativeArray.Handles(associative))
+                    return CadAssociativeArray.Execute(
                         associative, state, job, structureReferenceContext, _log);
                 // Structure writers follow the modify writers. A ModifyArguments or
                 // ModelParameterArguments request never reaches these tests because the type
                 // patterns exclude it.
-                if (args is StructureWriteArguments groups && CadDrawingGroups431.Handles(groups))
-                    return CadDrawingGroups431.Execute(
+                if (args is StructureWriteArguments groups && CadDrawingGroups.Handles(groups))
+                    return CadDrawingGroups.Execute(
                         groups, state, job, structureReferenceContext, _log);
                 if (args is StructureWriteArguments blockFromObjects &&
-                    CadBlockFromObjects407.Handles(blockFromObjects))
-                    return CadBlockFromObjects407.Execute(
+                    CadBlockFromObjects.Handles(blockFromObjects))
+                    return CadBlockFromObjects.Execute(
                         blockFromObjects, state, job, structureReferenceContext, _log);
                 if (args is StructureWriteArguments blockAppearance &&
-                    CadBlockDefinitionGeometry388.Handles(blockAppearance))
-                    return CadBlockDefinitionGeometry388.Execute(
+                    CadBlockDefinitionGeometry.Handles(blockAppearance))
+                    return CadBlockDefinitionGeometry.Execute(
                         blockAppearance, state, job, structureReferenceContext, _log);
                 if (args is StructureWriteArguments blockText &&
-                    CadBlockDefinitionText391.Handles(blockText))
-                    return CadBlockDefinitionText391.Execute(
+                    CadBlockDefinitionText.Handles(blockText))
+                    return CadBlockDefinitionText.Execute(
                         blockText, state, job, structureReferenceContext, _log);
                 if (args is StructureWriteArguments blockMembership &&
-                    CadBlockDefinitionMembers392.Handles(blockMembership))
-                    return CadBlockDefinitionMembers392.Execute(
+                    CadBlockDefinitionMembers.Handles(blockMembership))
+                    return CadBlockDefinitionMembers.Execute(
                         blockMembership, state, job, structureReferenceContext, _log);
                 if (args is StructureWriteArguments nestedAttribute &&
-                    CadNestedAttributeEditor393.Handles(nestedAttribute))
-                    return CadNestedAttributeEditor393.Execute(
+                    CadNestedAttributeEditor.Handles(nestedAttribute))
+                    return CadNestedAttributeEditor.Execute(
                         nestedAttribute, state, job, structureReferenceContext, _log);
                 if (args is StructureWriteArguments blockDefinition &&
-                    CadBlockDefinitionRename349.Handles(blockDefinition))
-                    return CadBlockDefinitionRename349.Execute(
+                    CadBlockDefinitionRename.Handles(blockDefinition))
+                    return CadBlockDefinitionRename.Execute(
                         blockDefinition, state, job, structureReferenceContext, _log);
                 if (args is StructureWriteArguments cutWriting &&
-                    CadSectionCutWriter351.Handles(cutWriting))
-                    return CadSectionCutWriter351.Execute(
+                    CadSectionCutWriter.Handles(cutWriting))
+                    return CadSectionCutWriter.Execute(
                         cutWriting, state, job, structureReferenceContext, _log);
                 if (args is StructureWriteArguments sectioning &&
                     SectionViewWriter.Handles(sectioning))
@@ -884,8 +884,8 @@ namespace NanoCADBridge
                     return CadDrawingViewEditWriter.Execute(
                         viewEdit, state, job, structureReferenceContext, _log);
                 if (args is StructureWriteArguments viewLifecycle &&
-                    DrawingViewLifecycleWriter345.Handles(viewLifecycle))
-                    return DrawingViewLifecycleWriter345.Execute(
+                    DrawingViewLifecycleWriter.Handles(viewLifecycle))
+                    return DrawingViewLifecycleWriter.Execute(
                         viewLifecycle, state, job, structureReferenceContext, _log);
                 // Layout deletion is resolved in a separate transaction, then applied by
                 // CadEmptyLayoutDeletionWriter. The callback it receives checks cancellation,
@@ -926,15 +926,15 @@ namespace NanoCADBridge
                     // Resolution is repeated inside the write transaction because the ids and
                     // objects Preflight resolved belonged to a transaction that was discarded.
                     var dep = Resolve(c, state.Document.Database, tr, job.CheckCancellation);
-                    var smoothPolylineFits = new List<SmoothPolylineFit409>();
+                    var smoothPolylineFits = new List<SmoothPolylineFit>();
                     // Entities are created in request order. Kinds whose creators need source
                     // objects or the transaction are built inline from dep.SolidSources[i], and
                     // every other kind goes through Create with the resolved styles. If a creator
                     // throws, the entities already built stay in created for the finally block.
                     for (int i = 0; i < c.Entities.Length; ++i) {
                         job.CheckCancellation();
-                        Entity e = c.Entities[i] is CurveSplineSpec408 surface4
-                            ? CadCurveSplineCreator408.Create(
+                        Entity e = c.Entities[i] is CurveSplineSpec surface4
+                            ? CadCurveSplineCreator.Create(
                                 surface4, dep.SolidSources[i][0], state.Document.Database,
                                 tr, dep.Model, job.CheckCancellation, documentation)
                             : c.Entities[i] is RegionSpec region
@@ -942,9 +942,9 @@ namespace NanoCADBridge
                                 : c.Entities[i] is ProfileSolidSpec profile
                                     ? ProfileSolidCreator.Create(
                                         profile, dep.SolidSources[i][0], tr)
-                                    : c.Entities[i] is FaceProfileSolidSpec390
+                                    : c.Entities[i] is FaceProfileSolidSpec
                                             faceProfile
-                                        ? CadSolidFaceProfileCreator390.Create(
+                                        ? CadSolidFaceProfileCreator.Create(
                                             faceProfile, dep.SolidSources[i], tr,
                                             new(c.BridgeId, c.DocumentId,
                                                 faceProfile.ProfileFace.Handle),
@@ -975,8 +975,8 @@ namespace NanoCADBridge
                                                         new(c.BridgeId, c.DocumentId,
                                                         finishedSolid.SourceHandle),
                                                         job.CheckCancellation)
-                                                    : c.Entities[i] is MLeaderBlockSpec442 blockLeader
-                                                        ? CadMLeaderInstance442.Create(
+                                                    : c.Entities[i] is MLeaderBlockSpec blockLeader
+                                                        ? CadMLeaderInstance.Create(
                                                             blockLeader, dep.AnnotationStyles[i],
                                                             state.Document.Database, tr,
                                                             job.CheckCancellation)
@@ -988,14 +988,14 @@ namespace NanoCADBridge
                         created.Add(e); e.LayerId = dep.Layers[i];
                         // Smooth-polyline fit reports are taken now, before append, and are
                         // replaced by fresh reports with the same entity_index after append.
-                        if (c.Entities[i] is SmoothPolylineSpec409 smoothPolyline)
-                            smoothPolylineFits.Add(CadSmoothPolylineCreator409.VerifyCreated(
+                        if (c.Entities[i] is SmoothPolylineSpec smoothPolyline)
+                            smoothPolylineFits.Add(CadSmoothPolylineCreator.VerifyCreated(
                                 (Polyline)e, smoothPolyline, i, job.CheckCancellation));
                     }
                     // Fit reports enlarge the reply, so the 229,376-byte check from Resolve is
                     // repeated with them included, one sixteen-digit reference per created entity.
                     if (smoothPolylineFits.Count > 0)
-                        SerializedCapacity357.Check(new CreatedEntities(c.OperationId, "committed", false,
+                        SerializedCapacity.Check(new CreatedEntities(c.OperationId, "committed", false,
                             created.Select(_ => new EntityRef(c.BridgeId, c.DocumentId,
                                 "FFFFFFFFFFFFFFFF")).ToArray(),
                             "not_guaranteed", smoothPolylineFits.ToArray()), 224L * 1024L,
@@ -1012,8 +1012,8 @@ namespace NanoCADBridge
                     // Tolerance frames, extended dimensions and associated dimensions mark
                     // recovery as not guaranteed and add their notices before any entity is
                     // appended.
-                    if (c.Entities.Any(e => e is ToleranceSpec356 or ArcLengthDimensionSpec356
-                                            or JoggedRadiusDimensionSpec356))
+                    if (c.Entities.Any(e => e is ToleranceSpec or ArcLengthDimensionSpec
+                                            or JoggedRadiusDimensionSpec))
                     { recoveryNotGuaranteed = true;
                       documentation.Add("Native feature-control-frame codes and glyphs are retained as supplied; this adapter does not select a GD&T standard or validate design tolerances. Inspect native glyphs, readability and placement. No source association is created. Recovery/Undo is not guaranteed."); }
                     if (c.Entities.Any(e => e is DimensionSpec dimension && dimension.Associations is not null))
@@ -1029,11 +1029,11 @@ namespace NanoCADBridge
                         if (created[i] is Dimension dimension) dimension.RecomputeDimensionBlock(true);
                         if (c.Entities[i] is AngularDimensionSpec or OrdinateDimensionSpec)
                             CadAngularOrdinateCreator.Verify((Dimension)created[i], c.Entities[i], dep.Styles[i]);
-                        if (c.Entities[i] is ArcLengthDimensionSpec356 or JoggedRadiusDimensionSpec356)
-                            CadExtendedDimensions356.VerifyCreated(
+                        if (c.Entities[i] is ArcLengthDimensionSpec or JoggedRadiusDimensionSpec)
+                            CadExtendedDimensions.VerifyCreated(
                                 (Dimension)created[i], c.Entities[i], dep.Styles[i], job.CheckCancellation);
-                        if (c.Entities[i] is ToleranceSpec356 tolerance)
-                        { CadToleranceFrame356.VerifyCreated(
+                        if (c.Entities[i] is ToleranceSpec tolerance)
+                        { CadToleranceFrame.VerifyCreated(
                               (FeatureControlFrame)created[i], tolerance, dep.Styles[i],
                               job.CheckCancellation);
                           // The same tolerance notice may already have been added before the loop;
@@ -1042,7 +1042,7 @@ namespace NanoCADBridge
                           recoveryNotGuaranteed = true; }
                         if (c.Entities[i] is DimensionSpec linearDimension &&
                             linearDimension.Associations is not null)
-                            CadDimensionAssociationWriter385.CompleteCreation(
+                            CadDimensionAssociationWriter.CompleteCreation(
                                 (Dimension)created[i], linearDimension,
                                 state.Document.Database, tr, job.CheckCancellation);
                         AnnotationCreator.Complete(created[i], c.Entities[i]);
@@ -1051,9 +1051,9 @@ namespace NanoCADBridge
                         if (dep.HatchBoundaries[i] is { } boundary)
                             CadAssociativeHatch.Complete((Hatch)created[i], boundary,
                                                          tr, job.CheckCancellation);
-                        if (c.Entities[i] is MLeaderBlockSpec442 createdLeader)
+                        if (c.Entities[i] is MLeaderBlockSpec createdLeader)
                         {
-                            CadMLeaderInstance442.VerifyCreated((MLeader)created[i], createdLeader,
+                            CadMLeaderInstance.VerifyCreated((MLeader)created[i], createdLeader,
                                 state.Document.Database, tr, job.CheckCancellation);
                             documentation.Add("NATIVE_MLEADER_INSTANCE: The retained native callout content/layout was changed. Arrow targets and actual branches remain; native text/block/dogleg layout may reflow. Read geometry.instance_editing and inspect the useful callout. No source association is created. Native Undo/recovery is not guaranteed.");
                             recoveryNotGuaranteed = true;
@@ -1063,32 +1063,32 @@ namespace NanoCADBridge
                             CadMTextCreator.Verify(createdText, authoredText, dep.Styles[i]);
                         // FindIndex finds the report added before append for this index. One
                         // exists because the creation loop added a report for every
-                        // SmoothPolylineSpec409.
-                        if (c.Entities[i] is SmoothPolylineSpec409 smoothPolyline)
+                        // SmoothPolylineSpec.
+                        if (c.Entities[i] is SmoothPolylineSpec smoothPolyline)
                             smoothPolylineFits[smoothPolylineFits.FindIndex(
                                 report => report.entity_index == i)] =
-                                CadSmoothPolylineCreator409.VerifyCreated(
+                                CadSmoothPolylineCreator.VerifyCreated(
                                     (Polyline)created[i], smoothPolyline, i, job.CheckCancellation);
-                        if (c.Entities[i] is PointSpec408 nativePoint)
-                            CadPointEditor408.VerifyCreated((DBPoint)created[i], nativePoint,
+                        if (c.Entities[i] is PointSpec nativePoint)
+                            CadPointEditor.VerifyCreated((DBPoint)created[i], nativePoint,
                                 job.CheckCancellation);
-                        if (c.Entities[i] is ConstructionCurve443 constructionCurve)
-                            CadConstructionCurve443.VerifyCreated(
+                        if (c.Entities[i] is ConstructionCurve constructionCurve)
+                            CadConstructionCurve.VerifyCreated(
                                 created[i], constructionCurve, job.CheckCancellation);
-                        if (c.Entities[i] is FitSplineSpec408 nativeFitSpline)
-                            CadFitSplineCreator408.VerifyCreated(
+                        if (c.Entities[i] is FitSplineSpec nativeFitSpline)
+                            CadFitSplineCreator.VerifyCreated(
                                 (Spline)created[i], nativeFitSpline, job.CheckCancellation);
-                        if (c.Entities[i] is SpatialFitSplineSpec441 spatialFitSpline)
-                            CadSpatialCurveCreator441.VerifyCreated(
+                        if (c.Entities[i] is SpatialFitSplineSpec spatialFitSpline)
+                            CadSpatialCurveCreator.VerifyCreated(
                                 (Spline)created[i], spatialFitSpline, job.CheckCancellation);
-                        if (c.Entities[i] is Polyline3dSpec441 spatialPolyline)
-                            CadSpatialCurveCreator441.VerifyCreated(
+                        if (c.Entities[i] is Polyline3dSpec spatialPolyline)
+                            CadSpatialCurveCreator.VerifyCreated(
                                 (Polyline3d)created[i], spatialPolyline, job.CheckCancellation);
-                        if (c.Entities[i] is PeriodicFitSplineSpec441 periodicFitSpline)
-                            CadPeriodicFitSplineCreator441.VerifyCreated(
+                        if (c.Entities[i] is PeriodicFitSplineSpec periodicFitSpline)
+                            CadPeriodicFitSplineCreator.VerifyCreated(
                                 (Spline)created[i], periodicFitSpline, job.CheckCancellation);
                         if (c.Entities[i] is EllipseSpec or SplineSpec)
-                            CadPlaneCurveGeometry393.VerifyCreated(
+                            CadPlaneCurveGeometry.VerifyCreated(
                                 created[i], c.Entities[i], job.CheckCancellation);
                         // Handles exist only after append, so references are built here from the
                         // live handle text, the bridge id and the document id.
@@ -1111,7 +1111,7 @@ namespace NanoCADBridge
                     // the created and erased handles.
                     var documentationAdditions = Array.Empty<string>();
                     var documentationErasures = Array.Empty<string>();
-                    CadSolidReplacement409.Plan? replacementPlan = null;
+                    CadSolidReplacement.Plan? replacementPlan = null;
                     // For documented solids, the documentation is snapshotted before any change.
                     // Erase targets that are Solid3d and not themselves documented are collected
                     // for the refresh after commit.
@@ -1137,7 +1137,7 @@ namespace NanoCADBridge
                         recoveryNotGuaranteed = true;
                         var prior = postCommitVerification;
                         postCommitVerification = () => {
-                            CadSolidReplacement409.Verify(replacementPlan, state.Document.Database,
+                            CadSolidReplacement.Verify(replacementPlan, state.Document.Database,
                                 job.CheckCancellation);
                             prior?.Invoke(); };
                     }
@@ -1155,11 +1155,11 @@ namespace NanoCADBridge
                         var sourceObject = tr.GetObject(source, OpenMode.ForRead);
                         if ((sourceObject is Hatch { Associative: true }) ||
                             (sourceObject is Entity construction &&
-                             CadConstructionCurve443.Is(construction)))
+                             CadConstructionCurve.Is(construction)))
                             recoveryNotGuaranteed = true;
                         if (sourceObject is Entity annotationSource &&
                             (CadAnnotationTransformEditor.Supported(annotationSource.GetType()) ||
-                             CadNativeDimensionBinding357.Supported(annotationSource)) &&
+                             CadNativeDimensionBinding.Supported(annotationSource)) &&
                             m.Operations.Any(op => CadAnnotationTransformEditor.Placement(op)
                                 && op.Handles.Contains(NanoCAD.Contracts.Validation.NormalizeHandle(
                                                            annotationSource.Handle.ToString()))))
@@ -1171,11 +1171,11 @@ namespace NanoCADBridge
                     // A mirror of a supported annotation type raises the flag and adds that
                     // editor's warnings.
                     if (m.Operations.Any(op => op is Mirror2dSpec && op.Handles.Any(h =>
-                            CadAnnotationMirrorEditor340.Supported(
+                            CadAnnotationMirrorEditor.Supported(
                                 tr.GetObject(resolved.Sources[h], OpenMode.ForRead).GetType()))))
                     { recoveryNotGuaranteed = true; documentation.AddRange(
-                            CadAnnotationMirrorEditor340.Warnings()); }
-                    if (m.Operations.Any(op => op is ToleranceEdit356))
+                            CadAnnotationMirrorEditor.Warnings()); }
+                    if (m.Operations.Any(op => op is ToleranceEdit))
                     { recoveryNotGuaranteed = true; documentation.Add(
                               "Native feature-control-frame codes and glyphs are retained as supplied; this adapter does not select a GD&T standard or validate design tolerances. Inspect native glyphs, readability and placement. No source association is created. Recovery/Undo is not guaranteed."); }
                     // Preview runs before writeStarted is set, so a failure here is reported as a
@@ -1188,23 +1188,23 @@ namespace NanoCADBridge
                     payload = CadModifier.Apply(m, resolved, tr, created, job, documentation);
                     // Plane-curve transforms are captured while the transaction is open and
                     // verified after it closes, following any earlier checks.
-                    if (m.Operations.Any(edit => CadPlaneCurveTransforms394.Frame(edit) is not null)) {
-                        var planeChecks = CadPlaneCurveTransforms394.CaptureCommitted(
+                    if (m.Operations.Any(edit => CadPlaneCurveTransforms.Frame(edit) is not null)) {
+                        var planeChecks = CadPlaneCurveTransforms.CaptureCommitted(
                             m, (ModifiedEntities)payload, state.Document.Database, tr,
                             job.CheckCancellation);
                         var priorVerification = postCommitVerification;
                         postCommitVerification = () => {
                             priorVerification?.Invoke();
-                            CadPlaneCurveTransforms394.VerifyCommitted(
+                            CadPlaneCurveTransforms.VerifyCommitted(
                                 planeChecks, state.Document.Database, job.CheckCancellation); }; }
                     // Changed tolerance frames raise the flag and are captured now, for
                     // verification after all previously chained checks.
                     if (((ModifiedEntities)payload).tolerance_changes is { Length: > 0 } payloadChecks)
-                    { recoveryNotGuaranteed = true; var toleranceCheck = CadToleranceFrame356.CaptureCommitted(
+                    { recoveryNotGuaranteed = true; var toleranceCheck = CadToleranceFrame.CaptureCommitted(
                         payloadChecks, state.Document.Database, tr, job.CheckCancellation);
                         var priorVerification = postCommitVerification;
                         postCommitVerification = () => { priorVerification?.Invoke();
-                            CadToleranceFrame356.VerifyCommitted(toleranceCheck,
+                            CadToleranceFrame.VerifyCommitted(toleranceCheck,
                                 state.Document.Database, job.CheckCancellation); }; }
                     documentationAdditions = ((ModifiedEntities)payload).created
                         .Select(reference => reference.handle).ToArray(); documentationErasures =
@@ -1237,12 +1237,12 @@ namespace NanoCADBridge
                     // delegate, so the checks run in the order they were added.
                     if (resolved.ViewportClipping.Count > 0)
                         postCommitVerification += () =>
-                            CadViewportClipping358.VerifyCommitted(
+                            CadViewportClipping.VerifyCommitted(
                                 resolved.ViewportClipping,
                                 state.Document.Database, job.CheckCancellation);
                     if (resolved.NativeStyleLifecycle.Count > 0)
                         postCommitVerification += () =>
-                            CadNativeStyleLifecycle352.VerifyCommitted(
+                            CadNativeStyleLifecycle.VerifyCommitted(
                                 resolved.NativeStyleLifecycle,
                                 state.Document.Database, job.CheckCancellation);
                     if (resolved.Viewports.Count > 0)

@@ -42,7 +42,7 @@ internal static class CameraObjectFraming
                 throw new DomainException("OUT_OF_SCOPE", "Frame only existing top-level objects in the active native space.", false, new { handle });
             // The bound wrapper's value replaces entity for every later check and bounds read, and
             // the using disposes it at the end of each loop pass.
-            using var native = CadNativeDimensionBinding357.Bind(entity)!;
+            using var native = CadNativeDimensionBinding.Bind(entity)!;
             entity = native.Value;
             var type = entity.GetType();
             // Types are compared exactly, so a subclass of a listed type is accepted only if the
@@ -61,7 +61,7 @@ internal static class CameraObjectFraming
                 throw new DomainException("OBJECT_NOT_VISIBLE", "Framing does not unhide objects or thaw their layers.", false, new { handle });
             // Multiline inserts use the whole-array reader, which also honours cancel; every other
             // type uses its geometric extents, copied into contract points.
-            try{var bounds = type==typeof(MInsertBlock)?CadMInsertBounds407.Read((MInsertBlock)entity,cancel):entity.GeometricExtents;var min=new Point3(bounds.MinPoint.X,bounds.MinPoint.Y,bounds.MinPoint.Z);var max=new Point3(bounds.MaxPoint.X,bounds.MaxPoint.Y,bounds.MaxPoint.Z);ext.Add(new NanoCAD.Contracts.CameraBounds(min,max));}
+            try{var bounds = type==typeof(MInsertBlock)?CadMInsertBounds.Read((MInsertBlock)entity,cancel):entity.GeometricExtents;var min=new Point3(bounds.MinPoint.X,bounds.MinPoint.Y,bounds.MinPoint.Z);var max=new Point3(bounds.MaxPoint.X,bounds.MaxPoint.Y,bounds.MaxPoint.Z);ext.Add(new NanoCAD.Contracts.CameraBounds(min,max));}
             catch(Teigha.Runtime.Exception ex){throw new DomainException("FRAME_BOUNDS_UNAVAILABLE","Native display bounds are unavailable; no objects were omitted.",false,new{handle,native_error=ex.ErrorStatus.ToString()});}
             catch(DomainException ex) when(type==typeof(MInsertBlock)){throw new DomainException("FRAME_BOUNDS_UNAVAILABLE","Conservative whole-array bounds are unavailable; seed bounds were not substituted.",false,new{handle,cause=ex.Error});}
         }

@@ -15,5 +15,5 @@ internal sealed class DimensionSpec : EntitySpec, IDimensionCreation
     public double LeaderLength { get; init; }
     public string DimensionStyle { get; init; } = "Standard";
     public string TextOverride { get; init; } = "";
-    public DimensionAssociationBinding385[]? Associations { get; init; }
+    public DimensionAssociationBinding[]? Associations { get; init; }
 }

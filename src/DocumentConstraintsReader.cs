@@ -75,7 +75,7 @@ internal static class DocumentConstraintsReader
             var referenceHandles = new Dictionary<string, string>(sources, StringComparer.OrdinalIgnoreCase);
             // Reference scanning and constraint rows each have their own 8 MiB budget, and both
             // are given Check so that long loops stay cancellable.
-            var referenceCapacity = new SerializedCapacity357(8L * 1024 * 1024, Check);
+            var referenceCapacity = new SerializedCapacity(8L * 1024 * 1024, Check);
             using IEnumerator<ObjectId> scan = ((BlockTableRecord)tx.GetObject(modelId, OpenMode.ForRead)).Cast<ObjectId>().GetEnumerator();
             // referenceHandleFor first looks in the cache, then advances one shared Model Space
             // enumerator and caches every identity it passes. The enumerator never restarts, so
@@ -104,7 +104,7 @@ internal static class DocumentConstraintsReader
             // For each variable id, variableSources collects the handles of objects its
             // constraints reference, and variableConstraints lists those constraint ids in visit
             // order.
-            var constraints = new List<object>(); var capacity = new SerializedCapacity357(8L * 1024 * 1024, Check); var variableSources = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase); var variableConstraints = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+            var constraints = new List<object>(); var capacity = new SerializedCapacity(8L * 1024 * 1024, Check); var variableSources = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase); var variableConstraints = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             // Sorting ids by ordinal string gives the rows the same order on repeated calls.
             foreach (var id in ids.OrderBy(v => v.ToString(), StringComparer.Ordinal))
             {
@@ -172,7 +172,7 @@ internal static class DocumentConstraintsReader
                 source_refs = args.Handles.Select(h => new EntityRef(bridge, state.Id, h)).ToArray(), network = "ACAD", plane = args.Workplane is null ? "WCS_XY" : "explicit_workplane", workplane = new { origin = Vector(workplane.Origin), x_axis = Vector(workplane.XAxis), y_axis = Vector(workplane.YAxis) }, manager_document_id = sheet.ID.ToString(), scope_id = pcu(cm.ScopeId), identity_scope = "bridge_document_revision", reference_coordinate_system = "native_constraint_reference", solver_status = "not_evaluated", scanned_constraints = ids.Count, complete = true, completeness_scope = "constraints_in_selected_workplane_network_referencing_any_selected_object; other planes and internal sketches are not inspected", constraints, variable_inventory = variables
             };
             // The complete result is checked against a 236 KiB budget before it is returned.
-            SerializedCapacity357.Check(result, 236 * 1024, Check); return result;
+            SerializedCapacity.Check(result, 236 * 1024, Check); return result;
         }
         finally { (plane as IDisposable)?.Dispose(); }
     }

@@ -2,7 +2,7 @@
  * Maps each open Document to a DocumentState, created by Get and disposed when the host destroys
  * that drawing. The constructor subscribes to host events and registers drawings already open, and
  * Dispose unsubscribes and disposes every remaining state. Activations and changed system
- * variables are reported to PointCloudReadScope402, then advance the ContextEpoch shared by all
+ * variables are reported to PointCloudReadScope, then advance the ContextEpoch shared by all
  * states.
  */
 using System;
@@ -50,7 +50,7 @@ sealed class DocumentRegistry : IDisposable
     {
         // Activating a drawing that was never registered is still reported, as
         // unregistered_document, but is not registered here.
-        PointCloudReadScope402.ContextChanged("DocumentActivated",
+        PointCloudReadScope.ContextChanged("DocumentActivated",
             _open.TryGetValue(args.Document, out DocumentState? state) ? state.Id : "unregistered_document");
         _context.Advance();
     }
@@ -59,7 +59,7 @@ sealed class DocumentRegistry : IDisposable
     {
         if (args.Changed)
         {
-            PointCloudReadScope402.ContextChanged("SystemVariableChanged", args.Name);
+            PointCloudReadScope.ContextChanged("SystemVariableChanged", args.Name);
             _context.Advance();
         }
     }

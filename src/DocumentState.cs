@@ -1,7 +1,7 @@
 /*
  * Tracks edits and selection changes for one open document by subscribing to its database and
  * document events and advancing a DocumentVersion. Each handler first reports the event to
- * PointCloudReadScope402, then advances the document revision, except that selection changes
+ * PointCloudReadScope, then advances the document revision, except that selection changes
  * advance only the selection revision. Dispose removes the same handlers; until it runs, the
  * document's events keep a reference to this object and keep bumping its revisions.
  */
@@ -40,21 +40,21 @@ internal sealed class DocumentState : IDisposable
         document.CommandFailed += CommandFinished;
     }
 
-    private void Appended(object sender, ObjectEventArgs args) { PointCloudReadScope402.Other(this, "ObjectAppended", args, null); _version.Changed(); }
-    private void Unappended(object sender, ObjectEventArgs args) { PointCloudReadScope402.Other(this, "ObjectUnappended", args, null); _version.Changed(); }
-    private void Reappended(object sender, ObjectEventArgs args) { PointCloudReadScope402.Other(this, "ObjectReappended", args, null); _version.Changed(); }
+    private void Appended(object sender, ObjectEventArgs args) { PointCloudReadScope.Other(this, "ObjectAppended", args, null); _version.Changed(); }
+    private void Unappended(object sender, ObjectEventArgs args) { PointCloudReadScope.Other(this, "ObjectUnappended", args, null); _version.Changed(); }
+    private void Reappended(object sender, ObjectEventArgs args) { PointCloudReadScope.Other(this, "ObjectReappended", args, null); _version.Changed(); }
     /// <summary>
-    /// A modification advances the revision only when PointCloudReadScope402.Modified returns
+    /// A modification advances the revision only when PointCloudReadScope.Modified returns
     /// false; RecordDeferredPointCloudChange lets the revision be advanced later instead.
     /// </summary>
-    private void Modified(object sender, ObjectEventArgs args) { if (!PointCloudReadScope402.Modified(this, args)) _version.Changed(); }
-    private void Erased(object sender, ObjectErasedEventArgs args) { PointCloudReadScope402.Other(this, "ObjectErased", null, null); _version.Changed(); }
-    private void SelectionChanged(object sender, EventArgs args) { PointCloudReadScope402.Other(this, "SelectionChanged", null, null); _version.SelectionChanged(); }
+    private void Modified(object sender, ObjectEventArgs args) { if (!PointCloudReadScope.Modified(this, args)) _version.Changed(); }
+    private void Erased(object sender, ObjectErasedEventArgs args) { PointCloudReadScope.Other(this, "ObjectErased", null, null); _version.Changed(); }
+    private void SelectionChanged(object sender, EventArgs args) { PointCloudReadScope.Other(this, "SelectionChanged", null, null); _version.SelectionChanged(); }
     /// <summary>
     /// Ended, cancelled and failed commands share this handler, so every command completion
     /// advances the revision whatever its outcome.
     /// </summary>
-    private void CommandFinished(object sender, CommandEventArgs args) { PointCloudReadScope402.Other(this, "CommandFinished", null, args.GlobalCommandName); _version.Changed(); }
+    private void CommandFinished(object sender, CommandEventArgs args) { PointCloudReadScope.Other(this, "CommandFinished", null, args.GlobalCommandName); _version.Changed(); }
     internal void RecordDeferredPointCloudChange() => _version.Changed();
 
     public void Dispose()

@@ -1,6 +1,6 @@
 namespace NanoCADBridge;
 
-/// <summary>create_drawing_views: checks the scope and the requested directions, then hands the write to PaperDrawingViewWriter356.</summary>
+/// <summary>create_drawing_views: checks the scope and the requested directions, then hands the write to PaperDrawingViewWriter.</summary>
 internal static class DrawingViewWriter
 {
     /// <summary>Any create_drawing_views; Prepare refuses one mixed with other edits.</summary>
@@ -8,10 +8,10 @@ internal static class DrawingViewWriter
 
     internal static void Preflight(StructureWriteArguments args, DocumentState state, Teigha.DatabaseServices.Transaction tx, Action cancel)
     {
-        PaperDrawingViewScope356.Prepare(args, state, tx, cancel);
-        PaperDrawingViewWriter356.Placements((CreateDrawingViewsEdit)args.Operations[0]);
+        PaperDrawingViewScope.Prepare(args, state, tx, cancel);
+        PaperDrawingViewWriter.Placements((CreateDrawingViewsEdit)args.Operations[0]);
     }
 
     internal static NanoCAD.Contracts.Result Execute(StructureWriteArguments args, DocumentState state, NanoCAD.Ipc.WriteJob job,
-        NanoCAD.Contracts.ReadContext context, NanoCAD.Ipc.JsonLog log) => PaperDrawingViewWriter356.Execute(args, state, job, context, log);
+        NanoCAD.Contracts.ReadContext context, NanoCAD.Ipc.JsonLog log) => PaperDrawingViewWriter.Execute(args, state, job, context, log);
 }

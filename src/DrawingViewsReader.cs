@@ -249,9 +249,9 @@ internal static class DrawingViewsReader
             var childViews = Ids(view.ChildViews) ?? Array.Empty<string>();
             var topSources = Ids(view.GetTop3dEntitiesInView());
             cancellation.ThrowIfCancellationRequested();
-            var (lifecycleState, lifecycleReason) = CadDrawingViewLifecycleState345.TryToken(
+            var (lifecycleState, lifecycleReason) = CadDrawingViewLifecycleState.TryToken(
                 view, entity, layout.ObjectId, tx, cancellation.ThrowIfCancellationRequested);
-            var (inputs, inputsUnavailable) = CadDrawingViewLifecycleState345.SourceRefs(
+            var (inputs, inputsUnavailable) = CadDrawingViewLifecycleState.SourceRefs(
                 view.GetTop3dEntitiesInView(), state.Document.Database, tx, instance, state.Id,
                 cancellation.ThrowIfCancellationRequested);
             var transferredBreaks = view.Attached2dBreaks;
@@ -262,7 +262,7 @@ internal static class DrawingViewsReader
                 transferredBreaks, id, breakMembers, instance, state.Id, cancellation.ThrowIfCancellationRequested);
             var section = view.SectionID.IsNull ? null : view.SectionID.GetObjectOfType<Section>();
             object? sectionState = null;
-            NanoCAD.Contracts.SectionCutRead351? sectionRead = null;
+            NanoCAD.Contracts.SectionCutRead? sectionRead = null;
             string? sectionReason = null;
             // A view without a section leaves all three section fields null; a section that cannot
             // be opened, or whose ID differs, fails the read.
@@ -271,7 +271,7 @@ internal static class DrawingViewsReader
                 if (section is null || section.ID != view.SectionID)
                     throw new DomainException("OBJECT_IDENTITY_MISMATCH", "View section identity unavailable.", false);
                 sectionState = SectionViewState.Read(section, cancellation.ThrowIfCancellationRequested);
-                (sectionRead, sectionReason) = CadSectionCutState351.Describe(
+                (sectionRead, sectionReason) = CadSectionCutState.Describe(
                     section, state, tx, instance, cancellation.ThrowIfCancellationRequested);
             }
             items.Add(new
@@ -356,7 +356,7 @@ internal static class DrawingViewsReader
             var selectedView = views.SingleOrDefault(x => NanoCAD.Contracts.Validation.NormalizeHandle(x.entity.Handle.ToString()) == sourceHandle);
             if (selectedView.view is null)
                 throw new DomainException("OUT_OF_SCOPE", "source_identity_view_handle is not a native view in the explicitly selected layout.", false);
-            NanoCAD.Contracts.SectionSourceSelectionRead357? selectedSection = null;
+            NanoCAD.Contracts.SectionSourceSelectionRead? selectedSection = null;
             // Section source selection is read only for a view that has a section, and only after
             // the section's identity is confirmed.
             if (!selectedView.view.SectionID.IsNull)
@@ -364,13 +364,13 @@ internal static class DrawingViewsReader
                 var observedSection = selectedView.view.SectionID.GetObjectOfType<Section>();
                 if (observedSection is null || observedSection.ID != selectedView.view.SectionID)
                     throw new DomainException("OBJECT_IDENTITY_MISMATCH", "Selected view Section identity is unavailable.", false);
-                selectedSection = SectionSourceSelection357.Read(
+                selectedSection = SectionSourceSelection.Read(
                     observedSection, state, tx, cancellation.ThrowIfCancellationRequested);
             }
             var source = new
             {
                 view_ref = new EntityRef(instance, state.Id, selectedView.entity.Handle.ToString()),
-                identity = DrawingViewSources356.Capture(selectedView.view, cancellation.ThrowIfCancellationRequested),
+                identity = DrawingViewSources.Capture(selectedView.view, cancellation.ThrowIfCancellationRequested),
                 section_source_selection = selectedSection
             };
             // basis is an anonymous object that cannot gain a property, so it is serialized and
@@ -380,12 +380,12 @@ internal static class DrawingViewsReader
             var builtResult = Wire.Element(payload);
             // The size check runs on the finished result, so the attached source identity also
             // counts toward the 237,568-byte limit.
-            CadDrawingViewLifecycleState345.Bytes(builtResult, cancellation.ThrowIfCancellationRequested, 237_568);
+            CadDrawingViewLifecycleState.Bytes(builtResult, cancellation.ThrowIfCancellationRequested, 237_568);
             return builtResult;
         }
         // Without a source request, the base result gets the same final size check before it is
         // returned.
-        CadDrawingViewLifecycleState345.Bytes(basis, cancellation.ThrowIfCancellationRequested, 237_568);
+        CadDrawingViewLifecycleState.Bytes(basis, cancellation.ThrowIfCancellationRequested, 237_568);
         return basis;
     }
 }

@@ -51,7 +51,7 @@ internal static class EntityAdapter
         On<MLeader>(l => new
         {
             content = l.ContentType.ToString(), mleader_style = l.MLeaderStyle.IsNull ? null : l.MLeaderStyle.Handle.ToString(),
-            layout = l.MText is { } text ? CadMLeaderStyleConsumerLayout349.Capture(l, text, () => { }) : (object?)null,
+            layout = l.MText is { } text ? CadMLeaderStyleConsumerLayout.Capture(l, text, () => { }) : (object?)null,
             block = l.BlockContentId.IsNull ? null : l.BlockContentId.Handle.ToString(), block_position = l.ContentType == ContentType.BlockContent ? P(l.BlockPosition) : null,
         }),
         On<AlignedDimension>(Dimension), On<RotatedDimension>(Dimension), On<RadialDimension>(Dimension), On<DiametricDimension>(Dimension),
@@ -87,8 +87,8 @@ internal static class EntityAdapter
     /// <summary>The association state of a dimension kind that can be associated, with the token its edits must name.</summary>
     static object? Association(Dimension d)
     {
-        if (d.ObjectId.IsNull || !CadDimensionAssociation385.Supported(d.GetType()) || d.Database.TransactionManager.TopTransaction is not { } tr) return null;
-        var state = CadDimensionAssociation385.Capture(d, d.Database, tr, () => { }, ObjectId.Null);
+        if (d.ObjectId.IsNull || !CadDimensionAssociation.Supported(d.GetType()) || d.Database.TransactionManager.TopTransaction is not { } tr) return null;
+        var state = CadDimensionAssociation.Capture(d, d.Database, tr, () => { }, ObjectId.Null);
         return new { association_token = state.Token, associated = !state.Association.IsNull, points = state.Points };
     }
 

@@ -26,7 +26,7 @@ internal static class ModelEdgeFeatureHistory
         {
             kind, edge_ids = (edges ?? []).Select(edge => edge.ToString()).ToArray(),
             edges_complete = edges is { Count: > 0 } && edges.All(edge => edge.IsEdge && Service.GetFEVGeometry(edge) is not null),
-            size = double.IsFinite(size) ? size : (double?)null, size_variable_id = ModelProfileDiscovery348.Id(variable), size_unit = "drawing_units"
+            size = double.IsFinite(size) ? size : (double?)null, size_variable_id = ModelProfileDiscovery.Id(variable), size_unit = "drawing_units"
         };
     }
 }

@@ -43,14 +43,14 @@ internal static class ModelEdgeReader
         Need(state.Document.IsNamedDrawing&&doc is not null&&!string.IsNullOrWhiteSpace(doc.Path)
             &&string.Equals(System.IO.Path.GetFullPath(doc.Path),System.IO.Path.GetFullPath(state.Document.Name),StringComparison.OrdinalIgnoreCase),
             "DOCUMENT_CONTEXT_MISMATCH","The active MultiCAD document differs from the requested named drawing.");
-        var body=Multicad.McObjectId.FromHandle(representation.Handle.Value,doc!.ID);NativeTopologyReadTrace362.Observe("edge_body_id");
-        var solid=body.GetObjectOfType<McAd.Mc3dSolid>();NativeTopologyReadTrace362.Observe("edge_body_lookup");
+        var body=Multicad.McObjectId.FromHandle(representation.Handle.Value,doc!.ID);NativeTopologyReadTrace.Observe("edge_body_id");
+        var solid=body.GetObjectOfType<McAd.Mc3dSolid>();NativeTopologyReadTrace.Observe("edge_body_lookup");
         // The last part item id must be present, because its text is part of the hashed payload
         // and so ties the token to the current history state.
         Need(solid is not null&&solid.ID==body&&!solid.LastPartItemID.IsNull,"UNSUPPORTED_ENTITY_TYPE","Selected Solid3d has no available native model history.");
         Check();
-        var solidBody=solid!.GetSolidBody();NativeTopologyReadTrace362.Observe("edge_solid_body");Need(solidBody is not null,"HISTORY_UNAVAILABLE","Native body geometry is unavailable.");
-        var markers=solidBody!.GetEdges();Check();NativeTopologyReadTrace362.Observe("edge_markers");
+        var solidBody=solid!.GetSolidBody();NativeTopologyReadTrace.Observe("edge_solid_body");Need(solidBody is not null,"HISTORY_UNAVAILABLE","Native body geometry is unavailable.");
+        var markers=solidBody!.GetEdges();Check();NativeTopologyReadTrace.Observe("edge_markers");
         Need(markers is {Length:>0},"SUBENTITY_GEOMETRY_UNAVAILABLE","Native model has no readable edges.");
         var edges=new List<Edge>();var seen=new HashSet<long>();
         foreach(var raw in markers!)
@@ -58,12 +58,12 @@ internal static class ModelEdgeReader
             // Markers must be positive and unique, and the seen set rejects a marker that appears
             // twice.
             Check();Need(raw>0&&seen.Add(raw),"SUBENTITY_IDENTITY_UNAVAILABLE","Duplicate or invalid native model edge marker.");
-            var native=Multicad.McObjectId.FromGsMarker(body,raw);NativeTopologyReadTrace362.Observe("edge_native_id",raw);
+            var native=Multicad.McObjectId.FromGsMarker(body,raw);NativeTopologyReadTrace.Observe("edge_native_id",raw);
             // The resolved id must be an edge of this body whose marker matches the raw value
             // exactly.
             Need(!native.IsNull&&native.IsEdge&&native.ParentId==body&&native.GsMarker==raw,"SUBENTITY_IDENTITY_UNAVAILABLE","Marker did not resolve to an edge owned by this model.");
             using var geometry=McAd.Service.GetFEVGeometry(native,McAd.FEVGeometryQueryMode.CombinedComponentLocal);
-            NativeTopologyReadTrace362.Observe("edge_subentity_geometry",raw);
+            NativeTopologyReadTrace.Observe("edge_subentity_geometry",raw);
             var curve=geometry?.AsCurve();Need(curve is not null,"SUBENTITY_GEOMETRY_UNAVAILABLE","Native edge curve is unavailable; no partial inventory returned.");
             var start=curve!.StartPoint;var end=curve.EndPoint;double length=curve.LengthOfCurve;
             // Every coordinate and the length must be finite, and the length must exceed 1e-9,
@@ -83,7 +83,7 @@ internal static class ModelEdgeReader
             }
             var edge=new Edge(raw.ToString(System.Globalization.CultureInfo.InvariantCulture),native.ToString(),curve.GetType().Name,new[]{start.X,start.Y,start.Z},new[]{end.X,end.Y,end.Z},length,circle);
             inventory.Add(edge);edges.Add(edge);
-            Check();NativeTopologyReadTrace362.Observe("edge_descriptor",raw);
+            Check();NativeTopologyReadTrace.Observe("edge_descriptor",raw);
         }
         // Sorting parses each marker back to a number, so "10" comes after "9", which a string
         // sort would not do.

@@ -1,5 +1,5 @@
 /*
- * Passes parameter-expression preflight and execution straight to ModelParameterGraphWriter410,
+ * Passes parameter-expression preflight and execution straight to ModelParameterGraphWriter,
  * always with false as its final argument.
  */
 using NanoCAD.Contracts;
@@ -7,6 +7,6 @@ using NanoCAD.Ipc;
 namespace NanoCADBridge;
 internal static class ModelExpressionWriter
 {
-    internal static void Preflight(ModelParameterArguments args,DocumentState state,Teigha.DatabaseServices.Transaction tx,Action? cancel=null)=>ModelParameterGraphWriter410.Preflight(args,state,tx,cancel,false);
-    internal static Result Execute(ModelParameterArguments args,DocumentState state,WriteJob job,ReadContext context,JsonLog log)=>ModelParameterGraphWriter410.Execute(args,state,job,context,log,false);
+    internal static void Preflight(ModelParameterArguments args,DocumentState state,Teigha.DatabaseServices.Transaction tx,Action? cancel=null)=>ModelParameterGraphWriter.Preflight(args,state,tx,cancel,false);
+    internal static Result Execute(ModelParameterArguments args,DocumentState state,WriteJob job,ReadContext context,JsonLog log)=>ModelParameterGraphWriter.Execute(args,state,job,context,log,false);
 }

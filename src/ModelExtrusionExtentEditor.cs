@@ -27,7 +27,7 @@ internal static class ModelExtrusionExtentEditor
         {
             kind = "extrusion_extent", feature_id = extrusion.ID.ToString(), extent = Name(extrusion.Extent), extent2 = Name(extrusion.Extent2),
             direction = Name(extrusion.Direction), distance = Driven(extrusion.Extent, extrusion.Distance), distance2 = Driven(extrusion.Extent2, extrusion.Distance2),
-            terminal_face_id = toFace ? ModelProfileDiscovery348.Id(face) : null, terminal_face_current = toFace ? current : (bool?)null,
+            terminal_face_id = toFace ? ModelProfileDiscovery.Id(face) : null, terminal_face_current = toFace ? current : (bool?)null,
             complete = !toFace || current, distance_unit = "drawing_units"
         };
     }

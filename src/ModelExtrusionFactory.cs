@@ -1,6 +1,6 @@
 /*
  * Turns an inline profile into native sketch contents. Contour checks the profile's own fields,
- * has ModelInlineSketchInitialization413 validate it as native input, and maps the primitives back
+ * has ModelInlineSketchInitialization validate it as native input, and maps the primitives back
  * to the plane's X and Y as pieces (lines, arcs with a center and signed sweep, a whole circle);
  * it refuses a profile that encloses no area. CreateProfile appends a sketch holding those pieces
  * and a profile of it to a body's history; Outline gives the same contour as a closed polyline.
@@ -33,7 +33,7 @@ internal static class ModelExtrusionFactory
             "polycurve" => profile.Vertices.Length >= 2 && profile.Vertices.All(p => Finite(p)),
             _ => false
         }, "INVALID_ARGUMENT", "profile.kind is circle (center, radius > 0), polygon (three or more vertices) or polycurve (vertices and bulges), with finite coordinates.", new { field = "profile" });
-        var input = ModelInlineSketchInitialization413.Input(spec, cancel);
+        var input = ModelInlineSketchInitialization.Input(spec, cancel);
         var pieces = input.Geometry.Select(g =>
         {
             var p = g.Points.Select(x => ModelExtrusionGeometry.Local(input.Plane, x).Point).ToArray();

@@ -32,20 +32,20 @@ internal static class ModelFaceReader
              string.Equals(Path.GetFullPath(document.Path), Path.GetFullPath(state.Document.Name), StringComparison.OrdinalIgnoreCase),
             "DOCUMENT_CONTEXT_MISMATCH", "Native model faces require the exact active named DWG.");
         var modelId = Multicad.McObjectId.FromHandle(representation.Handle.Value, document!.ID);
-        NativeTopologyReadTrace362.Observe("face_body_id");
+        NativeTopologyReadTrace.Observe("face_body_id");
         var model = modelId.GetObjectOfType<Multicad.Mc3D.Mc3dSolid>();
-        NativeTopologyReadTrace362.Observe("face_body_lookup");
+        NativeTopologyReadTrace.Observe("face_body_lookup");
         // The lookup must return the same id and a non-null LastPartItemID; that id is later
         // emitted as last_item_id.
         Need(model is not null && model.ID == modelId && !model.LastPartItemID.IsNull, "UNSUPPORTED_ENTITY_TYPE",
             "Selected Solid3d has no native model history.");
         Stop();
         var body = model!.GetSolidBody();
-        NativeTopologyReadTrace362.Observe("face_solid_body");
+        NativeTopologyReadTrace.Observe("face_solid_body");
         Need(body is not null, "HISTORY_UNAVAILABLE", "Native model body geometry is unavailable.");
         var markers = body!.GetFaces();
         Stop();
-        NativeTopologyReadTrace362.Observe("face_markers");
+        NativeTopologyReadTrace.Observe("face_markers");
         Need(markers is { Length: > 0 }, "SUBENTITY_IDENTITY_UNAVAILABLE", "Native model contains no readable faces.");
         var values = new List<Face>();
         var seen = new HashSet<long>();
@@ -56,13 +56,13 @@ internal static class ModelFaceReader
             // the whole capture instead of producing two faces.
             Need(marker > 0 && seen.Add(marker), "SUBENTITY_IDENTITY_UNAVAILABLE", "Duplicate or invalid native model face marker.");
             var face = Multicad.McObjectId.FromGsMarker(modelId, marker);
-            NativeTopologyReadTrace362.Observe("face_native_id", marker);
+            NativeTopologyReadTrace.Observe("face_native_id", marker);
             // Round-trip check: the resolved id must be a face whose parent is this model and
             // whose marker is unchanged.
             Need(!face.IsNull && face.IsFace && face.ParentId == modelId && face.GsMarker == marker, "SUBENTITY_IDENTITY_UNAVAILABLE",
                 "Marker did not resolve to a face owned by this model.");
             using var geometry = Multicad.Mc3D.Service.GetFEVGeometry(face, Multicad.Mc3D.FEVGeometryQueryMode.Middle);
-            NativeTopologyReadTrace362.Observe("face_subentity_geometry", marker);
+            NativeTopologyReadTrace.Observe("face_subentity_geometry", marker);
             using var surface = geometry?.Plane;
             using var cylinderSurface = geometry is { GeometryType: Multicad.Mc3D.Mc3dGeometryType.Cylinder }
                 ? geometry.CylinderSurf : null;
@@ -90,7 +90,7 @@ internal static class ModelFaceReader
                     new[] { cylinderSurface.Axis.X, cylinderSurface.Axis.Y, cylinderSurface.Axis.Z },
                     cylinderSurface.Radius, cylinderSurface.Length)));
             budget.Add(values[^1]);
-            NativeTopologyReadTrace362.Observe("face_descriptor", marker);
+            NativeTopologyReadTrace.Observe("face_descriptor", marker);
         }
         // Sorts numerically, so marker 10 follows 9 where string order would reverse them; parsing
         // cannot fail because each marker string came from long.ToString in the invariant culture.

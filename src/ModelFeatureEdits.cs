@@ -26,7 +26,7 @@ internal static class ModelFeatureEdits
     {
         Need(args.Operations.Length == 1, "INVALID_ARGUMENT", "One model history edit per request.");
         var space = CadWriteSpace.Resolve(state.Document.Database, tx, "model");
-        var solid = ModelProfileDiscovery348.Body(args.Operations[0].Handles.Single(), state, tx);
+        var solid = ModelProfileDiscovery.Body(args.Operations[0].Handles.Single(), state, tx);
         var source = ModelHistoryEditGuard.CurrentRepresentation(solid, state, tx, cancel ?? (() => { }));
         var entity = (Solid3d)tx.GetObject(source, OpenMode.ForRead);
         Need(entity.OwnerId == space && !entity.IsNull, "OUT_OF_SCOPE", "Use a nonempty top-level body.");
@@ -39,7 +39,7 @@ internal static class ModelFeatureEdits
     }
 
     /// <summary>The body's history item of type T with this id: OUT_OF_SCOPE when absent, UNSUPPORTED_ENTITY_TYPE when of another kind.</summary>
-    internal static T Feature<T>(Body b, string? id, Action? cancel) where T : class => ModelProfileDiscovery348.Find<T>(b.Solid, id ?? "", cancel ?? (() => { }));
+    internal static T Feature<T>(Body b, string? id, Action? cancel) where T : class => ModelProfileDiscovery.Find<T>(b.Solid, id ?? "", cancel ?? (() => { }));
 
     internal static PartFeatureOperation Operation(string value) => value switch
     {

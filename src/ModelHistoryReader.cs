@@ -177,12 +177,12 @@ internal static class ModelHistoryReader
                 // Profile state is only read when this node is not a requested sketch, so sketch
                 // geometry takes precedence.
                 var profile = includeProfileEditing ? nodeId.GetObjectOfType<SketchProfile>() : null;
-                if (sketch is null && profile is not null) sketch = ModelProfileLifecycleState340.Read(profile, body, state, transaction, Checkpoint);
+                if (sketch is null && profile is not null) sketch = ModelProfileLifecycleState.Read(profile, body, state, transaction, Checkpoint);
                 var extrude = nodeId.GetObjectOfType<ExtrudeFeature>();
                 // Precedence is sketch or profile first, then extrusion. Finite throws
                 // INVALID_GEOMETRY on NaN or infinity, so one bad parameter fails the request.
                 // Distances are in drawing units and angles in radians.
-                object? feature = sketch ?? (extrude is null ? null : new { kind = "extrusion", profile_id = phl(extrude.ProfileID), part_operation = extrude.PartOperation.ToString(), extent = extrude.Extent.ToString(), profile_rebind = includeProfileEditing ? ModelProfileRebindReader349.Describe(extrude) : null, native_order_before_id = phl(extrude.OrderObjBefore), terminal = ModelExtrusionExtentEditor.Read(extrude), direction = extrude.Direction.ToString(), distance = Finite(extrude.Distance), taper_angle = Finite(extrude.Angle), extent2 = extrude.Extent2.ToString(), distance2 = Finite(extrude.Distance2), taper_angle2 = Finite(extrude.Angle2), distance_variable_id = phl(extrude.DistanceParamVarID), taper_angle_variable_id = phl(extrude.TaperAngleParamVarID), distance2_variable_id = phl(extrude.Distance2ParamVarID), taper_angle2_variable_id = phl(extrude.TaperAngle2ParamVarID), distance_unit = "drawing_units", angle_unit = "radians" });
+                object? feature = sketch ?? (extrude is null ? null : new { kind = "extrusion", profile_id = phl(extrude.ProfileID), part_operation = extrude.PartOperation.ToString(), extent = extrude.Extent.ToString(), profile_rebind = includeProfileEditing ? ModelProfileRebindReader.Describe(extrude) : null, native_order_before_id = phl(extrude.OrderObjBefore), terminal = ModelExtrusionExtentEditor.Read(extrude), direction = extrude.Direction.ToString(), distance = Finite(extrude.Distance), taper_angle = Finite(extrude.Angle), extent2 = extrude.Extent2.ToString(), distance2 = Finite(extrude.Distance2), taper_angle2 = Finite(extrude.Angle2), distance_variable_id = phl(extrude.DistanceParamVarID), taper_angle_variable_id = phl(extrude.TaperAngleParamVarID), distance2_variable_id = phl(extrude.Distance2ParamVarID), taper_angle2_variable_id = phl(extrude.TaperAngle2ParamVarID), distance_unit = "drawing_units", angle_unit = "radians" });
                 // Fallback order is shell, then rectangular pattern, then revolution, then
                 // projection, then the helper chain, where the first non-null result wins and all
                 // null leaves parameters null.
@@ -197,8 +197,8 @@ internal static class ModelHistoryReader
                     var patternSuppressed = pattern?.GetSuppressedElementsIndices();
                     // Directions are read by index 0 and 1; direction_bindings_complete is true
                     // only when both reads return a value.
-                    var firstDirection = pattern is null ? null : NativePatternObservation439.TryRead(pattern, 0);
-                    var secondDirection = pattern is null ? null : NativePatternObservation439.TryRead(pattern, 1);
+                    var firstDirection = pattern is null ? null : NativePatternObservation.TryRead(pattern, 0);
+                    var secondDirection = pattern is null ? null : NativePatternObservation.TryRead(pattern, 1);
                     // A null OutFaces becomes an empty array flagged open_faces_complete false;
                     // thickness is read with McObjectId.Null as the face argument.
                     feature = shell is not null
@@ -214,7 +214,7 @@ internal static class ModelHistoryReader
                                     Checkpoint();
                                     return phl(pattern.GetSourceItemFeature(index));
                                 }).ToArray(),
-                                source_history_feature_id = ModelPatternSources416.LegacySource(pattern, ids.ToArray(), Checkpoint),
+                                source_history_feature_id = ModelPatternSources.LegacySource(pattern, ids.ToArray(), Checkpoint),
                                 count_x = pattern.SizeX,
                                 count_y = pattern.SizeY,
                                 step_x = Finite(pattern.DistancesX),
@@ -233,7 +233,7 @@ internal static class ModelHistoryReader
                                 suppressed_elements_complete = patternSuppressed is not null
                             }
                             : revolution is not null
-                                ? new { kind = "revolution", profile_id = phl(revolution.ProfileID), axis_object_id = phl(revolution.Axis.ID), part_operation = revolution.PartOperation.ToString(), full_turn = revolution.IsFull, extent = revolution.Extent.ToString(), extent2 = revolution.Extent2.ToString(), terminal = ModelRevolutionTerminationReader377.Read(revolution), direction = revolution.Direction.ToString(), angle = Finite(revolution.Angle), angle2 = Finite(revolution.Angle2), angle_unit = "radians", angle_variable_id = phl(revolution.RotationAngleParamVarID), angle2_variable_id = phl(revolution.RotationAngle2ParamVarID) }
+                                ? new { kind = "revolution", profile_id = phl(revolution.ProfileID), axis_object_id = phl(revolution.Axis.ID), part_operation = revolution.PartOperation.ToString(), full_turn = revolution.IsFull, extent = revolution.Extent.ToString(), extent2 = revolution.Extent2.ToString(), terminal = ModelRevolutionTerminationReader.Read(revolution), direction = revolution.Direction.ToString(), angle = Finite(revolution.Angle), angle2 = Finite(revolution.Angle2), angle_unit = "radians", angle_variable_id = phl(revolution.RotationAngleParamVarID), angle2_variable_id = phl(revolution.RotationAngle2ParamVarID) }
                                 : projection is not null
                                     ? new { kind = "projection", source_object_id = phl(projection.SrcObjectID), host_sketch_id = phl(projection.HostSketchID), planar_object_id = phl(projection.PlanarObjectID) }
                                     : ModelManufacturingHistory.Parameters(nodeId, Checkpoint) ?? ModelEdgeFeatureHistory.Parameters(nodeId) ?? ModelPlacementHistory.Parameters(nodeId) ?? SheetMetalHistory.Read(nodeId, bodyId);
@@ -258,32 +258,32 @@ internal static class ModelHistoryReader
         // Document-wide readers run only after every body, and the selected-sketch check, have
         // succeeded. Each one needs profile editing plus its own include flag or a non-empty id
         // list.
-        var profileDiscovery = includeProfileEditing && (args.IncludeDocumentProfiles || (args.ModelProfileIds is { Length: > 0 })) ? ModelProfileDiscovery348.Read(state, transaction, Checkpoint, args.IncludeDocumentProfiles, args.DocumentProfileCursor, args.ModelProfileIds, args.Handles) : null;
-        var sketchDiscovery = includeProfileEditing && (args.IncludeDocumentSketches || (args.ModelSketchIds is { Length: > 0 })) ? ModelSketchLifecycleReader362.Read(state, transaction, Checkpoint, args.IncludeDocumentSketches, args.DocumentSketchCursor, args.ModelSketchIds, args.Handles, instance) : null;
+        var profileDiscovery = includeProfileEditing && (args.IncludeDocumentProfiles || (args.ModelProfileIds is { Length: > 0 })) ? ModelProfileDiscovery.Read(state, transaction, Checkpoint, args.IncludeDocumentProfiles, args.DocumentProfileCursor, args.ModelProfileIds, args.Handles) : null;
+        var sketchDiscovery = includeProfileEditing && (args.IncludeDocumentSketches || (args.ModelSketchIds is { Length: > 0 })) ? ModelSketchLifecycleReader.Read(state, transaction, Checkpoint, args.IncludeDocumentSketches, args.DocumentSketchCursor, args.ModelSketchIds, args.Handles, instance) : null;
         // These per-id readers take args.Handles.Single(), so they need exactly one requested
         // handle; Single throws otherwise.
         var profileElements = includeProfileEditing && args.ModelProfileElementIds is { Length: > 0 }
-            ? ModelProfileElementsWriter358.Read(args.Handles.Single(), args.ModelProfileElementIds, args, state, transaction, Checkpoint)
+            ? ModelProfileElementsWriter.Read(args.Handles.Single(), args.ModelProfileElementIds, args, state, transaction, Checkpoint)
             : null;
         var profileRegions = includeProfileEditing && args.ModelProfileRegionIds is { Length: > 0 }
-            ? ModelProfileRegionsWriter350.Read(args.Handles.Single(), args.ModelProfileRegionIds, args, state, transaction, Checkpoint)
+            ? ModelProfileRegionsWriter.Read(args.Handles.Single(), args.ModelProfileRegionIds, args, state, transaction, Checkpoint)
             : null;
         var extrusionExtents = includeProfileEditing && args.ModelExtrusionExtentIds is { Length: > 0 }
-            ? ModelExtrusionExtentsReader351.Read(args.Handles.Single(), args.ModelExtrusionExtentIds, args, state, transaction, Checkpoint)
+            ? ModelExtrusionExtentsReader.Read(args.Handles.Single(), args.ModelExtrusionExtentIds, args, state, transaction, Checkpoint)
             : null;
-        var datumDiscovery = includeProfileEditing && (args.IncludeDocumentDatumPlanes || (args.ModelDatumPlaneIds is { Length: > 0 })) ? ModelDatumPlaneReader353.Read(state, transaction, Checkpoint, args.IncludeDocumentDatumPlanes, args.DocumentDatumCursor, args.ModelDatumPlaneIds, args.Handles) : null;
+        var datumDiscovery = includeProfileEditing && (args.IncludeDocumentDatumPlanes || (args.ModelDatumPlaneIds is { Length: > 0 })) ? ModelDatumPlaneReader.Read(state, transaction, Checkpoint, args.IncludeDocumentDatumPlanes, args.DocumentDatumCursor, args.ModelDatumPlaneIds, args.Handles) : null;
         // The exact inspect route is deliberately independent of the
         // document-wide profile or datum inventories.
         var parameterEdits = includeProfileEditing && args.SketchConstraintParameterIds is { Length: > 0 }
-            ? ModelSketchConstraintParameterReader379.Read(args, state, transaction, Checkpoint)
+            ? ModelSketchConstraintParameterReader.Read(args, state, transaction, Checkpoint)
             : null;
         // Runs only with profile editing and a non-empty ModelFeatureDeletionIds list; it receives
         // the full args and no single handle.
         var featureDeletions = includeProfileEditing && args.ModelFeatureDeletionIds is { Length: > 0 }
-            ? ModelFeatureDeletionReader378.Read(args, state, transaction, Checkpoint)
+            ? ModelFeatureDeletionReader.Read(args, state, transaction, Checkpoint)
             : null;
         var datumRevisions = includeProfileEditing && args.ModelDatumPlaneRevisionIds is { Length: > 0 }
-            ? ModelDatumPlaneRevisionReader354.Read(args.Handles.Single(), args.ModelDatumPlaneRevisionIds, args, state, transaction, Checkpoint)
+            ? ModelDatumPlaneRevisionReader.Read(args.Handles.Single(), args.ModelDatumPlaneRevisionIds, args, state, transaction, Checkpoint)
             : null;
         // When no extra reader ran, the plain history shape is returned without the extra
         // inventory fields.
@@ -297,7 +297,7 @@ internal static class ModelHistoryReader
             };
             // In profile-editing mode the collected native notices still come back, wrapped in a
             // HistoryOutcome.
-            return includeProfileEditing ? new ModelSketchConstraintObservation353.HistoryOutcome(legacy, historyNotices.ToArray()) : legacy;
+            return includeProfileEditing ? new ModelSketchConstraintObservation.HistoryOutcome(legacy, historyNotices.ToArray()) : legacy;
         }
         object result = new
         {
@@ -305,25 +305,25 @@ internal static class ModelHistoryReader
             graph_scope = "part_contents_and_direct_dependencies_no_recursive_closure_or_order_claim",
             items = bodies,
             document_sketch_inventory = sketchDiscovery?.Inventory,
-            document_sketches = sketchDiscovery?.Sketches ?? Array.Empty<ModelSketchRead362>(),
+            document_sketches = sketchDiscovery?.Sketches ?? Array.Empty<ModelSketchRead>(),
             document_profile_inventory = profileDiscovery?.Inventory,
-            document_profiles = profileDiscovery?.Profiles ?? Array.Empty<ModelProfileRead340>(),
-            profile_regions = profileRegions ?? Array.Empty<ModelProfileRegionsRead350>(),
-            profile_elements = profileElements ?? Array.Empty<ModelProfileElementsRead358>(),
-            extrusion_extents = extrusionExtents ?? Array.Empty<ModelExtrusionExtentsRead351>(),
+            document_profiles = profileDiscovery?.Profiles ?? Array.Empty<ModelProfileRead>(),
+            profile_regions = profileRegions ?? Array.Empty<ModelProfileRegionsRead>(),
+            profile_elements = profileElements ?? Array.Empty<ModelProfileElementsRead>(),
+            extrusion_extents = extrusionExtents ?? Array.Empty<ModelExtrusionExtentsRead>(),
             document_datum_plane_inventory = datumDiscovery?.Inventory,
-            datum_planes = datumDiscovery?.Planes ?? Array.Empty<ModelDatumPlaneRead353>(),
-            datum_plane_revisions = datumRevisions ?? Array.Empty<ModelDatumPlaneRevisionRead354>(),
-            feature_deletions = featureDeletions ?? Array.Empty<ModelFeatureDeletionRead378>(),
-            sketch_constraint_parameter_edits = parameterEdits ?? Array.Empty<ModelSketchConstraintParameterRead379>(),
+            datum_planes = datumDiscovery?.Planes ?? Array.Empty<ModelDatumPlaneRead>(),
+            datum_plane_revisions = datumRevisions ?? Array.Empty<ModelDatumPlaneRevisionRead>(),
+            feature_deletions = featureDeletions ?? Array.Empty<ModelFeatureDeletionRead>(),
+            sketch_constraint_parameter_edits = parameterEdits ?? Array.Empty<ModelSketchConstraintParameterRead>(),
         };
         // Warnings are built from the constraint observations of extrusion extents (several per
         // read), profile regions and profile elements (one per read).
-        var extentWarnings = ModelSketchConstraintObservation353.Warnings((extrusionExtents ?? Array.Empty<ModelExtrusionExtentsRead351>()).SelectMany(value => value.constraint_observations).Concat((profileRegions ?? Array.Empty<ModelProfileRegionsRead350>()).Select(value => value.constraint_observation)).Concat((profileElements ?? Array.Empty<ModelProfileElementsRead358>()).Select(value => value.constraint_observation)));
+        var extentWarnings = ModelSketchConstraintObservation.Warnings((extrusionExtents ?? Array.Empty<ModelExtrusionExtentsRead>()).SelectMany(value => value.constraint_observations).Concat((profileRegions ?? Array.Empty<ModelProfileRegionsRead>()).Select(value => value.constraint_observation)).Concat((profileElements ?? Array.Empty<ModelProfileElementsRead>()).Select(value => value.constraint_observation)));
         // Extent, assoc-manager and history-notice warnings are merged and deduplicated by ordinal
         // comparison, keeping the first occurrence in that order.
-        var generallyComplete = extentWarnings.Concat(NativeAssocManagerObservation356.Warnings((extrusionExtents ?? Array.Empty<ModelExtrusionExtentsRead351>()).SelectMany(value => value.owned_metadata_observations))).Concat(historyNotices).Distinct(StringComparer.Ordinal).ToArray();
-        return new ModelSketchConstraintObservation353.HistoryOutcome(result, generallyComplete);
+        var generallyComplete = extentWarnings.Concat(NativeAssocManagerObservation.Warnings((extrusionExtents ?? Array.Empty<ModelExtrusionExtentsRead>()).SelectMany(value => value.owned_metadata_observations))).Concat(historyNotices).Distinct(StringComparer.Ordinal).ToArray();
+        return new ModelSketchConstraintObservation.HistoryOutcome(result, generallyComplete);
 
         // Local helper used by ReadNativeHistoryNotices; it captures distinctNotices, byteBudget
         // and historyNotices from the enclosing call.

@@ -23,7 +23,7 @@ internal static class ModelHistoryWrite
     /// <summary>The body's member with this id: a live T of its current history (OUT_OF_SCOPE, UNSUPPORTED_ENTITY_TYPE otherwise).</summary>
     internal static T Member<T>(Mc3dSolid body, string? id, Action cancel) where T : HistoryItem
     {
-        var item = ModelProfileDiscovery348.Find<T>(body, id ?? "", cancel);
+        var item = ModelProfileDiscovery.Find<T>(body, id ?? "", cancel);
         Need(item.Status != Multicad.Constants.McItemStatus.Erased, "OBJECT_ERASED", "The history member is erased.", new { id });
         return item;
     }
@@ -49,7 +49,7 @@ internal static class ModelHistoryWrite
     static (P Plan, Mc3dSolid Body, string Handle) Resolve<T, P>(T edit, Resolver<T, P> resolve, DocumentState state, Transaction tx, Action cancel, string bridge) where T : EditSpec
     {
         Need(edit.Handles.Length == 1, "INVALID_ARGUMENT", "Name exactly one model body in handles.");
-        var body = ModelProfileDiscovery348.Body(edit.Handles[0], state, tx);
+        var body = ModelProfileDiscovery.Body(edit.Handles[0], state, tx);
         var handle = Validation.NormalizeHandle(ModelHistoryEditGuard.CurrentRepresentation(body, state, tx, cancel).Handle.ToString());
         return (resolve(edit, body, state, tx, cancel, bridge), body, handle);
     }

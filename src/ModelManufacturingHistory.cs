@@ -159,7 +159,7 @@ namespace NanoCADBridge
             {
                 // The axis is read through index 0, and a null result is reported as incomplete
                 // direction bindings rather than as an error.
-                ModelPatternDirectionBinding439? direction = NativePatternObservation439.TryRead(circular, 0);
+                ModelPatternDirectionBinding? direction = NativePatternObservation.TryRead(circular, 0);
                 List<ArrayElementIndex>? suppressed = circular.GetSuppressedElementsIndices();
                 // A missing suppressed list is reported as an empty array with
                 // suppressed_elements_complete set to false, so callers can tell it apart from a

@@ -68,9 +68,9 @@ internal static class ModelManufacturingWriter {
     static HashSet<ObjectId> Inventory(Database db,Transaction tx)=>((BlockTableRecord)tx.GetObject(Space(db,tx),OpenMode.ForRead)).Cast<ObjectId>().ToHashSet();
     /// <summary>
     /// Pairs a profile and its owning document with a consumer snapshot taken before the write, so
-    /// VerifyRetained410 can compare its consumers after the write.
+    /// VerifyRetained can compare its consumers after the write.
     /// </summary>
-    sealed record ProfileBinding410(Multicad.Mc3D.SketchProfile Profile,McDocument Owner,ModelProfileConsumers410.Snapshot Before);
+    sealed record ProfileBinding(Multicad.Mc3D.SketchProfile Profile,McDocument Owner,ModelProfileConsumers.Snapshot Before);
     /// <summary>
     /// Everything Resolve validated, carried into the write and verify phases; Datum and
     /// HoleOffsets stay null unless a mirror datum or numeric hole offsets apply, and Execute may
@@ -78,8 +78,8 @@ internal static class ModelManufacturingWriter {
     /// </summary>
     sealed record Binding(Mc3dSolid Body,ObjectId Source,string Layer,McObjectId[] Contents,ModelViewFollowers.Snapshot Views,McObjectId Feature,McObjectId Face,McObjectId Edge1,McObjectId Edge2,
         McObjectId Plane,McObjectId[] Sources,HashSet<ObjectId> Inventory,HashSet<string> ExternalSources,Dictionary<McObjectId,string> RetainedDriverExpressions,
-        ModelDatumPlaneMirror353.Binding Datum=null,ModelManufacturingWriter.ProfileBinding410[] ProfileConsumers=null,
-        Dictionary<McObjectId,bool> Suppression=null,ModelHoleParameter412.NumericEdit HoleOffsets=null);
+        ModelDatumPlaneMirror.Binding Datum=null,ModelManufacturingWriter.ProfileBinding[] ProfileConsumers=null,
+        Dictionary<McObjectId,bool> Suppression=null,ModelHoleParameter.NumericEdit HoleOffsets=null);
     /// <summary>
     /// Runs only read checks inside the caller's transaction and throws a DomainException at the
     /// first failed rule; both Preflight and Execute call it, so the same rules guard a dry run and
@@ -248,12 +248,12 @@ internal static class ModelManufacturingWriter {
                 // Sources must be features of this body that are unsuppressed and have status Ok.
                 Need(valueItem is not null&&valueItem.HostSolidID==id&&!valueItem.IsSuppressed&&
                     valueItem.Status.ToString()=="Ok","INVALID_ARGUMENT","Pattern sources must be healthy features of this body.");}}
-        ModelDatumPlaneMirror353.Binding mirrorDatum=null;
-        // A mirror with datum_plane_id resolves the datum through ModelDatumPlaneMirror353 against
+        ModelDatumPlaneMirror.Binding mirrorDatum=null;
+        // A mirror with datum_plane_id resolves the datum through ModelDatumPlaneMirror against
         // the expected token, with a no-op cancel when none was supplied, and uses that datum's
         // plane.
         if(edit.Kind=="add_model_mirror"&&d.TryGetProperty("datum_plane_id",out _)){var datumId=S(d,"datum_plane_id");
-            var expected=S(d,"expected_datum_token");mirrorDatum=ModelDatumPlaneMirror353.Resolve(datumId,expected,solid,args,state,tx,cancel??(()=>{}),views);
+            var expected=S(d,"expected_datum_token");mirrorDatum=ModelDatumPlaneMirror.Resolve(datumId,expected,solid,args,state,tx,cancel??(()=>{}),views);
             plane=mirrorDatum.Datum.Plane.ID;}
         // When plane_id is also present it overwrites the plane chosen above; it must name a
         // WorkPlane found in this body's history.
@@ -282,7 +282,7 @@ internal static class ModelManufacturingWriter {
         // For lofts and sweeps every profile involved, both the requested ones and, on edits, the
         // ones the feature uses now, gets a consumer snapshot so no other consumer is silently
         // changed.
-        var profileBindings=new List<ProfileBinding410>();
+        var profileBindings=new List<ProfileBinding>();
         if(edit.Kind.EndsWith("_loft")||edit.Kind.EndsWith("_sweep")){
             var actualProfiles=sources.Where(x=>x.GetObjectOfType<Multicad.Mc3D.SketchProfile>()is not null).ToList();
             if(!add){
@@ -303,16 +303,16 @@ internal static class ModelManufacturingWriter {
                 // another document are refused as PROFILE_OWNERSHIP_MISMATCH.
                 var owner=profile.DbEntity.Document;Need(owner is not null&&owner.ID==solid.DbEntity.Document.ID,
                     "PROFILE_OWNERSHIP_MISMATCH","Selected profiles must belong to this actual native owner document.");
-                var before=ModelProfileConsumers410.Capture(profile,owner,cancel??(()=>{}));
-                ModelProfileConsumers410.RequireBody(before,solid);
-                profileBindings.Add(new ProfileBinding410(profile,owner,before));
+                var before=ModelProfileConsumers.Capture(profile,owner,cancel??(()=>{}));
+                ModelProfileConsumers.RequireBody(before,solid);
+                profileBindings.Add(new ProfileBinding(profile,owner,before));
             }
         }
-        // Records the suppression flag of every history item; VerifyRetained410 later requires
+        // Records the suppression flag of every history item; VerifyRetained later requires
         // each flag to be unchanged.
         var suppression=contents.Where(x=>x.GetObjectOfType<HistoryItem>() is not null)
             .ToDictionary(x=>x,x=>x.GetObjectOfType<HistoryItem>().IsSuppressed);
-        var retainedDrivers=new Dictionary<McObjectId,string>();ModelHoleParameter412.NumericEdit holeOffsets=null;
+        var retainedDrivers=new Dictionary<McObjectId,string>();ModelHoleParameter.NumericEdit holeOffsets=null;
         if(!add){var owner=feature.GetObjectOfType<HistoryItem>()!;
             if(edit.Kind=="set_model_extrusion_extent"){var extrude=feature.GetObjectOfType<ExtrudeFeature>()!;
                 // RetainedExpression yields the driver expression to keep for a variable given the
@@ -332,7 +332,7 @@ internal static class ModelManufacturingWriter {
                     if(expression is not null)retainedDrivers.Add(variable,expression);}
                 Retain(sweep.TaperAngleParamVarID,N(d,"taper_angle")*180.0/Math.PI);
             }else if(edit.Kind=="set_model_hole"&&!d.TryGetProperty("center",out _)){
-                holeOffsets=ModelHoleParameter412.PrepareNumeric(feature.GetObjectOfType<HoleFeature>()!,d,cancel);
+                holeOffsets=ModelHoleParameter.PrepareNumeric(feature.GetObjectOfType<HoleFeature>()!,d,cancel);
                 foreach(var variable in holeOffsets.ExpectedExpressions.Keys)
                     ModelNumericDriverEditor.ValidateChangeScope(owner,variable,variable==holeOffsets.FirstVariable?holeOffsets.First:holeOffsets.Second,solid,
                         contents,views,cancel);
@@ -349,7 +349,7 @@ internal static class ModelManufacturingWriter {
     /// </summary>
     internal static void Preflight(ModifyArguments a,DocumentState s,Transaction t,Action cancel=null){
         if(((ModelManufacturingEdit)a.Operations.Single()).Kind.EndsWith("_circular_pattern",StringComparison.Ordinal)){
-            ModelPatternWriter.Preflight(ModelPatternRequest439.Translate(a),s,t,cancel);
+            ModelPatternWriter.Preflight(ModelPatternRequest.Translate(a),s,t,cancel);
             return;
         }
         Resolve((ModelManufacturingEdit)a.Operations.Single(),a,s,t,cancel);
@@ -358,7 +358,7 @@ internal static class ModelManufacturingWriter {
     /// Re-checks the two snapshots Resolve took: every suppression flag and every profile's
     /// consumer set.
     /// </summary>
-    static void VerifyRetained410(Binding binding,McObjectId feature,bool add,Action cancel){
+    static void VerifyRetained(Binding binding,McObjectId feature,bool add,Action cancel){
         // Null collections are treated as empty; cancel is invoked per item, so callers must pass
         // a non-null callback.
         foreach(var (owner,expected) in binding.Suppression??[]){cancel();var item=owner.GetObjectOfType<HistoryItem>();
@@ -368,18 +368,18 @@ internal static class ModelManufacturingWriter {
             var before=consumerBinding.Before;var profile=consumerBinding.Profile;var owner=consumerBinding.Owner;
             // The feature is passed in the first trailing slot for edits and in the second for
             // additions, with default in the unused slot.
-            ModelProfileConsumers410.VerifyRetained(before,profile,owner,cancel,add?default:feature,add?feature:default);
+            ModelProfileConsumers.VerifyRetained(before,profile,owner,cancel,add?default:feature,add?feature:default);
         }
     }
     /// <summary>
     /// Placement changes only when updatePlacement is true, which Execute passes only for edits;
     /// size, depth, seat and bottom are always assigned from the definition.
     /// </summary>
-    static void Hole(Multicad.Mc3D.HoleFeature h,JsonElement d,bool updatePlacement,ModelHoleParameter412.NumericEdit offsets=null){
+    static void Hole(Multicad.Mc3D.HoleFeature h,JsonElement d,bool updatePlacement,ModelHoleParameter.NumericEdit offsets=null){
         if(updatePlacement&&offsets is not null){
             // Numeric offset edits prepared in Resolve take priority over both the center and the
             // two-edge paths below.
-            ModelHoleParameter412.ApplyNumeric(h,offsets);
+            ModelHoleParameter.ApplyNumeric(h,offsets);
         }else if(updatePlacement){
             var old=h.GetPlacement();Need(old is not null,"MODEL_STATE_UNAVAILABLE","Hole placement is unavailable.");
             // A center request builds a fresh fixed-position definition but keeps the old target
@@ -463,7 +463,7 @@ internal static class ModelManufacturingWriter {
     /// </summary>
     internal static Result Execute(ModifyArguments args,DocumentState state,WriteJob job,ReadContext context,JsonLog log){
         if(((ModelManufacturingEdit)args.Operations.Single()).Kind.EndsWith("_circular_pattern",StringComparison.Ordinal))
-            return ModelPatternWriter.Execute(ModelPatternRequest439.Translate(args),state,job,context,log);
+            return ModelPatternWriter.Execute(ModelPatternRequest.Translate(args),state,job,context,log);
         // native marks that the write phase has begun, which decides between an unknown and a
         // not-started error; stage names the phase reported on failure.
         McUndoPoint tracker=null;Binding b=null;bool native=false;McObjectId created=McObjectId.Null;string stage="preflight";object placement=null;
@@ -478,7 +478,7 @@ internal static class ModelManufacturingWriter {
             // Resolve runs in its own transaction, which is disposed before the native write; only
             // the Binding values carry over.
             using(var tx=state.Document.Database.TransactionManager.StartTransaction())b=Resolve(edit,args,state,tx,job.CheckCancellation);
-            if(b.Datum is not null)ModelDatumPlaneMirror353.PreWrite(b.Datum,args,state,job.CheckCancellation);
+            if(b.Datum is not null)ModelDatumPlaneMirror.PreWrite(b.Datum,args,state,job.CheckCancellation);
             job.CheckCancellation();ModelViewFollowers.CheckStandalone(b.Body,b.Views,job.CheckCancellation);
             // From here on any failure is reported as WRITE_OUTCOME_UNKNOWN, since native history
             // may already have changed.
@@ -598,9 +598,9 @@ internal static class ModelManufacturingWriter {
             }
             VerifyValues(created,edit);
             if(b.HoleOffsets is not null)
-                ModelHoleParameter412.VerifyNumeric(created.GetObjectOfType<Multicad.Mc3D.HoleFeature>(),b.HoleOffsets);
+                ModelHoleParameter.VerifyNumeric(created.GetObjectOfType<Multicad.Mc3D.HoleFeature>(),b.HoleOffsets);
             ModelNumericDriverEditor.VerifyRetained(owner,b.RetainedDriverExpressions);
-            VerifyRetained410(b,created,add,job.CheckCancellation);
+            VerifyRetained(b,created,add,job.CheckCancellation);
             // Loft sections must equal the requested sources in order, index 0 included.
             if(edit.Kind.EndsWith("_loft")){var lf=created.GetObjectOfType<LoftFeature>();Need(Enumerable.Range(0,lf.SectionsCount).Select(i=>lf.GetSection(i).ID).SequenceEqual(b.Sources),"MODEL_UPDATE_FAILED","Loft lost ordered section bindings.");}
             // Sweep path IDs must equal the requested paths in order.
@@ -642,10 +642,10 @@ internal static class ModelManufacturingWriter {
             // Parameter snapshot returned in the receipt; mirror-datum requests refresh it after
             // the undo point closes.
             var after=Wire.Element(resultParameters);
-            ModelDatumPlaneRead353 datumResult=null;
+            ModelDatumPlaneRead datumResult=null;
             if(b.Datum is not null){
                 using var verifyTx=state.Document.Database.TransactionManager.StartTransaction();
-                datumResult=ModelDatumPlaneMirror353.Verify(b.Datum,b.Body,created,args,state,verifyTx,job.CheckCancellation);
+                datumResult=ModelDatumPlaneMirror.Verify(b.Datum,b.Body,created,args,state,verifyTx,job.CheckCancellation);
                 // With a mirror datum, the combined parameter and datum payload must stay under
                 // the shared byte budget.
                 Need(JsonSerializer.SerializeToUtf8Bytes(new{parameterSnapshot=after,datumRead=datumResult},Wire.Json).Length<245760,"ENTITY_TOO_LARGE",
@@ -657,13 +657,13 @@ internal static class ModelManufacturingWriter {
             StopTracker();
             // Suppression, profile-consumer and hole-offset checks are repeated after closing the
             // undo point, so the receipt reflects the closed state.
-            VerifyRetained410(b,created,add,job.CheckCancellation);
+            VerifyRetained(b,created,add,job.CheckCancellation);
             if(b.HoleOffsets is not null)
-                ModelHoleParameter412.VerifyNumeric(created.GetObjectOfType<Multicad.Mc3D.HoleFeature>(),b.HoleOffsets);
+                ModelHoleParameter.VerifyNumeric(created.GetObjectOfType<Multicad.Mc3D.HoleFeature>(),b.HoleOffsets);
             if(b.Datum is not null){
                 stage="verify_after_native_close";
                 using var postWriteTx=state.Document.Database.TransactionManager.StartTransaction();
-                datumResult=ModelDatumPlaneMirror353.Verify(b.Datum,b.Body,created,args,state,postWriteTx,job.CheckCancellation);
+                datumResult=ModelDatumPlaneMirror.Verify(b.Datum,b.Body,created,args,state,postWriteTx,job.CheckCancellation);
                 // The body's current representation handle is re-read after closure and becomes
                 // the entity reported in the receipt.
                 var boundary=ModelHistoryEditGuard.CurrentRepresentation(b.Body,state,postWriteTx,job.CheckCancellation);
@@ -689,9 +689,9 @@ internal static class ModelManufacturingWriter {
                 (ModelPatternElementChange[])null,(ModelShellChange[])null,(ModelFeatureSuppressionChange[])null,
                 (SolidSliceMapping[])null,(SolidSeparationMapping[])null,[change],(SolidBooleanChange[])null,
                 (RegionBooleanChange[])null,(ModelFeatureRevolutionMapping[])null,(MTextFormatChange[])null,
-                (ContourCornerResult343[])null,(SolidStockChange353[])null,(TableTopologyChange354[])null,
-                (ToleranceFrameChange356[])null,(SolidImprintChange393[])null,(RepetitionResult407[])null,
-                (ModelSketchVisibilityChange436[])null,(TextFormatChange442[])null);
+                (ContourCornerResult[])null,(SolidStockChange[])null,(TableTopologyChange[])null,
+                (ToleranceFrameChange[])null,(SolidImprintChange[])null,(RepetitionResult[])null,
+                (ModelSketchVisibilityChange[])null,(TextFormatChange[])null);
             // Both warnings are always attached, whatever the kind.
             var warnings=new List<string>{"ROLLBACK_NOT_GUARANTEED: This operation is available, but transactional rollback and Undo cannot be relied on. A started failure may leave partial changes; inspect the document before further writes. Never treat unknown as rolled_back or repeat it with a new operation_id.","NATIVE_FEATURE_CHANGED: Review the resulting feature group and its dependent geometry; retained parameters alone do not establish engineering correctness."};
             if(b.Datum is not null)warnings.AddRange(b.Datum.Part.Warnings);

@@ -7,8 +7,8 @@ namespace NanoCADBridge;
 internal static class ModelMultiExpressionWriter
 {
     internal static void Preflight(ModelParameterArguments args, DocumentState state, Teigha.DatabaseServices.Transaction tx, Action? cancel = null)
-        => ModelParameterGraphWriter410.Preflight(args, state, tx, cancel, true);
+        => ModelParameterGraphWriter.Preflight(args, state, tx, cancel, true);
 
     internal static Result Execute(ModelParameterArguments args, DocumentState state, WriteJob job, ReadContext context, JsonLog log)
-        => ModelParameterGraphWriter410.Execute(args, state, job, context, log, true);
+        => ModelParameterGraphWriter.Execute(args, state, job, context, log, true);
 }

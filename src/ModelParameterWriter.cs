@@ -15,7 +15,7 @@ internal static class ModelParameterWriter
     {
         ModelVariableEdit.Need(args.Value is { } v && double.IsFinite(v) && args.Expression is null, "INVALID_ARGUMENT",
             "A plain parameter edit gives a finite value and no expression.", new { field = "value" });
-        return ModelParameterGraphWriter410.Resolve([new(args.ParameterId ?? "", args.Value!.Value.ToString("R", CultureInfo.InvariantCulture), args.ExpectedExpression)],
+        return ModelParameterGraphWriter.Resolve([new(args.ParameterId ?? "", args.Value!.Value.ToString("R", CultureInfo.InvariantCulture), args.ExpectedExpression)],
             [args.Handle ?? ""], false, state, tx, cancel);
     }
 
@@ -23,5 +23,5 @@ internal static class ModelParameterWriter
         => Resolve(args, state, tx, cancel ?? (() => { }));
 
     internal static Result Execute(ModelParameterArguments args, DocumentState state, WriteJob job, ReadContext context, JsonLog log)
-        => ModelParameterGraphWriter410.Execute(args.OperationId, state, job, context, log, tx => Resolve(args, state, tx, job.CheckCancellation));
+        => ModelParameterGraphWriter.Execute(args.OperationId, state, job, context, log, tx => Resolve(args, state, tx, job.CheckCancellation));
 }

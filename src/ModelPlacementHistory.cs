@@ -10,9 +10,9 @@ internal static class ModelPlacementHistory
     internal static object? Parameters(McObjectId id) => id.GetObjectOfType<AssocRotateFeature>() is not { } rotation ? null : new
     {
         kind = "rotation_placement",
-        rotate_x_variable_id = ModelProfileDiscovery348.Id(rotation.RotateXParamVarID),
-        rotate_y_variable_id = ModelProfileDiscovery348.Id(rotation.RotateYParamVarID),
-        rotate_z_variable_id = ModelProfileDiscovery348.Id(rotation.RotateZParamVarID),
+        rotate_x_variable_id = ModelProfileDiscovery.Id(rotation.RotateXParamVarID),
+        rotate_y_variable_id = ModelProfileDiscovery.Id(rotation.RotateYParamVarID),
+        rotate_z_variable_id = ModelProfileDiscovery.Id(rotation.RotateZParamVarID),
         value_source = "get_model_variables in the same context"
     };
 }

@@ -26,7 +26,7 @@ internal static class ModelRevolutionWriter
         Need(tx.GetObject(id, OpenMode.ForRead) is Line line && line.OwnerId == CadWriteSpace.Resolve(state.Document.Database, tx, "model") && line.Length > 0,
             "INVALID_ARGUMENT", "axis_handle names a Model space line.", new { handle });
         var l = (Line)tx.GetObject(id, OpenMode.ForRead);
-        return new(McObjectId.FromHandle(id.Handle.Value, ModelProfileDiscovery348.DrawingDocument(state).ID), l.StartPoint, l.EndPoint);
+        return new(McObjectId.FromHandle(id.Handle.Value, ModelProfileDiscovery.DrawingDocument(state).ID), l.StartPoint, l.EndPoint);
     }
 
     static (Body Body, ModelRevolutionEdit Edit, Axis Axis) Resolve(ModifyArguments args, DocumentState state, Transaction tx, Action? cancel)

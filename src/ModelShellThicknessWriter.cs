@@ -15,14 +15,14 @@ internal static class ModelShellThicknessWriter
 {
     internal static bool Handles(ModifyArguments args) => args.Operations.Any(e => e is ModelShellThicknessEdit);
 
-    static (Body Body, ModelShellThicknessEdit Edit, ThicknessFeature Shell, ModelShellParameter412.Binding Driver) Resolve(ModifyArguments args, DocumentState state, Transaction tx, Action? cancel)
+    static (Body Body, ModelShellThicknessEdit Edit, ThicknessFeature Shell, ModelShellParameter.Binding Driver) Resolve(ModifyArguments args, DocumentState state, Transaction tx, Action? cancel)
     {
         Need(args.Operations is [ModelShellThicknessEdit], "INVALID_ARGUMENT", "One shell thickness edit per request.");
         var e = (ModelShellThicknessEdit)args.Operations[0];
         var b = ModelFeatureEdits.Resolve(args, e.ExpectedLastItemId, state, tx, cancel);
         Need(double.IsFinite(e.Thickness) && e.Thickness > 0, "INVALID_ARGUMENT", "thickness is a finite positive length.");
         var shell = Feature<ThicknessFeature>(b, e.FeatureId, cancel);
-        var drivers = ModelShellParameter412.Observe(shell, cancel ?? (() => { }));
+        var drivers = ModelShellParameter.Observe(shell, cancel ?? (() => { }));
         Need(drivers.Count == 1, "MODEL_STATE_UNAVAILABLE", "The shell has no thickness variable.");
         ModelNumericDriverEditor.ValidateChangeScope(shell, drivers[0].Variable, e.Thickness, b.Solid, b.Contents, b.Views, cancel);
         return (b, e, shell, drivers[0]);
@@ -32,7 +32,7 @@ internal static class ModelShellThicknessWriter
 
     internal static Result Execute(ModifyArguments args, DocumentState state, WriteJob job, ReadContext context, JsonLog log)
     {
-        (Body Body, ModelShellThicknessEdit Edit, ThicknessFeature Shell, ModelShellParameter412.Binding Driver) p = default;
+        (Body Body, ModelShellThicknessEdit Edit, ThicknessFeature Shell, ModelShellParameter.Binding Driver) p = default;
         return Run(args, state, job, context, log, "MODEL_SHELL_FAILED", "MODEL_SHELL_CHANGED: Review the wall thickness and the drawing views of this body.",
             tx => (p = Resolve(args, state, tx, job.CheckCancellation)).Body,
             b =>

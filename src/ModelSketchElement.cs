@@ -47,7 +47,7 @@ internal sealed class ModelSketchElement
     internal static void KeepClosed(PlanarSketch sketch, Mc3dSolid body, Action cancel)
     {
         var profiled = body.GetPartContents(false).Any(id => id.GetObjectOfType<SketchProfile>()?.ParentSketchID == sketch.ID);
-        ModelHistoryWrite.Need(!profiled || ModelProfileRegionsWriter350.Regions(sketch, cancel) is { Regions.Length: > 0, Open.Length: 0 },
+        ModelHistoryWrite.Need(!profiled || ModelProfileRegionsWriter.Regions(sketch, cancel) is { Regions.Length: > 0, Open.Length: 0 },
             "INVALID_GEOMETRY", "The edit leaves a profiled sketch without closed loops or with open chains.", new { sketch_id = sketch.ID.ToString() });
     }
 }

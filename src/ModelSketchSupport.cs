@@ -20,7 +20,7 @@ internal static class ModelSketchSupport
         static double[] V(double x, double y, double z) => [x, y, z];
         return new
         {
-            kind = "sketch", sketch_id = sketch.ID.ToString(), support_id = ModelProfileDiscovery348.Id(support), support_kind = kind,
+            kind = "sketch", sketch_id = sketch.ID.ToString(), support_id = ModelProfileDiscovery.Id(support), support_kind = kind,
             support_current = kind switch { "face" => Service.GetFEVGeometry(support)?.Plane is not null, "work_plane" => datum!.Status != McItemStatus.Erased, "none" => true, _ => false },
             origin = V(plane.Origin.X, plane.Origin.Y, plane.Origin.Z), x_axis = V(plane.DirU.X, plane.DirU.Y, plane.DirU.Z),
             y_axis = V(plane.DirV.X, plane.DirV.Y, plane.DirV.Z), normal = V(plane.Normal.X, plane.Normal.Y, plane.Normal.Z),

@@ -26,7 +26,7 @@ internal static class ModelSketchWriter
             ModelHistoryWrite.Need(f is not null && new[] { f.Origin.X, f.Origin.Y, f.Origin.Z, f.XAxis.X, f.XAxis.Y, f.XAxis.Z, f.YAxis.X, f.YAxis.Y, f.YAxis.Z }.All(double.IsFinite)
                 && Math.Abs(DrawingWorkplane.Dot(f.XAxis, f.XAxis) - 1) <= 1e-8 && Math.Abs(DrawingWorkplane.Dot(f.YAxis, f.YAxis) - 1) <= 1e-8 && Math.Abs(DrawingWorkplane.Dot(f.XAxis, f.YAxis)) <= 1e-8,
                 "INVALID_GEOMETRY", "frame needs a finite origin and orthonormal x_axis and y_axis.");
-            ModelHistoryWrite.Need(sketch.PlanarEntityID.IsNull || ModelSketchSupportState396.SamePhysical(ModelSketchSupportState396.Frame(sketch), f),
+            ModelHistoryWrite.Need(sketch.PlanarEntityID.IsNull || ModelSketchSupportState.SamePhysical(ModelSketchSupportState.Frame(sketch), f),
                 "INVALID_GEOMETRY", "A supported sketch's frame stays in its support's plane; change the support with set_model_sketch_support.");
             return new(edit, body, sketch, [], cancel);
         }
@@ -46,7 +46,7 @@ internal static class ModelSketchWriter
         {
             static M.Vector3d V(Point3 p) => new(p.X, p.Y, p.Z);
             ModelHistoryWrite.Need(sketch.SetPlane(new M.Plane3d(new(f.Origin.X, f.Origin.Y, f.Origin.Z), V(f.XAxis), V(f.YAxis)), sketch.PlanarEntityID), "MODEL_UPDATE_FAILED", "The sketch refused the frame.", new { index });
-            ModelHistoryWrite.Need(ModelSketchSupportRecoveryFrame440.Same(ModelSketchSupportState396.Frame(sketch), f), "MODEL_UPDATE_FAILED", "The sketch does not lie on the requested frame.", new { index });
+            ModelHistoryWrite.Need(ModelSketchSupportRecoveryFrame.Same(ModelSketchSupportState.Frame(sketch), f), "MODEL_UPDATE_FAILED", "The sketch does not lie on the requested frame.", new { index });
         }
         else
             for (var i = 0; i < plan.Ids.Length; i++)

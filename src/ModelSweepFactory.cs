@@ -14,7 +14,7 @@ internal static class ModelSweepFactory
     {
         if (handles.Length == 0) throw new DomainException("INVALID_ARGUMENT", "A path needs at least one curve.", false);
         var space = CadWriteSpace.Resolve(state.Document.Database, tx, "model");
-        var document = ModelProfileDiscovery348.DrawingDocument(state);
+        var document = ModelProfileDiscovery.DrawingDocument(state);
         return handles.Select(handle =>
         {
             var id = CadStructureWriter.Find(state.Document.Database, handle);

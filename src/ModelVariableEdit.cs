@@ -28,14 +28,14 @@ internal static class ModelVariableEdit
     { if (!ok) throw new DomainException(code, message, false, details); }
 
     internal static DocumentVariablesManager Manager(DocumentState state)
-        => ModelProfileDiscovery348.DrawingDocument(state).GetDocumentVariablesManager(Multicad.DatabaseServices.Constraints.Constraint2dNetType.eSketch);
+        => ModelProfileDiscovery.DrawingDocument(state).GetDocumentVariablesManager(Multicad.DatabaseServices.Constraints.Constraint2dNetType.eSketch);
 
     /// <summary>The variables manager of the document of the body the handles name (that body's design variables), else the drawing's.</summary>
     internal static DocumentVariablesManager Manager(DocumentState state, string[] handles)
     {
         if (handles is not [var handle]) return Manager(state);
         using var tx = state.Document.Database.TransactionManager.StartTransaction();
-        return ModelProfileDiscovery348.OwnerDocument(ModelProfileDiscovery348.Body(handle, state, tx), state)
+        return ModelProfileDiscovery.OwnerDocument(ModelProfileDiscovery.Body(handle, state, tx), state)
             .GetDocumentVariablesManager(Multicad.DatabaseServices.Constraints.Constraint2dNetType.eSketch);
     }
 
@@ -145,7 +145,7 @@ internal static class ModelVariableEdit
 
     internal static ModelParameterChange[] Report(IEnumerable<Change> changes, ISet<string> set) => changes.Select(c => new ModelParameterChange(
         c.After.Key, c.After.Name, c.Before?.Expression, c.After.Expression, c.Before?.Value, c.After.Value, set.Contains(c.After.Key) ? "set" : "recomputed",
-        ModelProfileDiscovery348.Id(c.After.Host))).ToArray();
+        ModelProfileDiscovery.Id(c.After.Host))).ToArray();
 
     internal static Result Receipt(WriteJob job, DocumentState state, ReadContext context, string operationId, IEnumerable<string> bodies,
         ModelParameterChange[]? parameters, ModelUserVariableChange[]? users = null, ModelParameterNameChange[]? names = null)

@@ -70,7 +70,7 @@ internal static class ModelVariablesReader
         var variables=new List<object>();
         // The budget is given every row and issue, and it is handed Cancel.
         var budget=new ModelInventoryBudget(Cancel);
-        var sketchUnits=new Dictionary<Multicad.McObjectId,IReadOnlyDictionary<Multicad.McObjectId,ModelSketchParameter411.UnitBinding>>();
+        var sketchUnits=new Dictionary<Multicad.McObjectId,IReadOnlyDictionary<Multicad.McObjectId,ModelSketchParameter.UnitBinding>>();
         var bindings=new Dictionary<Multicad.McObjectId,Dictionary<Multicad.McObjectId,(string Role,string Unit,double Value)>>();
         var observations=new List<object>();
         foreach(var variableId in ids)
@@ -90,8 +90,8 @@ internal static class ModelVariablesReader
                 try
                 {
                     var shell=hostId.GetObjectOfType<ThicknessFeature>();
-                    if(shell!=null)foreach(var binding in ModelShellParameter412.Observe(shell,Cancel))observed.Add(binding.Variable,(binding.Role,binding.Unit,binding.Value));
-                    else{var hole=hostId.GetObjectOfType<HoleFeature>();if(hole!=null)foreach(var binding in ModelHoleParameter412.Observe(hole,Cancel))observed.Add(binding.Variable,(binding.Role,binding.Unit,binding.Value));}
+                    if(shell!=null)foreach(var binding in ModelShellParameter.Observe(shell,Cancel))observed.Add(binding.Variable,(binding.Role,binding.Unit,binding.Value));
+                    else{var hole=hostId.GetObjectOfType<HoleFeature>();if(hole!=null)foreach(var binding in ModelHoleParameter.Observe(hole,Cancel))observed.Add(binding.Variable,(binding.Role,binding.Unit,binding.Value));}
                 }
                 catch(DomainException ex){var issue=new{host_object_id=hostId.ToString(),code=ex.Error.code,reason=ex.Message};budget.Add(issue);observations.Add(issue);}
                 bindings.Add(hostId,observed);
@@ -105,11 +105,11 @@ internal static class ModelVariablesReader
                 var issue = new{host_object_id=hostId.ToString(),code="SHELL_NAMED_FORMULA_UNAVAILABLE",reason="Native Shell thickness formulas that reference named variables did not persist after meaningful value changes. Literal Shell thickness editing remains available."};
                 budget.Add(issue);observations.Add(issue);
             }
-            var taperBinding=hostId.IsNull?null:ModelTaperParameter412.Observe(hostId,variableId,docOfBody,Cancel);
+            var taperBinding=hostId.IsNull?null:ModelTaperParameter.Observe(hostId,variableId,docOfBody,Cancel);
             // A matching taper observation replaces any shell or hole binding and always reports
             // degrees.
             if(taperBinding!=null&&hasValue&&ModelParameterSnapshot.Near(taperBinding.Degrees,value))binding2=(taperBinding.Role,"degrees",taperBinding.Degrees);
-            ModelSketchParameter411.UnitBinding? sketchBinding = null;
+            ModelSketchParameter.UnitBinding? sketchBinding = null;
             // The type text is split on commas so combined flag-style names such as "X,
             // Dim2DConstraint" still match.
             if(info.Type.ToString().Split(',',StringSplitOptions.TrimEntries).Contains("Dim2DConstraint"))
@@ -118,7 +118,7 @@ internal static class ModelVariablesReader
                 // other dimensions.
                 if(!sketchUnits.TryGetValue(hostId,out var units))
                 {
-                    units=ModelSketchParameter411.ReadUnits(body,hostId,Cancel);
+                    units=ModelSketchParameter.ReadUnits(body,hostId,Cancel);
                     sketchUnits.Add(hostId,units);
                 }
                 units.TryGetValue(variableId,out sketchBinding);

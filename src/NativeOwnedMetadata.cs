@@ -23,7 +23,7 @@ internal sealed class NativeOwnedMetadata
     /// <summary>
     /// The owned data: the extension dictionary's entries (with includeDictionary), whether it has
     /// fields, its reactors (with includeReactors) and extended data; each entry goes to add. A list
-    /// of records (the dictionary's entries, then one of the rest), as CadSolidReplacement409 reads it.
+    /// of records (the dictionary's entries, then one of the rest), as CadSolidReplacement reads it.
     /// </summary>
     public static object[] Capture(Entity entity, Transaction tx, Action cancel, bool includeDictionary, Action<object>? add = null, bool includeReactors = true)
     {

@@ -8,7 +8,7 @@ namespace NanoCADBridge;
 /// analyze_point_cloud: reads one cloud's points, optionally cropped to a box, and returns a page
 /// of them, the points of a section slab in the slab's plane coordinates, and measurements over the
 /// selected points (extents, centroid, nearest points to query points). Indices count the cloud's
-/// points in their stored order. The cloud read is reported to the open PointCloudReadScope402,
+/// points in their stored order. The cloud read is reported to the open PointCloudReadScope,
 /// which verifies it against the entity and its source file after the transaction.
 /// </summary>
 internal static class PointCloudAnalysisReader
@@ -22,7 +22,7 @@ internal static class PointCloudAnalysisReader
         if (entity is not PointCloud cloud) throw new DomainException("OUT_OF_SCOPE", "The handle does not identify a point cloud.", false, new { summary });
         var points = cloud.Points;
         var digest = PointCloudSource.Digest(points);
-        PointCloudReadScope402.RecordSource(state, cloud, digest);
+        PointCloudReadScope.RecordSource(state, cloud, digest);
         var selected = new List<int>(points.Count);
         for (int i = 0; i < points.Count; i++)
         {

@@ -97,7 +97,7 @@ internal static class SectionViewState
         var db = HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument?.Database
             ?? throw new DomainException("DOCUMENT_CONTEXT_MISMATCH", "No active drawing holds the section.");
         List<Multicad.McObjectId> processed;
-        using (var tx = db.TransactionManager.StartTransaction()) processed = SectionSourceSelection357.Processed(section, db, tx, cancel);
+        using (var tx = db.TransactionManager.StartTransaction()) processed = SectionSourceSelection.Processed(section, db, tx, cancel);
         return new
         {
             mc_id = section.ID.ToString(), name = section.Name,

@@ -67,7 +67,7 @@ internal static class SectionViewWriter
         // preflight while the document is being read.
         var snapshot = SectionViewState.Capture(state.Document, cancel);
         ValidateSources(spec, snapshot);
-        SectionSourceSelection357.RequireSupportedScope(spec, snapshot, cancel);
+        SectionSourceSelection.RequireSupportedScope(spec, snapshot, cancel);
         // Runs the same per-handle database checks that Execute repeats later inside its own read
         // transaction.
         ResolveSources(spec, state, tx, cancel);
@@ -215,7 +215,7 @@ internal static class SectionViewWriter
         var beforeSettings = before.GetProperty("section_settings"); var afterSettings = after.GetProperty("section_settings");
         // Takes the new section's handle, so settings that existed before can be checked apart
         // from the new section's settings.
-        SectionSourceSelection357.Retained(beforeSettings, afterSettings,
+        SectionSourceSelection.Retained(beforeSettings, afterSettings,
             section.GetProperty("handle").GetString()!, cancel);
         var requested = spec.SourceHandles.ToHashSet(StringComparer.Ordinal);
         // Requested bodies are mapped to their pre-edit projection ids and sorted ordinally before
@@ -298,7 +298,7 @@ internal static class SectionViewWriter
             // Preflight. The same snapshot is the baseline for Verify and for proving a rollback.
             beforeSnapshot = SectionViewState.Capture(state.Document, job.CheckCancellation);
             ValidateSources(spec, beforeSnapshot);
-            SectionSourceSelection357.RequireSupportedScope(spec, beforeSnapshot, job.CheckCancellation);
+            SectionSourceSelection.RequireSupportedScope(spec, beforeSnapshot, job.CheckCancellation);
             Multicad.McObjectId[] projectionIds; McDocument sheet;
             // This transaction only reads objects and is never committed. It ends before the undo
             // point starts.
@@ -346,7 +346,7 @@ internal static class SectionViewWriter
             Stage("section_source_configuration_before");
             // Returns a plan that is verified twice: once before the snapshot comparison and again
             // after tracking ends.
-            var sectionSourcePlan = SectionSourceSelection357.Configure(
+            var sectionSourcePlan = SectionSourceSelection.Configure(
                 section, sheet, projectionIds,
                 beforeSnapshot.GetProperty("section_settings"), state, job.CheckCancellation);
             Stage("section_source_configuration_returned");
@@ -390,7 +390,7 @@ internal static class SectionViewWriter
                 view.SectionID == sectionId && view.IsBasedOnSection && view.IsRootSectionView,
                 "Resident native section view did not retain the exact Section association/document identity.",
                 "MODEL_UPDATE_FAILED");
-            SectionSourceSelection357.Verify(sectionSourcePlan, section, view, state,
+            SectionSourceSelection.Verify(sectionSourcePlan, section, view, state,
                 job.CheckCancellation);
             var geometry = view.GetViewGeometry(true);
             // Geometry is collected before the emptiness check, so even an empty or rejected
@@ -429,7 +429,7 @@ internal static class SectionViewWriter
             EndTrackingOnce();
             // The final checks pass no-op cancellation callbacks, so a cancellation cannot
             // interrupt work after the commit has begun.
-            SectionSourceSelection357.Verify(sectionSourcePlan, section, view, state, () => { });
+            SectionSourceSelection.Verify(sectionSourcePlan, section, view, state, () => { });
             // Ending tracking must not change observed state. The post-end snapshot must equal the
             // one that Verify accepted.
             SectionViewState.Need(SectionViewState.Same(after, SectionViewState.Capture(state.Document, () => { })), "Observed state changed after ending tracking.", "MODEL_UPDATE_FAILED");

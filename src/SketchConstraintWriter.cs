@@ -1,6 +1,6 @@
 /*
  * Handles reports whether a modify request contains any sketch constraint edit. Preflight and
- * Execute forward their arguments unchanged to NativeSketchConstraintWriter385.
+ * Execute forward their arguments unchanged to NativeSketchConstraintWriter.
  */
 using NanoCAD.Contracts;
 using NanoCAD.Ipc;
@@ -19,8 +19,8 @@ internal static class SketchConstraintWriter
     internal static bool Handles(ModifyArguments args) => args.Operations.Any(edit => edit is SketchConstraintsEdit);
 
     internal static void Preflight(ModifyArguments args, DocumentState state, Transaction tx, Action? cancel = null) =>
-        NativeSketchConstraintWriter385.Preflight(args, state, tx, cancel);
+        NativeSketchConstraintWriter.Preflight(args, state, tx, cancel);
 
     internal static Result Execute(ModifyArguments args, DocumentState state, WriteJob job, ReadContext context, JsonLog log) =>
-        NativeSketchConstraintWriter385.Execute(args, state, job, context, log);
+        NativeSketchConstraintWriter.Execute(args, state, job, context, log);
 }

@@ -78,7 +78,7 @@ internal static class SketchConstraintsReader
             throw new DomainException("CONSTRAINT_SCOPE_MISMATCH", "The exact sketch and body owner differ.");
         // The manager is disposed when the method returns, so every read from it, including
         // per-constraint details, must happen inside this method.
-        using var manager = NativeSketchMembers385.Manager(sketch, false);
+        using var manager = NativeSketchMembers.Manager(sketch, false);
         Check();
         if (manager is null) throw new DomainException("CAPABILITY_UNAVAILABLE", "MCS constraints manager is unavailable.");
         var scope = manager.ConstraintsNetworkType;
@@ -113,7 +113,7 @@ internal static class SketchConstraintsReader
         Check();
         // Constraints are reported as stored, with no solver run. Presentation is gathered last
         // and uses the same cancellation check.
-        return new { source_ref = new EntityRef(instance, state.Id, args.Handles[0]), sketch_id = sketchId.ToString(), network = scope.ToString(), manager_document_id = Id(manager.DocumentId), scope_id = Id(manager.ScopeId), identity_scope = "bridge_document_revision", reference_coordinate_system = "native_constraint_reference", solver_status = "not_evaluated", constraints, presentation = SketchVisibilityState436.Observe(body, sketch, Check) };
+        return new { source_ref = new EntityRef(instance, state.Id, args.Handles[0]), sketch_id = sketchId.ToString(), network = scope.ToString(), manager_document_id = Id(manager.DocumentId), scope_id = Id(manager.ScopeId), identity_scope = "bridge_document_revision", reference_coordinate_system = "native_constraint_reference", solver_status = "not_evaluated", constraints, presentation = SketchVisibilityState.Observe(body, sketch, Check) };
     }
     /// <summary>
     /// Text over 8192 characters fails the whole read rather than being truncated. Null passes

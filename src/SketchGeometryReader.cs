@@ -56,8 +56,8 @@ internal static class SketchGeometryReader
                 // instead of failing.
                 if (pair.Value?.GeometryType == EntityGeometryType.Line) using (var line = pair.Value.LineSeg) data = Line(line);
                 else if (pair.Value?.GeometryType == EntityGeometryType.CircArc) using (var arc = pair.Value.CircArc) data = Arc(arc);
-                else if (pair.Value?.GeometryType == EntityGeometryType.Nurb) using (var nurb = pair.Value.Nurb) data = NativeSketchCurveGeometry445.Spline(nurb, budget);
-                else if (pair.Value?.GeometryType == EntityGeometryType.Ellipse) using (var ellipse = pair.Value.EllipArc) data = NativeSketchCurveGeometry445.Ellipse(ellipse, budget);
+                else if (pair.Value?.GeometryType == EntityGeometryType.Nurb) using (var nurb = pair.Value.Nurb) data = NativeSketchCurveGeometry.Spline(nurb, budget);
+                else if (pair.Value?.GeometryType == EntityGeometryType.Ellipse) using (var ellipse = pair.Value.EllipArc) data = NativeSketchCurveGeometry.Ellipse(ellipse, budget);
                 else if (pair.Value?.GeometryType == EntityGeometryType.Polyline) using (var curve = pair.Value.Polyline) using (var segments = curve.Segments)
                 {
                     // With a uint index compared against an int, a negative count would make the
@@ -76,8 +76,8 @@ internal static class SketchGeometryReader
                         object? item = null;
                         if (type == SegPlType.Line) using (var x = segments.GetLineSegAt(i)) item = Line(x);
                         else if (type == SegPlType.Arc) using (var x = segments.GetArcSegAt(i)) item = Arc(x);
-                        else if (type == SegPlType.NurbsCurve) using (var x = segments.GetNurbSegAt(i)) item = NativeSketchCurveGeometry445.Spline(x, budget);
-                        else if (type == SegPlType.Ellips) using (var x = segments.GetEllipsSegAt(i)) item = NativeSketchCurveGeometry445.Ellipse(x, budget);
+                        else if (type == SegPlType.NurbsCurve) using (var x = segments.GetNurbSegAt(i)) item = NativeSketchCurveGeometry.Spline(x, budget);
+                        else if (type == SegPlType.Ellips) using (var x = segments.GetEllipsSegAt(i)) item = NativeSketchCurveGeometry.Ellipse(x, budget);
                         // One unsupported segment marks this polyline, and through it the whole
                         // sketch, as incomplete, but the remaining segments are still read.
                         if (item is null) supported = false;

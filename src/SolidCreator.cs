@@ -129,11 +129,11 @@ internal static class SolidFinisher{
  /// selected ids address the same subentities on the clone before they are applied to it.
  /// </summary>
  internal static Solid3d Create(SolidFinishingCopySpec spec,Solid3d source,EntityRef reference,Action? cancel=null){Validate(spec,source,reference,cancel);cancel?.Invoke();var clone=(Solid3d)source.Clone();try{Need(clone.ObjectId.IsNull&&Snapshot(clone,reference,cancel).GetProperty("snapshot_token").GetString()==spec.TopologyToken,"SUBENTITY_IDENTITY_UNAVAILABLE","Clone does not retain the complete source topology mapping.");Apply(spec,clone,reference,true,cancel);return clone;}catch{clone.Dispose();throw;}}
- internal static SolidStockGeometry353 Apply(SolidFinishingCopySpec spec,Solid3d target,EntityRef reference,bool topologyAlreadyValidated=false,Action? cancel=null){if(!topologyAlreadyValidated)Validate(spec,target,reference,cancel);cancel?.Invoke();var role=spec.Kind=="shell_copy"?SubentityType.Face:SubentityType.Edge;var ids=spec.Subentities.Select(value=>ToSubentityId(value,role)).ToArray();SolidStockGeometry353? stock=null;
+ internal static SolidStockGeometry Apply(SolidFinishingCopySpec spec,Solid3d target,EntityRef reference,bool topologyAlreadyValidated=false,Action? cancel=null){if(!topologyAlreadyValidated)Validate(spec,target,reference,cancel);cancel?.Invoke();var role=spec.Kind=="shell_copy"?SubentityType.Face:SubentityType.Edge;var ids=spec.Subentities.Select(value=>ToSubentityId(value,role)).ToArray();SolidStockGeometry? stock=null;
    // Every edge gets radius Size, with zero start and end setbacks.
    if(spec.Kind=="fillet_copy")target.FilletEdges(ids,new DoubleCollection(Enumerable.Repeat(spec.Size,ids.Length).ToArray()),new DoubleCollection(new double[ids.Length]),new DoubleCollection(new double[ids.Length]));
    else if(spec.Kind=="chamfer_copy")target.ChamferEdges(ids,ToSubentityId(spec.BaseFace!,SubentityType.Face),spec.Size,spec.OtherSize);
-   else stock=CadSolidStockEditor353.Shell(spec,target,ids,cancel??(()=>{}));
+   else stock=CadSolidStockEditor.Shell(spec,target,ids,cancel??(()=>{}));
    // Cancellation is polled again before the result must prove it is non-empty with finite
    // positive volume.
    cancel?.Invoke();Need(!target.IsNull,"EMPTY_SOLID_RESULT","Native finishing produced an empty body.");var volume=target.MassProperties.Volume;Need(double.IsFinite(volume)&&volume>0,"INVALID_GEOMETRY","Native finishing did not leave a finite positive body.");return stock!;}

@@ -8,5 +8,5 @@ internal static class StructureWriteValidation
     /// style renames and deletions, which are independent of drawing units. An empty batch is not.
     /// </summary>
     public static bool IsSettingsOnly(StructureEdit[] operations) => operations.Length > 0 && operations.All(op =>
-        op is LayerEdit or StructureLifecycleEdit or NativeStyleEdit352 { Operation: "rename_style" or "delete_style" });
+        op is LayerEdit or StructureLifecycleEdit or NativeStyleEdit { Operation: "rename_style" or "delete_style" });
 }

@@ -19,8 +19,8 @@ internal sealed record ModifiedEntities(string operation_id, string status, bool
     SolidSeparationMapping[]? separation_mappings = null, ModelManufacturingChange[]? manufacturing_changes = null,
     SolidBooleanChange[]? solid_boolean_changes = null, RegionBooleanChange[]? region_boolean_changes = null,
     ModelFeatureRevolutionMapping[]? feature_revolution_mappings = null, MTextFormatChange[]? mtext_format_changes = null,
-    ContourCornerResult343[]? contour_corner_results = null, SolidStockChange353[]? stock_changes = null,
-    TableTopologyChange354[]? table_topology_changes = null, ToleranceFrameChange356[]? tolerance_changes = null,
-    SolidImprintChange393[]? imprint_changes = null, RepetitionResult407[]? repetition_results = null,
-    ModelSketchVisibilityChange436[]? sketch_visibility_changes = null, TextFormatChange442[]? text_format_changes = null,
+    ContourCornerResult[]? contour_corner_results = null, SolidStockChange[]? stock_changes = null,
+    TableTopologyChange[]? table_topology_changes = null, ToleranceFrameChange[]? tolerance_changes = null,
+    SolidImprintChange[]? imprint_changes = null, RepetitionResult[]? repetition_results = null,
+    ModelSketchVisibilityChange[]? sketch_visibility_changes = null, TextFormatChange[]? text_format_changes = null,
     ModelParameterChange[]? parameter_changes = null);

@@ -15,5 +15,5 @@ internal sealed class TableEditingSpec : NanoCADBridge.EditSpec
     public int? Count { get; init; }
     public double? Size { get; init; }
     public string[][]? Values { get; init; }
-    public TableFormulaReplacement354[]? FormulaReplacements { get; init; }
+    public TableFormulaReplacement[]? FormulaReplacements { get; init; }
 }

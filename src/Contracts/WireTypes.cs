@@ -7,9 +7,8 @@ namespace NanoCAD.Contracts;
 /// <summary>
 /// Reads a polymorphic contract list (entity specs, edits, structure edits) by its "type": each
 /// concrete subclass of the base in the bridge's assembly is read under its WireType names, or its
-/// name in snake_case without trailing digits and without a Spec or Edit suffix (LineSpec is
-/// "line", SetDrawOrder407 is "set_draw_order"). A string property Operation or Action left empty by
-/// the JSON takes the type name, so one class can stand for several operations. A name two classes
+/// name in snake_case without a Spec or Edit suffix (LineSpec is "line", SetDrawOrder is
+/// "set_draw_order"). A string property Operation or Action left empty by the JSON takes the type name, so one class can stand for several operations. A name two classes
 /// share is read as the one whose required members the object carries, the one requiring more first.
 /// </summary>
 public sealed class WireTypes(params Type[] bases) : JsonConverterFactory
@@ -21,7 +20,7 @@ public sealed class WireTypes(params Type[] bases) : JsonConverterFactory
 
     public static string NameOf(Type type)
     {
-        var name = type.Name.TrimEnd("0123456789".ToCharArray());
+        var name = type.Name;
         foreach (var suffix in new[] { "Spec", "Edit" }) if (name.EndsWith(suffix) && name.Length > suffix.Length) name = name[..^suffix.Length];
         return JsonNamingPolicy.SnakeCaseLower.ConvertName(name);
     }

@@ -1,4 +1,0 @@
-namespace NanoCAD.Contracts;
-
-/// <summary>The formula a retained formula cell (at its coordinates before the edit) takes after a row or column edit.</summary>
-public sealed record TableFormulaReplacement354(int Row, int Column, string Formula);

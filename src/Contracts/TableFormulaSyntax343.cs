@@ -1,9 +1,0 @@
-namespace NanoCAD.Contracts;
-
-/// <summary>
-/// A parsed table formula: its canonical text, the cells it names alone and the ranges it hands to
-/// aggregates. Once expanded, References holds every cell it reads and AggregateOnlyReferences the
-/// cells it reads only through ranges.
-/// </summary>
-public sealed record TableFormulaSyntax343(string Expression, TableFormulaReference343[] References,
-    TableCellRangeSpec[] Ranges, TableFormulaReference343[]? AggregateOnlyReferences = null);

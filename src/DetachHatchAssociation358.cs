@@ -1,4 +1,0 @@
-namespace NanoCADBridge;
-
-/// <summary>detach_hatch_association: the associative hatches keep their loops and stop following their boundary curves.</summary>
-internal sealed class DetachHatchAssociation358 : EditSpec;

@@ -1,7 +1,0 @@
-using NanoCAD.Contracts;
-
-namespace NanoCADBridge;
-
-/// <summary>The receipt of a dimension association edit: the modify_entities receipt with the association changes.</summary>
-internal sealed record DimensionAssociationOutput385(string operation_id, string status, bool replayed, EntityRef[] modified, EntityRef[] erased,
-    EntityRef[] created, CopyMapping[] copies, string undo_history, DimensionAssociationChange385[] association_changes);

@@ -1,7 +1,0 @@
-namespace NanoCADBridge;
-
-/// <summary>hatch_boundary: replaces the hatch's loops with one loop per closed curve, the first the outer one.</summary>
-internal sealed class HatchBoundaryEdit349 : EditSpec
-{
-    public string[] BoundaryHandles { get; init; } = [];
-}

@@ -1,8 +1,0 @@
-using NanoCAD.Contracts;
-
-namespace NanoCADBridge;
-
-/// <summary>The receipt of set_sketch_constraint_parameter, shaped as ModifiedEntities with the control changes.</summary>
-internal sealed record ModelSketchConstraintParameterOutput379(string operation_id, string status, bool replayed,
-    EntityRef[] modified, EntityRef[] erased, EntityRef[] created, CopyMapping[] copies, string undo_history,
-    ModelSketchConstraintParameterChange379[] sketch_constraint_parameter_changes);

@@ -1,6 +1,0 @@
-using NanoCAD.Contracts;
-
-namespace NanoCADBridge;
-
-/// <summary>A sketch an edit showed or hid.</summary>
-internal sealed record ModelSketchVisibilityChange436(int index, EntityRef body, string sketch_id, bool visible);

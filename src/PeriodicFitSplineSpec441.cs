@@ -1,8 +1,0 @@
-namespace NanoCADBridge;
-
-/// <summary>A closed, periodic spline fitted through points in the plane.</summary>
-internal sealed class PeriodicFitSplineSpec441 : EntitySpec
-{
-    public required Point2[] FitPoints { get; init; }
-    public int Degree { get; init; } = 3;
-}

@@ -1,9 +1,0 @@
-using NanoCAD.Contracts;
-
-namespace NanoCADBridge;
-
-/// <summary>A point entity; Position's Z lifts it off its plane.</summary>
-internal sealed class PointSpec408 : EntitySpec
-{
-    public required Point3 Position { get; init; }
-}

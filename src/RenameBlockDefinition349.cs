@@ -1,8 +1,0 @@
-namespace NanoCADBridge;
-
-/// <summary>rename_block_definition: gives a block definition a new name; its references follow it.</summary>
-internal sealed class RenameBlockDefinition349 : StructureEdit
-{
-    public string Block { get; init; } = "";
-    public string NewName { get; init; } = "";
-}

@@ -1,6 +1,0 @@
-using NanoCAD.Contracts;
-
-namespace NanoCADBridge;
-
-/// <summary>The copies a repetition made of a source.</summary>
-internal sealed record RepetitionResult407(int index, EntityRef source, EntityRef[] copies);

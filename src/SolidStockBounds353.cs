@@ -1,4 +1,0 @@
-namespace NanoCADBridge;
-
-/// <summary>A body's axis-aligned bounds in WCS.</summary>
-internal sealed record SolidStockBounds353(double[] min, double[] max);
