@@ -88,8 +88,8 @@ namespace NanoCADBridge
             // Erase, property, display and layer-setting edits alter no coordinate
             // value and are independent of drawing units. Every geometry or text
             // create/modify requires Millimeters so no size meaning is silently changed.
-            if ((args is not ModifyArguments modify ||
-                !modify.Operations.All(op => op is EraseSpec or PropertiesSpec
+            if ((args is not ModifyArguments modifySettings ||
+                !modifySettings.Operations.All(op => op is EraseSpec or PropertiesSpec
                 or ModelSketchVisibilitySpec)) &&
                 (args is not StructureWriteArguments structureSettings ||
                 !StructureWriteValidation.IsSettingsOnly(structureSettings.Operations)) &&
@@ -110,7 +110,7 @@ namespace NanoCADBridge
                 else
                     Resolve(create, doc.Database, tr, cancel);
             }
-            else if (args is ModifyArguments modify2)
+            else if (args is ModifyArguments modify)
             {
                 // Modify requests go to the first writer whose Handles accepts them, so the order
                 // of this chain decides ownership when more than one could match.
@@ -119,92 +119,92 @@ namespace NanoCADBridge
                 // non-null callback get a no-op when cancel is null. Table-formula requests are
                 // expanded and then checked by CadModifier, and anything unmatched falls to
                 // CadModifier.Resolve.
-                if (ModelBodyEraseWriter.Handles(modify2, state, tr))
-                    ModelBodyEraseWriter.Preflight(modify2, state, tr, cancel);
-                else if (CadTextFormat.Handles(modify2))
-                    CadTextFormat.Preflight(modify2, state, tr, cancel);
-                else if (CadAssociativeArray.Handles(modify2)) CadAssociativeArray.Preflight(
-                modify2, state, tr, cancel);
-                else if (CadDrawOrder.Handles(modify2)) CadDrawOrder.Preflight(modify2, state, tr, cancel);
-                else if (CadSolidImprintEditor.Handles(modify2)) CadSolidImprintEditor.Preflight(
-                modify2, state, tr, cancel);
-                else if (CadNativeExplode.Handles(modify2)) CadNativeExplode.Preflight(
-                modify2, state, tr, cancel);
-                else if (DrawingProfileWriter.Handles(modify2)) DrawingProfileWriter.Preflight(
-                modify2, state, tr, cancel ?? (() => { }));
-                else if (DrawingCircleWriter.Handles(modify2)) DrawingCircleWriter.Preflight(
-                modify2, state, tr, cancel);
-                else if (ModelPlacementWriter.Handles(modify2)) ModelPlacementWriter.Preflight(
-                modify2, state, tr, cancel);
-                else if (ModelRevolutionWriter.Handles(modify2)) ModelRevolutionWriter.Preflight(
-                modify2, state, tr, cancel);
-                else if (ModelFeatureWriter.Handles(modify2)) ModelFeatureWriter.Preflight(
-                modify2, state, tr, cancel);
-                else if (ModelSketchVisibilityWriter.Handles(modify2))
-                    ModelSketchVisibilityWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelSketchLifecycleWriter.Handles(modify2))
-                    ModelSketchLifecycleWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelProfileLifecycleWriter.Handles(modify2))
-                    ModelProfileLifecycleWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelFeatureReorderWriter.Handles(modify2))
-                    ModelFeatureReorderWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelFeatureDeletionWriter.Handles(modify2))
-                    ModelFeatureDeletionWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelSketchConstraintParameterWriter.Handles(modify2))
-                    ModelSketchConstraintParameterWriter.Preflight(modify2, state, tr, cancel);
-                else if (NativeSketchConstraintRemoval.Handles(modify2))
-                    NativeSketchConstraintRemoval.Preflight(modify2, state, tr, cancel);
-                else if (ModelExtrusionExtentsWriter.Handles(modify2))
-                    ModelExtrusionExtentsWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelProfileElementsWriter.Handles(modify2))
-                    ModelProfileElementsWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelProfileRegionsWriter.Handles(modify2))
-                    ModelProfileRegionsWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelDatumPlaneRevisionWriter.Handles(modify2))
-                    ModelDatumPlaneRevisionWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelFaceDatumPlaneWriter.Handles(modify2))
-                    ModelFaceDatumPlaneWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelDatumPlaneWriter.Handles(modify2))
-                    ModelDatumPlaneWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelProfileRebindWriter.Handles(modify2))
-                    ModelProfileRebindWriter.Preflight(modify2, state, tr, cancel);
-                else if (CadHatchFillWriter.Handles(modify2))
-                    CadHatchFillWriter.Preflight(modify2, state, tr, cancel);
-                else if (CadDimensionAssociationWriter.Handles(modify2))
-                    CadDimensionAssociationWriter.Preflight(modify2, state, tr, cancel);
-                else if (CadHatchAssociationWriter.Handles(modify2))
-                    CadHatchAssociationWriter.Preflight(modify2, state, tr, cancel);
-                else if (CadHatchBoundaryWriter.Handles(modify2))
-                    CadHatchBoundaryWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelFeatureRevolutionWriter.Handles(modify2))
-                    ModelFeatureRevolutionWriter.Preflight(modify2, state, tr, cancel ?? (() => { }));
-                else if (ModelSketchSupportWriter.Handles(modify2))
-                    ModelSketchSupportWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelManufacturingWriter.Handles(modify2)) ModelManufacturingWriter.Preflight(
-                modify2, state, tr, cancel);
-                else if (ModelPatternWriter.Handles(modify2)) ModelPatternWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelPatternElementWriter.Handles(modify2)) ModelPatternElementWriter.Preflight(
-                modify2, state, tr, cancel);
-                else if (ModelShellWriter.Handles(modify2)) ModelShellWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelShellThicknessWriter.Handles(modify2)) ModelShellThicknessWriter.Preflight(
-                modify2, state, tr, cancel);
-                else if (ModelRebuildWriter.Handles(modify2)) ModelRebuildWriter.Preflight(
-                modify2, state, tr, cancel);
-                else if (ModelFeatureSuppressionWriter.Handles(modify2))
-                    ModelFeatureSuppressionWriter.Preflight(modify2, state, tr, cancel);
-                else if (ModelEdgeFeatureWriter.Handles(modify2)) ModelEdgeFeatureWriter.Preflight(
-                modify2, state, tr, cancel);
-                else if (ModelSketchWriter.Handles(modify2)) ModelSketchWriter.Preflight(modify2, state, tr, cancel);
-                else if (SketchConstraintWriter.Handles(modify2)) SketchConstraintWriter.Preflight(
-                modify2, state, tr, cancel);
-                else if (ModelUserVariableWriter.Handles(modify2)) ModelUserVariableWriter.Preflight(
-                modify2, state, tr, cancel);
-                else if (ModelParameterNameWriter.Handles(modify2)) ModelParameterNameWriter.Preflight(
-                modify2, state, tr, cancel);
-                else if (CadTableFormulaRange.Handles(modify2))
-                    CadModifier.Resolve(CadTableFormulaRange.Expand(modify2, state, tr,
+                if (ModelBodyEraseWriter.Handles(modify, state, tr))
+                    ModelBodyEraseWriter.Preflight(modify, state, tr, cancel);
+                else if (CadTextFormat.Handles(modify))
+                    CadTextFormat.Preflight(modify, state, tr, cancel);
+                else if (CadAssociativeArray.Handles(modify)) CadAssociativeArray.Preflight(
+                modify, state, tr, cancel);
+                else if (CadDrawOrder.Handles(modify)) CadDrawOrder.Preflight(modify, state, tr, cancel);
+                else if (CadSolidImprintEditor.Handles(modify)) CadSolidImprintEditor.Preflight(
+                modify, state, tr, cancel);
+                else if (CadNativeExplode.Handles(modify)) CadNativeExplode.Preflight(
+                modify, state, tr, cancel);
+                else if (DrawingProfileWriter.Handles(modify)) DrawingProfileWriter.Preflight(
+                modify, state, tr, cancel ?? (() => { }));
+                else if (DrawingCircleWriter.Handles(modify)) DrawingCircleWriter.Preflight(
+                modify, state, tr, cancel);
+                else if (ModelPlacementWriter.Handles(modify)) ModelPlacementWriter.Preflight(
+                modify, state, tr, cancel);
+                else if (ModelRevolutionWriter.Handles(modify)) ModelRevolutionWriter.Preflight(
+                modify, state, tr, cancel);
+                else if (ModelFeatureWriter.Handles(modify)) ModelFeatureWriter.Preflight(
+                modify, state, tr, cancel);
+                else if (ModelSketchVisibilityWriter.Handles(modify))
+                    ModelSketchVisibilityWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelSketchLifecycleWriter.Handles(modify))
+                    ModelSketchLifecycleWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelProfileLifecycleWriter.Handles(modify))
+                    ModelProfileLifecycleWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelFeatureReorderWriter.Handles(modify))
+                    ModelFeatureReorderWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelFeatureDeletionWriter.Handles(modify))
+                    ModelFeatureDeletionWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelSketchConstraintParameterWriter.Handles(modify))
+                    ModelSketchConstraintParameterWriter.Preflight(modify, state, tr, cancel);
+                else if (NativeSketchConstraintRemoval.Handles(modify))
+                    NativeSketchConstraintRemoval.Preflight(modify, state, tr, cancel);
+                else if (ModelExtrusionExtentsWriter.Handles(modify))
+                    ModelExtrusionExtentsWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelProfileElementsWriter.Handles(modify))
+                    ModelProfileElementsWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelProfileRegionsWriter.Handles(modify))
+                    ModelProfileRegionsWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelDatumPlaneRevisionWriter.Handles(modify))
+                    ModelDatumPlaneRevisionWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelFaceDatumPlaneWriter.Handles(modify))
+                    ModelFaceDatumPlaneWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelDatumPlaneWriter.Handles(modify))
+                    ModelDatumPlaneWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelProfileRebindWriter.Handles(modify))
+                    ModelProfileRebindWriter.Preflight(modify, state, tr, cancel);
+                else if (CadHatchFillWriter.Handles(modify))
+                    CadHatchFillWriter.Preflight(modify, state, tr, cancel);
+                else if (CadDimensionAssociationWriter.Handles(modify))
+                    CadDimensionAssociationWriter.Preflight(modify, state, tr, cancel);
+                else if (CadHatchAssociationWriter.Handles(modify))
+                    CadHatchAssociationWriter.Preflight(modify, state, tr, cancel);
+                else if (CadHatchBoundaryWriter.Handles(modify))
+                    CadHatchBoundaryWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelFeatureRevolutionWriter.Handles(modify))
+                    ModelFeatureRevolutionWriter.Preflight(modify, state, tr, cancel ?? (() => { }));
+                else if (ModelSketchSupportWriter.Handles(modify))
+                    ModelSketchSupportWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelManufacturingWriter.Handles(modify)) ModelManufacturingWriter.Preflight(
+                modify, state, tr, cancel);
+                else if (ModelPatternWriter.Handles(modify)) ModelPatternWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelPatternElementWriter.Handles(modify)) ModelPatternElementWriter.Preflight(
+                modify, state, tr, cancel);
+                else if (ModelShellWriter.Handles(modify)) ModelShellWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelShellThicknessWriter.Handles(modify)) ModelShellThicknessWriter.Preflight(
+                modify, state, tr, cancel);
+                else if (ModelRebuildWriter.Handles(modify)) ModelRebuildWriter.Preflight(
+                modify, state, tr, cancel);
+                else if (ModelFeatureSuppressionWriter.Handles(modify))
+                    ModelFeatureSuppressionWriter.Preflight(modify, state, tr, cancel);
+                else if (ModelEdgeFeatureWriter.Handles(modify)) ModelEdgeFeatureWriter.Preflight(
+                modify, state, tr, cancel);
+                else if (ModelSketchWriter.Handles(modify)) ModelSketchWriter.Preflight(modify, state, tr, cancel);
+                else if (SketchConstraintWriter.Handles(modify)) SketchConstraintWriter.Preflight(
+                modify, state, tr, cancel);
+                else if (ModelUserVariableWriter.Handles(modify)) ModelUserVariableWriter.Preflight(
+                modify, state, tr, cancel);
+                else if (ModelParameterNameWriter.Handles(modify)) ModelParameterNameWriter.Preflight(
+                modify, state, tr, cancel);
+                else if (CadTableFormulaRange.Handles(modify))
+                    CadModifier.Resolve(CadTableFormulaRange.Expand(modify, state, tr,
                         cancel ?? (() => { })), doc.Database, tr, cancel ?? (() => { }));
-                else CadModifier.Resolve(modify2, doc.Database, tr, cancel ?? (() => { }));
+                else CadModifier.Resolve(modify, doc.Database, tr, cancel ?? (() => { }));
             }
             else if (args is StructureWriteArguments structure)
             {
