@@ -6,7 +6,7 @@ using static NanoCADBridge.Tests.Model;
 
 namespace NanoCADBridge.Tests;
 
-/// <summary>Issue 9: the model feature writers through modify_entities, each read back with inspect_model_history and refusing one mistake.</summary>
+/// <summary>The model feature writers through modify_entities, each read back with inspect_model_history and refusing one mistake.</summary>
 public sealed class ModelFeatureWriterTests : IDisposable
 {
     readonly Model _m = new();

@@ -4,7 +4,7 @@ using static NanoCADBridge.Tests.Model;
 
 namespace NanoCADBridge.Tests;
 
-/// <summary>Issue 10: sketches, profiles, datum planes, constraints and parameters through the dispatch, each read back and refusing one mistake.</summary>
+/// <summary>Sketches, profiles, datum planes, constraints and parameters through the dispatch, each read back and refusing one mistake.</summary>
 public sealed class ModelSketchWriterTests : IDisposable
 {
     readonly Model _m = new();
