@@ -15,7 +15,6 @@ using Multicad.Geometry;
 using Multicad.Mc3D;
 using NanoCAD.Contracts;
 using NanoCAD.Ipc;
-using MObj=Multicad.McObject;
 using OM=Teigha.DatabaseServices.OpenMode;
 
 namespace NanoCADBridge;
@@ -497,7 +496,7 @@ internal static class SectionViewWriter
             // stopped again later.
             var active = tracker; tracker = null;
             if (active is null) return;
-            try { active.Stop(); } finally { ((MObj)active).Dispose(); }
+            try { active.Stop(); } finally { active.Dispose(); }
         }
     }
 }
