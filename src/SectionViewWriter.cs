@@ -48,10 +48,10 @@ internal static class SectionViewWriter
         var blocks = (BlockTable)tx.GetObject(db.BlockTableId, OM.ForRead);
         SectionViewState.Need(state.Document.IsNamedDrawing && db.CurrentSpaceId == blocks[BlockTableRecord.ModelSpace],
             "Named Model Space drawing required.", "OUT_OF_SCOPE");
-        var ctx = (LayerTableRecord)tx.GetObject(db.Clayer, OM.ForRead);
+        var current = (LayerTableRecord)tx.GetObject(db.Clayer, OM.ForRead);
         // The current layer must be literally "0" and usable, because Verify later requires the
         // new Section to sit on whatever layer was current before the edit.
-        SectionViewState.Need(ctx.Name == "0" && !ctx.IsLocked && !ctx.IsFrozen && !ctx.IsOff && !ctx.IsDependent,
+        SectionViewState.Need(current.Name == "0" && !current.IsLocked && !current.IsFrozen && !current.IsOff && !current.IsDependent,
             "Current layer0 must be available.", "LAYER_UNAVAILABLE");
         var layers = (LayerTable)tx.GetObject(db.LayerTableId, OM.ForRead);
         // This method never creates VIEWS. It only rejects the request when the layer is missing
