@@ -362,7 +362,7 @@ internal static partial class PaperDrawingViewWriter {
                 job.CheckCancellation();
                 adapter = "native_owned_inner_state_adapter_unavailable; refresh get_drawing_views before lifecycle edits";
             }
-            changes.Add(new StructureChange(0, ((StructureEdit)spec).Operation, reference, "drawing_view",
+            changes.Add(new StructureChange(0, spec.Operation, reference, "drawing_view",
                 native.Name, true, null));
             creations.Add(new PaperDrawingViewCreation(reference,
                 new EntityRef(args.BridgeId, args.DocumentId, spec.LayoutHandle),
