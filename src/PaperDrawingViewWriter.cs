@@ -341,7 +341,7 @@ internal static partial class PaperDrawingViewWriter {
             DrawingViewSources.Exact(observed, scope.Sources, job.CheckCancellation);
             var refs = CadDrawingViewLifecycleState.SourceRefs(scope.Sources, state.Document.Database, tx,
                 args.BridgeId, args.DocumentId, job.CheckCancellation);
-            PaperDrawingViewScope.Need(refs.Item1 is not null,
+            PaperDrawingViewScope.Need(refs.Refs is not null,
                 "New native Paper sources cannot resolve to current Model references.",
                 "SOURCE_SCOPE_MISMATCH");
             var reference = new EntityRef(args.BridgeId, args.DocumentId, CadDrawingViewLifecycleState.Handle(current!.Entity));
@@ -366,7 +366,7 @@ internal static partial class PaperDrawingViewWriter {
                 native.Name, true, null));
             creations.Add(new PaperDrawingViewCreation(reference,
                 new EntityRef(args.BridgeId, args.DocumentId, spec.LayoutHandle),
-                scope.Sheet.ID.ToString(), token, adapter, refs.Item1!,
+                scope.Sheet.ID.ToString(), token, adapter, refs.Refs!,
                 observed.top_source_ids, CadDrawingViewEditState.Id(native.ParentViewID),
                 native.RootViewID.ToString(), CadDrawingViewEditState.Ids(native.ChildViews, "Created view children")!,
                 Geometry(native, job.CheckCancellation)));
