@@ -320,7 +320,7 @@ internal static class CadDrawingViewEditWriter
         {
             // If the commit was already recorded and a later step such as the checkpoint log
             // failed, the committed result stands.
-            var own = job.CommittedResult; if (own is not null) return own;
+            var committed = job.CommittedResult; if (committed is not null) return committed;
             Exception? stopFailure = null;
             // A failure while stopping the undo point is kept only as a type name, so the original
             // cause is still the one reported.

@@ -277,8 +277,8 @@ internal static class CadSectionCutWriter
         }
         catch(Exception ex)
         {
-            var frozen=job.CommittedResult;
-            if(frozen is not null)return frozen;
+            var committed=job.CommittedResult;
+            if(committed is not null)return committed;
             Exception? closeError=null;
             // A failure to close the tracker also makes the outcome unknown, even if editing never
             // started.
