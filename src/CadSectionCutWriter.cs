@@ -254,20 +254,20 @@ internal static class CadSectionCutWriter
             Trace("native_update_returned");
             // Later readings use admission false and are verified against the original plan, not
             // against each other.
-            var inside=Current(false);
-            CadSectionCutState.Verify(plan,inside,job.CheckCancellation);
-            var projectionUnknown=Geometry(inside,job.CheckCancellation);
+            var after=Current(false);
+            CadSectionCutState.Verify(plan,after,job.CheckCancellation);
+            var projectionUnknown=Geometry(after,job.CheckCancellation);
             Trace("cut_and_links_verified");
             // Commit begins before the undo point closes, and the state is verified again
             // afterwards, so the receipt describes the state left after tracking ends.
             job.BeginCommit();
             Close();
-            inside=Current(false);
-            CadSectionCutState.Verify(plan,inside,job.CheckCancellation);
+            after=Current(false);
+            CadSectionCutState.Verify(plan,after,job.CheckCancellation);
             using var committing=state.Document.Database.TransactionManager.StartTransaction();
             // The receipt comes from the post-edit reading, with the projection flag measured
             // before commit.
-            var result=Outcome(inside,args,job,context,committing,job.CheckCancellation,projectionUnknown);
+            var result=Outcome(after,args,job,context,committing,job.CheckCancellation,projectionUnknown);
             Bytes(result,job.CheckCancellation);
             // Once the commit is recorded, a later exception returns this recorded result instead
             // of an error.
