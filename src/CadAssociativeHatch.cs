@@ -46,7 +46,7 @@ var first=slots[0].Select(id=>(Entity)tr.GetObject(id,OpenMode.ForRead)).ToArray
 // The elevation is the first curve's start point expressed in plane coordinates. For example, with
 // a Z-axis normal, a start at (3,4,7) gives an elevation of 7. The measuring hatch is
 // non-associative and is disposed without being added to the database.
-var start=((Curve)first[0]).StartPoint;var wtp=Matrix3d.WorldToPlane(normal);double elevation=start.TransformBy(wtp).Z;using(var measure=new Hatch(){Normal=normal,Elevation=elevation,Associative=false}){
+var start=((Curve)first[0]).StartPoint;double elevation=start.TransformBy(Matrix3d.WorldToPlane(normal)).Z;using(var measure=new Hatch(){Normal=normal,Elevation=elevation,Associative=false}){
 var geometry=CadHatchAssociationTopology.Validate(slots.Select(g=>g.Select(id=>(Entity)tr.GetObject(id,OpenMode.ForRead)).ToArray()).ToArray(),measure,checkCancel);
 // This confirms that topology validation left every source exactly as it was snapshotted.
 foreach(var item in sources){checkCancel();var after=CadHatchEditingReader.CaptureBoundary((Entity)tr.GetObject(item.Id,OpenMode.ForRead),tr,checkCancel);Need(BlockMoveGeometry.SameProperties(item.Before,after),"Native topology preparation changed a retained boundary source.","NATIVE_HATCH_SOURCE_CHANGED");}
@@ -75,9 +75,9 @@ for(int i=0;i<boundary.Groups.Length;i++){
  checkCancel();
  // Group 0 becomes the external loop, and every later group becomes a default loop.
  using(var ids=new ObjectIdCollection(boundary.Groups[i])){hatch.AppendLoop(i==0?HatchLoopTypes.External:HatchLoopTypes.Default,ids);}}
-foreach(var source in boundary.Sources){checkCancel();var entity=(Entity)tr.GetObject(source.Id,OpenMode.ForWrite);using(var reactors=entity.GetPersistentReactorIds()){int hasHatch=reactors.Cast<ObjectId>().Count(id=>id==hatch.ObjectId);
+foreach(var source in boundary.Sources){checkCancel();var entity=(Entity)tr.GetObject(source.Id,OpenMode.ForWrite);using(var reactors=entity.GetPersistentReactorIds()){int links=reactors.Cast<ObjectId>().Count(id=>id==hatch.ObjectId);
 // Two or more existing links fail, none adds one link, and exactly one is left as it is.
-Need(hasHatch<=1,"Native Hatch supplied duplicate source reverse links.","NATIVE_HATCH_MISMATCH");if(hasHatch==0)entity.AddPersistentReactor(hatch.ObjectId);}}
+Need(links<=1,"Native Hatch supplied duplicate source reverse links.","NATIVE_HATCH_MISMATCH");if(links==0)entity.AddPersistentReactor(hatch.ObjectId);}}
 // The evaluated hatch is checked against the geometry that Resolve captured.
 checkCancel();hatch.EvaluateHatch(true);checkCancel();CadHatchAssociationGeometry.Verify(hatch,boundary.Geometry,checkCancel);
 // Each requested setting is re-read after evaluation. The normal must match exactly, the origin is
