@@ -105,7 +105,7 @@ internal static class CadDimensionAssociationWriter {
  private static Result Outcome(ModifyArguments args,Binding[] bindings,CadDimensionAssociation.Snapshot[] after,WriteJob job,ReadContext context){
   // Refs follow binding order, so refs[index] pairs with after[index]. The after array must
   // therefore be in the same order as bindings.
-  var refs=bindings.Select(binding=>new EntityRef(args.BridgeId,args.DocumentId,((DimensionAssociationEdit)binding.Edit).Handles.Single())).ToArray();
+  var refs=bindings.Select(binding=>new EntityRef(args.BridgeId,args.DocumentId,binding.Edit.Handles.Single())).ToArray();
   // Each change reports the operation's original index and the new token for the next request. It
   // also gives the association id and each distinct source id once.
   var changes=bindings.Select((binding,index)=>new DimensionAssociationChange(binding.Index,refs[index],after[index].Token,CadDimensionAssociation.Id(after[index].Association),after[index].Points.Select(point=>CadDimensionAssociation.Id(point.Source)).Distinct().ToArray(),["NATIVE_DIMENSION_ASSOCIATION: Native source ObjectIds and object-snap references are retained, rather than replacing measured geometry with coordinates. Native updates can reflow generated dimension graphics/text. Resident native manager anchors and readable owned data are observed; private manager internals are not completely inventoried. Recovery/Undo is not guaranteed; refresh the association token and inspect the result. Pending/unknown never means success or rollback."])).ToArray();
