@@ -102,7 +102,7 @@ internal static class CadTableTopologyEditor {
         List<Formula> formulas = new();
         // Each planned piece, starting with the snapshot and metadata, is added to this budget as
         // it is produced.
-        ModelInventoryBudget final = new(cancel); final.Add(new { before, metadata });
+        ModelInventoryBudget budget = new(cancel); budget.Add(new { before, metadata });
         // Maps each final coordinate to the cell and content that will occupy it; inserted cells
         // have a null cell.
         Dictionary<NanoCAD.Contracts.TableFormulaReference, (CadTableEditingReader.CellValue?
@@ -140,7 +140,7 @@ internal static class CadTableTopologyEditor {
             // when all of a formula's references lie before the edited index.
             Formula item = new(retained, value, mapped.row.Value, mapped.column.Value, formulaText,
                 replaced ? "replaced" : formulaText == value.formula ? "preserved" : "remapped");
-            final.Add(item); formulas.Add(item);
+            budget.Add(item); formulas.Add(item);
         }
         // A replacement still left here matched no retained formula cell, such as a deleted, empty
         // or literal cell, and the request is rejected.
@@ -162,7 +162,7 @@ internal static class CadTableTopologyEditor {
                 after.Add(address, (null, new("String", "Unitless",
                     NanoCAD.Contracts.Wire.Element(edit.Values[a][b]), null!, 0, 0, 1, false,
                     null!, null!, "Value", null, null)));
-                final.Add(address);
+                budget.Add(address);
             }
         }
         // Final coordinates of every planned formula, used both as graph roots and to tell formula
@@ -199,7 +199,7 @@ internal static class CadTableTopologyEditor {
             {
                 graph.Add(address, Array.Empty<NanoCAD.Contracts.TableFormulaReference>());
                 ordinary.Add(address, target.Value);
-                final.Add(address);
+                budget.Add(address);
                 continue;
             }
             // The planned text is parsed, then expanded against the final row and column counts.
@@ -218,7 +218,7 @@ internal static class CadTableTopologyEditor {
                 if (!aggregateReferences.Contains(reference)) aggregation.Add(reference);
                 work.Push(reference);
             }
-            graph.Add(address, syntax.References); final.Add(new { key = address, syntax.References });
+            graph.Add(address, syntax.References); budget.Add(new { key = address, syntax.References });
         }
         foreach (var pair in ordinary)
         {
