@@ -91,7 +91,7 @@ internal static class CadTableTopologyEditor {
         bool insert = edit.Operation.StartsWith("insert_", StringComparison.Ordinal);
         // Final size example: 10 rows with a row delete of count 3 give FinalRows 7, and
         // FinalColumns stays unchanged.
-        int index = edit.Index!.Value, count = edit.Count!.Value; Plan geometry = new(before,
+        int index = edit.Index!.Value, count = edit.Count!.Value; Plan plan = new(before,
             metadata, rows, insert, index, count, before.Rows + (rows ? insert ? count : -count : 0),
             before.Columns + (!rows ? insert ? count : -count : 0), Array.Empty<Formula>());
         // Keyed by original, pre-edit coordinates, and ToDictionary throws on two replacements for
@@ -110,7 +110,7 @@ internal static class CadTableTopologyEditor {
         foreach (var retained in before.Cells)
         {
             cancel();
-            var mapped = MapCell(retained, geometry);
+            var mapped = MapCell(retained, plan);
             if (mapped.row is null || mapped.column is null) continue;
             // Values is row-major with before.Columns entries per row.
             var value = before.Values[retained.row * before.Columns + retained.column];
@@ -206,7 +206,7 @@ internal static class CadTableTopologyEditor {
             NanoCAD.Contracts.TableFormulaSyntax syntax =
                 NanoCAD.Contracts.NativeTableFormula.Expand(
                     NanoCAD.Contracts.NativeTableFormula.Inspect(formula.Planned,
-                        cancel), geometry.FinalRows, geometry.FinalColumns, cancel);
+                        cancel), plan.FinalRows, plan.FinalColumns, cancel);
             // References listed as aggregate-only are set aside. Every other reference goes into
             // the aggregation set, whose members must be numeric below.
             HashSet<NanoCAD.Contracts.TableFormulaReference> aggregateReferences =
@@ -237,7 +237,7 @@ internal static class CadTableTopologyEditor {
         }
         // Cycle check over the same graph, rooted at the planned formulas.
         NanoCAD.Contracts.NativeTableFormula.RequireAcyclic(graph, planned.Keys, cancel);
-        geometry = geometry with { Formulas = formulas.ToArray() };
+        plan = plan with { Formulas = formulas.ToArray() };
         // Estimates the final receipt before writing, giving each formula entry double.MinValue as
         // its value and a 192-character reason. The whole must serialize to at most 212992 bytes;
         // otherwise the edit stops before any native change.
@@ -252,7 +252,7 @@ internal static class CadTableTopologyEditor {
         }, NanoCAD.Contracts.Wire.Json).Length <= 212992,
             "The complete formula-remapping receipt exceeds actual transport bytes; no native " +
             "structural write occurred.", "RESPONSE_LIMIT_EXCEEDED");
-        return geometry;
+        return plan;
     }
     /// <summary>
     /// Runs the full planning and validation and discards the plan, so a request can be checked
