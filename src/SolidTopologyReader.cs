@@ -146,7 +146,7 @@ internal static class SolidTopologyReader
                 if (plane)
                     foreach (var loop in face.Loops)
                     {
-                        using var _closed = loop;
+                        using var _loop = loop;
                         stop();
                         foreach (Teigha.BoundaryRepresentation.Edge edgeUse in loop.Edges)
                         {
