@@ -67,7 +67,7 @@ hatch.Normal=boundary.Normal;hatch.Elevation=boundary.Elevation;checkCancel();ha
 // Near allows an error of 1e-10 plus 1e-12 of the larger magnitude. For example, 1000 against
 // 1000.0000000005 differs by 5e-10, which is within the limit of 1.1e-9. Non-finite values never
 // match.
-bool solid=boundary.Spec.PatternName.Equals("SOLID",StringComparison.OrdinalIgnoreCase);if(!solid){hatch.PatternScale=boundary.Spec.PatternScale;hatch.PatternAngle=boundary.Spec.PatternAngle;hatch.PatternDouble=false;}var o=boundary.Spec.OriginOcs;if(o!=null)hatch.Origin=new Point2d(o.X,o.Y);bool Near(double r,double at)=>double.IsFinite(r)&&double.IsFinite(at)&&Math.Abs(r-at)<=1e-10+Math.Max(Math.Abs(r),Math.Abs(at))*1e-12;
+bool solid=boundary.Spec.PatternName.Equals("SOLID",StringComparison.OrdinalIgnoreCase);if(!solid){hatch.PatternScale=boundary.Spec.PatternScale;hatch.PatternAngle=boundary.Spec.PatternAngle;hatch.PatternDouble=false;}var o=boundary.Spec.OriginOcs;if(o!=null)hatch.Origin=new Point2d(o.X,o.Y);bool Near(double actual,double wanted)=>double.IsFinite(actual)&&double.IsFinite(wanted)&&Math.Abs(actual-wanted)<=1e-10+Math.Max(Math.Abs(actual),Math.Abs(wanted))*1e-12;
 // Style matching is case-sensitive, and any value other than "normal" or "outer", including null,
 // becomes IgnoreIslands.
 hatch.HatchStyle=boundary.Spec.HatchStyle switch{"normal"=>HatchStyle.Normal,"outer"=>HatchStyle.Outer,_=>HatchStyle.IgnoreIslands};hatch.Associative=true;
