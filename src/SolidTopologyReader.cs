@@ -115,7 +115,7 @@ internal static class SolidTopologyReader
                 using var curve = edge.Curve;
                 // Circle data is filled only when the copied curve is a Circle; every other curve
                 // type gets null.
-                var circle = (transient as Circle) is { } rim
+                var circle = transient is Circle rim
                     ? new ModelEdgeReader.CircleGeometry(new[] { rim.Center.X, rim.Center.Y, rim.Center.Z },
                         new[] { rim.Normal.X, rim.Normal.Y, rim.Normal.Z }, rim.Radius)
                     : null;
