@@ -91,7 +91,7 @@ internal static class CadTableTopologyEditor {
         bool insert = edit.Operation.StartsWith("insert_", StringComparison.Ordinal);
         // Final size example: 10 rows with a row delete of count 3 give FinalRows 7, and
         // FinalColumns stays unchanged.
-        int index = edit.Index!.Value, count = edit.Count!.Value; Plan geometry = new(before,
+        int index = edit.Index!.Value, count = edit.Count!.Value; Plan plan = new(before,
             metadata, rows, insert, index, count, before.Rows + (rows ? insert ? count : -count : 0),
             before.Columns + (!rows ? insert ? count : -count : 0), Array.Empty<Formula>());
         // Keyed by original, pre-edit coordinates, and ToDictionary throws on two replacements for
@@ -102,7 +102,7 @@ internal static class CadTableTopologyEditor {
         List<Formula> formulas = new();
         // Each planned piece, starting with the snapshot and metadata, is added to this budget as
         // it is produced.
-        ModelInventoryBudget final = new(cancel); final.Add(new { before, metadata });
+        ModelInventoryBudget budget = new(cancel); budget.Add(new { before, metadata });
         // Maps each final coordinate to the cell and content that will occupy it; inserted cells
         // have a null cell.
         Dictionary<NanoCAD.Contracts.TableFormulaReference, (CadTableEditingReader.CellValue?
@@ -110,7 +110,7 @@ internal static class CadTableTopologyEditor {
         foreach (var retained in before.Cells)
         {
             cancel();
-            var mapped = MapCell(retained, geometry);
+            var mapped = MapCell(retained, plan);
             if (mapped.row is null || mapped.column is null) continue;
             // Values is row-major with before.Columns entries per row.
             var value = before.Values[retained.row * before.Columns + retained.column];
@@ -140,7 +140,7 @@ internal static class CadTableTopologyEditor {
             // when all of a formula's references lie before the edited index.
             Formula item = new(retained, value, mapped.row.Value, mapped.column.Value, formulaText,
                 replaced ? "replaced" : formulaText == value.formula ? "preserved" : "remapped");
-            final.Add(item); formulas.Add(item);
+            budget.Add(item); formulas.Add(item);
         }
         // A replacement still left here matched no retained formula cell, such as a deleted, empty
         // or literal cell, and the request is rejected.
@@ -162,7 +162,7 @@ internal static class CadTableTopologyEditor {
                 after.Add(address, (null, new("String", "Unitless",
                     NanoCAD.Contracts.Wire.Element(edit.Values[a][b]), null!, 0, 0, 1, false,
                     null!, null!, "Value", null, null)));
-                final.Add(address);
+                budget.Add(address);
             }
         }
         // Final coordinates of every planned formula, used both as graph roots and to tell formula
@@ -199,14 +199,14 @@ internal static class CadTableTopologyEditor {
             {
                 graph.Add(address, Array.Empty<NanoCAD.Contracts.TableFormulaReference>());
                 ordinary.Add(address, target.Value);
-                final.Add(address);
+                budget.Add(address);
                 continue;
             }
             // The planned text is parsed, then expanded against the final row and column counts.
             NanoCAD.Contracts.TableFormulaSyntax syntax =
                 NanoCAD.Contracts.NativeTableFormula.Expand(
                     NanoCAD.Contracts.NativeTableFormula.Inspect(formula.Planned,
-                        cancel), geometry.FinalRows, geometry.FinalColumns, cancel);
+                        cancel), plan.FinalRows, plan.FinalColumns, cancel);
             // References listed as aggregate-only are set aside. Every other reference goes into
             // the aggregation set, whose members must be numeric below.
             HashSet<NanoCAD.Contracts.TableFormulaReference> aggregateReferences =
@@ -218,7 +218,7 @@ internal static class CadTableTopologyEditor {
                 if (!aggregateReferences.Contains(reference)) aggregation.Add(reference);
                 work.Push(reference);
             }
-            graph.Add(address, syntax.References); final.Add(new { key = address, syntax.References });
+            graph.Add(address, syntax.References); budget.Add(new { key = address, syntax.References });
         }
         foreach (var pair in ordinary)
         {
@@ -237,7 +237,7 @@ internal static class CadTableTopologyEditor {
         }
         // Cycle check over the same graph, rooted at the planned formulas.
         NanoCAD.Contracts.NativeTableFormula.RequireAcyclic(graph, planned.Keys, cancel);
-        geometry = geometry with { Formulas = formulas.ToArray() };
+        plan = plan with { Formulas = formulas.ToArray() };
         // Estimates the final receipt before writing, giving each formula entry double.MinValue as
         // its value and a 192-character reason. The whole must serialize to at most 212992 bytes;
         // otherwise the edit stops before any native change.
@@ -252,7 +252,7 @@ internal static class CadTableTopologyEditor {
         }, NanoCAD.Contracts.Wire.Json).Length <= 212992,
             "The complete formula-remapping receipt exceeds actual transport bytes; no native " +
             "structural write occurred.", "RESPONSE_LIMIT_EXCEEDED");
-        return geometry;
+        return plan;
     }
     /// <summary>
     /// Runs the full planning and validation and discards the plan, so a request can be checked
