@@ -330,8 +330,8 @@ namespace NanoCADBridge
                 // results are wrapped in one-element arrays. Execute reads element 0 for these
                 // kinds and for the transform, drill and finishing copies.
                 if (e is RegionSpec region) solidSources[i] = RegionCreator.Resolve(region, db, tr, model);
-                else if (e is CurveSplineSpec surface4)
-                    solidSources[i] = new[] { CadCurveSplineCreator.Resolve(surface4, db, tr, model, cancel) };
+                else if (e is CurveSplineSpec curveSpline)
+                    solidSources[i] = new[] { CadCurveSplineCreator.Resolve(curveSpline, db, tr, model, cancel) };
                 else if (e is ProfileSolidSpec profile)
                     solidSources[i] = new[] { ProfileSolidCreator.Resolve(profile, db, tr, model) };
                 else if (e is FaceProfileSolidSpec faceProfile) solidSources[i] =
@@ -933,9 +933,9 @@ namespace NanoCADBridge
                     // throws, the entities already built stay in created for the finally block.
                     for (int i = 0; i < c.Entities.Length; ++i) {
                         job.CheckCancellation();
-                        Entity e = c.Entities[i] is CurveSplineSpec surface4
+                        Entity e = c.Entities[i] is CurveSplineSpec curveSpline
                             ? CadCurveSplineCreator.Create(
-                                surface4, dep.SolidSources[i][0], state.Document.Database,
+                                curveSpline, dep.SolidSources[i][0], state.Document.Database,
                                 tr, dep.Model, job.CheckCancellation, documentation)
                             : c.Entities[i] is RegionSpec region
                                 ? RegionCreator.Create(region, dep.SolidSources[i], tr)
