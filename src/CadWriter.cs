@@ -629,13 +629,13 @@ namespace NanoCADBridge
                 // preflight, structure resolution and disposal of raster and block objects.
                 referenceDiagnostics = args is StructureWriteArguments reference &&
                     reference.Operations.Any(value => value is ExternalReferenceEdit);
-                if (referenceDiagnostics) VerifyPhase("reference_context_preflight_before");
+                if (referenceDiagnostics) LogPhase("reference_context_preflight_before");
                 // insideCommand true skips the busy-command test. bound makes the write fail
                 // unless the registry still holds the same state object the job was bound to.
                 // Preflight's own transaction is discarded before it returns.
                 var state = Preflight(args, true, bound, job.CheckCancellation);
                 structureReferenceContext = Context(state);
-                if (referenceDiagnostics) VerifyPhase("reference_context_preflight_returned");
+                if (referenceDiagnostics) LogPhase("reference_context_preflight_returned");
                 // Table-formula requests are expanded in a separate read transaction, which is
                 // closed before anything else opens. The expanded request replaces args, so every
                 // later test sees the expanded form.
@@ -1215,22 +1215,22 @@ namespace NanoCADBridge
                 }
                 else if (args is StructureWriteArguments structureWrite)
                 {
-                    if (referenceDiagnostics) VerifyPhase("reference_structure_resolve_before");
+                    if (referenceDiagnostics) LogPhase("reference_structure_resolve_before");
                     // Resolution warnings go straight into documentation. Preview may build
-                    // objects, which are collected in additions for disposal, and VerifyPhase is
+                    // objects, which are collected in additions for disposal, and LogPhase is
                     // passed down as the checkpoint logger.
                     var resolved = CadStructureWriter.Resolve(
                         structureWrite, state.Document.Database, tr, job.CheckCancellation, documentation.Add);
-                    if (referenceDiagnostics) VerifyPhase("reference_structure_resolve_returned");
+                    if (referenceDiagnostics) LogPhase("reference_structure_resolve_returned");
                     var structurePreview = CadStructureWriter.Preview(
                         structureWrite, resolved, tr, state.Document.Database,
-                        additions, job.CheckCancellation, VerifyPhase);
+                        additions, job.CheckCancellation, LogPhase);
                     job.CheckCancellation();
                     writeStarted = true;
                     _log.Write(job.Operation, job.OriginalRequestId, "structure_edit_begin", 0L, "write_open", job.OperationId);
                     payload = CadStructureWriter.Apply(
                         structureWrite, resolved, structurePreview, tr,
-                        state.Document.Database, job, VerifyPhase, documentation, additions);
+                        state.Document.Database, job, LogPhase, documentation, additions);
                     if (recoveryNotGuaranteed) payload =
                         ((ModifiedStructure)payload) with { undo_history = "not_guaranteed" };
                     // Each resolved group adds its own post-commit check. += appends to the
@@ -1303,10 +1303,10 @@ namespace NanoCADBridge
                 // commitAttempted is set before Commit, so an exception from Commit itself is
                 // judged as an attempted commit; RecordCommit runs only if Commit returned.
                 job.BeginCommit(); commitAttempted = true;
-                VerifyPhase("commit_begin");
+                LogPhase("commit_begin");
                 tr.Commit();
                 job.RecordCommit(pending);
-                VerifyPhase("commit_recorded");
+                LogPhase("commit_recorded");
             }
             catch (DomainException domainException)
             {
@@ -1339,7 +1339,7 @@ namespace NanoCADBridge
                 // checkpoint.
                 domain = new DomainError("TRANSACTION_FAILED", "nanoCAD rejected the write operation.",
                     false, new { api_status = ex.ErrorStatus.ToString() });
-                VerifyPhase($"native_failure_{ex.ErrorStatus}");
+                LogPhase($"native_failure_{ex.ErrorStatus}");
             }
             catch (Exception ex)
             { domain = new DomainError("API_EXCEPTION", "Unexpected write failure; see bridge diagnostics.",
@@ -1350,11 +1350,11 @@ namespace NanoCADBridge
                 // A transaction disposal failure is stored first, and after that only the first
                 // failure is kept. Each disposal is guarded, so one failure does not stop the
                 // rest.
-                if (domain is not null) VerifyPhase($"failure_{domain.code}");
-                VerifyPhase("transaction_dispose_begin");
-                try { tr?.Dispose(); VerifyPhase("transaction_disposed"); }
+                if (domain is not null) LogPhase($"failure_{domain.code}");
+                LogPhase("transaction_dispose_begin");
+                try { tr?.Dispose(); LogPhase("transaction_disposed"); }
                 catch (Exception cleanup) { cleanupFailure = cleanup;
-                    VerifyPhase($"transaction_dispose_failed_{CleanupCode(cleanup)}"); }
+                    LogPhase($"transaction_dispose_failed_{CleanupCode(cleanup)}"); }
                 foreach (var e in created) { try { e.Dispose(); } catch (Exception cleanup) { cleanupFailure ??= cleanup; } }
                 foreach (var e in additions) {
                     // Extra phases are logged only for reference edits, and only for objects whose
@@ -1367,19 +1367,19 @@ namespace NanoCADBridge
                             : e.GetType() == typeof(BlockReference)
                             ? "reference_owned_block_reference_dispose" : null
                         : null;
-                    try { if (phase is not null) VerifyPhase(phase + "_before");
-                        e.Dispose(); if (phase is not null) VerifyPhase(phase + "_returned"); }
+                    try { if (phase is not null) LogPhase(phase + "_before");
+                        e.Dispose(); if (phase is not null) LogPhase(phase + "_returned"); }
                     catch (Exception cleanup) { cleanupFailure ??= cleanup; }
                 }
                 // The final checkpoint names the first cleanup failure by native status or
                 // exception type.
-                VerifyPhase(cleanupFailure is null ? "cleanup_complete" : $"cleanup_failed_{CleanupCode(cleanupFailure)}");
+                LogPhase(cleanupFailure is null ? "cleanup_complete" : $"cleanup_failed_{CleanupCode(cleanupFailure)}");
             }
             // Native exceptions are named by ErrorStatus and any other exception by its type name.
             string CleanupCode(Exception error) => error is Teigha.Runtime.Exception nativeCleanup ? nativeCleanup.ErrorStatus.ToString() : error.GetType().Name;
             // Every checkpoint is logged as write_checkpoint with zero elapsed time and the phase
             // text as its state.
-            void VerifyPhase(string phase) => _log.Write(job.Operation, job.OriginalRequestId,
+            void LogPhase(string phase) => _log.Write(job.Operation, job.OriginalRequestId,
                 "write_checkpoint", 0L, phase, job.OperationId);
             // A committed result recorded on the job is returned even if an exception was caught
             // after recording, for example a failing checkpoint log after RecordCommit.
@@ -1400,7 +1400,7 @@ namespace NanoCADBridge
                     catch (Exception exception)
                     { finished.Remove("POST_COMMIT_VERIFICATION_PENDING: Commit is confirmed, but dependent geometry/readback requires transaction disposal. Inspect returned handles before relying on the result.");
                       finished.Add("POST_COMMIT_VERIFICATION_FAILED: Objects were committed, but their final state could not be verified. Do not create duplicates or assume rollback; inspect returned handles. " + (exception is DomainException pending ? pending.Error.code : exception.GetType().Name));
-                      VerifyPhase("post_commit_verification_failed"); }
+                      LogPhase("post_commit_verification_failed"); }
                 }
                 return committed with { warnings = finished.ToArray() };
             }
