@@ -8,7 +8,6 @@ using Teigha.Geometry;
 using AcadApp = HostMgd.ApplicationServices.Application;
 using DDoc = HostMgd.ApplicationServices.Document;
 using DG = Teigha.DatabaseServices;
-using TDoc = Teigha.Geometry;
 
 namespace NanoCADBridge;
 
@@ -32,7 +31,7 @@ internal static class CameraViewReader
             return new CameraObservation(null,"perspective_or_clipping_not_verified");
         DG.ObjectId id=doc.Editor.CurrentViewportObjectId;
         object sizeRaw=AcadApp.GetSystemVariable("SCREENSIZE");
-        if(sizeRaw is not TDoc.Point2d sizeInput || !double.IsFinite(sizeInput.X)||!double.IsFinite(sizeInput.Y)||sizeInput.X<=0||sizeInput.Y<=0)
+        if(sizeRaw is not Point2d sizeInput || !double.IsFinite(sizeInput.X)||!double.IsFinite(sizeInput.Y)||sizeInput.X<=0||sizeInput.Y<=0)
             throw new DomainException("VIEW_UNAVAILABLE","The active viewport pixel dimensions are unavailable.");
         var style=v.VisualStyleId;
         var target=v.Target;var dir=v.ViewDirection;var center=v.CenterPoint;
