@@ -157,5 +157,5 @@ AttributeInfo Attribute(DBText attribute,string tag,bool invisible,bool constant
 /// The style properties are serialized and parsed into a mutable node so that is_current can be set
 /// or overwritten before they are turned back into an element.
 /// </summary>
-static JsonElement CurrentStyleProperties(object properties,bool current){var element=Wire.Element(properties).GetRawText();var node=System.Text.Json.Nodes.JsonNode.Parse(element)!;node["is_current"]=current;return Wire.Element(node);}
+static JsonElement CurrentStyleProperties(object properties,bool current){var node=System.Text.Json.Nodes.JsonNode.Parse(Wire.Element(properties).GetRawText())!;node["is_current"]=current;return Wire.Element(node);}
 }
