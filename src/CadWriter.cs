@@ -1399,7 +1399,7 @@ namespace NanoCADBridge
                     try { postCommitVerification(); finished.Remove("POST_COMMIT_VERIFICATION_PENDING: Commit is confirmed, but dependent geometry/readback requires transaction disposal. Inspect returned handles before relying on the result."); }
                     catch (Exception exception)
                     { finished.Remove("POST_COMMIT_VERIFICATION_PENDING: Commit is confirmed, but dependent geometry/readback requires transaction disposal. Inspect returned handles before relying on the result.");
-                      finished.Add("POST_COMMIT_VERIFICATION_FAILED: Objects were committed, but their final state could not be verified. Do not create duplicates or assume rollback; inspect returned handles. " + (exception is DomainException pending ? pending.Error.code : exception.GetType().Name));
+                      finished.Add("POST_COMMIT_VERIFICATION_FAILED: Objects were committed, but their final state could not be verified. Do not create duplicates or assume rollback; inspect returned handles. " + (exception is DomainException domainException ? domainException.Error.code : exception.GetType().Name));
                       LogPhase("post_commit_verification_failed"); }
                 }
                 return committed with { warnings = finished.ToArray() };
