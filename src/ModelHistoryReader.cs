@@ -182,7 +182,7 @@ internal static class ModelHistoryReader
                 // Precedence is sketch or profile first, then extrusion. Finite throws
                 // INVALID_GEOMETRY on NaN or infinity, so one bad parameter fails the request.
                 // Distances are in drawing units and angles in radians.
-                object? feature = sketch ?? (extrude is null ? null : new { kind = "extrusion", profile_id = phl(extrude.ProfileID), part_operation = extrude.PartOperation.ToString(), extent = extrude.Extent.ToString(), profile_rebind = includeProfileEditing ? ModelProfileRebindReader.Describe(extrude) : null, native_order_before_id = phl(extrude.OrderObjBefore), terminal = ModelExtrusionExtentEditor.Read(extrude), direction = extrude.Direction.ToString(), distance = Finite(extrude.Distance), taper_angle = Finite(extrude.Angle), extent2 = extrude.Extent2.ToString(), distance2 = Finite(extrude.Distance2), taper_angle2 = Finite(extrude.Angle2), distance_variable_id = phl(extrude.DistanceParamVarID), taper_angle_variable_id = phl(extrude.TaperAngleParamVarID), distance2_variable_id = phl(extrude.Distance2ParamVarID), taper_angle2_variable_id = phl(extrude.TaperAngle2ParamVarID), distance_unit = "drawing_units", angle_unit = "radians" });
+                object? feature = sketch ?? (extrude is null ? null : new { kind = "extrusion", profile_id = Id(extrude.ProfileID), part_operation = extrude.PartOperation.ToString(), extent = extrude.Extent.ToString(), profile_rebind = includeProfileEditing ? ModelProfileRebindReader.Describe(extrude) : null, native_order_before_id = Id(extrude.OrderObjBefore), terminal = ModelExtrusionExtentEditor.Read(extrude), direction = extrude.Direction.ToString(), distance = Finite(extrude.Distance), taper_angle = Finite(extrude.Angle), extent2 = extrude.Extent2.ToString(), distance2 = Finite(extrude.Distance2), taper_angle2 = Finite(extrude.Angle2), distance_variable_id = Id(extrude.DistanceParamVarID), taper_angle_variable_id = Id(extrude.TaperAngleParamVarID), distance2_variable_id = Id(extrude.Distance2ParamVarID), taper_angle2_variable_id = Id(extrude.TaperAngle2ParamVarID), distance_unit = "drawing_units", angle_unit = "radians" });
                 // Fallback order is shell, then rectangular pattern, then revolution, then
                 // projection, then the helper chain, where the first non-null result wins and all
                 // null leaves parameters null.
@@ -202,7 +202,7 @@ internal static class ModelHistoryReader
                     // A null OutFaces becomes an empty array flagged open_faces_complete false;
                     // thickness is read with McObjectId.Null as the face argument.
                     feature = shell is not null
-                        ? new { kind = "shell", surface_id = phl(shell.SurfaceId), direction = shell.Direction.ToString(), open_face_ids = (shell.OutFaces ?? new List<McObjectId>()).Select(face => face.ToString()).ToArray(), open_faces_complete = shell.OutFaces is not null, host_feature_id = phl(shell.HostFeatureID), thickness = Finite(shell.GetFaceThickness(McObjectId.Null)), thickness_unit = "drawing_units" }
+                        ? new { kind = "shell", surface_id = Id(shell.SurfaceId), direction = shell.Direction.ToString(), open_face_ids = (shell.OutFaces ?? new List<McObjectId>()).Select(face => face.ToString()).ToArray(), open_faces_complete = shell.OutFaces is not null, host_feature_id = Id(shell.HostFeatureID), thickness = Finite(shell.GetFaceThickness(McObjectId.Null)), thickness_unit = "drawing_units" }
                         : pattern is not null
                             ? new
                             {
@@ -212,17 +212,17 @@ internal static class ModelHistoryReader
                                     // Checked once per source item, so a pattern with many sources
                                     // stays cancellable.
                                     Checkpoint();
-                                    return phl(pattern.GetSourceItemFeature(index));
+                                    return Id(pattern.GetSourceItemFeature(index));
                                 }).ToArray(),
                                 source_history_feature_id = ModelPatternSources.LegacySource(pattern, ids.ToArray(), Checkpoint),
                                 count_x = pattern.SizeX,
                                 count_y = pattern.SizeY,
                                 step_x = Finite(pattern.DistancesX),
                                 step_y = Finite(pattern.DistancesY),
-                                count_x_variable_id = phl(pattern.SizeXParamVarID),
-                                count_y_variable_id = phl(pattern.SizeYParamVarID),
-                                step_x_variable_id = phl(pattern.DistancesXParamVarID),
-                                step_y_variable_id = phl(pattern.DistancesYParamVarID),
+                                count_x_variable_id = Id(pattern.SizeXParamVarID),
+                                count_y_variable_id = Id(pattern.SizeYParamVarID),
+                                step_x_variable_id = Id(pattern.DistancesXParamVarID),
+                                step_y_variable_id = Id(pattern.DistancesYParamVarID),
                                 direction_x = firstDirection,
                                 direction_y = secondDirection,
                                 direction_bindings_complete = firstDirection is not null && secondDirection is not null,
@@ -233,9 +233,9 @@ internal static class ModelHistoryReader
                                 suppressed_elements_complete = patternSuppressed is not null
                             }
                             : revolution is not null
-                                ? new { kind = "revolution", profile_id = phl(revolution.ProfileID), axis_object_id = phl(revolution.Axis.ID), part_operation = revolution.PartOperation.ToString(), full_turn = revolution.IsFull, extent = revolution.Extent.ToString(), extent2 = revolution.Extent2.ToString(), terminal = ModelRevolutionTerminationReader.Read(revolution), direction = revolution.Direction.ToString(), angle = Finite(revolution.Angle), angle2 = Finite(revolution.Angle2), angle_unit = "radians", angle_variable_id = phl(revolution.RotationAngleParamVarID), angle2_variable_id = phl(revolution.RotationAngle2ParamVarID) }
+                                ? new { kind = "revolution", profile_id = Id(revolution.ProfileID), axis_object_id = Id(revolution.Axis.ID), part_operation = revolution.PartOperation.ToString(), full_turn = revolution.IsFull, extent = revolution.Extent.ToString(), extent2 = revolution.Extent2.ToString(), terminal = ModelRevolutionTerminationReader.Read(revolution), direction = revolution.Direction.ToString(), angle = Finite(revolution.Angle), angle2 = Finite(revolution.Angle2), angle_unit = "radians", angle_variable_id = Id(revolution.RotationAngleParamVarID), angle2_variable_id = Id(revolution.RotationAngle2ParamVarID) }
                                 : projection is not null
-                                    ? new { kind = "projection", source_object_id = phl(projection.SrcObjectID), host_sketch_id = phl(projection.HostSketchID), planar_object_id = phl(projection.PlanarObjectID) }
+                                    ? new { kind = "projection", source_object_id = Id(projection.SrcObjectID), host_sketch_id = Id(projection.HostSketchID), planar_object_id = Id(projection.PlanarObjectID) }
                                     : ModelManufacturingHistory.Parameters(nodeId, Checkpoint) ?? ModelEdgeFeatureHistory.Parameters(nodeId) ?? ModelPlacementHistory.Parameters(nodeId) ?? SheetMetalHistory.Read(nodeId, bodyId);
                 }
                 // Binding failures can also be recorded for real history items; any such reason
@@ -244,11 +244,11 @@ internal static class ModelHistoryReader
                 if (complexComplete is not null) complete = false;
                 // runtime_type falls back to the CLR type of the HistoryItem wrapper when MultiCAD
                 // reports no type.
-                nodes.Add(new { mc_id = nodeId.ToString(), runtime_type = nodeId.QueryObjectType()?.FullName ?? node.GetType().FullName, name = Limit(node.Name), status = node.Status.ToString(), suppressed = node.IsSuppressed, host_solid_id = phl(node.HostSolidID), native_order_before_id = phl(node.OrderObjBefore), dependencies = dependencies.Select(x => x.ToString()).ToArray(), parameters = feature, detail_unavailable_reason = complexComplete });
+                nodes.Add(new { mc_id = nodeId.ToString(), runtime_type = nodeId.QueryObjectType()?.FullName ?? node.GetType().FullName, name = Limit(node.Name), status = node.Status.ToString(), suppressed = node.IsSuppressed, host_solid_id = Id(node.HostSolidID), native_order_before_id = Id(node.OrderObjBefore), dependencies = dependencies.Select(x => x.ToString()).ToArray(), parameters = feature, detail_unavailable_reason = complexComplete });
                 byteBudget.Add(nodes[^1]);
             }
             // Edit routes are derived from the finished node list of this body only.
-            bodies.Add(new { @ref = new EntityRef(instance, state.Id, handleText), mc_id = bodyId.ToString(), mc_document_id = ((McObject)currentDocument).ID.ToString(), last_item_id = phl(body.LastPartItemID), complete, nodes, edit_routes = ModelEditRoutes.Describe(nodes) });
+            bodies.Add(new { @ref = new EntityRef(instance, state.Id, handleText), mc_id = bodyId.ToString(), mc_document_id = ((McObject)currentDocument).ID.ToString(), last_item_id = Id(body.LastPartItemID), complete, nodes, edit_routes = ModelEditRoutes.Describe(nodes) });
         }
         Checkpoint();
         // Validate selected sketch ownership before any result can be
@@ -344,7 +344,7 @@ internal static class ModelHistoryReader
     {
         // Prefix added to every notice so it can be traced back to its part handle, part id and
         // node id.
-        var owner = $"part_handle={handle}; part_id={phl(partId)}; node_id={phl(nodeId)}";
+        var owner = $"part_handle={handle}; part_id={Id(partId)}; node_id={Id(nodeId)}";
         try
         {
             checkpoint();
@@ -385,5 +385,5 @@ internal static class ModelHistoryReader
     /// <summary>
     /// Turns a null MultiCAD id into a JSON null instead of the id's string form.
     /// </summary>
-    internal static string? phl(McObjectId id) => id.IsNull ? null : id.ToString();
+    internal static string? Id(McObjectId id) => id.IsNull ? null : id.ToString();
 }
