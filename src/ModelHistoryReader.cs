@@ -95,11 +95,11 @@ internal static class ModelHistoryReader
             Checkpoint();
             var dwgHandle = ulong.Parse(handleText, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);
             // Converts the DWG handle into a MultiCAD id scoped to the active document's ID.
-            var bodyId = McObjectId.FromHandle(unchecked((long)dwgHandle), ((McObject)currentDocument).ID);
+            var bodyId = McObjectId.FromHandle(unchecked((long)dwgHandle), currentDocument.ID);
             if (bodyId.IsNull) throw new DomainException("OBJECT_IDENTITY_MISMATCH", "DWG handle could not be mapped to this MultiCAD document.");
             var body = bodyId.GetObjectOfType<Mc3dSolid>() ?? throw new DomainException("UNSUPPORTED_ENTITY_TYPE", "Source is not a MultiCAD Mc3dSolid.");
             // Rejects a lookup that resolved to a different object than the id that was asked for.
-            if (((McObject)body).ID != bodyId) throw new DomainException("OBJECT_IDENTITY_MISMATCH", "MultiCAD lookup returned a different object identity.");
+            if (body.ID != bodyId) throw new DomainException("OBJECT_IDENTITY_MISMATCH", "MultiCAD lookup returned a different object identity.");
             // A null result means the contents could not be read and is kept apart from an empty
             // list.
             var ids = ModelInventoryBudget.History(body, Checkpoint);
@@ -170,7 +170,7 @@ internal static class ModelHistoryReader
                 if (selectedSketchIds.Contains(nodeId.ToString()))
                 {
                     var planarSketch = nodeId.GetObjectOfType<PlanarSketch>();
-                    if (planarSketch is null || ((McObject)planarSketch).ID != nodeId || node.HostSolidID != bodyId) throw new DomainException("OUT_OF_SCOPE", "Selected sketch must belong to the requested body's current history.");
+                    if (planarSketch is null || planarSketch.ID != nodeId || node.HostSolidID != bodyId) throw new DomainException("OUT_OF_SCOPE", "Selected sketch must belong to the requested body's current history.");
                     sketch = SketchGeometryReader.Read(planarSketch, Checkpoint);
                     selectedSketchObjectIds.Add(nodeId.ToString());
                 }
@@ -248,7 +248,7 @@ internal static class ModelHistoryReader
                 byteBudget.Add(nodes[^1]);
             }
             // Edit routes are derived from the finished node list of this body only.
-            bodies.Add(new { @ref = new EntityRef(instance, state.Id, handleText), mc_id = bodyId.ToString(), mc_document_id = ((McObject)currentDocument).ID.ToString(), last_item_id = Id(body.LastPartItemID), complete, nodes, edit_routes = ModelEditRoutes.Describe(nodes) });
+            bodies.Add(new { @ref = new EntityRef(instance, state.Id, handleText), mc_id = bodyId.ToString(), mc_document_id = currentDocument.ID.ToString(), last_item_id = Id(body.LastPartItemID), complete, nodes, edit_routes = ModelEditRoutes.Describe(nodes) });
         }
         Checkpoint();
         // Validate selected sketch ownership before any result can be
