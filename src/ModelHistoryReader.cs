@@ -240,11 +240,11 @@ internal static class ModelHistoryReader
                 }
                 // Binding failures can also be recorded for real history items; any such reason
                 // marks the body incomplete.
-                var complexComplete = sketchBindings.Failures.TryGetValue(nodeId.ToString(), out var complexFailure) ? complexFailure : null;
-                if (complexComplete is not null) complete = false;
+                var bindingFailure = sketchBindings.Failures.TryGetValue(nodeId.ToString(), out var recordedFailure) ? recordedFailure : null;
+                if (bindingFailure is not null) complete = false;
                 // runtime_type falls back to the CLR type of the HistoryItem wrapper when MultiCAD
                 // reports no type.
-                nodes.Add(new { mc_id = nodeId.ToString(), runtime_type = nodeId.QueryObjectType()?.FullName ?? node.GetType().FullName, name = Limit(node.Name), status = node.Status.ToString(), suppressed = node.IsSuppressed, host_solid_id = Id(node.HostSolidID), native_order_before_id = Id(node.OrderObjBefore), dependencies = dependencies.Select(x => x.ToString()).ToArray(), parameters = feature, detail_unavailable_reason = complexComplete });
+                nodes.Add(new { mc_id = nodeId.ToString(), runtime_type = nodeId.QueryObjectType()?.FullName ?? node.GetType().FullName, name = Limit(node.Name), status = node.Status.ToString(), suppressed = node.IsSuppressed, host_solid_id = Id(node.HostSolidID), native_order_before_id = Id(node.OrderObjBefore), dependencies = dependencies.Select(x => x.ToString()).ToArray(), parameters = feature, detail_unavailable_reason = bindingFailure });
                 byteBudget.Add(nodes[^1]);
             }
             // Edit routes are derived from the finished node list of this body only.
@@ -322,8 +322,8 @@ internal static class ModelHistoryReader
         var extentWarnings = ModelSketchConstraintObservation.Warnings((extrusionExtents ?? Array.Empty<ModelExtrusionExtentsRead>()).SelectMany(value => value.constraint_observations).Concat((profileRegions ?? Array.Empty<ModelProfileRegionsRead>()).Select(value => value.constraint_observation)).Concat((profileElements ?? Array.Empty<ModelProfileElementsRead>()).Select(value => value.constraint_observation)));
         // Extent, assoc-manager and history-notice warnings are merged and deduplicated by ordinal
         // comparison, keeping the first occurrence in that order.
-        var generallyComplete = extentWarnings.Concat(NativeAssocManagerObservation.Warnings((extrusionExtents ?? Array.Empty<ModelExtrusionExtentsRead>()).SelectMany(value => value.owned_metadata_observations))).Concat(historyNotices).Distinct(StringComparer.Ordinal).ToArray();
-        return new ModelSketchConstraintObservation.HistoryOutcome(result, generallyComplete);
+        var warnings = extentWarnings.Concat(NativeAssocManagerObservation.Warnings((extrusionExtents ?? Array.Empty<ModelExtrusionExtentsRead>()).SelectMany(value => value.owned_metadata_observations))).Concat(historyNotices).Distinct(StringComparer.Ordinal).ToArray();
+        return new ModelSketchConstraintObservation.HistoryOutcome(result, warnings);
 
         // Local helper used by ReadNativeHistoryNotices; it captures distinctNotices, byteBudget
         // and historyNotices from the enclosing call.
