@@ -680,7 +680,7 @@ internal static class ModelManufacturingWriter {
                 created.ToString(),after,datumResult);
             // Only the manufacturing-change slot is filled; rollback is declared not_guaranteed
             // and every other change list is null.
-            var d2=new ModifiedEntities(args.OperationId,"committed",false,[actualEntity],
+            var modified=new ModifiedEntities(args.OperationId,"committed",false,[actualEntity],
                 replaced?[oldEntity]:[],replaced?[actualEntity]:[],[],"not_guaranteed",(ContourMapping[])null,
                 (ModelFeatureMapping[])null,(ModelSketchChange[])null,(SketchConstraintChange[])null,
                 (ModelParameterNameChange[])null,(ModelUserVariableChange[])null,(DrawingCircleChange[])null,
@@ -699,7 +699,7 @@ internal static class ModelManufacturingWriter {
             // geometry, is verified.
             if(edit.Kind.EndsWith("_thread"))warnings.Add("THREAD_REPRESENTATION_UNVERIFIED: Native ThreadFeature is stored. This does not certify a physical helical B-rep; do not claim physical helical geometry from feature metadata alone.");
             // Warnings are de-duplicated by exact text before the receipt is built.
-            var receipt=Result.Ok(job.OriginalRequestId,d2,context,warnings.Distinct(StringComparer.Ordinal).ToArray());
+            var receipt=Result.Ok(job.OriginalRequestId,modified,context,warnings.Distinct(StringComparer.Ordinal).ToArray());
             // Datum receipts are size-checked again on the full serialized receipt.
             if(b.Datum is not null)Need(JsonSerializer.SerializeToUtf8Bytes(receipt,Wire.Json).Length<=245760,"ENTITY_TOO_LARGE","Actual native mirror/datum receipt exceeds the common transport budget.");
             receipt=ModelViewFollowers.WithWarnings(receipt,b.Views);
