@@ -210,9 +210,9 @@ internal static class ModelManufacturingWriter {
             // For kinds ending in "_hole" the face record must carry a "plane" object; for every
             // other kind it must carry a "cylinder" object, so a planar face chosen for a thread
             // fails as UNSUPPORTED_FACE_TYPE.
-            var cylindrical=edit.Kind.EndsWith("_hole")?facePick.GetProperty("plane").ValueKind==JsonValueKind.Object:
+            var faceFits=edit.Kind.EndsWith("_hole")?facePick.GetProperty("plane").ValueKind==JsonValueKind.Object:
                 facePick.TryGetProperty("cylinder",out var c)&&c.ValueKind==JsonValueKind.Object;
-            Need(cylindrical,"UNSUPPORTED_FACE_TYPE","Hole requires a planar support; thread requires a cylindrical face.");}
+            Need(faceFits,"UNSUPPORTED_FACE_TYPE","Hole requires a planar support; thread requires a cylindrical face.");}
         // Add requests that include edge_token re-read the body's edges and require the token to
         // be unchanged before any edge ID is trusted.
         if(add&&d.TryGetProperty("edge_token",out _)){
