@@ -523,8 +523,7 @@ internal static class ModelManufacturingWriter {
                 // Formula-driven taper is replaced when adding, or when the definition asks to
                 // replace formulas.
                 ModelSweepFactory.SetTaper(sweep,N(d,"taper_angle"),add||ModelExtrusionExtentEditor.ReplacesFormulas(d));
-                Multicad.Mc3D.FeatureEntity sweepFeature=sweep;
-                sweepFeature.PartOperation=S(d,"part_operation")=="cut"
+                sweep.PartOperation=S(d,"part_operation")=="cut"
                     ?Multicad.Mc3D.PartFeatureOperation.OperCut:Multicad.Mc3D.PartFeatureOperation.OperAdd;
             }
             else if(edit.Kind.EndsWith("_hole")){
@@ -729,7 +728,7 @@ internal static class ModelManufacturingWriter {
             // Resolve failed) and the feature ID.
             return job.Error(unknown?"WRITE_OUTCOME_UNKNOWN":code,unknown?
                 "Native feature outcome is unverified. Inspect body/history before dependent work.":ex.Message,
-                unknown?"unknown":"not_started",context,(object)new{cause=code,stage=stage,
+                unknown?"unknown":"not_started",context,new{cause=code,stage=stage,
                     message=ex.Message,body_mc_id=b?.Body.ID.ToString(),feature_id=created.ToString(),
                     placement=placement,cleanup=rollbackFailure?.Message})with{warnings=["ROLLBACK_NOT_GUARANTEED: This operation is available, but transactional rollback and Undo cannot be relied on. A started failure may leave partial changes; inspect the document before further writes. Never treat unknown as rolled_back or repeat it with a new operation_id."]};
         }
