@@ -159,10 +159,10 @@ internal static class ModelEdgeFeatureWriter
         try
         {
             var edit = (ModelEdgeFeatureSpec)args.Operations.Single();
-            Transaction p = state.Document.Database.TransactionManager.StartTransaction();
+            Transaction tx = state.Document.Database.TransactionManager.StartTransaction();
             // The resolution transaction is disposed before any mutation, so the native edits run
             // without a Teigha transaction open.
-            try { binding = Resolve(edit, args, state, p, job.CheckCancellation); } finally { p.Dispose(); }
+            try { binding = Resolve(edit, args, state, tx, job.CheckCancellation); } finally { tx.Dispose(); }
             job.CheckCancellation();
             ModelViewFollowers.CheckStandalone(binding.Body, binding.Views, job.CheckCancellation);
             tracker = new Multicad.DatabaseServices.McUndoPoint(false); tracker.Start(); Point("native_edge_mapping_before");
