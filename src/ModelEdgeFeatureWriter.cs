@@ -310,7 +310,7 @@ internal static class ModelEdgeFeatureWriter
                 binding.Before.Volume, after.Volume, replaced);
             // Builds the positional payload, which includes the change record and the rollback
             // status not_guaranteed.
-            ModifiedEntities Payload(string c) => new(args.OperationId, c, false, [bodyRef], replaced ? [sourceRef] : [], replaced ? [bodyRef] : [],
+            ModifiedEntities Payload(string status) => new(args.OperationId, status, false, [bodyRef], replaced ? [sourceRef] : [], replaced ? [bodyRef] : [],
                 [], "not_guaranteed", null, null, null, null, null, null, null, null, null, null, null, [change],
                 null, null, null, null, null, null, null, null, null, null,
                 null, null, null, null, null, null, null, null, null);
