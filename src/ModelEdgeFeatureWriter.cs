@@ -298,7 +298,7 @@ internal static class ModelEdgeFeatureWriter
             }
             // The first check runs while the undo point is still open, and the second runs after
             // Stop, so the recorded result describes the state after the undo point has closed.
-            var (_, _, _) = Verify(); Point("feature_verified");
+            Verify(); Point("feature_verified");
             job.BeginCommit(); Stop();
             var (bodyRef, after, parameterId) = Verify();
             var sourceRef = new EntityRef(args.BridgeId, args.DocumentId, edit.Handles[0]);
