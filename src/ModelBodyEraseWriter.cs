@@ -49,7 +49,7 @@ internal static class ModelBodyEraseWriter
         // body that is not an alien solid. Handles that are not solids are skipped.
         foreach (var handle in args.Operations.OfType<EraseSpec>().SelectMany(static op => op.Handles))
         { var id = CadStructureWriter.Find(state.Document.Database, handle); if (tx.GetObject(id, OpenMode.ForRead) is not Solid3d) continue;
-          var c = McObjectId.FromHandle(id.Handle.Value, doc.ID); if (!c.IsNull && c.GetObjectOfType<Mc3dSolid>() is not null && c.QueryObjectType() != typeof(Mc3dAlienSolid)) return true; }
+          var model = McObjectId.FromHandle(id.Handle.Value, doc.ID); if (!model.IsNull && model.GetObjectOfType<Mc3dSolid>() is not null && model.QueryObjectType() != typeof(Mc3dAlienSolid)) return true; }
         return false;
     }
     /// <summary>
