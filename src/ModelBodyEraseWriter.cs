@@ -117,8 +117,7 @@ internal static class ModelBodyEraseWriter
                 // History members that are neither the body nor hosted by it are skipped and not
                 // treated as owned contents.
                 if (member != body.ID && item.HostSolidID != body.ID) continue;
-                var itemDocumentId = item.DbEntity.Document?.ID;
-                Need(itemDocumentId.HasValue && itemDocumentId.GetValueOrDefault() == doc.ID,
+                Need(item.DbEntity.Document?.ID == doc.ID,
                      "DEPENDENCY_OWNERSHIP_MISMATCH", "An owned model history item has another native document.",
                      new { handle, native_id = member.ToString() });
                 contents.Add(member);
