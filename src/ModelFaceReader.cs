@@ -71,10 +71,10 @@ internal static class ModelFaceReader
             {
                 var origin = surface.Origin;
                 var normal = surface.Normal;
-                var values0 = new[] { origin.X, origin.Y, origin.Z, normal.X, normal.Y, normal.Z };
+                var coordinates = new[] { origin.X, origin.Y, origin.Z, normal.X, normal.Y, normal.Z };
                 // Requires all six components to be finite and the squared normal length to exceed
                 // 1e-18, meaning length above 1e-9; the normal is stored as read, not normalized.
-                if (values0.All(double.IsFinite) && normal.X * normal.X + normal.Y * normal.Y + normal.Z * normal.Z > 1e-18d)
+                if (coordinates.All(double.IsFinite) && normal.X * normal.X + normal.Y * normal.Y + normal.Z * normal.Z > 1e-18d)
                     plane = new Plane(new[] { origin.X, origin.Y, origin.Z }, new[] { normal.X, normal.Y, normal.Z });
             }
             var identity = marker.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -98,15 +98,15 @@ internal static class ModelFaceReader
         var key = new EntityRef(instance, state.Id, Validation.NormalizeHandle(representation.Handle.ToString()!));
         var actual = model.LastPartItemID.ToString()!;
         Stop();
-        var body0 = JsonSerializer.SerializeToUtf8Bytes(new { source = key, body_mc_id = modelId.ToString(), last_item_id = actual,
+        var payload = JsonSerializer.SerializeToUtf8Bytes(new { source = key, body_mc_id = modelId.ToString(), last_item_id = actual,
             faces = ordered }, Wire.Json);
         // 8L * 1024 * 1024 is 8,388,608 bytes; the limit is checked on the serialized bytes, not
         // on the face count.
-        if (body0.LongLength > 8L * 1024 * 1024)
+        if (payload.LongLength > 8L * 1024 * 1024)
             throw new DomainException("RESPONSE_LIMIT_EXCEEDED", "Native model face snapshot exceeds the actual8MiB serialized byte budget.", false);
-        // The hash covers the body0 object, whose field is named source; the returned object
+        // The hash covers the payload object, whose field is named source; the returned object
         // reuses the same values under source_ref and adds the token fields.
-        var digest = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(body0));
+        var digest = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(payload));
         Stop();
         return new { source_ref = key, body_mc_id = modelId.ToString(), last_item_id = actual, face_token = digest,
             identity_scope = "current_bridge_document_revision_model_snapshot", complete = true, faces = ordered };
