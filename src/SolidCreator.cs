@@ -109,7 +109,7 @@ internal static class SolidCreator{
  static void RequireVolume(Solid3d solid){if(solid.IsNull)throw new DomainException("EMPTY_SOLID_RESULT","Kernel returned an empty solid; nothing appended.");var v=solid.MassProperties.Volume;if(!double.IsFinite(v)||v<=0)throw new DomainException("INVALID_GEOMETRY","Kernel returned nonpositive or nonfinite solid volume.");}
  internal static Point3d ToPoint3d(Point3 p)=>new(p.X,p.Y,p.Z);
 }
-/// <summary>Native creation, application, and validation for 3.5.3 solid finishing.</summary>
+/// <summary>Native creation, application, and validation for solid finishing.</summary>
 internal static class SolidFinisher{
  static System.Text.Json.JsonElement Snapshot(Solid3d solid,EntityRef source,Action? cancel)=>Wire.Element(SolidTopologyReader.Capture(solid,source,CancellationToken.None,cancel));
  static void Need(bool condition,string code,string message){if(!condition)throw new DomainException(code,message);}
