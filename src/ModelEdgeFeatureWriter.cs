@@ -159,10 +159,10 @@ internal static class ModelEdgeFeatureWriter
         try
         {
             var edit = (ModelEdgeFeatureSpec)args.Operations.Single();
-            Transaction p = state.Document.Database.TransactionManager.StartTransaction();
+            Transaction tx = state.Document.Database.TransactionManager.StartTransaction();
             // The resolution transaction is disposed before any mutation, so the native edits run
             // without a Teigha transaction open.
-            try { binding = Resolve(edit, args, state, p, job.CheckCancellation); } finally { p.Dispose(); }
+            try { binding = Resolve(edit, args, state, tx, job.CheckCancellation); } finally { tx.Dispose(); }
             job.CheckCancellation();
             ModelViewFollowers.CheckStandalone(binding.Body, binding.Views, job.CheckCancellation);
             tracker = new Multicad.DatabaseServices.McUndoPoint(false); tracker.Start(); Point("native_edge_mapping_before");
@@ -298,7 +298,7 @@ internal static class ModelEdgeFeatureWriter
             }
             // The first check runs while the undo point is still open, and the second runs after
             // Stop, so the recorded result describes the state after the undo point has closed.
-            var (_, _, _) = Verify(); Point("feature_verified");
+            Verify(); Point("feature_verified");
             job.BeginCommit(); Stop();
             var (bodyRef, after, parameterId) = Verify();
             var sourceRef = new EntityRef(args.BridgeId, args.DocumentId, edit.Handles[0]);
@@ -310,7 +310,7 @@ internal static class ModelEdgeFeatureWriter
                 binding.Before.Volume, after.Volume, replaced);
             // Builds the positional payload, which includes the change record and the rollback
             // status not_guaranteed.
-            ModifiedEntities Payload(string c) => new(args.OperationId, c, false, [bodyRef], replaced ? [sourceRef] : [], replaced ? [bodyRef] : [],
+            ModifiedEntities Payload(string status) => new(args.OperationId, status, false, [bodyRef], replaced ? [sourceRef] : [], replaced ? [bodyRef] : [],
                 [], "not_guaranteed", null, null, null, null, null, null, null, null, null, null, null, [change],
                 null, null, null, null, null, null, null, null, null, null,
                 null, null, null, null, null, null, null, null, null);

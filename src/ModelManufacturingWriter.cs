@@ -210,9 +210,9 @@ internal static class ModelManufacturingWriter {
             // For kinds ending in "_hole" the face record must carry a "plane" object; for every
             // other kind it must carry a "cylinder" object, so a planar face chosen for a thread
             // fails as UNSUPPORTED_FACE_TYPE.
-            var cylindrical=edit.Kind.EndsWith("_hole")?facePick.GetProperty("plane").ValueKind==JsonValueKind.Object:
+            var faceFits=edit.Kind.EndsWith("_hole")?facePick.GetProperty("plane").ValueKind==JsonValueKind.Object:
                 facePick.TryGetProperty("cylinder",out var c)&&c.ValueKind==JsonValueKind.Object;
-            Need(cylindrical,"UNSUPPORTED_FACE_TYPE","Hole requires a planar support; thread requires a cylindrical face.");}
+            Need(faceFits,"UNSUPPORTED_FACE_TYPE","Hole requires a planar support; thread requires a cylindrical face.");}
         // Add requests that include edge_token re-read the body's edges and require the token to
         // be unchanged before any edge ID is trusted.
         if(add&&d.TryGetProperty("edge_token",out _)){
@@ -523,8 +523,7 @@ internal static class ModelManufacturingWriter {
                 // Formula-driven taper is replaced when adding, or when the definition asks to
                 // replace formulas.
                 ModelSweepFactory.SetTaper(sweep,N(d,"taper_angle"),add||ModelExtrusionExtentEditor.ReplacesFormulas(d));
-                Multicad.Mc3D.FeatureEntity sweepFeature=sweep;
-                sweepFeature.PartOperation=S(d,"part_operation")=="cut"
+                sweep.PartOperation=S(d,"part_operation")=="cut"
                     ?Multicad.Mc3D.PartFeatureOperation.OperCut:Multicad.Mc3D.PartFeatureOperation.OperAdd;
             }
             else if(edit.Kind.EndsWith("_hole")){
@@ -680,7 +679,7 @@ internal static class ModelManufacturingWriter {
                 created.ToString(),after,datumResult);
             // Only the manufacturing-change slot is filled; rollback is declared not_guaranteed
             // and every other change list is null.
-            var d2=new ModifiedEntities(args.OperationId,"committed",false,[actualEntity],
+            var modified=new ModifiedEntities(args.OperationId,"committed",false,[actualEntity],
                 replaced?[oldEntity]:[],replaced?[actualEntity]:[],[],"not_guaranteed",(ContourMapping[])null,
                 (ModelFeatureMapping[])null,(ModelSketchChange[])null,(SketchConstraintChange[])null,
                 (ModelParameterNameChange[])null,(ModelUserVariableChange[])null,(DrawingCircleChange[])null,
@@ -699,7 +698,7 @@ internal static class ModelManufacturingWriter {
             // geometry, is verified.
             if(edit.Kind.EndsWith("_thread"))warnings.Add("THREAD_REPRESENTATION_UNVERIFIED: Native ThreadFeature is stored. This does not certify a physical helical B-rep; do not claim physical helical geometry from feature metadata alone.");
             // Warnings are de-duplicated by exact text before the receipt is built.
-            var receipt=Result.Ok(job.OriginalRequestId,d2,context,warnings.Distinct(StringComparer.Ordinal).ToArray());
+            var receipt=Result.Ok(job.OriginalRequestId,modified,context,warnings.Distinct(StringComparer.Ordinal).ToArray());
             // Datum receipts are size-checked again on the full serialized receipt.
             if(b.Datum is not null)Need(JsonSerializer.SerializeToUtf8Bytes(receipt,Wire.Json).Length<=245760,"ENTITY_TOO_LARGE","Actual native mirror/datum receipt exceeds the common transport budget.");
             receipt=ModelViewFollowers.WithWarnings(receipt,b.Views);
@@ -729,7 +728,7 @@ internal static class ModelManufacturingWriter {
             // Resolve failed) and the feature ID.
             return job.Error(unknown?"WRITE_OUTCOME_UNKNOWN":code,unknown?
                 "Native feature outcome is unverified. Inspect body/history before dependent work.":ex.Message,
-                unknown?"unknown":"not_started",context,(object)new{cause=code,stage=stage,
+                unknown?"unknown":"not_started",context,new{cause=code,stage=stage,
                     message=ex.Message,body_mc_id=b?.Body.ID.ToString(),feature_id=created.ToString(),
                     placement=placement,cleanup=rollbackFailure?.Message})with{warnings=["ROLLBACK_NOT_GUARANTEED: This operation is available, but transactional rollback and Undo cannot be relied on. A started failure may leave partial changes; inspect the document before further writes. Never treat unknown as rolled_back or repeat it with a new operation_id."]};
         }
