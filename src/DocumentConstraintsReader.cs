@@ -99,7 +99,7 @@ internal static class DocumentConstraintsReader
                 // NaN it is reported as whole-object or unspecified; any other mix of NaN or
                 // infinity is reported as non-finite.
                 if (info is null || info.ObjectId.IsNull) return null; string identity = info.ObjectId.ToString(); var p = info.PointRefOnObject; double[] point = [p.X, p.Y, p.Z]; bool finite = point.All(double.IsFinite); string? handle = referenceHandleFor(identity);
-                return new { object_id = identity, source_ref = handle is null ? null : new EntityRef(bridge, state.Id, handle), subentity_id = pcu(info.SubentId), polyline_segment_index = info.PolylineSegmentIndex, point = finite ? point : null, point_unavailable_reason = finite ? null : point.All(double.IsNaN) ? "whole_object_or_unspecified_native_point" : "non_finite_native_reference" };
+                return new { object_id = identity, source_ref = handle is null ? null : new EntityRef(bridge, state.Id, handle), subentity_id = Id(info.SubentId), polyline_segment_index = info.PolylineSegmentIndex, point = finite ? point : null, point_unavailable_reason = finite ? null : point.All(double.IsNaN) ? "whole_object_or_unspecified_native_point" : "non_finite_native_reference" };
             }
             // For each variable id, variableSources collects the handles of objects its
             // constraints reference, and variableConstraints lists those constraint ids in visit
@@ -128,9 +128,9 @@ internal static class DocumentConstraintsReader
                 // variable resolves gets the source document_variable and is labelled degrees; a
                 // geometric constraint stays NaN with not_applicable.
                 double parameter = info.IsDimensional ? cm.GetConstraintParamValue(id) : double.NaN; Check(); string unit = info.IsDimensional ? "unavailable" : "not_applicable"; if (double.IsFinite(parameter)) unit = "constraint_manager"; else if (info.IsDimensional && !info.VarId.IsNull) { if (DrawingVariablesAccess.TryConstraintValue(sheet, info.VarId, info.VarName, info.VarExpression, info.Type.ToString() == "DimAngular", out var variable)) { parameter = variable; unit = "document_variable"; } Check(); }
-                // A non-finite parameter becomes null; pcv throws when the variable name or
+                // A non-finite parameter becomes null; Text throws when the variable name or
                 // expression is longer than 8192 characters.
-                var row = new { mc_id = id.ToString(), type = info.Type.ToString(), is_geometrical = info.IsGeometrical, is_dimensional = info.IsDimensional, first = Ref(info.FirstObject), second = Ref(info.SecondObject), third = Ref(info.ThirdObject), parameter_value = double.IsFinite(parameter) ? parameter : (double?)null, parameter_value_unit = info.Type.ToString() == "DimAngular" && unit == "document_variable" ? "degrees" : "native_constraint_units", parameter_value_source = unit, variable_id = pcu(info.VarId), variable_name = pcv(info.VarName), variable_expression = pcv(info.VarExpression), dimension_id = pcu(info.DimId), references_outside_selection = source };
+                var row = new { mc_id = id.ToString(), type = info.Type.ToString(), is_geometrical = info.IsGeometrical, is_dimensional = info.IsDimensional, first = Ref(info.FirstObject), second = Ref(info.SecondObject), third = Ref(info.ThirdObject), parameter_value = double.IsFinite(parameter) ? parameter : (double?)null, parameter_value_unit = info.Type.ToString() == "DimAngular" && unit == "document_variable" ? "degrees" : "native_constraint_units", parameter_value_source = unit, variable_id = Id(info.VarId), variable_name = Text(info.VarName), variable_expression = Text(info.VarExpression), dimension_id = Id(info.DimId), references_outside_selection = source };
                 capacity.Add(row); constraints.Add(row);
             }
             object? variables = null;
@@ -157,7 +157,7 @@ internal static class DocumentConstraintsReader
                         value_available = v.Value.HasValue,
                         value_unit = v.Angular ? v.MetadataSource == "native_variable_manager" ? "degrees" : "unavailable_native_angular_units" : "native_variable_units",
                         metadata_source = v.MetadataSource,
-                        host_object_id = pcu(v.Host),
+                        host_object_id = Id(v.Host),
                         downstream_variables = v.Downstream?.Select(i => i.ToString()).ToArray(),
                         downstream_objects = v.Objects?.Select(i => i.ToString()).ToArray(),
                         downstream_constraints = v.Constraints?.Select(i => i.ToString()).ToArray(),
@@ -169,7 +169,7 @@ internal static class DocumentConstraintsReader
             var workplane = args.Workplane ?? DrawingWorkplane.XY; Check();
             var result = new
             {
-                source_refs = args.Handles.Select(h => new EntityRef(bridge, state.Id, h)).ToArray(), network = "ACAD", plane = args.Workplane is null ? "WCS_XY" : "explicit_workplane", workplane = new { origin = Vector(workplane.Origin), x_axis = Vector(workplane.XAxis), y_axis = Vector(workplane.YAxis) }, manager_document_id = sheet.ID.ToString(), scope_id = pcu(cm.ScopeId), identity_scope = "bridge_document_revision", reference_coordinate_system = "native_constraint_reference", solver_status = "not_evaluated", scanned_constraints = ids.Count, complete = true, completeness_scope = "constraints_in_selected_workplane_network_referencing_any_selected_object; other planes and internal sketches are not inspected", constraints, variable_inventory = variables
+                source_refs = args.Handles.Select(h => new EntityRef(bridge, state.Id, h)).ToArray(), network = "ACAD", plane = args.Workplane is null ? "WCS_XY" : "explicit_workplane", workplane = new { origin = Vector(workplane.Origin), x_axis = Vector(workplane.XAxis), y_axis = Vector(workplane.YAxis) }, manager_document_id = sheet.ID.ToString(), scope_id = Id(cm.ScopeId), identity_scope = "bridge_document_revision", reference_coordinate_system = "native_constraint_reference", solver_status = "not_evaluated", scanned_constraints = ids.Count, complete = true, completeness_scope = "constraints_in_selected_workplane_network_referencing_any_selected_object; other planes and internal sketches are not inspected", constraints, variable_inventory = variables
             };
             // The complete result is checked against a 236 KiB budget before it is returned.
             SerializedCapacity.Check(result, 236 * 1024, Check); return result;
@@ -177,8 +177,8 @@ internal static class DocumentConstraintsReader
         finally { (plane as IDisposable)?.Dispose(); }
     }
     /// <summary>
-    /// pcu turns a null native id into null and any other id into its string form.
+    /// Id turns a null native id into null and any other id into its string form.
     /// </summary>
-    internal static string? pcu(McObjectId id) => id.IsNull ? null : id.ToString();
-    internal static string? pcv(string? value) => value?.Length > 8192 ? throw new DomainException("ENTITY_TOO_LARGE", "Constraint text exceeds8192 characters.") : value;
+    internal static string? Id(McObjectId id) => id.IsNull ? null : id.ToString();
+    internal static string? Text(string? value) => value?.Length > 8192 ? throw new DomainException("ENTITY_TOO_LARGE", "Constraint text exceeds8192 characters.") : value;
 }
