@@ -121,7 +121,7 @@ internal static class DocumentConstraintsReader
                 if (!objects.Any(p => p is not null && sources.ContainsKey(p.ObjectId.ToString()))) continue;
                 // references_outside_selection holds the distinct native identities of referenced
                 // objects outside the selection, in first-seen order.
-                var source = objects.Where(p => p is not null && p.ObjectId.IsNull is false && !sources.ContainsKey(p.ObjectId.ToString())).Select(p => p.ObjectId.ToString()).Distinct(StringComparer.Ordinal).ToArray();
+                var outside = objects.Where(p => p is not null && p.ObjectId.IsNull is false && !sources.ContainsKey(p.ObjectId.ToString())).Select(p => p.ObjectId.ToString()).Distinct(StringComparer.Ordinal).ToArray();
                 // The value source is picked in order: the manager's parameter if it is finite,
                 // else a document-variable lookup for a dimensional constraint with a variable,
                 // else none. Example: a DimAngular constraint whose manager value is NaN but whose
@@ -130,7 +130,7 @@ internal static class DocumentConstraintsReader
                 double parameter = info.IsDimensional ? cm.GetConstraintParamValue(id) : double.NaN; Check(); string unit = info.IsDimensional ? "unavailable" : "not_applicable"; if (double.IsFinite(parameter)) unit = "constraint_manager"; else if (info.IsDimensional && !info.VarId.IsNull) { if (DrawingVariablesAccess.TryConstraintValue(sheet, info.VarId, info.VarName, info.VarExpression, info.Type.ToString() == "DimAngular", out var variable)) { parameter = variable; unit = "document_variable"; } Check(); }
                 // A non-finite parameter becomes null; Text throws when the variable name or
                 // expression is longer than 8192 characters.
-                var row = new { mc_id = id.ToString(), type = info.Type.ToString(), is_geometrical = info.IsGeometrical, is_dimensional = info.IsDimensional, first = Ref(info.FirstObject), second = Ref(info.SecondObject), third = Ref(info.ThirdObject), parameter_value = double.IsFinite(parameter) ? parameter : (double?)null, parameter_value_unit = info.Type.ToString() == "DimAngular" && unit == "document_variable" ? "degrees" : "native_constraint_units", parameter_value_source = unit, variable_id = Id(info.VarId), variable_name = Text(info.VarName), variable_expression = Text(info.VarExpression), dimension_id = Id(info.DimId), references_outside_selection = source };
+                var row = new { mc_id = id.ToString(), type = info.Type.ToString(), is_geometrical = info.IsGeometrical, is_dimensional = info.IsDimensional, first = Ref(info.FirstObject), second = Ref(info.SecondObject), third = Ref(info.ThirdObject), parameter_value = double.IsFinite(parameter) ? parameter : (double?)null, parameter_value_unit = info.Type.ToString() == "DimAngular" && unit == "document_variable" ? "degrees" : "native_constraint_units", parameter_value_source = unit, variable_id = Id(info.VarId), variable_name = Text(info.VarName), variable_expression = Text(info.VarExpression), dimension_id = Id(info.DimId), references_outside_selection = outside };
                 capacity.Add(row); constraints.Add(row);
             }
             object? variables = null;
@@ -162,7 +162,7 @@ internal static class DocumentConstraintsReader
                         downstream_objects = v.Objects?.Select(i => i.ToString()).ToArray(),
                         downstream_constraints = v.Constraints?.Select(i => i.ToString()).ToArray(),
                         constraint_ids = variableConstraints.TryGetValue(v.Id.ToString(), out var consumers) ? consumers.ToArray() : Array.Empty<string>(),
-                        source_refs = variableSources.TryGetValue(v.Id.ToString(), out var files) ? files.Select(h => new EntityRef(bridge, state.Id, h)).ToArray() : Array.Empty<EntityRef>()
+                        source_refs = variableSources.TryGetValue(v.Id.ToString(), out var handles) ? handles.Select(h => new EntityRef(bridge, state.Id, h)).ToArray() : Array.Empty<EntityRef>()
                     }).ToArray()
                 };
             }
