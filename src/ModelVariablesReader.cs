@@ -98,9 +98,9 @@ internal static class ModelVariablesReader
             }
             // A feature binding is kept only if the variable has a value and the observed value is
             // Near it, so mismatched observations are dropped rather than trusted.
-            var binding2=bindings.TryGetValue(hostId,out var byVariable)&&byVariable.TryGetValue(variableId,out var value2)&&hasValue&&ModelParameterSnapshot.Near(value2.Value,value)?value2:default((string Role,string Unit,double Value)?);
+            var featureBinding=bindings.TryGetValue(hostId,out var byVariable)&&byVariable.TryGetValue(variableId,out var observedBinding)&&hasValue&&ModelParameterSnapshot.Near(observedBinding.Value,value)?observedBinding:default((string Role,string Unit,double Value)?);
             // This note is added once per shell-thickness variable, not once per host.
-            if(binding2?.Role=="shell_thickness")
+            if(featureBinding?.Role=="shell_thickness")
             {
                 var issue = new{host_object_id=hostId.ToString(),code="SHELL_NAMED_FORMULA_UNAVAILABLE",reason="Native Shell thickness formulas that reference named variables did not persist after meaningful value changes. Literal Shell thickness editing remains available."};
                 budget.Add(issue);observations.Add(issue);
@@ -108,7 +108,7 @@ internal static class ModelVariablesReader
             var taperBinding=hostId.IsNull?null:ModelTaperParameter.Observe(hostId,variableId,docOfBody,Cancel);
             // A matching taper observation replaces any shell or hole binding and always reports
             // degrees.
-            if(taperBinding!=null&&hasValue&&ModelParameterSnapshot.Near(taperBinding.Degrees,value))binding2=(taperBinding.Role,"degrees",taperBinding.Degrees);
+            if(taperBinding!=null&&hasValue&&ModelParameterSnapshot.Near(taperBinding.Degrees,value))featureBinding=(taperBinding.Role,"degrees",taperBinding.Degrees);
             ModelSketchParameter.UnitBinding? sketchBinding = null;
             // The type text is split on commas so combined flag-style names such as "X,
             // Dim2DConstraint" still match.
@@ -130,12 +130,12 @@ internal static class ModelVariablesReader
             // Millimeters, otherwise native_variable_units; for example a hole binding in
             // Millimeters in an inch drawing becomes native_variable_units.
             if(sketchBinding!=null)unit = state.Document.Database.Insunits==UnitsValue.Millimeters?"Millimeters":"native_variable_units";
-            else if(binding2!=null)unit=binding2.Value.Unit=="Millimeters"&&state.Document.Database.Insunits!=UnitsValue.Millimeters?"native_variable_units":binding2.Value.Unit;
+            else if(featureBinding!=null)unit=featureBinding.Value.Unit=="Millimeters"&&state.Document.Database.Insunits!=UnitsValue.Millimeters?"native_variable_units":featureBinding.Value.Unit;
             else if(isAssocRotateAngle)unit="degrees";
             else if(manager.IsAngularValue(variableId)){var rv=hostId.IsNull?null:hostId.GetObjectOfType<RevolveFeature>();var cp=hostId.IsNull?null:hostId.GetObjectOfType<CircularPatternFeature>();unit=rv!=null&&rv.RotationAngleParamVarID==variableId||(cp!=null&&cp.AngleParamVarID==variableId)?"degrees":"native_angular_units_unverified";}
             // owner_kind is sketch_dimension, feature or null, following the same precedence;
             // control_kind uses the sketch kind and falls back to the feature role.
-            var row=new{mc_id=variableId.ToString(),name=info.Name,type=info.Type.ToString(),expression=info.Expression,value=hasValue?value:(double?)null,value_available=hasValue,value_unit=unit,host_object_id=ModelVariablesReader.FormatId(hostId),owner_kind=sketchBinding!=null?"sketch_dimension":binding2!=null?"feature":null,sketch_id=sketchBinding?.SketchId,constraint_id=sketchBinding?.ConstraintId,control_kind=sketchBinding?.Kind??binding2?.Role,downstream_variables=ModelVariablesReader.FormatIds(manager.GetDependentOnVariables(variableId)),downstream_objects=ModelVariablesReader.FormatIds(manager.GetDependentOn3dObjects(variableId))};
+            var row=new{mc_id=variableId.ToString(),name=info.Name,type=info.Type.ToString(),expression=info.Expression,value=hasValue?value:(double?)null,value_available=hasValue,value_unit=unit,host_object_id=ModelVariablesReader.FormatId(hostId),owner_kind=sketchBinding!=null?"sketch_dimension":featureBinding!=null?"feature":null,sketch_id=sketchBinding?.SketchId,constraint_id=sketchBinding?.ConstraintId,control_kind=sketchBinding?.Kind??featureBinding?.Role,downstream_variables=ModelVariablesReader.FormatIds(manager.GetDependentOnVariables(variableId)),downstream_objects=ModelVariablesReader.FormatIds(manager.GetDependentOn3dObjects(variableId))};
             budget.Add(row);variables.Add(row);
         }
         Cancel();
