@@ -129,8 +129,8 @@ internal static class SketchConstraintsReader
     internal static object? Ref(ReferenceObject? info)
     {
         if (info is null || info.ObjectId.IsNull) return null;
-        var ref3 = info.PointRefOnObject;
-        var values = new[] { ref3.X, ref3.Y, ref3.Z };
+        var point = info.PointRefOnObject;
+        var values = new[] { point.X, point.Y, point.Z };
         bool allFinite = values.All(double.IsFinite), allNaN = values.All(double.IsNaN);
         var incompleteReason = allFinite ? null : allNaN ? "whole_object_or_unspecified_native_point" : "non_finite_native_reference";
         return new { object_id = info.ObjectId.ToString(), subentity_id = Id(info.SubentId), polyline_segment_index = info.PolylineSegmentIndex, point = allFinite ? values : null, point_unavailable_reason = incompleteReason };
