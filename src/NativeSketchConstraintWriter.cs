@@ -507,11 +507,11 @@ internal static partial class NativeSketchConstraintWriter
                     context, [.. warnings.Distinct()]);
             // Rereads the control from the after snapshot by its constraint ID, because the member
             // ID may differ after the solve. The probe uses the original member instead.
-            var constraintId = project ? selected.Member : NativeSketchConstraintState.ControlOf(after, Key(selected.Constraint), job.CheckCancellation).Member;
+            var memberId = project ? selected.Member : NativeSketchConstraintState.ControlOf(after, Key(selected.Constraint), job.CheckCancellation).Member;
             var write = (ModelSketchConstraintParameterSpec)args.Operations[0];
             ModelSketchConstraintParameterChange receipt = new(
                 0, source, result, Key(after.Part.Body.ID), Sketch(args),
-                Key(selected.Constraint), Key(selected.Variable), Key(constraintId), selected.Kind,
+                Key(selected.Constraint), Key(selected.Variable), Key(memberId), selected.Kind,
                 selected.Value, write.Value, selected.Kind == "angle" ? "radians" : "millimeters",
                 selected.Expression, write.Value, null, null,
                 [.. after.Sketch.Profiles.EnumerateArray().Select(p => p.GetProperty("profile_id").GetString()!)],
