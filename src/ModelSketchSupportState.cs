@@ -160,11 +160,11 @@ internal static class ModelSketchSupportState
         // Stack gives depth-first order, but walk order does not matter because nodes are sorted
         // before storing.
         var visited = new HashSet<McObjectId>();
-        var queue = new Stack<McObjectId>(new[] { datum.ID });
-        while (queue.Count > 0)
+        var pending = new Stack<McObjectId>(new[] { datum.ID });
+        while (pending.Count > 0)
         {
             cancel();
-            var id = queue.Pop();
+            var id = pending.Pop();
             // The body itself is skipped so the walk does not expand into the whole part.
             if (id.IsNull || id == body.ID || !visited.Add(id)) continue;
             // Face, edge and vertex sources are leaves: they are recorded as geometry and are not
@@ -255,7 +255,7 @@ internal static class ModelSketchSupportState
                     {
                         cancel();
                         Need(reference is not null, "SUPPORT_DEFINITION_UNAVAILABLE", "A native WorkPlane definition reference is unavailable.");
-                        if (!reference.ID.IsNull) queue.Push(reference.ID);
+                        if (!reference.ID.IsNull) pending.Push(reference.ID);
                     }
                 }
             }
@@ -285,7 +285,7 @@ internal static class ModelSketchSupportState
             // Every dependency is pushed except a WorkPlane's parameter variable and the item's
             // OrderObjBefore id.
             foreach (var dependency in dependsOn)
-                if (dependency != parameterId && dependency != item.OrderObjBefore) queue.Push(dependency);
+                if (dependency != parameterId && dependency != item.OrderObjBefore) pending.Push(dependency);
         }
         // The support frame comes from the datum's Position after the whole graph has been
         // validated.
