@@ -44,10 +44,9 @@ internal static class ModelSketchConstraintObservation {
         // constraint order.
         foreach (var id in ids.OrderBy(id => id.ToString(), StringComparer.OrdinalIgnoreCase)) {
             cancel(); using var info = network.GetConstraintInfo(id); Need(info is not null, "CONSTRAINTS_UNAVAILABLE", "A listed retained constraint has unavailable native metadata.");
-            var parameter = info.Param; var constraintId = id.ToString(); var constraintType = info.Type.ToString(); var geometrical = info.IsGeometrical; var dimensional = info.IsDimensional;
+            var parameter = info.Param;
             // A NaN or infinite parameter is written as null.
-            var firstReference = Reference(info.FirstObject); var secondReference = Reference(info.SecondObject); var auxiliaryReference = Reference(info.ThirdObject); var parameterValue = double.IsFinite(parameter) ? parameter : (double?)null;
-            var value = Wire.Element(new { id = constraintId, type = constraintType, IsGeometrical = geometrical, IsDimensional = dimensional, first = firstReference, second = secondReference, third = auxiliaryReference, parameter = parameterValue, variable_id = ModelProfileDiscovery.Id(info.VarId), variable_name = info.VarName, variable_expression = info.VarExpression, dimension_id = ModelProfileDiscovery.Id(info.DimId) });
+            var value = Wire.Element(new { id = id.ToString(), type = info.Type.ToString(), IsGeometrical = info.IsGeometrical, IsDimensional = info.IsDimensional, first = Reference(info.FirstObject), second = Reference(info.SecondObject), third = Reference(info.ThirdObject), parameter = double.IsFinite(parameter) ? parameter : (double?)null, variable_id = ModelProfileDiscovery.Id(info.VarId), variable_name = info.VarName, variable_expression = info.VarExpression, dimension_id = ModelProfileDiscovery.Id(info.DimId) });
             inventory.Add(value); constraints.Add(value);
         }
         return Wire.Element(new Observation(document.ID.ToString(), sketch.ID.ToString(), network.ScopeId.ToString(), network.ConstraintsNetworkType.ToString(), "not_evaluated", true, constraints.ToArray(), null, null));
