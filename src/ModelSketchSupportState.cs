@@ -113,8 +113,7 @@ internal static class ModelSketchSupportState
             {
                 // The request's token must equal the inventory's current face_token, so a
                 // selection made from an older inspection is rejected.
-                var value = facesValue.GetProperty("face_token");
-                Need(value.GetString() == request.Token, "STALE_TOPOLOGY", "Refresh inspect_solid_topology with include_native_model_faces before selecting sketch support.");
+                Need(facesValue.GetProperty("face_token").GetString() == request.Token, "STALE_TOPOLOGY", "Refresh inspect_solid_topology with include_native_model_faces before selecting sketch support.");
             }
             var rows = faces.Where(row => row.GetProperty("model_face_id").GetString().Equals(request.Id, StringComparison.OrdinalIgnoreCase)).ToArray();
             // Zero matches and duplicate matches both fail, because exactly one row may name the
