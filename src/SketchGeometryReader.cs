@@ -90,9 +90,9 @@ internal static class SketchGeometryReader
                 }
                 // Any element without serialized data clears the sketch-level completeness flag.
                 if (data is null) complete = false;
-                var geometryType = pair.Value?.GetType().FullName;
+                var runtimeType = pair.Value?.GetType().FullName;
                 string? nativeGeometryType = pair.Value?.GeometryType.ToString();
-                var element = new { element_id = pair.Key.ToString(), runtime_type = geometryType, geometry_type = nativeGeometryType, status = data is null ? "unsupported_geometry" : "read", geometry = data, unavailable_reason = data is null ? "native_geometry_type_not_yet_serialized" : null };
+                var element = new { element_id = pair.Key.ToString(), runtime_type = runtimeType, geometry_type = nativeGeometryType, status = data is null ? "unsupported_geometry" : "read", geometry = data, unavailable_reason = data is null ? "native_geometry_type_not_yet_serialized" : null };
                 // The account callback sees each element after its segments were counted and
                 // before it joins the result.
                 account?.Invoke(element);
