@@ -188,7 +188,7 @@ internal static class CadSectionCutWriter
         void Trace(string next)
         {
             stage=next;
-            log.Write(job.Operation,job.OriginalRequestId,"section_cut351_checkpoint",0L,next,job.OperationId);
+            log.Write(job.Operation,job.OriginalRequestId,"section_cut_checkpoint",0L,next,job.OperationId);
         }
         // Each reading gets its own transaction, which is disposed as soon as Prepare returns.
         CadSectionCutState.Plan Current(bool admission)

@@ -411,7 +411,7 @@ internal static partial class NativeSketchConstraintWriter
         void At(string value)
         {
             stage = value;
-            log.Write(job.Operation, job.OriginalRequestId, "native_sketch385_checkpoint", 0, value, job.OperationId);
+            log.Write(job.Operation, job.OriginalRequestId, "native_sketch_checkpoint", 0, value, job.OperationId);
         }
         // Does nothing unless an edit session was recorded as open. It closes the live editor
         // wrapper when one was obtained and the selected sketch otherwise, then checks that
