@@ -75,7 +75,7 @@ internal static class DocumentConstraintsReader
             var referenceHandles = new Dictionary<string, string>(sources, StringComparer.OrdinalIgnoreCase);
             // Reference scanning and constraint rows each have their own 8 MiB budget, and both
             // are given Check so that long loops stay cancellable.
-            var referenceCapacity = new SerializedCapacity(8L * 1024 * 1024, Check);
+            var referenceCapacity = new SerializedCapacity(ModelInventoryBudget.MaxBytes, Check);
             using IEnumerator<ObjectId> scan = ((BlockTableRecord)tx.GetObject(modelId, OpenMode.ForRead)).Cast<ObjectId>().GetEnumerator();
             // referenceHandleFor first looks in the cache, then advances one shared Model Space
             // enumerator and caches every identity it passes. The enumerator never restarts, so
@@ -104,7 +104,7 @@ internal static class DocumentConstraintsReader
             // For each variable id, variableSources collects the handles of objects its
             // constraints reference, and variableConstraints lists those constraint ids in visit
             // order.
-            var constraints = new List<object>(); var capacity = new SerializedCapacity(8L * 1024 * 1024, Check); var variableSources = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase); var variableConstraints = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+            var constraints = new List<object>(); var capacity = new SerializedCapacity(ModelInventoryBudget.MaxBytes, Check); var variableSources = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase); var variableConstraints = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             // Sorting ids by ordinal string gives the rows the same order on repeated calls.
             foreach (var id in ids.OrderBy(v => v.ToString(), StringComparer.Ordinal))
             {

@@ -94,7 +94,7 @@ internal static class ModelEdgeReader
         // edges, so a change in any of them changes the token.
         Check();var bytes=JsonSerializer.SerializeToUtf8Bytes(new{source=sourceRef,body_mc_id=body.ToString(),last_item_id=last,edges=ordered},Wire.Json);
         // The serialized payload may not exceed 8 MiB; larger snapshots fail without omission or truncation.
-        if(bytes.Length>8*1024*1024)throw new DomainException("RESPONSE_LIMIT_EXCEEDED","Native model edge snapshot exceeds the actual8MiB serialized byte budget.");
+        if(bytes.Length>ModelInventoryBudget.MaxBytes)throw new DomainException("RESPONSE_LIMIT_EXCEEDED","Native model edge snapshot exceeds the actual8MiB serialized byte budget.");
         // Convert.ToHexString writes the 32-byte digest as 64 uppercase hex characters.
         var token=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes));Check();
         // The snapshot returns the same ordered edge array that was hashed.

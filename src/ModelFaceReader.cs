@@ -100,9 +100,9 @@ internal static class ModelFaceReader
         Stop();
         var payload = JsonSerializer.SerializeToUtf8Bytes(new { source = key, body_mc_id = modelId.ToString(), last_item_id = actual,
             faces = ordered }, Wire.Json);
-        // 8L * 1024 * 1024 is 8,388,608 bytes; the limit is checked on the serialized bytes, not
+        // MaxBytes is 8,388,608 bytes; the limit is checked on the serialized bytes, not
         // on the face count.
-        if (payload.LongLength > 8L * 1024 * 1024)
+        if (payload.LongLength > ModelInventoryBudget.MaxBytes)
             throw new DomainException("RESPONSE_LIMIT_EXCEEDED", "Native model face snapshot exceeds the actual8MiB serialized byte budget.", false);
         // The hash covers the payload object, whose field is named source; the returned object
         // reuses the same values under source_ref and adds the token fields.

@@ -18,7 +18,7 @@ namespace NanoCADBridge
     /// <summary>Bound and stream native verification inventories before protocol validation can copy them.</summary>
     internal sealed class ModelInventoryBudget
     {
-        private const long MaxBytes = 8L * 1024 * 1024;
+        internal const long MaxBytes = 8L * 1024 * 1024;
         private readonly Action _cancel;
         /// <summary>
         /// Starts at 2 and adds 1 per item, matching array brackets and separators; for example, a

@@ -189,7 +189,7 @@ internal static class SolidTopologyReader
         // so a change in any of them changes the token.
         var bytes = JsonSerializer.SerializeToUtf8Bytes(new { source, faces, edges, record = recordHistory, show = showHistory }, Wire.Json);
         // Rejects snapshots above 8 MiB of serialized bytes before hashing or returning them.
-        if (bytes.Length > 8388608)
+        if (bytes.Length > ModelInventoryBudget.MaxBytes)
             throw new DomainException("RESPONSE_LIMIT_EXCEEDED", "Native solid topology snapshot exceeds the actual8MiB serialized byte budget.");
         // The snapshot token is the uppercase hex SHA-256 of the serialized bytes.
         var hash = Convert.ToHexString(SHA256.HashData(bytes));
