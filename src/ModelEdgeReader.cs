@@ -9,7 +9,7 @@
 using NanoCAD.Contracts;
 using System.Text.Json;
 using RT=Teigha.DatabaseServices;
-using Geo=Multicad.Geometry;using Gs=Multicad.DatabaseServices;using McAd=Multicad.Mc3D;
+using Gs=Multicad.DatabaseServices;using McAd=Multicad.Mc3D;
 namespace NanoCADBridge;
 internal static class ModelEdgeReader
 {

@@ -19,7 +19,6 @@ using Multicad.DatabaseServices.Constraints;
 using Multicad.DatabaseServices.DocumentVariables;
 using Multicad.Mc3D;
 using Teigha.DatabaseServices;
-using TD = Teigha.DatabaseServices;
 using NanoCAD.Contracts;
 using NanoCAD.Ipc;
 namespace NanoCADBridge;

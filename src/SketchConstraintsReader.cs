@@ -16,8 +16,6 @@ using Multicad.Mc3D;
 using NanoCAD.Contracts;
 using Teigha.DatabaseServices;
 using Teigha.Geometry;
-using McPoint3d = Multicad.Geometry.Point3d;
-using McVector3d = Multicad.Geometry.Vector3d;
 using ReferenceObject = Multicad.DatabaseServices.Constraints.IConstraintObjectInfo;
 namespace NanoCADBridge;
 
