@@ -92,11 +92,11 @@ internal static class CadSolidReplacement
         // Both bodies go through CheckSource, but only the source's returned flag is used; if it
         // is true, the source is rejected below.
         CadSolidEditor.CheckSource(targetBody, db, cancel);
-        bool added = CadSolidEditor.CheckSource(sourceBody, db, cancel);
+        bool modelBody = CadSolidEditor.CheckSource(sourceBody, db, cancel);
         using var xdata = sourceBody.XData; using var reactors = sourceBody.GetPersistentReactorIds();
         // Preserve only the target's committed records. No source ownership/data/reactor or
         // normalized definition is accepted, merged or transferred.
-        Need(!added && !sourceBody.HasFields && sourceBody.ExtensionDictionary.IsNull && reactors.Count == 0 && (xdata is null || xdata.AsArray().Length == 0),
+        Need(!modelBody && !sourceBody.HasFields && sourceBody.ExtensionDictionary.IsNull && reactors.Count == 0 && (xdata is null || xdata.AsArray().Length == 0),
             "Replacement input must be a plain direct shape without owned source data or documentation; source ownership is not transferred.", "UNSUPPORTED_SOLID_DEPENDENCIES");
         // The roots are captured only after the dependency check, so a source that carries data
         // never reaches a Plan.

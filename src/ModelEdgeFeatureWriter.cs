@@ -181,11 +181,11 @@ internal static class ModelEdgeFeatureWriter
                 ModelEdgeReader.Edge[] candidates;
                 // A circular edge matches on radius, center and normal, and the normal may point
                 // either way, because direction is not fixed for the same circle.
-                if (topologyEdge.TryGetProperty("circle", out var circleNow) && circleNow.ValueKind == JsonValueKind.Object)
+                if (topologyEdge.TryGetProperty("circle", out var circle) && circle.ValueKind == JsonValueKind.Object)
                 {
-                    var center = circleNow.GetProperty("center").EnumerateArray().Select(p => p.GetDouble()).ToArray();
-                    var normal = circleNow.GetProperty("normal").EnumerateArray().Select(p => p.GetDouble()).ToArray();
-                    var radius = circleNow.GetProperty("radius").GetDouble();
+                    var center = circle.GetProperty("center").EnumerateArray().Select(p => p.GetDouble()).ToArray();
+                    var normal = circle.GetProperty("normal").EnumerateArray().Select(p => p.GetDouble()).ToArray();
+                    var radius = circle.GetProperty("radius").GetDouble();
                     candidates = topologyNow.edges.Where(e => e.circle is { } c &&
                         Close(c.radius, radius) && CloseAll(c.center, center) &&
                         (CloseAll(c.normal, normal) || CloseAll(c.normal, normal.Select(v => -v).ToArray()))).ToArray();
